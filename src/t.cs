@@ -1,0 +1,4 @@
+/// <summary>
+/// Signature for progress handlers, which receive ScanEventArgs2.
+/// </summary>
+public delegate void ProgressHandler(object sender, ScanEventArgs2 e);
