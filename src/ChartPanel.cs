@@ -333,7 +333,7 @@ public sealed class ChartPanel : Panel
                     _ax = _ax + scale;
                     // Offsets by the column's own minimum, not the shared axis minimum used for
                     // the labels.
-                    _bo = h + 4 - (float)(r.Records[m0].aof[c] - r.Minimums[c]) * ul1;
+                    _bo = h + 4 - (float)(r.Records[m0].NumericValues[c] - r.Minimums[c]) * ul1;
                     // The first point has no predecessor, so no segment is drawn for it.
                     if (j2 > 0)
                     {
@@ -343,12 +343,12 @@ public sealed class ChartPanel : Panel
                     // with aoc shown divided by 1000.
                     if (_ax >= m1 && _a < m1)
                     {
-                        g.DrawString(string.Format(ResourceStringTable.LoadString(-800773173), (float)r.Records[m0].aoc / 1000d), myFont, myBrushRed, _ax, h + 4 + 3, myStringFormat);
+                        g.DrawString(string.Format(ResourceStringTable.LoadString(-800773173), (float)r.Records[m0].Offset / 1000d), myFont, myBrushRed, _ax, h + 4 + 3, myStringFormat);
                         m1 = m1 + 40;
                     }
-                    if (r.Records[m0].aod != null && r.Records[m0].aod.Length > 0)
+                    if (r.Records[m0].Note != null && r.Records[m0].Note.Length > 0)
                     {
-                        g.DrawString(r.Records[m0].aod, myFont, myBrushRed, _ax, _bo, myStringFormat);
+                        g.DrawString(r.Records[m0].Note, myFont, myBrushRed, _ax, _bo, myStringFormat);
                     }
 
                     j2 += 1;

@@ -18,6 +18,11 @@ public sealed class NoticeForm : Form
 
 	private TextBox headerTextBox;
 
+	public NoticeForm()
+	{
+		InitializeComponent();
+	}
+
 	protected override void Dispose(bool disposing)
 	{
 		if (disposing && components != null)

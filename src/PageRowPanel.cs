@@ -71,7 +71,7 @@ public sealed class PageRowPanel : Panel
             // keeps whatever it last showed.
             if (SessionLog.SampleIndex == SessionLog.Samples.Count - 1)
             {
-                commandLabel.Text = set.Commands[rowIndex].GetName() + ResourceStringTable.LoadString(-800756651) + set.ColumnProtocols[rowIndex];
+                commandLabel.Text = set.Commands[rowIndex].GetResult() + ResourceStringTable.LoadString(-800756651) + set.ColumnProtocols[rowIndex];
             }
             // Without records there is no range to show, so both labels are blanked.
             if (set != null && set.Records.Count > 0)

@@ -17,4 +17,19 @@ public sealed class ResultEventArgs : EventArgs
 		this.message = message;
 		this.details = details;
 	}
+
+	public string arq()
+	{
+		return message;
+	}
+
+	public string lt()
+	{
+		return details;
+	}
+
+	public bool ls()
+	{
+		return success;
+	}
 }

@@ -26,6 +26,11 @@ public sealed class UnlockForm : Form
     private TextBox releaseCodeBox;
     private Label helpLink;
 
+    public UnlockForm()
+    {
+        InitializeComponent();
+    }
+
     protected override void Dispose(bool disposing)
     {
         if ((disposing) && (components != null))
@@ -235,10 +240,7 @@ public sealed class UnlockForm : Form
     private void OnOkClick(object sender, EventArgs e)
     {
         EcuHelpers.GetMachineId().Replace('5', '-');
-        var expected = EcuHelpers.ComputeKeyHash(SessionLog.LogFooter, passwordBox.Text);
-        var entry = ResourceCatalog.FindEntryByPrefix(string.Empty, expected);
-        // The code is accepted only when the stored entry begins with the computed hash.
-        if (entry.StartsWith(expected))
+        if (CheckCode(passwordBox.Text))
         {
             AppSettings.UserName(passwordBox.Text);
             // A successful activation clears any stored release code.
@@ -252,6 +254,18 @@ public sealed class UnlockForm : Form
             // though OK is the AcceptButton.
             DialogResult = DialogResult.None;
         }
+    }
+
+    /// <summary>
+    /// The activation check: a code is accepted only when the catalog holds an entry that begins
+    /// with the hash of this machine's id and the code.
+    /// </summary>
+    public static bool CheckCode(string code)
+    {
+        var expected = EcuHelpers.ComputeKeyHash(SessionLog.LogFooter, code);
+        var entry = ResourceCatalog.FindEntryByPrefix(string.Empty, expected);
+        // The code is accepted only when the stored entry begins with the computed hash.
+        return entry.StartsWith(expected);
     }
 
     private void OnCancelClick(object sender, EventArgs e)
