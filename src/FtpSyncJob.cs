@@ -54,7 +54,7 @@ public sealed class FtpSyncJob : SerialDevice4 {
             }
 
             SerialDevice4 device = SerialDevice4.Create(this.protocol, this.address, this.mode, this.readings, this.sendQueue);
-            device.ReadAll();
+            device.ReadIdentification();
             if (dialog != null && dialog.IsEscapePressed()) throw new Exception(ResourceStringTable.LoadString(-800759542));
             // A label that matches none of the three keeps the previous array. If no reading
             // carries a label, the array stays empty and the length check below fails.
@@ -82,7 +82,7 @@ public sealed class FtpSyncJob : SerialDevice4 {
             // Any difference clears valid and stops the comparison at the first mismatch.
             if (valid) {
                 device = SerialDevice4.Create(this.protocol, this.address, this.mode, this.readings, this.sendQueue);
-                device.ReadAll();
+                device.ReadIdentification();
                 if (dialog != null && dialog.IsEscapePressed()) throw new Exception(ResourceStringTable.LoadString(-800759542));
                 for (int i = 0; i < readings.Count; i++) {
                     if (readings[i].Label == ResourceStringTable.LoadString(-800794215)) {
@@ -113,7 +113,7 @@ public sealed class FtpSyncJob : SerialDevice4 {
                     }
                 }
                 device = SerialDevice4.Create(this.protocol, this.address, this.mode, this.readings, this.sendQueue);
-                device.ReadAll();
+                device.ReadIdentification();
                 if (dialog != null && dialog.IsEscapePressed()) throw new Exception(ResourceStringTable.LoadString(-800759542));
                 for (int i = 0; i < readings.Count; i++) {
                     if (readings[i].Label == ResourceStringTable.LoadString(-800794215)) {
@@ -262,19 +262,19 @@ public sealed class FtpSyncJob : SerialDevice4 {
 
             if (dialog != null && dialog.IsEscapePressed()) throw new Exception(ResourceStringTable.LoadString(-800759542));
             this.isOpen = true;
-            this.OnReadCompleted();
+            this.OnConnected();
         } catch (Exception ex) {
             // A cancel is recorded under its own device id. Every failure path then logs and ends
-            // in SetConnected(false).
+            // in CloseDevice(false).
             if (ex.Message == ResourceStringTable.LoadString(-800759542)) this.deviceId = ResourceStringTable.LoadString(-800758343);
             SessionLog.Log(ex.Message, 2);
             SessionLog.Log(ResourceStringTable.LoadString(-800758321), 1);
-            this.SetConnected(false);
+            this.CloseDevice(false);
         }
     }
 
     public override void SetFlags(bool first, bool second) {
-        this.ApplyFlag(second);
+        this.OnDisconnected(second);
     }
 
     public override List<PageRecord> ReadRecords() {
@@ -451,7 +451,7 @@ public sealed class FtpSyncJob : SerialDevice4 {
         for (int i = 0; i < segment.Length; i++) {
             segment[i] = data[i + offset];
         }
-        result = this.FormatBytes(segment, format, keys);
+        result = this.DecodeValue(segment, format, keys);
         return result;
     }
 }

@@ -188,7 +188,7 @@ public sealed class MainForm : Form
 			string protocol = (string)scanTable.Rows[i][ResourceStringTable.LoadString(-800776624)];
 			string initString = (string)scanTable.Rows[i][ResourceStringTable.LoadString(-800756555)];
 			string ecuName = (string)scanTable.Rows[i][ResourceStringTable.LoadString(-800756979)];
-			SerialDevice4 device = SerialDevice4.Connect(protocol, initString, address, list, receiveList);
+			SerialDevice4 device = SerialDevice4.Create(protocol, initString, address, list, receiveList);
 			// Progress advances even when no device answers, so unanswered units still count.
 			progressValue = i;
 			if (device == null)

@@ -84,7 +84,7 @@ public sealed partial class MainForm2 : Form
           if (state.label.StartsWith(ResourceStringTable.LoadString(-800794503)))
             this.logWriter = new FtpSyncJob(num2, text3, this.infoCommands, this.paramCommands);
           else if (state.label.StartsWith(ResourceStringTable.LoadString(-800783347)))
-            this.logWriter = new PatchSession(num2, text3, this.infoCommands, this.paramCommands);
+            this.logWriter = new FtpSyncJob(num2, text3, this.infoCommands, this.paramCommands);
           else
             this.logWriter = SerialDevice4.Create(text1, text3, num2, this.infoCommands, this.paramCommands);
         }
@@ -355,7 +355,7 @@ public sealed partial class MainForm2 : Form
               bool flag2 = false;
               for (int index3 = 0; index3 < this.knownIdentifiers.Count; ++index3)
               {
-                if (this.knownIdentifiers[index3] == this.logWriter.GetIdentifier())
+                if (this.knownIdentifiers[index3] == this.logWriter.GetEcuCode())
                 {
                   flag2 = true;
                   break;
@@ -380,7 +380,7 @@ public sealed partial class MainForm2 : Form
                 if (this.progressDialog != null && this.progressDialog.IsNoPressed())
                 {
                   SessionLog.Log(ResourceStringTable.LoadString(-800782720), 1);
-                  this.logWriter.Stop(false);
+                  this.logWriter.CloseDevice(false);
                 }
                 this.progressDialog = (WarningDialog) null;
                 // In simulation the warning label blinks for 25 timer ticks, one decrement per
@@ -394,14 +394,14 @@ public sealed partial class MainForm2 : Form
                 this.progressDialog = new WarningDialog(ResourceStringTable.LoadString(-800782702), ResourceStringTable.LoadString(-800782671), ResourceStringTable.LoadString(-800782624), true, 4000);
                 this.progressDialog.ShowDialog();
                 SessionLog.Log(ResourceStringTable.LoadString(-800782832), 1);
-                this.logWriter.Stop(false);
+                this.logWriter.CloseDevice(false);
                 this.progressDialog = (WarningDialog) null;
               }
               else if (text2.StartsWith(ResourceStringTable.LoadString(-800794503)))
               {
                 // A dialog is shown only when the count is above 2. A count of 2 or less passes
                 // silently.
-                if (((FtpSyncJob) this.logWriter).AddedCount > 2)
+                if (((FtpSyncJob) this.logWriter).CanErrorCount > 2)
                 {
                   SessionLog.Log(ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800756708)) + ResourceStringTable.LoadString(-800783007) + ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800782814)), 2);
                   this.progressDialog = new WarningDialog(ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800756708)), ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800782814)), ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800782787)), true, 0);
@@ -418,14 +418,14 @@ public sealed partial class MainForm2 : Form
               }
               else if (text2.StartsWith(ResourceStringTable.LoadString(-800783347)))
               {
-                if (((PatchSession) this.logWriter).FirstGroupCount > 2)
+                if (((FtpSyncJob) this.logWriter).CanErrorCount > 2)
                 {
                   SessionLog.Log(ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800756708)) + ResourceStringTable.LoadString(-800783007) + ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800782814)), 2);
                   this.progressDialog = new WarningDialog(ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800756708)), ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800782814)), ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800782787)), true, 0);
                   this.progressDialog.ShowDialog();
                   this.progressDialog = (WarningDialog) null;
                 }
-                if (((PatchSession) this.logWriter).SecondGroupCount <= 2)
+                if (((FtpSyncJob) this.logWriter).ModifiedCount <= 2)
                   return;
                 SessionLog.Log(ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800756708)) + ResourceStringTable.LoadString(-800783007) + ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800782776)), 2);
                 this.progressDialog = new WarningDialog(ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800756708)), ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800782776)), ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800782787)), true, 0);

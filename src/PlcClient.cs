@@ -107,9 +107,9 @@ public sealed class PlcClient : SerialDevice4
 				Thread simulatedPollThread = new Thread(new ThreadStart(PollLoop));
 				simulatedPollThread.Priority = ThreadPriority.Highest;
 				simulatedPollThread.Start();
-				arw();
+				OnConnected();
 				// This branch always ends by throwing, so control reaches the outer catch. There
-				// nk receives true, because this message is not the setup-failure text.
+				// CloseDevice receives true, because this message is not the setup-failure text.
 				throw new Exception(ResourceStringTable.LoadString(-800737999));
 			}
 			else
@@ -176,7 +176,7 @@ public sealed class PlcClient : SerialDevice4
 				{
 					SessionLog.Log(ex.Message, 1);
 					// Every setup error is replaced by this one fixed message. The outer catch
-					// compares against it, so nk then receives false.
+					// compares against it, so CloseDevice then receives false.
 					throw new Exception(ResourceStringTable.LoadString(-800758671));
 				}
 				SessionLog.Log(ResourceStringTable.LoadString(-800758391), 1);
@@ -208,14 +208,14 @@ public sealed class PlcClient : SerialDevice4
 					}
 				}
 				isOpen = true;
-				arw();
+				OnConnected();
 			}
 		}
 		catch (Exception ex2)
 		{
 			SessionLog.Log(ex2.Message, 2);
 			SessionLog.Log(ResourceStringTable.LoadString(-800758321), 1);
-			nk(ex2.Message != ResourceStringTable.LoadString(-800758671));
+			CloseDevice(ex2.Message != ResourceStringTable.LoadString(-800758671));
 		}
 	}
 
@@ -254,7 +254,7 @@ public sealed class PlcClient : SerialDevice4
 			SessionLog.Log(ResourceStringTable.LoadString(-800758439), 1);
 			SessionLog.Log(ResourceStringTable.LoadString(-800756651), 1);
 		}
-		nl(force);
+		OnDisconnected(force);
 	}
 
 	/// <summary>
@@ -355,11 +355,11 @@ public sealed class PlcClient : SerialDevice4
 			Thread.Sleep(3000);
 			if (command.Options.Contains(ResourceStringTable.LoadString(-800757880)))
 			{
-				this.nj(true, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757885)), ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757858)) + ResourceStringTable.LoadString(-800757847));
+				this.ReportResult(true, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757885)), ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757858)) + ResourceStringTable.LoadString(-800757847));
 			}
 			else
 			{
-				this.nj(false, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757885)), string.Empty);
+				this.ReportResult(false, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757885)), string.Empty);
 			}
 		}
 		else
@@ -376,7 +376,7 @@ public sealed class PlcClient : SerialDevice4
 		if (response.Length == 0 || (response.Length > 1 && response[1] != 9))
 		{
 			string text = string.Empty;
-			this.nj(false, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757775)), text);
+			this.ReportResult(false, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757775)), text);
 			Thread.Sleep(1800);
 		}
 		else
@@ -404,7 +404,7 @@ public sealed class PlcClient : SerialDevice4
 			{
 				Thread.Sleep(9000);
 			}
-			this.nj(false, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757885)), string.Empty);
+			this.ReportResult(false, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757885)), string.Empty);
 		}
 	}
 
@@ -461,14 +461,14 @@ public sealed class PlcClient : SerialDevice4
 		}
 		catch (Exception ex)
 		{
-			// Errors only trigger nk while the link is still meant to be up. Either way an empty
+			// Errors only trigger CloseDevice while the link is still meant to be up. Either way an empty
 			// array is returned, and callers test its length.
 			if (!isConnected)
 			{
 				SessionLog.Log(ex.Message + ResourceStringTable.LoadString(-800778020), 1);
 				isBusy = false;
 				SessionLog.Log(ResourceStringTable.LoadString(-800778026), 1);
-				nk(true);
+				CloseDevice(true);
 			}
 			isBusy = false;
 			return new byte[0];
@@ -494,7 +494,7 @@ public sealed class PlcClient : SerialDevice4
 			{
 				array[i] = bytes[i + skipBytes];
 			}
-			return text = this.nj(array, options, keys);
+			return text = this.DecodeValue(array, options, keys);
 		}
 		return text;
 	}
@@ -622,7 +622,7 @@ public sealed class PlcClient : SerialDevice4
 				}
 				if (SessionLog.AdaptivePolling && SessionLog.Samples.Count > 0)
 				{
-					SessionLog.CurrentSample().aob(SessionLog.ElapsedMilliseconds());
+					SessionLog.CurrentSample().AddSample(SessionLog.ElapsedMilliseconds());
 				}
 				logEnabled = true;
 				int duration = (int)(SessionLog.ElapsedMilliseconds() - SessionLog.LastPollTime);
@@ -665,11 +665,11 @@ public sealed class PlcClient : SerialDevice4
 				{
 					SessionLog.Log(ResourceStringTable.LoadString(-800777792), 1);
 					// Only an empty reply, meaning a failed exchange, with timeoutMs above 1
-					// triggers nk. A wrong reply is just logged.
+					// triggers CloseDevice. A wrong reply is just logged.
 					if (response.Length == 0 && timeoutMs > 1)
 					{
 						SessionLog.Log(ResourceStringTable.LoadString(-800777751), 1);
-						this.nk(true);
+						this.CloseDevice(true);
 					}
 				}
 			}

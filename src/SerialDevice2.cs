@@ -75,7 +75,7 @@ public sealed class SerialDevice2 : SerialDevice4 {
                 Thread simulationThread = new Thread( new ThreadStart( PollLoop ) );
                 simulationThread.Priority = ThreadPriority.Highest;
                 simulationThread.Start();
-                arw();
+                OnConnected();
                 throw new Exception( ResourceStringTable.LoadString( -800737999 ) );
             }
             // Port setting 4 needs a separate handshake, and a pause to let it settle, before the
@@ -208,7 +208,7 @@ public sealed class SerialDevice2 : SerialDevice4 {
             }
             SessionLog.Log( ResourceStringTable.LoadString( -800758391 ), 1 );
             if ( quickInit ) {
-                nk( false );
+                CloseDevice( false );
                 return ;
             }
             if ( dialog != null && dialog.IsEscapePressed() ) {
@@ -234,7 +234,7 @@ public sealed class SerialDevice2 : SerialDevice4 {
                 index++;
             }
             isOpen = true;
-            arw();
+            OnConnected();
         } catch ( Exception ex ) {
             if ( ex.Message == ResourceStringTable.LoadString( -800759542 ) ) {
                 deviceId = ResourceStringTable.LoadString( -800758343 );
@@ -244,9 +244,9 @@ public sealed class SerialDevice2 : SerialDevice4 {
             }
             SessionLog.Log( ex.Message, 2 );
             SessionLog.Log( ResourceStringTable.LoadString( -800758321 ), 1 );
-            // The error message decides how nk is called. Cancellation, a port that cannot be
+            // The error message decides how CloseDevice is called. Cancellation, a port that cannot be
             // opened, and a failed wake-up pass false; any other error passes true.
-            nk( ex.Message != ResourceStringTable.LoadString( -800737999 ) && ex.Message != ResourceStringTable.LoadString( -800758671 ) && ex.Message != ResourceStringTable.LoadString( -800759542 ) );
+            CloseDevice( ex.Message != ResourceStringTable.LoadString( -800737999 ) && ex.Message != ResourceStringTable.LoadString( -800758671 ) && ex.Message != ResourceStringTable.LoadString( -800759542 ) );
         }
     }
     /// <summary>
@@ -276,7 +276,7 @@ public sealed class SerialDevice2 : SerialDevice4 {
                 SessionLog.Log( ResourceStringTable.LoadString( -800756651 ), 1 );
             }
         }
-        nl( force );
+        OnDisconnected( force );
     }
     public override List<PageRecord> ReadRecords() {
         List<PageRecord> records = new List<PageRecord>();
@@ -359,9 +359,9 @@ public sealed class SerialDevice2 : SerialDevice4 {
         if ( SessionLog.SimulationMode ) {
             Thread.Sleep( 3000 );
             if ( command.Options.Contains( ResourceStringTable.LoadString( -800757880 ) ) ) {
-                nj( true, ResourceCatalog.GetValue( ResourceStringTable.LoadString( -800757885 ) ), ResourceCatalog.GetValue( ResourceStringTable.LoadString( -800757858 ) ) + ResourceStringTable.LoadString( -800757847 ) );
+                ReportResult( true, ResourceCatalog.GetValue( ResourceStringTable.LoadString( -800757885 ) ), ResourceCatalog.GetValue( ResourceStringTable.LoadString( -800757858 ) ) + ResourceStringTable.LoadString( -800757847 ) );
             } else {
-                nj( false, ResourceCatalog.GetValue( ResourceStringTable.LoadString( -800757885 ) ), String.Empty );
+                ReportResult( false, ResourceCatalog.GetValue( ResourceStringTable.LoadString( -800757885 ) ), String.Empty );
             }
             return ;
         }
@@ -373,7 +373,7 @@ public sealed class SerialDevice2 : SerialDevice4 {
         // test without sending the later frames.
         if ( response.Length == 0 || ( response.Length > 1 && response[1] != 0x09 ) ) {
             String message = String.Empty;
-            nj( false, ResourceCatalog.GetValue( ResourceStringTable.LoadString( -800757775 ) ), message );
+            ReportResult( false, ResourceCatalog.GetValue( ResourceStringTable.LoadString( -800757775 ) ), message );
             Thread.Sleep( 1800 );
             return ;
         }
@@ -393,7 +393,7 @@ public sealed class SerialDevice2 : SerialDevice4 {
         } else {
             Thread.Sleep( 9000 );
         }
-        nj( false, ResourceCatalog.GetValue( ResourceStringTable.LoadString( -800757885 ) ), String.Empty );
+        ReportResult( false, ResourceCatalog.GetValue( ResourceStringTable.LoadString( -800757885 ) ), String.Empty );
     }
     public override String BuildCommand( byte[] frame, string options, int skipBytes, int maxLength, string[] keys ) {
         byte[] response = Exchange( frame );
@@ -457,13 +457,13 @@ public sealed class SerialDevice2 : SerialDevice4 {
             return response;
         } catch ( Exception ex ) {
             // Timeouts are only counted while connected. After more than two in a row, the link is
-            // treated as lost and nk(true) is called.
+            // treated as lost and CloseDevice(true) is called.
             if ( !isConnected ) {
                 SessionLog.Log( ex.Message + ResourceStringTable.LoadString( -800778020 ), 1 );
                 if ( timeoutMs > 2 ) {
                     isBusy = false;
                     SessionLog.Log( ResourceStringTable.LoadString( -800778026 ), 1 );
-                    nk( true );
+                    CloseDevice( true );
                 }
                 timeoutMs++;
             }
@@ -487,7 +487,7 @@ public sealed class SerialDevice2 : SerialDevice4 {
         for ( Int32 i = 0; i < value.Length; i++ ) {
             value[i] = data[i + skipBytes];
         }
-        result = nj( value, options, keys );
+        result = DecodeValue( value, options, keys );
         return result;
     }
     /// <summary>
@@ -616,7 +616,7 @@ public sealed class SerialDevice2 : SerialDevice4 {
                         }
                     }
                     if ( SessionLog.AdaptivePolling && SessionLog.Samples.Count > 0 ) {
-                        SessionLog.CurrentSample().aob( SessionLog.ElapsedMilliseconds() );
+                        SessionLog.CurrentSample().AddSample( SessionLog.ElapsedMilliseconds() );
                     }
                     logEnabled = true;
                     // The round's duration always raises MaxPollDuration. Without adaptive polling
@@ -655,7 +655,7 @@ public sealed class SerialDevice2 : SerialDevice4 {
                     // counted. A wrong but non-empty reply is just logged.
                     if ( response.Length == 0 && timeoutMs > 1 ) {
                         SessionLog.Log( ResourceStringTable.LoadString( -800777751 ), 1 );
-                        nk( true );
+                        CloseDevice( true );
                     }
                 }
             }

@@ -5,11 +5,28 @@ using System.Threading;
 
 public sealed class SerialDevice3 : SerialDevice4
 {
+    /// <summary>
+    /// KWP requests over the adapter: tester present every 800 ms, at least 70 ms between
+    /// requests, and a canned three-fault reply for simulation.
+    /// </summary>
+    public SerialDevice3(byte address, List<DeviceCommand> infoCommands, List<DeviceCommand> paramCommands)
+    {
+        keepAliveInterval = 800;
+        minCommandGap = 70;
+        keepAliveCommand = new byte[] { 0x01, 0x3E };
+        simulatedRecordsResponse = new byte[] { 0x05, 0x58, 0x03, 0x07, 0x04, 0x38, 0x15, 0x55, 0x32, 0x02, 0x35, 0x30, 0xA1 };
+        readRecordsCommand = new byte[] { 0x04, 0x18, 0x00, 0xFF, 0x00 };
+        pollCommand = new byte[] { 0x03, 0x14, 0xFF, 0x00 };
+        mode = address;
+        sendQueue = paramCommands;
+        receiveQueue = infoCommands;
+    }
+
     #region Methods
     /// <summary>
     /// Opens the adapter link, runs the identification commands in receiveQueue and starts the
     /// worker threads. With probeOnly set it skips the startup wait and the threads, and closes
-    /// again through nk(false) once identification has been read.
+    /// again through CloseDevice(false) once identification has been read.
     /// </summary>
     public override void ApplyDialogResult(WarningDialog dialog, bool probeOnly)
     {
@@ -56,8 +73,8 @@ public sealed class SerialDevice3 : SerialDevice4
                 Thread simulatedPollThread = new Thread(new ThreadStart(PollLoop));
                 simulatedPollThread.Priority = ThreadPriority.Highest;
                 simulatedPollThread.Start();
-                arw();
-                // Simulation always ends in the catch block below, which logs and calls nk with
+                OnConnected();
+                // Simulation always ends in the catch block below, which logs and calls CloseDevice with
                 // true because this message differs from the port-failure message.
                 throw new Exception(ResourceStringTable.LoadString(-800737999));
             }
@@ -156,12 +173,12 @@ public sealed class SerialDevice3 : SerialDevice4
 
                 if (probeOnly)
                 {
-                    nk(false);
+                    CloseDevice(false);
                 }
                 else
                 {
                     (isOpen) = true;
-                    arw();
+                    OnConnected();
                 }
             }
         }
@@ -175,9 +192,9 @@ public sealed class SerialDevice3 : SerialDevice4
 
             SessionLog.Log((ex1.Message), 1);
             SessionLog.Log(ResourceStringTable.LoadString(-800758321), 1);
-            // nk gets false only for the port-failure message, so a port that never opened is not
+            // CloseDevice gets false only for the port-failure message, so a port that never opened is not
             // treated as a lost connection.
-            nk(((ex1.Message) != (ResourceStringTable.LoadString(-800758671))));
+            CloseDevice(((ex1.Message) != (ResourceStringTable.LoadString(-800758671))));
         }
     }
     
@@ -213,7 +230,7 @@ public sealed class SerialDevice3 : SerialDevice4
                 try
                 {
                     // A failure while sending the closing command or closing the port is only
-                    // logged, so nl(force) is still reached.
+                    // logged, so OnDisconnected(force) is still reached.
                     SendAtCommand(ResourceStringTable.LoadString(-800758519));
                     port.Close();
                     SessionLog.Log(ResourceStringTable.LoadString(-800758524), 1);
@@ -229,7 +246,7 @@ public sealed class SerialDevice3 : SerialDevice4
             }
         }
 
-        nl(force);
+        OnDisconnected(force);
     }
     
     /// <summary>
@@ -447,11 +464,11 @@ public sealed class SerialDevice3 : SerialDevice4
             Thread.Sleep(3000);
             if ((((command).Options.Contains(ResourceStringTable.LoadString(-800757880)))))
             {
-                nj(true, (ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757885))), (ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757858)) + (ResourceStringTable.LoadString(-800757847))));
+                ReportResult(true, (ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757885))), (ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757858)) + (ResourceStringTable.LoadString(-800757847))));
                 return;
             }
 
-            nj(false, (ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757885))), string.Empty);
+            ReportResult(false, (ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757885))), string.Empty);
             return;
         }
         else
@@ -459,7 +476,7 @@ public sealed class SerialDevice3 : SerialDevice4
             // Refuses to run when these two log settings differ.
             if ((SessionLog.LogBufferingEnabled) != (SessionLog.WriteLogFile))
             {
-                nj(false, (ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757775))), (ResourceStringTable.LoadString(-800777206)));
+                ReportResult(false, (ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757775))), (ResourceStringTable.LoadString(-800777206)));
                 return;
             }
             
@@ -511,7 +528,7 @@ public sealed class SerialDevice3 : SerialDevice4
                 (reason) = (ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757786)));
             }
             
-            nj(false, (ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757775))), reason);
+            ReportResult(false, (ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757775))), reason);
             return;
         }
         
@@ -541,7 +558,7 @@ public sealed class SerialDevice3 : SerialDevice4
                 (message) = ((ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757858))) + (BuildCommand(command.Frames[1], ResourceStringTable.LoadString(-800756291), (command).SkipBytes, ((command).MaxLength), ((command).Keys))));
             }
 
-            nj(false, state, message);
+            ReportResult(false, state, message);
             return;
         }
         
@@ -578,7 +595,7 @@ public sealed class SerialDevice3 : SerialDevice4
             }
         }
 
-        nj(false, (ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757885))), string.Empty);
+        ReportResult(false, (ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757885))), string.Empty);
     }
     
     /// <summary>
@@ -651,7 +668,7 @@ public sealed class SerialDevice3 : SerialDevice4
             }
         }
 
-        nj(true, (ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757885))), message);
+        ReportResult(true, (ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757885))), message);
     }
     
     /// <summary>
@@ -665,7 +682,7 @@ public sealed class SerialDevice3 : SerialDevice4
         if ((response.Length) < 4)
         {
             string reason = string.Empty;
-            nj(false, (ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757775))), reason);
+            ReportResult(false, (ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757775))), reason);
             return;
         }
         
@@ -701,12 +718,12 @@ public sealed class SerialDevice3 : SerialDevice4
                 (reason) = (ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757786)));
             }
 
-            nj(false, (ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757775))), reason);
+            ReportResult(false, (ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757775))), reason);
             return;
         }
         
         Thread.Sleep(1000);
-        nj(false, (ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757885))), string.Empty);
+        ReportResult(false, (ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757885))), string.Empty);
     }
     
     /// <summary>
@@ -819,7 +836,7 @@ public sealed class SerialDevice3 : SerialDevice4
                 SessionLog.Log((ex.Message + ResourceStringTable.LoadString(-800778020)), 1);
                 (isBusy) = (false);
                 SessionLog.Log(ResourceStringTable.LoadString(-800778026), 1);
-                nk(true);
+                CloseDevice(true);
             }
 
             (isBusy) = (false);
@@ -860,7 +877,7 @@ public sealed class SerialDevice3 : SerialDevice4
             (i) = (i + 1);
         }
 
-        (result) = (this.nj(data, options, keys));
+        (result) = (this.DecodeValue(data, options, keys));
         return result;
     }
     
@@ -1023,7 +1040,7 @@ public sealed class SerialDevice3 : SerialDevice4
                     if (((response.Length) == 0) && ((timeoutMs) > 1))
                     {
                         SessionLog.Log(ResourceStringTable.LoadString(-800777751), 1);
-                        nk(true);
+                        CloseDevice(true);
                     }
                 }
                 else

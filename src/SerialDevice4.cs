@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO.Ports;
+using System.Text;
+using System.Threading;
 using System.Windows.Forms;
 
 /// <summary>
@@ -90,4 +93,257 @@ public abstract class SerialDevice4
 	public abstract void Poll();
 
 	protected abstract void Send(DeviceCommand command);
+
+	/// <summary>
+	/// Makes the session class for an interface: the interface text, and for some interfaces the
+	/// port number, pick the class (see README). Returns null for an unknown interface. It does no
+	/// I/O.
+	/// </summary>
+	public static SerialDevice4 Create(string interfaceText, string variant, byte address, List<DeviceCommand> infoCommands, List<DeviceCommand> paramCommands)
+	{
+		int portNumber = AppSettings.PortNumber();
+		if (interfaceText == ResourceStringTable.LoadString(-800760199))
+		{
+			if (portNumber == 4)
+			{
+				return new PlcClient(address, infoCommands, paramCommands);
+			}
+			return new SerialDevice2(address, infoCommands, paramCommands);
+		}
+		if (interfaceText == ResourceStringTable.LoadString(-800760172))
+		{
+			return new SerialDeviceReader(address, infoCommands, paramCommands);
+		}
+		if (interfaceText == ResourceStringTable.LoadString(-800760107))
+		{
+			if (portNumber == 1)
+			{
+				return new SerialDeviceClient(address, infoCommands, paramCommands);
+			}
+			if (portNumber == 4)
+			{
+				return new SerialDevice3(address, infoCommands, paramCommands);
+			}
+			return new SerialPortSession(address, infoCommands, paramCommands);
+		}
+		if (interfaceText == ResourceStringTable.LoadString(-800759904))
+		{
+			if (portNumber >= 4)
+			{
+				return new SerialLink(address, infoCommands, paramCommands, variant);
+			}
+			return new SerialSession(address, infoCommands, paramCommands);
+		}
+		if (interfaceText == ResourceStringTable.LoadString(-800756851))
+		{
+			return new SerialSession(address, infoCommands, paramCommands);
+		}
+		if (interfaceText == ResourceStringTable.LoadString(-800756721))
+		{
+			return new SerialReader(address, infoCommands, paramCommands);
+		}
+		return null;
+	}
+
+	public void Attach(ProgressHandler handler)
+	{
+		progressHandler = handler;
+	}
+
+	public void Attach(ScanStatusHandler handler)
+	{
+		scanStatusHandler = handler;
+	}
+
+	public void Attach(RowChangedHandler handler)
+	{
+		firstRowChangedHandler = handler;
+	}
+
+	public void AttachStatusHandler(RowChangedHandler handler)
+	{
+		secondRowChangedHandler = handler;
+	}
+
+	/// <summary>
+	/// Starts the interactive connect on its own thread. The dialog only serves Escape; the
+	/// session closes it through the connected or closed notification.
+	/// </summary>
+	public void Attach(WarningDialog dialog)
+	{
+		new Thread(() => ApplyDialogResult(dialog, false)).Start();
+	}
+
+	/// <summary>
+	/// Raised once the session is up.
+	/// </summary>
+	protected void OnConnected()
+	{
+		ScanStatusHandler handler = scanStatusHandler;
+		if (handler != null)
+		{
+			handler(this, new ScanEventArgs());
+		}
+	}
+
+	/// <summary>
+	/// Raised as the last step of closing the session; force is true for a close the user asked for.
+	/// </summary>
+	protected void OnDisconnected(bool force)
+	{
+		ProgressHandler handler = progressHandler;
+		if (handler != null)
+		{
+			handler(this, new ScanEventArgs2(force));
+		}
+	}
+
+	/// <summary>
+	/// Raised when a command or test has finished; needsAnswer asks the user to acknowledge it.
+	/// </summary>
+	protected void ReportResult(bool needsAnswer, string title, string detail)
+	{
+		RowChangedHandler handler = secondRowChangedHandler;
+		if (handler != null)
+		{
+			handler(this, new ResultEventArgs(needsAnswer, title, detail));
+		}
+	}
+
+	/// <summary>
+	/// Ends the session; unexpected only adds the reason to the log.
+	/// </summary>
+	public void CloseDevice(bool unexpected)
+	{
+		SetFlags(unexpected, false);
+	}
+
+	/// <summary>
+	/// Why the last connect failed.
+	/// </summary>
+	public string nk()
+	{
+		return deviceId;
+	}
+
+	/// <summary>
+	/// Turns a reply's data window into display text. The hex format (LoadString(-800794219), or
+	/// the raw format LoadString(-800756627)) gives EcuHelpers.ToHexString; keys "MMEE text" give
+	/// the text of the first key whose mask MM leaves EE of the first byte, or of the last key; up to
+	/// four bytes are an unsigned big-endian number with as many decimals as the format's number
+	/// (0 to 9) says; longer printable data is text, and anything else hex.
+	/// </summary>
+	public string DecodeValue(byte[] data, string format, string[] keys)
+	{
+		if (data.Length == 0)
+		{
+			return string.Empty;
+		}
+		if (format == ResourceStringTable.LoadString(-800794219) || format == ResourceStringTable.LoadString(-800756627))
+		{
+			return EcuHelpers.ToHexString(data);
+		}
+		if (keys != null && keys.Length > 0 && keys[0].Length >= 4)
+		{
+			for (int i = 0; i < keys.Length; i++)
+			{
+				byte mask = byte.Parse(keys[i].Substring(0, 2), NumberStyles.HexNumber);
+				byte expected = byte.Parse(keys[i].Substring(2, 2), NumberStyles.HexNumber);
+				if ((data[0] & mask) == expected || i == keys.Length - 1)
+				{
+					return keys[i].Substring(4);
+				}
+			}
+		}
+		if (data.Length <= 4)
+		{
+			decimal value = 0;
+			foreach (byte b in data)
+			{
+				value = value * 256 + b;
+			}
+			int decimals = EcuHelpers.ToIntOrZero(format);
+			if (decimals < 0 || decimals >= powersOfTen.Length)
+			{
+				decimals = 0;
+			}
+			return (value / powersOfTen[decimals]).ToString("F" + decimals, CultureInfo.InvariantCulture);
+		}
+		foreach (byte b in data)
+		{
+			if (b < 0x20 || (b & bitMasks[7]) != 0)
+			{
+				return EcuHelpers.ToHexString(data);
+			}
+		}
+		return Encoding.ASCII.GetString(data);
+	}
+
+	/// <summary>
+	/// Opens, reads the identification and closes again, on the calling thread.
+	/// </summary>
+	public void ReadIdentification()
+	{
+		ApplyDialogResult(null, true);
+	}
+
+	/// <summary>
+	/// Runs the one-shot connect that sends command after the identification and keeps its reply
+	/// for GetResponse; flag chooses the adapter's multi-frame mode where a class has one.
+	/// </summary>
+	public void Execute(DeviceCommand command, bool flag)
+	{
+		currentCommand = command;
+		isReady = flag;
+		ApplyDialogResult(null, true);
+	}
+
+	/// <summary>
+	/// Runs one clear or adjust command: the first row handler hears of it at once, and the
+	/// command goes out on its own thread, which ends in ReportResult.
+	/// </summary>
+	public void StartCommand(DeviceCommand command)
+	{
+		RowChangedHandler handler = firstRowChangedHandler;
+		if (handler != null)
+		{
+			handler(this, new ResultEventArgs(false, command.Title, string.Empty));
+		}
+		new Thread(() => Send(command)).Start();
+	}
+
+	public string GetResponse()
+	{
+		return lastError;
+	}
+
+	public bool IsConnected()
+	{
+		return isOpen;
+	}
+
+	public bool IsUpdated()
+	{
+		return logEnabled;
+	}
+
+	public void SetUpdated(bool value)
+	{
+		logEnabled = value;
+	}
+
+	public string GetEcuCode()
+	{
+		return portName;
+	}
+
+	public int GetWarningCountdown()
+	{
+		return maxRetries;
+	}
+
+	public void SetWarningCountdown(int value)
+	{
+		maxRetries = value;
+	}
 }

@@ -83,7 +83,7 @@ public sealed class SerialDeviceClient : SerialDevice4
                 // The simulation path always ends by throwing the same message used for a failed
                 // connection, so the outer catch runs for simulation as well; the polling thread
                 // started just before keeps running.
-                pollThread.Start(); arw();
+                pollThread.Start(); OnConnected();
                 throw new Exception(ResourceStringTable.LoadString(-800737999));
             }
             try
@@ -210,7 +210,7 @@ public sealed class SerialDeviceClient : SerialDevice4
                     port.BreakState = false;//Reenabling UART
                     attempts--;
                     // After the last attempt this specific message is thrown; the outer catch
-                    // compares message text to choose deviceId and the argument passed to nk, so
+                    // compares message text to choose deviceId and the argument passed to CloseDevice, so
                     // the text must match exactly.
                     if (attempts == 0) throw new Exception(ResourceStringTable.LoadString(-800737999));//If we have latest trie without success, stop up program execution
                     if (dialog != null && dialog.IsEscapePressed()) throw new Exception(ResourceStringTable.LoadString(-800759542));
@@ -247,10 +247,10 @@ public sealed class SerialDeviceClient : SerialDevice4
             }
             if (quickRead)
             {
-                nk(false);
+                CloseDevice(false);
                 return;
             }
-            isOpen = true; arw();
+            isOpen = true; OnConnected();
 
             //Check ECU protocol break speed
             while ((sessionEnd > SessionLog.ElapsedMilliseconds() || isBusy) && !isConnected) Thread.Sleep(10);//Wait until requested timeout interval ended
@@ -273,9 +273,9 @@ public sealed class SerialDeviceClient : SerialDevice4
             if (error.Message == ResourceStringTable.LoadString(-800737999)) deviceId = ResourceStringTable.LoadString(-800772763);
             SessionLog.Log(error.Message, 2);
             SessionLog.Log(ResourceStringTable.LoadString(-800758321), 1);
-            // nk gets false for cancel, port-open failure and connection failure, and true for any
+            // CloseDevice gets false for cancel, port-open failure and connection failure, and true for any
             // other error.
-            nk(error.Message != ResourceStringTable.LoadString(-800737999) && error.Message != ResourceStringTable.LoadString(-800758671) && error.Message != ResourceStringTable.LoadString(-800759542));
+            CloseDevice(error.Message != ResourceStringTable.LoadString(-800737999) && error.Message != ResourceStringTable.LoadString(-800758671) && error.Message != ResourceStringTable.LoadString(-800759542));
         }
     }
 
@@ -301,7 +301,7 @@ public sealed class SerialDeviceClient : SerialDevice4
                 SessionLog.Log(ResourceStringTable.LoadString(-800756651), 1);
             }
         }
-        nl(force);
+        OnDisconnected(force);
     }
 
     public override List<PageRecord> ReadRecords()
@@ -397,17 +397,17 @@ public sealed class SerialDeviceClient : SerialDevice4
             Thread.Sleep(3000);
             if (command.Options.Contains(ResourceStringTable.LoadString(-800757880)))//Reset ECU
             {
-                nj(true, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757885)), ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757858)) + ResourceStringTable.LoadString(-800757847));
+                ReportResult(true, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757885)), ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757858)) + ResourceStringTable.LoadString(-800757847));
                 return;
             }
-            nj(false, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757885)), string.Empty);
+            ReportResult(false, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757885)), string.Empty);
             return;
         }
         // Service routines run only when the two logging flags agree; otherwise the routine is
         // reported as failed without sending anything.
         if (SessionLog.LogBufferingEnabled != SessionLog.WriteLogFile)
         {
-            nj(false, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757775)), ResourceStringTable.LoadString(-800777206));
+            ReportResult(false, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757775)), ResourceStringTable.LoadString(-800777206));
             return;
         }
         if (command.Options.Contains(ResourceStringTable.LoadString(-800757880)))
@@ -454,7 +454,7 @@ public sealed class SerialDeviceClient : SerialDevice4
                 string reason = string.Empty;
                 if (response.Length > 3 && response[3] == 0x22) reason = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757781));
                 else if (response.Length > 3 && response[3] == 0x11) reason = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757786));
-                nj(false, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757775)), reason);
+                ReportResult(false, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757775)), reason);
                 return;
             }
             if (command.Options.Contains(ResourceStringTable.LoadString(-800777186)))//Wait until init completes ot time out
@@ -469,7 +469,7 @@ public sealed class SerialDeviceClient : SerialDevice4
                 // Success here reads back the second frame as the result; remaining counting down
                 // to 0 means the wait timed out.
                 if (remaining > 0) { status = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757885)); detail = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757858)) + BuildCommand(command.Frames[1], ResourceStringTable.LoadString(-800756291), command.SkipBytes, command.MaxLength, command.Keys); }
-                nj(false, status, detail);
+                ReportResult(false, status, detail);
                 return;
             }
             if (command.Frames.Length > 2)
@@ -493,7 +493,7 @@ public sealed class SerialDeviceClient : SerialDevice4
             }
             else { Thread.Sleep(delay); if (delay > 1000) Thread.Sleep(4 * delay); }
         }
-        nj(false, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757885)), string.Empty);//all success
+        ReportResult(false, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757885)), string.Empty);//all success
     }
 
     private void ExecuteSelfTest(DeviceCommand command)
@@ -537,7 +537,7 @@ public sealed class SerialDeviceClient : SerialDevice4
                 else if (response.Length > 5) result = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757858)) + ResourceStringTable.LoadString(-800756651) + EcuHelpers.ToHexString(response[3]) + ResourceStringTable.LoadString(-800756651) + EcuHelpers.ToHexString(response[4]) + ResourceStringTable.LoadString(-800756651) + EcuHelpers.ToHexString(response[5]);
             }
         }
-        nj(true, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757885)), result);//Return
+        ReportResult(true, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757885)), result);//Return
     }
 
     private void ExecuteSecondFrame(DeviceCommand command)
@@ -548,12 +548,12 @@ public sealed class SerialDeviceClient : SerialDevice4
             string reason = string.Empty;
             if (response.Length > 3 && response[3] == 0x22) reason = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757781));
             else if (response.Length > 3 && response[3] == 0x11) reason = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757786));
-            nj(false, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757775)), reason);
+            ReportResult(false, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757775)), reason);
             return;
         }
         Thread.Sleep(2000);
 
-        nj(false, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757885)), string.Empty);//all success
+        ReportResult(false, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757885)), string.Empty);//all success
     }
 
     public override string BuildCommand(byte[] request, string options, int skipBytes, int maxLength, string[] keys)
@@ -605,8 +605,8 @@ public sealed class SerialDeviceClient : SerialDevice4
             {
                 SessionLog.Log(error.Message + ResourceStringTable.LoadString(-800778020), 1);
                 // After three failed transactions in a row the session is dropped through
-                // nk(true); any success resets the count to 0.
-                if (timeoutMs > 2) { isBusy = false; SessionLog.Log(ResourceStringTable.LoadString(-800778026), 1); nk(true); }
+                // CloseDevice(true); any success resets the count to 0.
+                if (timeoutMs > 2) { isBusy = false; SessionLog.Log(ResourceStringTable.LoadString(-800778026), 1); CloseDevice(true); }
                 timeoutMs++;
             }
             isBusy = false;
@@ -644,7 +644,7 @@ public sealed class SerialDeviceClient : SerialDevice4
         byte[] data = new byte[length];
         for (int index = 0; index < data.Length; index++) data[index] = response[index + skipBytes];
 
-        value = this.nj(data, options, keys);
+        value = this.DecodeValue(data, options, keys);
 
         return value;
     }
@@ -754,7 +754,7 @@ public sealed class SerialDeviceClient : SerialDevice4
                     }
 
                 }
-                if (SessionLog.AdaptivePolling) { if (SessionLog.Samples.Count > 0) { SessionLog.CurrentSample().aob(SessionLog.ElapsedMilliseconds()); } }
+                if (SessionLog.AdaptivePolling) { if (SessionLog.Samples.Count > 0) { SessionLog.CurrentSample().AddSample(SessionLog.ElapsedMilliseconds()); } }
                 logEnabled = true;
                 // index is reused to hold this pass's duration in milliseconds.
                 index = SessionLog.ElapsedMilliseconds() - SessionLog.LastPollTime;
@@ -784,7 +784,7 @@ public sealed class SerialDeviceClient : SerialDevice4
                 if (response.Length < 2 || (response[0] != 1 || response[1] != 0x7E))
                 {
                     SessionLog.Log(ResourceStringTable.LoadString(-800777792), 1);
-                    if (response.Length == 0 && timeoutMs > 1) { SessionLog.Log(ResourceStringTable.LoadString(-800777751), 1); nk(true); }
+                    if (response.Length == 0 && timeoutMs > 1) { SessionLog.Log(ResourceStringTable.LoadString(-800777751), 1); CloseDevice(true); }
                 }
             }
         }

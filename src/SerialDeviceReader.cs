@@ -162,7 +162,7 @@ public sealed class SerialDeviceReader : SerialDevice4
                 Thread simulationThread = new Thread(this.PollLoop);
                 simulationThread.Priority = ThreadPriority.Highest;
                 simulationThread.Start();
-                this.arw();
+                this.OnConnected();
                 throw new Exception(ResourceStringTable.LoadString(-800737999));
             }
 
@@ -362,7 +362,7 @@ public sealed class SerialDeviceReader : SerialDevice4
 
             if (reconnect)
             {
-                nk(false);
+                CloseDevice(false);
                 return;
             }
 
@@ -409,7 +409,7 @@ public sealed class SerialDeviceReader : SerialDevice4
             }
 
             this.isOpen = true;
-            this.arw();
+            this.OnConnected();
         }
         catch (Exception error)
         {
@@ -427,7 +427,7 @@ public sealed class SerialDeviceReader : SerialDevice4
             SessionLog.Log(ResourceStringTable.LoadString(-800758321), 1);
             // The last call gets false for an exhausted retry, a port that would not open, or a
             // user cancel, and true for any other failure.
-            this.nk(error.Message != ResourceStringTable.LoadString(-800737999) && error.Message != ResourceStringTable.LoadString(-800758671) && error.Message != ResourceStringTable.LoadString(-800759542));
+            this.CloseDevice(error.Message != ResourceStringTable.LoadString(-800737999) && error.Message != ResourceStringTable.LoadString(-800758671) && error.Message != ResourceStringTable.LoadString(-800759542));
         }
 
     }
@@ -475,7 +475,7 @@ public sealed class SerialDeviceReader : SerialDevice4
             }
         }
 
-        this.nl(force);
+        this.OnDisconnected(force);
     }
 
     /// <summary>
@@ -588,11 +588,11 @@ public sealed class SerialDeviceReader : SerialDevice4
             Thread.Sleep(3000);
             if (command.Options.Contains(ResourceStringTable.LoadString(-800757880)))
             {
-                this.nj(true, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757885)), ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757858)) + ResourceStringTable.LoadString(-800757847));
+                this.ReportResult(true, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757885)), ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757858)) + ResourceStringTable.LoadString(-800757847));
                 return;
             }
 
-            this.nj(false, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757885)), string.Empty);
+            this.ReportResult(false, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757885)), string.Empty);
             return;
         }
 
@@ -611,7 +611,7 @@ public sealed class SerialDeviceReader : SerialDevice4
         if (response.Length == 0 || (response.Length > 1 && response[1] != 9))
         {
             string result = string.Empty;
-            this.nj(false, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757775)), result);
+            this.ReportResult(false, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757775)), result);
             Thread.Sleep(1800);
             return;
         }
@@ -640,7 +640,7 @@ public sealed class SerialDeviceReader : SerialDevice4
             Thread.Sleep(9000);
         }
 
-        this.nj(false, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757885)), string.Empty);
+        this.ReportResult(false, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757885)), string.Empty);
     }
 
     /// <summary>
@@ -754,12 +754,12 @@ public sealed class SerialDeviceReader : SerialDevice4
             if (!isConnected)
             {
                 SessionLog.Log(ex.Message + ResourceStringTable.LoadString(-800778020), 1);
-                // On the fourth failure in a row without success in between, nk(true) is called.
+                // On the fourth failure in a row without success in between, CloseDevice(true) is called.
                 if (timeoutMs > 2)
                 {
                     isBusy = false;
                     SessionLog.Log(ResourceStringTable.LoadString(-800778026), 1);
-                    nk(true);
+                    CloseDevice(true);
                 }
                 timeoutMs++;
             }
@@ -803,7 +803,7 @@ public sealed class SerialDeviceReader : SerialDevice4
             block[i] = data[i + skipBytes];
         }
 
-        result = this.nj(block, options, keys);
+        result = this.DecodeValue(block, options, keys);
         return result;
     }
 
@@ -995,7 +995,7 @@ public sealed class SerialDeviceReader : SerialDevice4
 
                     if (SessionLog.AdaptivePolling && SessionLog.Samples.Count > 0)
                     {
-                        SessionLog.CurrentSample().aob(SessionLog.ElapsedMilliseconds());
+                        SessionLog.CurrentSample().AddSample(SessionLog.ElapsedMilliseconds());
                     }
 
                     this.logEnabled = true;
@@ -1047,11 +1047,11 @@ public sealed class SerialDeviceReader : SerialDevice4
                 if (response.Length < 2 || response[0] != 0x03 || response[1] != 9)
                 {
                     SessionLog.Log(ResourceStringTable.LoadString(-800777792), 1);
-                    // An empty answer after more than one earlier failure calls nk(true).
+                    // An empty answer after more than one earlier failure calls CloseDevice(true).
                     if (response.Length == 0 && timeoutMs > 1)
                     {
                         SessionLog.Log(ResourceStringTable.LoadString(-800777751), 1);
-                        nk(true);
+                        CloseDevice(true);
                     }
                 }
             }

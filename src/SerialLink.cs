@@ -24,10 +24,31 @@ public sealed class SerialLink : SerialDevice4
     private string flowControlModeCommand;
 
     /// <summary>
+    /// KWP on CAN: the variant completes the adapter's header command, the adapter's mode commands
+    /// are those of interface 5 until the connect sets them, and simulation has a canned
+    /// three-fault reply.
+    /// </summary>
+    public SerialLink(byte address, List<DeviceCommand> infoCommands, List<DeviceCommand> paramCommands, string variant)
+    {
+        headerSuffix = variant;
+        keepAliveInterval = 800;
+        keepAliveRequest = new byte[] { 0x01, 0x3E };
+        startSessionRequest = new byte[] { 0x02, 0x10, 0x81 };
+        faultCodeResponse = new byte[] { 0x05, 0x58, 0x03, 0x07, 0x04, 0x38, 0x15, 0x55, 0x32, 0x02, 0x35, 0x30, 0xA1 };
+        readFaultCodesRequest = new byte[] { 0x04, 0x18, 0x00, 0xFF, 0x00 };
+        clearFaultCodesRequest = new byte[] { 0x03, 0x14, 0xFF, 0x00 };
+        normalModeCommand = ResourceStringTable.LoadString(-800663673);
+        flowControlModeCommand = ResourceStringTable.LoadString(-800663660);
+        mode = address;
+        sendQueue = paramCommands;
+        receiveQueue = infoCommands;
+    }
+
+    /// <summary>
     /// Opens the adapter and ECU session, or refreshes it when reconnect is true. The background
     /// loops are started only on a first connect, and a reconnect finishes through
-    /// CompleteConnect(false). Every failure is funnelled to the outer catch, which also calls
-    /// CompleteConnect.
+    /// CloseDevice(false). Every failure is funnelled to the outer catch, which also calls
+    /// CloseDevice.
     /// </summary>
     public override void ApplyDialogResult(WarningDialog dialog, bool reconnect)
     {
@@ -170,7 +191,7 @@ public sealed class SerialLink : SerialDevice4
                 thread.Start();
                 OnConnected();
                 // This throw is the way simulation leaves the method: the outer catch logs it and
-                // calls CompleteConnect with true, because the message differs from the
+                // calls CloseDevice with true, because the message differs from the
                 // setup-failure text.
                 throw new Exception(ResourceStringTable.LoadString(-800737999));
             }
@@ -327,7 +348,7 @@ public sealed class SerialLink : SerialDevice4
             }
             if (reconnect)
             {
-                CompleteConnect(false);
+                CloseDevice(false);
                 return;
             }
             isOpen = true;
@@ -335,7 +356,7 @@ public sealed class SerialLink : SerialDevice4
         }
         catch (Exception ex2)
         {
-            // On cancel, deviceId gets its own text. The CompleteConnect argument is false only
+            // On cancel, deviceId gets its own text. The CloseDevice argument is false only
             // for the rewrapped setup failure.
             if (ex2.Message == ResourceStringTable.LoadString(-800759542))
             {
@@ -343,7 +364,7 @@ public sealed class SerialLink : SerialDevice4
             }
             SessionLog.Log(ex2.Message, 2);
             SessionLog.Log(ResourceStringTable.LoadString(-800758321), 1);
-            CompleteConnect(ex2.Message != ResourceStringTable.LoadString(-800758671));
+            CloseDevice(ex2.Message != ResourceStringTable.LoadString(-800758671));
         }
     }
 
@@ -399,7 +420,7 @@ public sealed class SerialLink : SerialDevice4
                 SessionLog.Log(ResourceStringTable.LoadString(-800756651), 1);
             }
         }
-        OnClosed(force);
+        OnDisconnected(force);
     }
 
     /// <summary>
@@ -1254,7 +1275,7 @@ public sealed class SerialLink : SerialDevice4
                 SessionLog.Log(ex.Message + ResourceStringTable.LoadString(-800778020), 1);
                 isBusy = false;
                 SessionLog.Log(ResourceStringTable.LoadString(-800778026), 1);
-                CompleteConnect(true);
+                CloseDevice(true);
             }
             isBusy = false;
         }
@@ -1288,7 +1309,7 @@ public sealed class SerialLink : SerialDevice4
         {
             array[i] = response[i + skip];
         }
-        return this.FormatResult(array, format, keys);
+        return this.DecodeValue(array, format, keys);
     }
 
     /// <summary>
@@ -1586,7 +1607,7 @@ public sealed class SerialLink : SerialDevice4
                     if (array.Length == 0 && timeoutMs > 1)
                     {
                         SessionLog.Log(ResourceStringTable.LoadString(-800777751), 1);
-                        CompleteConnect(true);
+                        CloseDevice(true);
                     }
                 }
                 else

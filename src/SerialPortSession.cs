@@ -11,10 +11,26 @@ public sealed class SerialPortSession : SerialDevice4
     private byte[] simulatedFaults;
     private byte[] readFaultsRequest;
     private byte[] clearFaultsRequest;
+
+    /// <summary>
+    /// KWP requests over the adapter, with a canned three-fault reply for simulation.
+    /// </summary>
+    public SerialPortSession(byte address, List<DeviceCommand> infoCommands, List<DeviceCommand> paramCommands)
+    {
+        keepAliveInterval = 800;
+        keepAliveRequest = new byte[] { 0x01, 0x3E };
+        simulatedFaults = new byte[] { 0x05, 0x58, 0x03, 0x07, 0x04, 0x38, 0x15, 0x55, 0x32, 0x02, 0x35, 0x30, 0xA1 };
+        readFaultsRequest = new byte[] { 0x04, 0x18, 0x00, 0xFF, 0x00 };
+        clearFaultsRequest = new byte[] { 0x03, 0x14, 0xFF, 0x00 };
+        mode = address;
+        sendQueue = paramCommands;
+        receiveQueue = infoCommands;
+    }
+
     /// <summary>
     /// Opens the link and fills in the identification commands. When aq is true it only reads the
     /// identification values and then reports the state, without starting the keep-alive and poll
-    /// threads. All failures end in the outer catch, which reports through OnConnectionState.
+    /// threads. All failures end in the outer catch, which reports through CloseDevice.
     /// </summary>
     public override void ApplyDialogResult(WarningDialog c, bool aq)
     {
@@ -186,7 +202,7 @@ public sealed class SerialPortSession : SerialDevice4
             // connected.
             if (aq)
             {
-                OnConnectionState(false);
+                CloseDevice(false);
                 return;
             }
             isOpen = true;
@@ -195,14 +211,14 @@ public sealed class SerialPortSession : SerialDevice4
         catch (Exception ex1)
         {
             // A cancel via Escape gets its own deviceId text. Only the port-setup failure message
-            // passes false to OnConnectionState.
+            // passes false to CloseDevice.
             if (ex1.Message == ResourceStringTable.LoadString(-800759542))
             {
                 deviceId = ResourceStringTable.LoadString(-800758343);
             }
             SessionLog.Log(ex1.Message, 0x1);
             SessionLog.Log(ResourceStringTable.LoadString(-800758321), 0x1);
-            OnConnectionState(!ex1.Message.Equals(ResourceStringTable.LoadString(-800758671)));
+            CloseDevice(!ex1.Message.Equals(ResourceStringTable.LoadString(-800758671)));
         }
     }
     /// <summary>
@@ -243,7 +259,7 @@ public sealed class SerialPortSession : SerialDevice4
                 SessionLog.Log(ResourceStringTable.LoadString(-800756651), 0x1);
             }
         }
-        OnClosed(aq);
+        OnDisconnected(aq);
     }
     /// <summary>
     /// Returns null when the reply is shorter than 3 bytes, which includes an empty reply after a
@@ -847,7 +863,7 @@ public sealed class SerialPortSession : SerialDevice4
                 SessionLog.Log(ex0.Message + ResourceStringTable.LoadString(-800778020), 0x1);
                 isBusy = false;
                 SessionLog.Log(ResourceStringTable.LoadString(-800778026), 0x1);
-                OnConnectionState(true);
+                CloseDevice(true);
             }
             isBusy = false;
             return (new byte[] { });
@@ -1023,7 +1039,7 @@ public sealed class SerialPortSession : SerialDevice4
                 }
                 if (SessionLog.AdaptivePolling && SessionLog.Samples.Count > 0)
                 {
-                    SessionLog.CurrentSample().Complete(SessionLog.ElapsedMilliseconds());
+                    SessionLog.CurrentSample().AddSample(SessionLog.ElapsedMilliseconds());
                 }
                 logEnabled = true;
                 int nw = SessionLog.ElapsedMilliseconds() - SessionLog.LastPollTime;
@@ -1072,7 +1088,7 @@ public sealed class SerialPortSession : SerialDevice4
                 if (ehl.Length == 0 && timeoutMs > 1)
                 {
                     SessionLog.Log(ResourceStringTable.LoadString(-800777751), 0x1);
-                    OnConnectionState(true);
+                    CloseDevice(true);
                 }
                 continue;
             }

@@ -12,6 +12,22 @@ public sealed class SerialReader : SerialDevice4 {
     private byte[] clearFaultsRequest;
 
     /// <summary>
+    /// UDS requests: an extended session, tester present after 2 s of silence, and a canned
+    /// two-fault reply for simulation.
+    /// </summary>
+    public SerialReader(byte address, List<DeviceCommand> infoCommands, List<DeviceCommand> paramCommands) {
+        keepAliveInterval = 2000;
+        keepAliveRequest = new byte[] { 0x02, 0x3E, 0x00 };
+        startSessionRequest = new byte[] { 0x02, 0x10, 0x03 };
+        simulatedFaultReply = new byte[] { 0x0B, 0x59, 0x02, 0xCF, 0x01, 0x23, 0x45, 0x2F, 0x42, 0x10, 0x00, 0x08 };
+        readFaultsRequest = new byte[] { 0x03, 0x19, 0x02, 0xFF };
+        clearFaultsRequest = new byte[] { 0x04, 0x14, 0xFF, 0xFF, 0xFF };
+        mode = address;
+        sendQueue = paramCommands;
+        receiveQueue = infoCommands;
+    }
+
+    /// <summary>
     /// Opens the session, or in simulation fills every queued receive command from canned replies.
     /// Without reconnect, it waits about 0.5 s first and honours Escape.
     /// </summary>
@@ -65,7 +81,7 @@ public sealed class SerialReader : SerialDevice4 {
                 System.Threading.Thread simulationThread = new System.Threading.Thread(AcquisitionLoop);
                 simulationThread.Priority = System.Threading.ThreadPriority.Highest;
                 simulationThread.Start();
-                StartRefresh();
+                OnConnected();
                 // Simulation always ends by throwing; the catch logs it and closes, with the
                 // acquisition thread already running.
                 throw new System.Exception(ResourceStringTable.LoadString(-800737999));
@@ -176,7 +192,7 @@ public sealed class SerialReader : SerialDevice4 {
                 CloseDevice(false);
             } else {
                 isOpen = true;
-                StartRefresh();
+                OnConnected();
             }
         } catch (System.Exception error) {
             if (error.Message == ResourceStringTable.LoadString(-800759542)) {
@@ -328,9 +344,9 @@ public sealed class SerialReader : SerialDevice4 {
             System.Threading.Thread.Sleep(3000);
             DeviceCommand current = command;
             if (current.Options.Contains(ResourceStringTable.LoadString(-800757880))) {
-                ReportTestResult(true, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757885)), ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757858)) + ResourceStringTable.LoadString(-800757847));
+                ReportResult(true, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757885)), ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757858)) + ResourceStringTable.LoadString(-800757847));
             } else {
-                ReportTestResult(false, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757885)), string.Empty);
+                ReportResult(false, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757885)), string.Empty);
             }
 
         } else {
@@ -365,7 +381,7 @@ public sealed class SerialReader : SerialDevice4 {
                     reason = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757786));
                 }
             }
-            ReportTestResult(false, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757775)), reason);
+            ReportResult(false, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757775)), reason);
             return;
         }
         if (command.Frames.Length > 2) {
@@ -406,9 +422,9 @@ public sealed class SerialReader : SerialDevice4 {
             }
         }
         if (accepted == 0) {
-            ReportTestResult(false, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757775)), string.Empty);
+            ReportResult(false, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757775)), string.Empty);
         } else {
-            ReportTestResult(false, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757885)), string.Empty);
+            ReportResult(false, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757885)), string.Empty);
         }
     }
 
@@ -459,9 +475,9 @@ public sealed class SerialReader : SerialDevice4 {
                     result = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757858)) + ResourceStringTable.LoadString(-800756651) + EcuHelpers.ToHexString(reply[4]) + ResourceStringTable.LoadString(-800756651) + EcuHelpers.ToHexString(reply[5]) + ResourceStringTable.LoadString(-800756651) + EcuHelpers.ToHexString(reply[6]);
                 }
             }
-            ReportTestResult(true, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757885)), result);
+            ReportResult(true, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757885)), result);
         } else {
-            ReportTestResult(true, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757885)), result);
+            ReportResult(true, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757885)), result);
         }
     }
 
@@ -469,7 +485,7 @@ public sealed class SerialReader : SerialDevice4 {
         byte[] reply = SendRequest(command.Frames[0]);
         if (reply.Length < 4) {
             string emptyReason = string.Empty;
-            ReportTestResult(false, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757775)), emptyReason);
+            ReportResult(false, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757775)), emptyReason);
         } else {
             // Builds the write frame in place: positions outside the
             // SkipBytes..SkipBytes+MaxLength window (counted from position 3) copy the current
@@ -498,10 +514,10 @@ public sealed class SerialReader : SerialDevice4 {
                 } else if (reply.Length > 3 && reply[3] == 0x11) {
                     reason = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757786));
                 }
-                ReportTestResult(false, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757775)), reason);
+                ReportResult(false, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757775)), reason);
             } else {
                 System.Threading.Thread.Sleep(1000);
-                ReportTestResult(false, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757885)), string.Empty);
+                ReportResult(false, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757885)), string.Empty);
             }
         }
     }
@@ -713,7 +729,7 @@ public sealed class SerialReader : SerialDevice4 {
         for (int i = 0; i < data.Length; i++) {
             data[i] = reply[i + offset];
         }
-        result = ConvertValue(data, format, keys);
+        result = DecodeValue(data, format, keys);
         return result;
     }
 
@@ -816,7 +832,7 @@ public sealed class SerialReader : SerialDevice4 {
                         }
                     }
                     if (SessionLog.AdaptivePolling && SessionLog.Samples.Count > 0) {
-                        (SessionLog.CurrentSample()).SetTimestamp(SessionLog.ElapsedMilliseconds());
+                        (SessionLog.CurrentSample()).AddSample(SessionLog.ElapsedMilliseconds());
                     }
                     logEnabled = true;
                     int duration = SessionLog.ElapsedMilliseconds() - SessionLog.LastPollTime;

@@ -14,6 +14,23 @@ public sealed class SerialSession : SerialDevice4
     private byte[] clearFaultsRequest;
 
     /// <summary>
+    /// UDS requests: an extended session, tester present after 2 s of silence, and a canned
+    /// two-fault reply for simulation.
+    /// </summary>
+    public SerialSession(byte address, List<DeviceCommand> infoCommands, List<DeviceCommand> paramCommands)
+    {
+        idleTimeout = 2000;
+        keepAliveRequest = new byte[] { 0x02, 0x3E, 0x00 };
+        startSessionRequest = new byte[] { 0x02, 0x10, 0x03 };
+        simulatedFaultResponse = new byte[] { 0x0B, 0x59, 0x02, 0xCF, 0x01, 0x23, 0x45, 0x2F, 0x42, 0x10, 0x00, 0x08 };
+        readFaultsRequest = new byte[] { 0x03, 0x19, 0x02, 0xFF };
+        clearFaultsRequest = new byte[] { 0x04, 0x14, 0xFF, 0xFF, 0xFF };
+        mode = address;
+        sendQueue = paramCommands;
+        receiveQueue = infoCommands;
+    }
+
+    /// <summary>
     /// This opens and sets up the adapter and starts the background threads. When reconnect is
     /// true, the 0.5 s escape wait and starting a new thread are skipped, and the last command is
     /// repeated.
@@ -90,9 +107,9 @@ public sealed class SerialSession : SerialDevice4
                 System.Threading.Thread simPollThread = new System.Threading.Thread(PollLoop);
                 simPollThread.Priority = System.Threading.ThreadPriority.Highest;
                 simPollThread.Start();
-                arw();
+                OnConnected();
                 // Simulation always ends with this exception. The outer catch logs it and calls
-                // nk(true), because the message is not the init-failure text.
+                // CloseDevice(true), because the message is not the init-failure text.
                 throw new System.Exception(ResourceStringTable.LoadString(-800737999));
             }
             try
@@ -223,12 +240,12 @@ public sealed class SerialSession : SerialDevice4
             }
             if (reconnect)
             {
-                nk(false);
+                CloseDevice(false);
             }
             else
             {
                 isOpen = true;
-                arw();
+                OnConnected();
             }
         }
         catch (System.Exception ex)
@@ -237,7 +254,7 @@ public sealed class SerialSession : SerialDevice4
                 deviceId = ResourceStringTable.LoadString(-800758343);
             SessionLog.Log(ex.Message, 2);
             SessionLog.Log(ResourceStringTable.LoadString(-800758321), 1);
-            nk(ex.Message != ResourceStringTable.LoadString(-800758671));
+            CloseDevice(ex.Message != ResourceStringTable.LoadString(-800758671));
 
         }
     }
@@ -279,7 +296,7 @@ public sealed class SerialSession : SerialDevice4
                 SessionLog.Log(ResourceStringTable.LoadString(-800756651), 1);
             }
         }
-        nl(force);
+        OnDisconnected(force);
     }
     public override List<PageRecord> ReadRecords()
     {
@@ -438,10 +455,10 @@ public sealed class SerialSession : SerialDevice4
             System.Threading.Thread.Sleep(3000);
             if (command.Options.Contains(ResourceStringTable.LoadString(-800757880)))
             {
-                this.nj(true, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757885)), ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757858)) + ResourceStringTable.LoadString(-800757847));
+                this.ReportResult(true, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757885)), ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757858)) + ResourceStringTable.LoadString(-800757847));
                 return;
             }
-            this.nj(false, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757885)), string.Empty);
+            this.ReportResult(false, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757885)), string.Empty);
             return;
         }
         if (command.Options.Contains(ResourceStringTable.LoadString(-800757880)))
@@ -487,7 +504,7 @@ public sealed class SerialSession : SerialDevice4
             {
                 detail = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757786));
             }
-            this.nj(false, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757775)), detail);
+            this.ReportResult(false, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757775)), detail);
             return;
         }
         // Follow-up frames are sent after a delay. With exactly two frames and a delay over 1 s,
@@ -544,10 +561,10 @@ public sealed class SerialSession : SerialDevice4
         // The action fails only when no frame got a positive reply.
         if (successCount == 0)
         {
-            this.nj(false, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757775)), string.Empty);
+            this.ReportResult(false, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757775)), string.Empty);
             return;
         }
-        this.nj(false, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757885)), string.Empty);
+        this.ReportResult(false, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757885)), string.Empty);
     }
     /// <summary>
     /// This starts a routine, then asks for its result with sub-function 03 and the same three
@@ -613,7 +630,7 @@ public sealed class SerialSession : SerialDevice4
                 }
             }
         }
-        this.nj(true, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757885)), text);
+        this.ReportResult(true, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757885)), text);
     }
     /// <summary>
     /// Read-modify-write. Frame 0 reads the current data, and frame 1 is filled from position 4
@@ -627,7 +644,7 @@ public sealed class SerialSession : SerialDevice4
         if (current.Length < 4)
         {
             string detail = string.Empty;
-            this.nj(false, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757775)), detail);
+            this.ReportResult(false, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757775)), detail);
             return;
         }
         for (int position = 4; position < command.Frames[1].Length; position++)
@@ -664,11 +681,11 @@ public sealed class SerialSession : SerialDevice4
             {
                 failure = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757786));
             }
-            this.nj(false, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757775)), failure);
+            this.ReportResult(false, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757775)), failure);
             return;
         }
         System.Threading.Thread.Sleep(1000);
-        this.nj(false, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757885)), string.Empty);
+        this.ReportResult(false, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757885)), string.Empty);
     }
     public override string BuildCommand(byte[] request, string format, int offset, int length, string[] keys)
     {
@@ -891,14 +908,14 @@ public sealed class SerialSession : SerialDevice4
         }
         catch (System.Exception ex)
         {
-            // A port fault while the session is still up starts a reconnect through nk(true).
+            // A port fault while the session is still up starts a reconnect through CloseDevice(true).
             // After a disconnect it only returns an empty array.
             if (isConnected == false)
             {
                 SessionLog.Log(ex.Message + ResourceStringTable.LoadString(-800778020), 1);
                 isBusy = false;
                 SessionLog.Log(ResourceStringTable.LoadString(-800778026), 1);
-                nk(true);
+                CloseDevice(true);
             }
             isBusy = false;
             return new byte[0];
@@ -934,7 +951,7 @@ public sealed class SerialSession : SerialDevice4
         {
             segment[i] = response[i + offset];
         }
-        text = this.nj(segment, format, keys);
+        text = this.DecodeValue(segment, format, keys);
         return text;
     }
     /// <summary>
@@ -1073,7 +1090,7 @@ public sealed class SerialSession : SerialDevice4
                     }
                     if (SessionLog.AdaptivePolling && SessionLog.Samples.Count > 0)
                     {
-                        SessionLog.CurrentSample().aob(SessionLog.ElapsedMilliseconds());
+                        SessionLog.CurrentSample().AddSample(SessionLog.ElapsedMilliseconds());
                     }
                     logEnabled = true;
                     // Without adaptive polling, the period follows the last cycle's length.
@@ -1123,7 +1140,7 @@ public sealed class SerialSession : SerialDevice4
                     if (reply.Length == 0 && timeoutMs > 1)
                     {
                         SessionLog.Log(ResourceStringTable.LoadString(-800777751), 1);
-                        nk(true);
+                        CloseDevice(true);
                     }
                 }
                 else

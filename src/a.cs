@@ -4,11 +4,27 @@
 public sealed class ScanTables
 {
     public System.Data.DataTable LogTable;
+
+    /// <summary>
+    /// The fault descriptions of the unit whose module label is name.
+    /// </summary>
+    public ScanTables(string name)
+    {
+        LogTable = ConfigTables.Load("faults.tsv", "Module", name);
+    }
 }
 
 public sealed class ReadingTables
 {
     public System.Data.DataTable ReadingTable;
+
+    /// <summary>
+    /// The command definitions of the unit last chosen, whose id AppSettings.RetryCount holds.
+    /// </summary>
+    public ReadingTables()
+    {
+        ReadingTable = ConfigTables.Load("commands.tsv", "Unit", AppSettings.RetryCount().ToString(System.Globalization.CultureInfo.InvariantCulture));
+    }
 }
 
 /// <summary>
@@ -22,4 +38,43 @@ public sealed class ConfigTables
     public System.Data.DataTable LimitTable;
     public System.Data.DataTable ChannelTable;
     public System.Data.DataTable VersionTable;
+
+    /// <summary>
+    /// Loads the vehicles (ParameterTable), their models (MapTable), the units (CalibrationTable),
+    /// the units' known identifiers (ChannelTable) and descriptions (LimitTable).
+    /// </summary>
+    public ConfigTables()
+    {
+        ParameterTable = Load("vehicles.tsv", null, null);
+        MapTable = Load("models.tsv", null, null);
+        CalibrationTable = Load("units.tsv", null, null);
+        ChannelTable = Load("channels.tsv", null, null);
+        LimitTable = Load("limits.tsv", null, null);
+    }
+
+    /// <summary>
+    /// Reads a tab-separated file of the data folder: the first line names the columns, a name
+    /// ending in ":int" makes an Int32 column, and every other line is a row. With a key column,
+    /// only the rows whose cell there equals key are kept.
+    /// </summary>
+    internal static System.Data.DataTable Load(string file, string keyColumn, string key)
+    {
+        string[] lines = System.IO.File.ReadAllLines(System.IO.Path.Combine(AppSettings.DataFolder(), file), System.Text.Encoding.UTF8);
+        System.Data.DataTable table = new System.Data.DataTable(file);
+        foreach (string name in lines[0].Split('\t'))
+        {
+            bool number = name.EndsWith(":int");
+            table.Columns.Add(number ? name.Substring(0, name.Length - 4) : name, number ? typeof(int) : typeof(string));
+        }
+        int keyIndex = keyColumn == null ? -1 : table.Columns.IndexOf(keyColumn);
+        for (int i = 1; i < lines.Length; i++)
+        {
+            string[] cells = lines[i].Split('\t');
+            if (cells.Length == table.Columns.Count && (keyIndex < 0 || cells[keyIndex] == key))
+            {
+                table.Rows.Add(cells);
+            }
+        }
+        return table;
+    }
 }

@@ -12,6 +12,9 @@ status=${PIPESTATUS[0]}
 summary=$(grep -o 'Total: [0-9]*, Errors: [0-9]*, Failed: [0-9]*, Skipped: [0-9]*' "$out" | tail -1)
 rm -f "$out"
 read -r total errors failed skipped < <(echo "$summary" | grep -o '[0-9]\+' | tr '\n' ' ')
-total=${total:-0}; errors=${errors:-1}; failed=${failed:-0}; skipped=${skipped:-0}
-echo "$((total - errors - failed - skipped)) passed, $((failed + errors)) failed, $skipped skipped"
+total=${total:-0}; errors=${errors:-0}; failed=${failed:-0}; skipped=${skipped:-0}
+# A runner that died before its summary counts as one failure.
+[ -n "$summary" ] || errors=1
+passed=$((total - errors - failed - skipped)); [ "$passed" -ge 0 ] || passed=0
+echo "$passed passed, $((failed + errors)) failed, $skipped skipped"
 [ "$status" -eq 0 ] && [ "$total" -gt 0 ] && [ $((failed + errors)) -eq 0 ]
