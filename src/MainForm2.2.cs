@@ -1,5 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
+using System.Drawing;
+using System.Globalization;
+using System.IO;
+using System.Linq;
 using System.Windows.Forms;
 using FenviNor;
 
@@ -155,13 +160,13 @@ public sealed partial class MainForm2 : Form
     /// </summary>
     private static int CompareByCategory(TableDataRowP first, TableDataRowP second)
     {
-        string firstCategory = first.getDataItem().ane;
-        string secondCategory = second.getDataItem().ane;
-        if (first.getDataItem().ane == string.Empty)
+        string firstCategory = first.getDataItem().Note;
+        string secondCategory = second.getDataItem().Note;
+        if (first.getDataItem().Note == string.Empty)
         {
             firstCategory = ResourceStringTable.LoadString(-800769044);
         }
-        if (second.getDataItem().ane == string.Empty)
+        if (second.getDataItem().Note == string.Empty)
         {
             secondCategory = ResourceStringTable.LoadString(-800769044);
         }
@@ -176,6 +181,22 @@ public sealed partial class MainForm2 : Form
     {
         public string label;
         public MainForm2 owner;
+
+        /// <summary>
+        /// Loads the unit's identifiers and fault descriptions. A failure is logged and the
+        /// session goes on without them.
+        /// </summary>
+        public void Run()
+        {
+            try
+            {
+                owner.LoadTableRows(label);
+            }
+            catch (Exception ex)
+            {
+                SessionLog.Log(ex.Message, 1);
+            }
+        }
     }
 
     private delegate void ShowWarningHandler(string title, string subtitle, string detail, bool closeOnAnswer, int timeout);
@@ -187,4 +208,234 @@ public sealed partial class MainForm2 : Form
     private delegate void CloseHandler();
 
     private delegate void NotifyHandler();
+
+    /// <summary>
+    /// The clear worker's end on the UI thread: the fault text is updated and the clear dialog,
+    /// which has no timeout, is closed.
+    /// </summary>
+    private void UpdateSelectedRecordText()
+    {
+        UpdateSelectedRecordText(null, null);
+        CloseWarningDialog();
+    }
+
+    /// <summary>
+    /// Rebinds the parameter list, sorted by name or by category; with the check box ticked it
+    /// lists only the selected parameters.
+    /// </summary>
+    private void RefreshParamList(object sender, EventArgs e)
+    {
+        List<TableDataRowP> rows = EcuHelpers.ToTableRows(paramCommands);
+        if (autoRefreshCheckBox.Checked)
+        {
+            rows = rows.FindAll(row => row.Selected);
+        }
+        rows.Sort(sortByCategory ? new Comparison<TableDataRowP>(CompareByCategory) : new Comparison<TableDataRowP>(CompareByName));
+        paramGrid.DataSource = rows;
+    }
+
+    private void OnToggleClicked(object sender, EventArgs e)
+    {
+        sortByCategory = !sortByCategory;
+        RefreshParamList(sender, e);
+    }
+
+    /// <summary>
+    /// Samples are recorded only while live mode is on.
+    /// </summary>
+    private void SetLiveMode(bool live)
+    {
+        SessionLog.AdaptivePolling = live;
+    }
+
+    /// <summary>
+    /// During a session a new measurement set over the selected parameters is recorded; without
+    /// one, the last recording is shown. Each column gets a row panel, and each of the set's
+    /// steps a chart.
+    /// </summary>
+    private void StartLiveView()
+    {
+        if (logWriter != null)
+        {
+            SessionLog.Samples.Add(new MeasurementSet(SessionLog.LogPrefix, paramCommands.FindAll(command => command.Enabled)));
+            SessionLog.SampleIndex = SessionLog.Samples.Count - 1;
+        }
+        foreach (Control control in new List<Control>(liveRowsPanel.Controls.Cast<Control>().Concat(liveChartsPanel.Controls.Cast<Control>())))
+        {
+            control.Dispose();
+        }
+        MeasurementSet set = SessionLog.CurrentSample();
+        if (set == null)
+        {
+            return;
+        }
+        for (int column = 0; column < set.ColumnNames.Count; column++)
+        {
+            PageRowPanel row = new PageRowPanel(column);
+            row.Size = new Size(220, 80);
+            liveRowsPanel.Controls.Add(row);
+        }
+        for (int step = set.Step - 1; step >= 0; step--)
+        {
+            ChartPanel chart = new ChartPanel(step);
+            chart.Dock = set.Step == 1 ? DockStyle.Fill : DockStyle.Top;
+            chart.Height = liveChartsPanel.Height / set.Step;
+            liveChartsPanel.Controls.Add(chart);
+        }
+        liveTimer.Enabled = true;
+    }
+
+    private void StopLiveView()
+    {
+        liveTimer.Enabled = false;
+        SetLiveMode(false);
+    }
+
+    /// <summary>
+    /// Repaints the row panels and the charts with the newest samples.
+    /// </summary>
+    private void RefreshLiveView(object sender, EventArgs e)
+    {
+        liveRowsPanel.Invalidate(true);
+        liveChartsPanel.Invalidate(true);
+    }
+
+    /// <summary>
+    /// Translates every control whose tag the catalog knows, as the settings dialog does, and
+    /// applies the title and subtitle fonts.
+    /// </summary>
+    private void ApplyLocalization()
+    {
+        List<Control> controls = SettingsForm.CollectControls(this, 1);
+        controls.AddRange(new Control[] { scanTab, tabPageDtcs, tabPageFaults, tabPageLogs, resultsTab, tabPageClear, tabPageAdjust, logTab });
+        foreach (Control control in controls)
+        {
+            string text = control.Tag == null ? null : ResourceCatalog.GetValue(control.Tag.ToString());
+            if (text != null)
+            {
+                control.Text = text;
+            }
+        }
+        vehicleLabel.Font = AppSettings.TitleFont();
+        moduleLabel.Font = AppSettings.SubtitleFont();
+    }
+
+    private void OnVehicleSelected(object sender, EventArgs e)
+    {
+        faultGrid.DataSource = RowsWith(selectionTables.MapTable, "Vehicle", SelectedCell(readingGrid, "Id"));
+    }
+
+    private void OnModelSelected(object sender, EventArgs e)
+    {
+        logGrid.DataSource = RowsWith(selectionTables.CalibrationTable, "Model", SelectedCell(faultGrid, "Id"));
+    }
+
+    private static object SelectedCell(DataGridView grid, string column)
+    {
+        return grid.SelectedRows.Count == 0 ? null : ((DataRowView)grid.SelectedRows[0].DataBoundItem)[column];
+    }
+
+    private static DataTable RowsWith(DataTable table, string column, object value)
+    {
+        DataTable rows = table.Clone();
+        foreach (DataRow row in table.Rows)
+        {
+            if (row[column].Equals(value))
+            {
+                rows.ImportRow(row);
+            }
+        }
+        return rows;
+    }
+
+    /// <summary>
+    /// Selects the last unit chosen (AppSettings.RetryCount), its model and its vehicle; each
+    /// selection narrows the next grid.
+    /// </summary>
+    private void SelectRelatedRows()
+    {
+        foreach (DataRow unit in selectionTables.CalibrationTable.Rows)
+        {
+            if ((int)unit["Id"] != AppSettings.RetryCount())
+            {
+                continue;
+            }
+            foreach (DataRow model in selectionTables.MapTable.Rows)
+            {
+                if (model["Id"].Equals(unit["Model"]))
+                {
+                    SelectRow(readingGrid, "Id", model["Vehicle"]);
+                }
+            }
+            SelectRow(faultGrid, "Id", unit["Model"]);
+            SelectRow(logGrid, "Id", unit["Id"]);
+        }
+    }
+
+    private static void SelectRow(DataGridView grid, string column, object value)
+    {
+        foreach (DataGridViewRow row in grid.Rows)
+        {
+            if (((DataRowView)row.DataBoundItem)[column].Equals(value))
+            {
+                grid.CurrentCell = row.Cells[0];
+                row.Selected = true;
+                return;
+            }
+        }
+    }
+
+    /// <summary>
+    /// Runs the clear or adjust command that was double-clicked. Where it offers choices, the
+    /// user picks one first: the command then goes out with that key alone, its value written
+    /// into the last byte of its last frame.
+    /// </summary>
+    private void RunSelectedCommand(object sender, DataGridViewCellEventArgs e)
+    {
+        if (e.RowIndex < 0 || logWriter == null || progressDialog != null)
+        {
+            return;
+        }
+        DeviceCommand command = ((TableDataRowP)((DataGridView)sender).Rows[e.RowIndex].DataBoundItem).getDataItem();
+        if (command.Keys.Length > 0)
+        {
+            SelectionDialog selection = new SelectionDialog(command.Title, command.GetResult(), Array.ConvertAll(command.Keys, key => key.Substring(4)), 1);
+            int choice = selection.ShowDialog() == DialogResult.OK ? selection.GetSelectedIndices()[0] : -1;
+            if (choice < 0)
+            {
+                return;
+            }
+            byte[][] frames = Array.ConvertAll(command.Frames, frame => (byte[])frame.Clone());
+            byte[] last = frames[frames.Length - 1];
+            last[last.Length - 1] = byte.Parse(command.Keys[choice].Substring(2, 2), NumberStyles.HexNumber);
+            command = new DeviceCommand(frames, command.SkipBytes, command.MaxLength, command.Title, command.Options, command.Protocol, command.Note, new string[] { command.Keys[choice] }, command.Label);
+        }
+        progressDialog = new WarningDialog(command.Title, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800783759)), string.Empty, false, 0);
+        logWriter.StartCommand(command);
+        progressDialog.ShowDialog();
+        progressDialog = null;
+    }
+
+    private void OnExportClicked(object sender, EventArgs e)
+    {
+        using (SaveFileDialog dialog = new SaveFileDialog())
+        {
+            if (dialog.ShowDialog() == DialogResult.OK)
+            {
+                File.WriteAllText(dialog.FileName, SessionLog.GetLogText());
+            }
+        }
+    }
+
+    /// <summary>
+    /// Closing the window ends an open session.
+    /// </summary>
+    private void EndSession(object sender, FormClosingEventArgs e)
+    {
+        StopLiveView();
+        if (logWriter != null)
+        {
+            logWriter.SetFlags(false, true);
+        }
+    }
 }

@@ -140,12 +140,7 @@ public sealed partial class MainForm2 : Form
         private void EnsureTabVisible(TabPage page)
         {
           if (!this.mainTabs.TabPages.Contains(page))
-          {
-            // The log tab is never added through this method, even when it is passed in.
-            // Elsewhere, the log tab comes back only through a direct add.
-            if (page != this.logTab)
-              this.mainTabs.TabPages.Add(page);
-          }
+            this.mainTabs.TabPages.Add(page);
         }
 
         private void SetDiagnosticTabsVisible(bool includeLog)
@@ -268,6 +263,9 @@ public sealed partial class MainForm2 : Form
             this.cancelButton.Enabled = false;
             this.applyButton.Enabled = false;
             this.statusMessageLabel.Visible = false;
+            // The start switch --simulate runs every connect in simulation, which each session's
+            // end switches off again.
+            SessionLog.SimulationMode = Program.SimulateConnects;
             SessionLog.ResetErrorBuffer();
             EcuSerialSession.ReadEcuIdentifier();
             // The cell value is cast straight to int, so the column must hold a boxed int. Any

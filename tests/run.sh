@@ -7,6 +7,8 @@ dotnet build -nologo -v q Diagnostics.Tests.csproj || exit 1
 packages=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')
 runner="$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 out=$(mktemp)
+# The tests keep their settings in a registry of their own, not in the machine's.
+export MONO_REGISTRY_PATH=$(mktemp -d)
 xvfb-run -a mono "$runner" bin/Debug/net48/Diagnostics.Tests.dll -parallel none -noshadow 2>&1 | grep -v -e Pango-CRITICAL -e '^$' | tee "$out"
 status=${PIPESTATUS[0]}
 summary=$(grep -o 'Total: [0-9]*, Errors: [0-9]*, Failed: [0-9]*, Skipped: [0-9]*' "$out" | tail -1)
