@@ -21,6 +21,18 @@ public static class Program
         SimulateConnects = Array.IndexOf(args, "--simulate") >= 0;
         Application.EnableVisualStyles();
         Start();
+        ShowStartDialogs();
+        Application.Run(new MainForm2());
+        // Threads of sessions that were never closed must not keep the program alive.
+        Environment.Exit(0);
+    }
+
+    /// <summary>
+    /// The activation dialog while not activated (only its OK activates), then the notice when its
+    /// setting is on.
+    /// </summary>
+    public static void ShowStartDialogs()
+    {
         if (!SessionLog.WriteLogFile)
         {
             using (UnlockForm unlock = new UnlockForm())
@@ -39,9 +51,6 @@ public static class Program
                 notice.ShowDialog();
             }
         }
-        Application.Run(new MainForm2());
-        // Threads of sessions that were never closed must not keep the program alive.
-        Environment.Exit(0);
     }
 
     /// <summary>
