@@ -236,7 +236,7 @@ public class MainWindowTests : IDisposable
         Assert.True(SessionLog.AdaptivePolling);
         Assert.Equal(sets + 1, SessionLog.Samples.Count);
         Assert.True(WaitFor(() => SessionLog.CurrentSample().Records.Count > 2, 3000));
-        Assert.Equal(1, SessionLog.CurrentSample().ColumnNames.Count);
+        Assert.Single(SessionLog.CurrentSample().ColumnNames);
         Select("logTab");
         Assert.False(SessionLog.AdaptivePolling);
     }
