@@ -173,10 +173,9 @@ public static class AppSettings {
 	#region Registry	
 	static private void WriteValue(string parKey, Font parValue)
 	{
-		string separator = ResourceStringTable.LoadString(-800755999);
 		// Size is written in points and followed by the unit suffix that ReadFont strips again, so
 		// the two must use the same resource strings.
-		WriteValue(parKey, (object)(parValue.Name + separator + parValue.Style + separator + parValue.SizeInPoints + ResourceStringTable.LoadString(-800755975)), RegistryValueKind.String);
+		WriteValue(parKey, (object)EcuHelpers.FormatFontName(parValue), RegistryValueKind.String);
 	}
 	
 	static private void WriteValue(string parKey, Color parValue)

@@ -86,7 +86,8 @@ public static class EcuHelpers
     }
 
     /// <summary>
-    /// Name, style and size, in the form AppSettings stores a font.
+    /// Name, style and size in points with the unit suffix: the form in which AppSettings stores a
+    /// font and ReadFont reads it back.
     /// </summary>
     public static string FormatFontName(Font font)
     {
