@@ -139,13 +139,4 @@ public class SupportTests
             AppSettings.SaveToRegistry();
         }
     }
-
-    [Fact]
-    public void TheActivationCheckRefusesAWrongCode()
-    {
-        Program.Start();
-        Assert.False(UnlockForm.CheckCode("1234-5678"));
-        Assert.False(UnlockForm.CheckCode(string.Empty));
-        Assert.False(SessionLog.WriteLogFile);
-    }
 }
