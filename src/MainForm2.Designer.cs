@@ -53,7 +53,6 @@ public sealed partial class MainForm2 : Form
     private TextBox paramDetailText;
     private Button toggleButton;
     private CheckBox autoRefreshCheckBox;
-    private Panel liveViewPanel;
     private FlowLayoutPanel liveRowsPanel;
     private Panel liveChartsPanel;
     private DataGridView clearGrid;
@@ -283,11 +282,7 @@ public sealed partial class MainForm2 : Form
         liveRowsPanel.Height = 90;
         liveChartsPanel = new Panel();
         liveChartsPanel.Dock = DockStyle.Fill;
-        liveViewPanel = new Panel();
-        liveViewPanel.Dock = DockStyle.Fill;
-        liveViewPanel.Controls.Add(liveChartsPanel);
-        liveViewPanel.Controls.Add(liveRowsPanel);
-        resultsTab = NewTab("resultsTab", "Results", liveViewPanel);
+        resultsTab = NewTab("resultsTab", "Results", liveChartsPanel, liveRowsPanel);
 
         clearGrid = NewGrid("clearGrid");
         clearGrid.CellDoubleClick += new DataGridViewCellEventHandler(RunSelectedCommand);
