@@ -267,7 +267,7 @@ public static class AppSettings {
 			
 			try {
 				if(strValue.LastIndexOf(strSeparator) > 0) {
-					nSize = (float)Convert.ToDouble(strValue.Substring(strValue.LastIndexOf(strSeparator)+1).Replace(ResourceStringTable.LoadString(-800755975), string.Empty));
+					nSize = (float)Convert.ToDouble(strValue.Substring(strValue.LastIndexOf(strSeparator) + strSeparator.Length).Replace(ResourceStringTable.LoadString(-800755975), string.Empty));
 				}
 			} catch (Exception) {}
 			

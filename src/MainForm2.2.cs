@@ -428,7 +428,8 @@ public sealed partial class MainForm2 : Form
     }
 
     /// <summary>
-    /// Closing the window ends an open session.
+    /// Closing the window ends an open session and saves the settings that the program changed
+    /// outside the settings dialog (the notice's choice, the last unit, the activation codes).
     /// </summary>
     private void EndSession(object sender, FormClosingEventArgs e)
     {
@@ -437,5 +438,6 @@ public sealed partial class MainForm2 : Form
         {
             logWriter.SetFlags(false, true);
         }
+        AppSettings.SaveToRegistry();
     }
 }

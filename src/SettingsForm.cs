@@ -641,9 +641,8 @@ public sealed class SettingsForm : System.Windows.Forms.Form
 		// If no port is selected, FormatValue receives null and falls back to the device name
 		// already stored.
 		AppSettings.DeviceName(EcuHelpers.FormatValue(portComboBox.SelectedItem, AppSettings.DeviceName()));
-		// This throws if no baud rate is selected, because ToString is called on a null
-		// SelectedItem.
-		AppSettings.BaudRate(EcuHelpers.ToIntOrZero(baudRateComboBox.SelectedItem.ToString()));
+		// If no baud rate is selected, the rate already stored is kept the same way.
+		AppSettings.BaudRate(EcuHelpers.ToIntOrZero(EcuHelpers.FormatValue(baudRateComboBox.SelectedItem, string.Concat(AppSettings.BaudRate()))));
 		AppSettings.SoundEnabled(serialPortsCheckBox.Checked);
 		AppSettings.LanguageCode((string)regionComboBox.SelectedItem);
 		AppSettings.MainHeader(mainHeaderTextBox.Text);
@@ -809,8 +808,9 @@ public sealed class SettingsForm : System.Windows.Forms.Form
 	}
 	private void testButton_Click(object sender, System.EventArgs e)
 	{
-		string portPath = portComboBox.SelectedItem.ToString();
-		int val = EcuHelpers.ToIntOrZero(baudRateComboBox.SelectedItem.ToString());
+		// Like OK, an empty selection falls back to the stored device name and baud rate.
+		string portPath = EcuHelpers.FormatValue(portComboBox.SelectedItem, AppSettings.DeviceName());
+		int val = EcuHelpers.ToIntOrZero(EcuHelpers.FormatValue(baudRateComboBox.SelectedItem, string.Concat(AppSettings.BaudRate())));
 		// The same one-based interface number that is saved to settings is passed here to
 		// TerminalForm.
 		int timerDivider = interfaceComboBox.SelectedIndex + 1;

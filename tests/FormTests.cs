@@ -20,6 +20,7 @@ public class FormTests
     {
         Program.Start();
         int port = AppSettings.PortNumber();
+        int rate = AppSettings.BaudRate();
         AppSettings.PortNumber(3);
         try
         {
@@ -29,13 +30,15 @@ public class FormTests
                 ComboBox interfaces = Field<ComboBox>(form, "interfaceComboBox");
                 Assert.Equal(2, interfaces.SelectedIndex);
                 interfaces.SelectedIndex = 1;
-                // The stored baud rate is not among the list's hidden texts, so one is picked.
-                Field<ComboBox>(form, "baudRateComboBox").SelectedIndex = 0;
+                // The stored baud rate is not among the list's hidden texts, so none is selected.
+                Assert.Null(Field<ComboBox>(form, "baudRateComboBox").SelectedItem);
                 Field<Button>(form, "okButton").PerformClick();
             }
             AppSettings.PortNumber(4);
+            AppSettings.BaudRate(0);
             AppSettings.LoadFromRegistry();
             Assert.Equal(2, AppSettings.PortNumber());
+            Assert.Equal(rate, AppSettings.BaudRate());
         }
         finally
         {

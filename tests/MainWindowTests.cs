@@ -268,6 +268,30 @@ public class MainWindowTests : IDisposable
     }
 
     [Fact]
+    public void ClosingTheWindowKeepsTheNoticesChoiceForTheNextStart()
+    {
+        bool logEnabled = AppSettings.LogEnabled();
+        AppSettings.SaveToRegistry();
+        try
+        {
+            using (NoticeForm notice = new NoticeForm())
+            {
+                notice.Show();
+                FormTests.Field<CheckBox>(notice, "logEnabledCheckBox").Checked = !logEnabled;
+                FormTests.Field<Button>(notice, "okButton").PerformClick();
+            }
+            window.Close();
+            Program.Start();
+            Assert.Equal(!logEnabled, AppSettings.LogEnabled());
+        }
+        finally
+        {
+            AppSettings.LogEnabled(logEnabled);
+            AppSettings.SaveToRegistry();
+        }
+    }
+
+    [Fact]
     public void AStartShowsTheActivationDialogAndRefusesAWrongCode()
     {
         bool shown = false;

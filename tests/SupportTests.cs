@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
 using System.IO;
 using System.Threading;
 using FenviNor;
@@ -125,17 +126,22 @@ public class SupportTests
     {
         Program.Start();
         int port = AppSettings.PortNumber();
+        Font title = AppSettings.TitleFont();
         try
         {
             AppSettings.PortNumber(3);
+            AppSettings.TitleFont(new Font(title.FontFamily, 13.5f));
             AppSettings.SaveToRegistry();
             AppSettings.PortNumber(1);
+            AppSettings.TitleFont(title);
             AppSettings.LoadFromRegistry();
             Assert.Equal(3, AppSettings.PortNumber());
+            Assert.Equal(13.5f, AppSettings.TitleFont().SizeInPoints);
         }
         finally
         {
             AppSettings.PortNumber(port);
+            AppSettings.TitleFont(title);
             AppSettings.SaveToRegistry();
         }
     }
