@@ -261,7 +261,7 @@ public static class AppSettings {
 			// font name that contains one of them also changes the style.
 			if(strValue.ToLower().Contains(strItalic)) {ntStyle = FontStyle.Italic;}
 			if(strValue.ToLower().Contains(strBold)) {ntStyle = FontStyle.Bold;}
-			if(strValue.ToLower().Contains(strBold) && strValue.ToLower().Contains(strItalic)) {ntStyle = FontStyle.Regular;}
+			if(strValue.ToLower().Contains(strBold) && strValue.ToLower().Contains(strItalic)) {ntStyle = FontStyle.Bold | FontStyle.Italic;}
 			
 			if(strValue.IndexOf(strSeparator) > 0) {strFontName = strValue.Substring(0, strValue.IndexOf(strSeparator));}
 			
@@ -364,21 +364,22 @@ public static class AppSettings {
 		
 		try {
 			FileStream fileStream = File.OpenRead(dataFolder + ResourceStringTable.LoadString(-800759328) + idTableFile);
-			StreamReader streamReader = new StreamReader(fileStream);
-			while((strBuffer = streamReader.ReadLine()) != null){
-				if(strBuffer.Length > 2 && strBuffer[1] == '='){
-					num = Convert.ToInt32(strBuffer.Substring(0, 1));
-					strBuffer = strBuffer.Substring(2);
+			using (StreamReader streamReader = new StreamReader(fileStream)) {
+				while((strBuffer = streamReader.ReadLine()) != null){
+					if(strBuffer.Length > 2 && strBuffer[1] == '='){
+						num = Convert.ToInt32(strBuffer.Substring(0, 1));
+						strBuffer = strBuffer.Substring(2);
 					
-					String[] Tmp = strBuffer.Split(charSeparator);
-					// A new array is sized to the number of fields, so a row's length follows the
-					// file and not the defaults. For example, "2=1989,1988" gives row 2 the two
-					// entries 1989 and 1988.
-					idTable[num] = new int[Tmp.Length];
-					for(int i = 0; i < Tmp.Length; i++){idTable[num][i] = Convert.ToInt32(Tmp[i]);}
+						String[] Tmp = strBuffer.Split(charSeparator);
+						// A new array is sized to the number of fields, so a row's length follows the
+						// file and not the defaults. For example, "2=1989,1988" gives row 2 the two
+						// entries 1989 and 1988. The row is replaced only once all its fields parse.
+						int[] row = new int[Tmp.Length];
+						for(int i = 0; i < Tmp.Length; i++){row[i] = Convert.ToInt32(Tmp[i]);}
+						idTable[num] = row;
+					}
 				}
 			}
-			streamReader.Close();
 		}
 		catch (Exception exp) {Console.WriteLine(exp);}
 	}	
@@ -410,16 +411,16 @@ public static class AppSettings {
 		
 		try {
 			FileStream fileStream = File.OpenRead(dataFolder + ResourceStringTable.LoadString(-800759328) + nameTableFile);
-			StreamReader streamReader = new StreamReader(fileStream);
-			string strBuffer;
+			using (StreamReader streamReader = new StreamReader(fileStream)) {
+				string strBuffer;
 			
-			while((strBuffer = streamReader.ReadLine()) != null){
-				if(strBuffer.Length > 2 && strBuffer[1] == '='){
-					i = Convert.ToInt32(strBuffer.Substring(0, 1));
-					nameTable[i] = strBuffer.Substring(2);
+				while((strBuffer = streamReader.ReadLine()) != null){
+					if(strBuffer.Length > 2 && strBuffer[1] == '='){
+						i = Convert.ToInt32(strBuffer.Substring(0, 1));
+						nameTable[i] = strBuffer.Substring(2);
+					}
 				}
 			}
-			streamReader.Close();
 		}
 		catch (Exception exp) {Console.WriteLine(exp);}
 	}	

@@ -237,6 +237,8 @@ public sealed class ChartPanel : Panel
             g.DrawLine(myPen2, 60, x0, w + 60, x0);
             x0 -= step;
         }
+        myPen.Dispose();
+        myPen2.Dispose();
 
         Font myFont1 = AppSettings.SmallFont();
         int y0 = (int)(g.MeasureString(ResourceStringTable.LoadString(-800773231), myFont1).Height * 1.0);
@@ -272,7 +274,9 @@ public sealed class ChartPanel : Panel
 
                 g.DrawString(string.Format(format, foo) + ResourceStringTable.LoadString(-800756651) + units[f], myFont1, brTemp, 58, h1 - f * 10, myStringFormat);
             }
+            brTemp.Dispose();
         }
+        myStringFormat.Dispose();
 
         Font myFont = AppSettings.HeaderFont();
         myStringFormat = new StringFormat();
@@ -288,8 +292,10 @@ public sealed class ChartPanel : Panel
                 SolidBrush brTemp = new SolidBrush(AppSettings.PaletteColor(c));
                 g.DrawString(r.ColumnNames[c], myFont, brTemp, (60 + w) - 3, wc, myStringFormat);
                 wc += y0;
+                brTemp.Dispose();
             }
         }
+        myStringFormat.Dispose();
         myFont = AppSettings.MediumFont();
         myStringFormat = new StringFormat();
         myStringFormat.Alignment = StringAlignment.Center;
@@ -314,13 +320,16 @@ public sealed class ChartPanel : Panel
                 float _bo = h + 4;
                 int j2 = 0;
                 float ul1 = 1;
+                decimal axisMinimum = r.Minimums[c];
 
-                // Picks the zoom of this column's unit axis; 1 is kept if no entry matches.
+                // Picks the zoom and minimum of this column's unit axis; 1 and the column's own
+                // minimum are kept if no entry matches.
                 for (int ui = 0; ui < units.Count; ui++)
                 {
                     if (units[ui] == r.ColumnProtocols[c])
                     {
                         ul1 = zooms[ui];
+                        axisMinimum = minimums[ui];
                         break;
                     }
                 }
@@ -331,9 +340,8 @@ public sealed class ChartPanel : Panel
                     _a = _ax;
                     _b = _bo;
                     _ax = _ax + scale;
-                    // Offsets by the column's own minimum, not the shared axis minimum used for
-                    // the labels.
-                    _bo = h + 4 - (float)(r.Records[m0].NumericValues[c] - r.Minimums[c]) * ul1;
+                    // Offsets by the shared axis minimum that the labels use.
+                    _bo = h + 4 - (float)(r.Records[m0].NumericValues[c] - axisMinimum) * ul1;
                     // The first point has no predecessor, so no segment is drawn for it.
                     if (j2 > 0)
                     {
@@ -353,8 +361,11 @@ public sealed class ChartPanel : Panel
 
                     j2 += 1;
                 }
+                myPen_0.Dispose();
             }
         }
+        myBrushRed.Dispose();
+        myStringFormat.Dispose();
     }
 
     private void OnPlotPaint(object sender, PaintEventArgs e)

@@ -146,7 +146,10 @@ public sealed partial class MainForm2 : Form
     
     private void OpenAboutDialog(object sender, EventArgs e)
     {
-        new MainForm().ShowDialog();
+        using (MainForm about = new MainForm())
+        {
+            about.ShowDialog();
+        }
     }
 
     private static int CompareByName(TableDataRowP first, TableDataRowP second)

@@ -118,7 +118,7 @@ public sealed class SettingsForm : System.Windows.Forms.Form
 		paletteColor7Panel.BackColor = AppSettings.PaletteColor(7);
 		backColorPanel.BackColor = AppSettings.BackColor();
 		gridColorPanel.BackColor = AppSettings.GridColor();
-		lineWidthComboBox.SelectedItem = string.Concat(AppSettings.LineWidth());
+		lineWidthComboBox.Text = string.Concat(AppSettings.LineWidth());
 		smallFontValueLabel.Text = EcuHelpers.FormatFontName(AppSettings.SmallFont());
 		smallFontValueLabel.Font = AppSettings.SmallFont();
 		mediumFontValueLabel.Text = EcuHelpers.FormatFontName(AppSettings.MediumFont());
@@ -657,9 +657,9 @@ public sealed class SettingsForm : System.Windows.Forms.Form
 		AppSettings.SetPaletteColor(7, paletteColor7Panel.BackColor);
 		AppSettings.BackColor(backColorPanel.BackColor);
 		AppSettings.GridColor(gridColorPanel.BackColor);
-		// lineWidthComboBox is not a drop-down list, so the user can type free text. ToIntOrZero
-		// is what turns text that is not a number into zero.
-		AppSettings.LineWidth(EcuHelpers.ToIntOrZero(lineWidthComboBox.SelectedItem));
+		// lineWidthComboBox is not a drop-down list, so the user can type free text; its Text holds
+		// that or the chosen entry. ToIntOrZero is what turns text that is not a number into zero.
+		AppSettings.LineWidth(EcuHelpers.ToIntOrZero(lineWidthComboBox.Text));
 		AppSettings.SmallFont(smallFontValueLabel.Font);
 		AppSettings.MediumFont(mediumFontValueLabel.Font);
 		AppSettings.HeaderFont(headerFontValueLabel.Font);

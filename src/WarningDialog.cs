@@ -174,6 +174,7 @@ public sealed class WarningDialog : Form
             e.Handled = true;
             noPressed = true;
             yesPressed = false;
+            SessionLog.LogFlushPending = false;
             if (autoClose)
             {
                 DialogResult = DialogResult.OK;
@@ -240,6 +241,7 @@ public sealed class WarningDialog : Form
         escapePressed = false;
         yesPressed = false;
         noPressed = false;
+        SessionLog.LogFlushPending = false;
         var width = titleLabel.Width;
         if (subtitleLabel.Width > width)
         {
@@ -280,15 +282,16 @@ public sealed class WarningDialog : Form
                 subtitleLabel.Text = subtitleText + ResourceStringTable.LoadString(-800769172);
             }
         }
-        // The change flags are never cleared, so once set, the label is rewritten and recentred on
-        // every tick.
+        // Each change flag is cleared once its label is rewritten and recentred.
         if (titleChanged)
         {
+            titleChanged = false;
             titleLabel.Text = titleText;
             titleLabel.Location = new Point((panel.Width - titleLabel.Width) / 2, titleLabel.Location.Y);
         }
         if (subtitleChanged)
         {
+            subtitleChanged = false;
             subtitleLabel.Text = subtitleText;
             subtitleLabel.Location = new Point((panel.Width - subtitleLabel.Width) / 2, subtitleLabel.Location.Y);
         }
@@ -296,6 +299,7 @@ public sealed class WarningDialog : Form
         {
             return;
         }
+        detailChanged = false;
         detailLabel.Text = detailText;
         detailLabel.Location = new Point((panel.Width - detailLabel.Width) / 2, detailLabel.Location.Y);
     }

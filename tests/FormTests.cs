@@ -21,6 +21,7 @@ public class FormTests
         Program.Start();
         int port = AppSettings.PortNumber();
         int rate = AppSettings.BaudRate();
+        int lineWidth = AppSettings.LineWidth();
         AppSettings.PortNumber(3);
         try
         {
@@ -32,6 +33,8 @@ public class FormTests
                 interfaces.SelectedIndex = 1;
                 // The stored baud rate is not among the list's hidden texts, so none is selected.
                 Assert.Null(Field<ComboBox>(form, "baudRateComboBox").SelectedItem);
+                // A typed line width that is not a list entry is kept too.
+                Field<ComboBox>(form, "lineWidthComboBox").Text = "3";
                 Field<Button>(form, "okButton").PerformClick();
             }
             AppSettings.PortNumber(4);
@@ -39,10 +42,19 @@ public class FormTests
             AppSettings.LoadFromRegistry();
             Assert.Equal(2, AppSettings.PortNumber());
             Assert.Equal(rate, AppSettings.BaudRate());
+            Assert.Equal(3, AppSettings.LineWidth());
+            // Opening the dialog again and pressing OK keeps it.
+            using (SettingsForm form = new SettingsForm())
+            {
+                form.Show();
+                Field<Button>(form, "okButton").PerformClick();
+            }
+            Assert.Equal(3, AppSettings.LineWidth());
         }
         finally
         {
             AppSettings.PortNumber(port);
+            AppSettings.LineWidth(lineWidth);
             AppSettings.SaveToRegistry();
         }
     }

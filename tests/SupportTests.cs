@@ -3,7 +3,9 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Threading;
+using System.Reflection;
 using FenviNor;
+using Microsoft.Win32;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -60,6 +62,9 @@ public class SupportTests
         List<TableDataRowE> faults = EcuHelpers.ToTableRows(new List<PageRecord> { record });
         rows[0].Selected = true;
         faults[0].Name = "P0100";
+        command.SetResult("12");
+        rows[0].Value = rows[0].Value;
+        Assert.Equal("12", command.GetResult());
         Assert.True(command.Enabled);
         Assert.Equal("P0100", record.Note);
         Assert.Same(command, rows[0].getDataItem());
@@ -79,6 +84,58 @@ public class SupportTests
         Assert.Equal("x", set.MinimumLabels[0]);
         Assert.Equal("9", set.MaximumLabels[0]);
         Assert.Equal(4, set.Records[4].Offset);
+    }
+
+    [Fact]
+    public void ChartLinesOfOneUnitShareTheAxisMinimum()
+    {
+        DeviceCommand low = new DeviceCommand { Title = "low", Protocol = "C" };
+        DeviceCommand high = new DeviceCommand { Title = "high", Protocol = "C" };
+        MeasurementSet set = new MeasurementSet("t", new List<DeviceCommand> { low, high });
+        foreach (string[] values in new[] { new[] { "0", "50" }, new[] { "100", "100" } })
+        {
+            low.SetResult(values[0]);
+            high.SetResult(values[1]);
+            set.AddSample(set.Records.Count);
+        }
+        List<MeasurementSet> samples = SessionLog.Samples;
+        int index = SessionLog.SampleIndex;
+        try
+        {
+            SessionLog.Samples = new List<MeasurementSet> { set };
+            SessionLog.SampleIndex = 0;
+            using (ChartPanel chart = new ChartPanel(0))
+            using (Bitmap bitmap = new Bitmap(400, 224))
+            {
+                chart.SetPixelsPerItem(100f);
+                using (Graphics g = Graphics.FromImage(bitmap))
+                {
+                    typeof(ChartPanel).GetMethod("DrawChart", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(chart, new object[] { g });
+                }
+                // The axis runs 0 to 100 over 200 px from y = 204 up, so the second column's line
+                // starts at 50 (y = 104) and rises 2 px per px: at x = 70 it is near y = 94.
+                Color line = AppSettings.PaletteColor(1);
+                int best = 0;
+                for (int y = 1; y < bitmap.Height; y++)
+                {
+                    if (Distance(bitmap.GetPixel(70, y), line) < Distance(bitmap.GetPixel(70, best), line))
+                    {
+                        best = y;
+                    }
+                }
+                Assert.InRange(best, 90, 98);
+            }
+        }
+        finally
+        {
+            SessionLog.Samples = samples;
+            SessionLog.SampleIndex = index;
+        }
+    }
+
+    private static int Distance(Color a, Color b)
+    {
+        return Math.Abs(a.R - b.R) + Math.Abs(a.G - b.G) + Math.Abs(a.B - b.B) + Math.Abs(a.A - b.A);
     }
 
     [Fact]
@@ -137,6 +194,15 @@ public class SupportTests
             AppSettings.LoadFromRegistry();
             Assert.Equal(3, AppSettings.PortNumber());
             Assert.Equal(13.5f, AppSettings.TitleFont().SizeInPoints);
+
+            // A stored style that names both words comes back bold and italic.
+            string separator = ResourceStringTable.LoadString(-800755999);
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(ResourceStringTable.LoadString(-800755982) + @"\" + ResourceStringTable.LoadString(-800756223), true))
+            {
+                key.SetValue(ResourceStringTable.LoadString(-800755753), title.Name + separator + ResourceStringTable.LoadString(-800756192) + ", " + ResourceStringTable.LoadString(-800756205) + separator + "12" + ResourceStringTable.LoadString(-800755975));
+            }
+            AppSettings.LoadFromRegistry();
+            Assert.Equal(FontStyle.Bold | FontStyle.Italic, AppSettings.TitleFont().Style);
         }
         finally
         {

@@ -76,11 +76,14 @@ namespace FenviNor
 
         public string Value
         {
-            // The displayed text is the result, a looked-up separator string and the protocol, but
-            // the setter stores the edited text as the result alone, so reading the value back
-            // after a set adds the separator and protocol again.
+            // The displayed text is the result, a looked-up separator string and the protocol; the
+            // setter takes that suffix off again, so the result holds the edited text alone.
             get { return this._RefDataItem.GetResult() + ResourceStringTable.LoadString(-800756651) + this._RefDataItem.Protocol; }
-            set { this._RefDataItem.SetResult(value); }
+            set
+            {
+                string suffix = ResourceStringTable.LoadString(-800756651) + this._RefDataItem.Protocol;
+                this._RefDataItem.SetResult(value.EndsWith(suffix) ? value.Substring(0, value.Length - suffix.Length) : value);
+            }
         }
 
         public DeviceCommand getDataItem()
