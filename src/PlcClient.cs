@@ -108,9 +108,8 @@ public sealed class PlcClient : SerialDevice4
 				simulatedPollThread.Priority = ThreadPriority.Highest;
 				simulatedPollThread.Start();
 				OnConnected();
-				// This branch always ends by throwing, so control reaches the outer catch. There
-				// CloseDevice receives true, because this message is not the setup-failure text.
-				throw new Exception(ResourceStringTable.LoadString(-800737999));
+				// The simulated connect ends here as a success, with the poll thread running.
+				return;
 			}
 			else
 			{
@@ -243,8 +242,7 @@ public sealed class PlcClient : SerialDevice4
 		{
 			try
 			{
-				SendText(ResourceStringTable.LoadString(-800758519));
-				port.Close();
+				try { SendText(ResourceStringTable.LoadString(-800758519)); } finally { port.Close(); }
 				SessionLog.Log(ResourceStringTable.LoadString(-800758524), 1);
 			}
 			catch (Exception ex)
@@ -446,11 +444,14 @@ public sealed class PlcClient : SerialDevice4
 		{
 			// isBusy keeps the poll thread, the keep-alive thread and commands from interleaving
 			// on the port.
-			while (isBusy)
+			lock (busyLock)
 			{
-				Thread.Sleep(1);
+				while (isBusy)
+				{
+					Thread.Sleep(1);
+				}
+				isBusy = true;
 			}
-			isBusy = true;
 			// Stamped both before and after the exchange, so keep-alive waits keepAliveInterval
 			// after the last traffic.
 			retryCount = SessionLog.ElapsedMilliseconds();

@@ -49,8 +49,8 @@ public sealed class SerialDevice2 : SerialDevice4 {
                     Thread.Sleep( 100 );
                 }
             }
-            // Simulation mode fills in the info values, starts polling without a port, and still
-            // ends through the same failed-wake-up exception as a real failure.
+            // Simulation mode fills in the info values, starts polling without a port, and ends
+            // there as a successful connect.
             if ( SessionLog.SimulationMode ) {
                 byte[][] simulatedResponses = new byte[][] {
 					new byte[] { 0x1A, 0xF6, 0x5F, 0x44, 0x35, 0x68, 0x5F, 0x5F, 0x41, 0x38, 0x5F, 0x5F, 0x41, 0x30, 0x34, 0x36, 0x34, 0x37, 0x33, 0x39, 0x38, 0x34, 0x33, 0x32, 0x39, 0x36, }, 
@@ -76,7 +76,7 @@ public sealed class SerialDevice2 : SerialDevice4 {
                 simulationThread.Priority = ThreadPriority.Highest;
                 simulationThread.Start();
                 OnConnected();
-                throw new Exception( ResourceStringTable.LoadString( -800737999 ) );
+                return;
             }
             // Port setting 4 needs a separate handshake, and a pause to let it settle, before the
             // serial port is opened.
@@ -404,19 +404,22 @@ public sealed class SerialDevice2 : SerialDevice4 {
         List<byte> result = new List<byte>();
         try {
             // isBusy gives one thread at a time the link, either polling or keep-alive. The check
-            // and the set are not atomic, so this relies on the two threads rarely overlapping.
-            while ( isBusy ) {
-                Thread.Sleep( 1 );
+            // and the set happen under busyLock, so only one thread passes.
+            lock ( busyLock ) {
+                while ( isBusy ) {
+                    Thread.Sleep( 1 );
+                }
+                isBusy = true;
             }
-            isBusy = true;
             response = SendBlock( request );
             for ( Int32 i = 0; i < response.Length; i++ ) {
                 result.Add( response[i] );
             }
             // While the unit replies with a data block and not an acknowledgement, it is asked for
             // the next block with the ack command, up to 10 more blocks. Each block's payload is
-            // added without its length and title bytes or its last byte.
-            for ( Int32 retries = 10; response.Length > 0 && response[1] != 0x09 && retries > 0; retries-- ) {
+            // added without its length and title bytes or its last byte. A block without a title
+            // byte ends the exchange.
+            for ( Int32 retries = 10; response.Length > 1 && response[1] != 0x09 && retries > 0; retries-- ) {
                 response = SendBlock( ackCommand );
                 // When a continuation block is itself data, the last byte already collected is
                 // removed from the result.

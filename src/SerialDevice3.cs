@@ -74,9 +74,8 @@ public sealed class SerialDevice3 : SerialDevice4
                 simulatedPollThread.Priority = ThreadPriority.Highest;
                 simulatedPollThread.Start();
                 OnConnected();
-                // Simulation always ends in the catch block below, which logs and calls CloseDevice with
-                // true because this message differs from the port-failure message.
-                throw new Exception(ResourceStringTable.LoadString(-800737999));
+                // The simulated connect ends here as a success, with the poll thread running.
+                return;
             }
             else
             {
@@ -230,9 +229,9 @@ public sealed class SerialDevice3 : SerialDevice4
                 try
                 {
                     // A failure while sending the closing command or closing the port is only
-                    // logged, so OnDisconnected(force) is still reached.
-                    SendAtCommand(ResourceStringTable.LoadString(-800758519));
-                    port.Close();
+                    // logged, so OnDisconnected(force) is still reached; the port is closed
+                    // either way.
+                    try { SendAtCommand(ResourceStringTable.LoadString(-800758519)); } finally { port.Close(); }
                     SessionLog.Log(ResourceStringTable.LoadString(-800758524), 1);
                 }
                 catch (Exception ex1)
@@ -359,6 +358,7 @@ public sealed class SerialDevice3 : SerialDevice4
 
             records.Add(record);
             (offset) = (offset + 3);
+            (index) = (index + 1);
         }
 
         return records;
@@ -672,9 +672,9 @@ public sealed class SerialDevice3 : SerialDevice4
     }
     
     /// <summary>
-    /// Reads the current bytes with the first frame, then merges them into the second frame from
-    /// index 3 on, keeping the bits that the mask in Keys[0] leaves clear. For example, with mask
-    /// F0, current 0x5A and new 0x30, the result is 0x0A | 0x30 = 0x3A.
+    /// Reads the current bytes with the first frame, then merges them into a copy of the second
+    /// frame from index 3 on, keeping the bits that the mask in Keys[0] leaves clear. For example,
+    /// with mask F0, current 0x5A and new 0x30, the result is 0x0A | 0x30 = 0x3A.
     /// </summary>
     private void WriteMaskedValue(DeviceCommand command)
     {
@@ -686,6 +686,7 @@ public sealed class SerialDevice3 : SerialDevice4
             return;
         }
         
+        byte[] frame = (byte[]) command.Frames[1].Clone();
         for (int index = 3; (index) < (command.Frames[1].Length); (index) = (index + 1))
         {
             byte current = 0;
@@ -701,11 +702,11 @@ public sealed class SerialDevice3 : SerialDevice4
             (mask) = ((byte) (mask ^ (0xFF)));
             (current) = ((byte) (current & mask));
             (current) = ((byte) (current | newValue));
-            (command.Frames[1]) [index] = current;
+            (frame) [index] = current;
         }
 
         Thread.Sleep(1000);
-        (response) = (Exchange(command.Frames[1]));
+        (response) = (Exchange(frame));
         if (((response.Length) == 0) || (((response.Length) > 1) && ((response[1]) == 0x7F)))
         {
             string reason = string.Empty;
@@ -811,13 +812,16 @@ public sealed class SerialDevice3 : SerialDevice4
         byte[] response = default(byte[]);
         try
         {
-            // The isBusy check and the set that follows are not one atomic step.
-            while (isBusy)
+            // The isBusy check and the set that follows are one step under busyLock.
+            lock (busyLock)
             {
-                Thread.Sleep(1);
+                while (isBusy)
+                {
+                    Thread.Sleep(1);
+                }
+                
+                (isBusy) = (true);
             }
-            
-            (isBusy) = (true);
             // Busy-waits without sleeping until the gap since the last exchange has passed.
             do
             {

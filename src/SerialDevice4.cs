@@ -20,6 +20,11 @@ public abstract class SerialDevice4
 
 	protected bool isBusy;
 
+	/// <summary>
+	/// Held while a thread waits for isBusy to clear and sets it, so only one thread takes the port.
+	/// </summary>
+	protected readonly object busyLock = new object();
+
 	protected int retryCount;
 
 	protected List<DeviceCommand> sendQueue;

@@ -80,11 +80,9 @@ public sealed class SerialDeviceClient : SerialDevice4
                 isOpen = true;
                 Thread pollThread = new Thread(LiveDataLoop);
                 pollThread.Priority = ThreadPriority.Highest;
-                // The simulation path always ends by throwing the same message used for a failed
-                // connection, so the outer catch runs for simulation as well; the polling thread
-                // started just before keeps running.
+                // The simulated connect ends here as a success, with the polling thread running.
                 pollThread.Start(); OnConnected();
-                throw new Exception(ResourceStringTable.LoadString(-800737999));
+                return;
             }
             try
             {
@@ -317,7 +315,7 @@ public sealed class SerialDeviceClient : SerialDevice4
         int itemCount = response[2];
         // src < Length-2 guarantees src+2 is in range. For the simulated reply, count 3 gives
         // codes 0x0704/0x38, 0x1555/0x32, 0x0235/0x30.
-        for (int src = 3, dstItem = 0; src < response.Length - 2 && dstItem < itemCount; src += 3)
+        for (int src = 3, dstItem = 0; src < response.Length - 2 && dstItem < itemCount; src += 3, dstItem++)
         {
             PageRecord record = new PageRecord(); // Current DTC
             record.Label = EcuHelpers.ToHexString(new byte[] { response[src], response[src + 1] }).Replace(ResourceStringTable.LoadString(-800756651), string.Empty);
@@ -434,7 +432,8 @@ public sealed class SerialDeviceClient : SerialDevice4
         if (response.Length > 3 && response[1] == 0x7F && response[3] == 0x78)
         {
             // Wait for next packet
-            isBusy = true; port.ReadTimeout = pendingResponseTimeout;
+            lock (busyLock) { while (isBusy) Thread.Sleep(1); isBusy = true; }
+            port.ReadTimeout = pendingResponseTimeout;
             try
             {
                 SessionLog.Log(ResourceStringTable.LoadString(-800772298), 1);
@@ -592,8 +591,7 @@ public sealed class SerialDeviceClient : SerialDevice4
     {
         try
         {
-            while (isBusy) Thread.Sleep(1);
-            isBusy = true;
+            lock (busyLock) { while (isBusy) Thread.Sleep(1); isBusy = true; }
             byte[] response = TransmitRequest(request);
             isBusy = false;
             timeoutMs = 0;

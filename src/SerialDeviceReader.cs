@@ -163,7 +163,7 @@ public sealed class SerialDeviceReader : SerialDevice4
                 simulationThread.Priority = ThreadPriority.Highest;
                 simulationThread.Start();
                 this.OnConnected();
-                throw new Exception(ResourceStringTable.LoadString(-800737999));
+                return;
             }
 
             // Port setting 4 needs an extra handshake and a 500 ms settle time before the serial
@@ -669,21 +669,24 @@ public sealed class SerialDeviceReader : SerialDevice4
         try
         {
             // Only one block exchange may be on the line at a time; the poll and keep-alive
-            // threads both wait here for isBusy to clear.
-            while (this.isBusy)
+            // threads both wait here, one at a time, for isBusy to clear.
+            lock (this.busyLock)
             {
-                Thread.Sleep(1);
-            }
+                while (this.isBusy)
+                {
+                    Thread.Sleep(1);
+                }
 
-            this.isBusy = true;
+                this.isBusy = true;
+            }
             byte[] response = this.SendTelegram(command);
             for (int i = 0; i < response.Length; i++)
                 result.Add(response[i]);
 
             // While the title byte is not 9 the ECU still has data, so it is acknowledged up to
-            // ten more times and each payload from index 2 is appended. An empty answer ends the
-            // loop at once.
-            for (int retries = 10; response.Length > 0 && response[1] != 9 && retries > 0; retries--)
+            // ten more times and each payload from index 2 is appended. An answer without a title
+            // byte ends the loop at once.
+            for (int retries = 10; response.Length > 1 && response[1] != 9 && retries > 0; retries--)
             {
                 response = this.SendTelegram(this.ackCommand);
                 if (response.Length > 2)

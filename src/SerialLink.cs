@@ -190,10 +190,8 @@ public sealed class SerialLink : SerialDevice4
                 thread.Priority = ThreadPriority.Highest;
                 thread.Start();
                 OnConnected();
-                // This throw is the way simulation leaves the method: the outer catch logs it and
-                // calls CloseDevice with true, because the message differs from the
-                // setup-failure text.
-                throw new Exception(ResourceStringTable.LoadString(-800737999));
+                // The simulated connect ends here as a success, with the poll thread running.
+                return;
             }
             try
             {
@@ -548,6 +546,7 @@ public sealed class SerialLink : SerialDevice4
             }
             list.Add(record);
             num += 3;
+            i++;
         }
         return list;
     }
@@ -924,7 +923,7 @@ public sealed class SerialLink : SerialDevice4
     /// <summary>
     /// For each byte from index 3 on: (read &amp; ~mask) | new, using one mask for every byte. For
     /// example, mask 0x0F, read 0xA5 and new 0x03 give 0xA3. Missing read bytes count as 0.
-    /// Frames[1] is overwritten in place.
+    /// The merge goes into a copy, so Frames[1] keeps the new bits for a repeat run.
     /// </summary>
     private void WriteMaskedBlock(DeviceCommand command)
     {
@@ -935,6 +934,7 @@ public sealed class SerialLink : SerialDevice4
             this.ReportResult(false, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757775)), message);
             return;
         }
+        byte[] frame = (byte[])command.Frames[1].Clone();
         for (int i = 3; i < command.Frames[1].Length; i++)
         {
             byte b = 0;
@@ -947,10 +947,10 @@ public sealed class SerialLink : SerialDevice4
             b3 = (byte)(b3 ^ 255);
             b = (byte)(b & b3);
             b = (byte)(b | b2);
-            command.Frames[1][i] = b;
+            frame[i] = b;
         }
         Thread.Sleep(1000);
-        array = Exchange(command.Frames[1]);
+        array = Exchange(frame);
         if (array.Length == 0 || (array.Length > 1 && array[1] == 127))
         {
             string text = string.Empty;
@@ -1252,11 +1252,14 @@ public sealed class SerialLink : SerialDevice4
         byte[] array;
         try
         {
-            while (isBusy)
+            lock (busyLock)
             {
-                Thread.Sleep(1);
+                while (isBusy)
+                {
+                    Thread.Sleep(1);
+                }
+                isBusy = true;
             }
-            isBusy = true;
             retryCount = SessionLog.ElapsedMilliseconds();
             array = Transmit(request);
             if (array.Length == 0)

@@ -105,10 +105,8 @@ public sealed class SerialPortSession : SerialDevice4
                 thr.Priority = ThreadPriority.Highest;
                 thr.Start();
                 OnConnected();
-                // Simulation mode always ends by throwing after OnConnected. The outer catch then
-                // logs and reports, so this exception is the route out of the method rather than a
-                // failure.
-                throw new Exception(ResourceStringTable.LoadString(-800737999));
+                // The simulated connect ends here as a success, with the poll thread running.
+                return;
             }
             try
             {
@@ -247,8 +245,7 @@ public sealed class SerialPortSession : SerialDevice4
             {
                 try
                 {
-                    SendAtCommand(ResourceStringTable.LoadString(-800758519));
-                    port.Close();
+                    try { SendAtCommand(ResourceStringTable.LoadString(-800758519)); } finally { port.Close(); }
                     SessionLog.Log(ResourceStringTable.LoadString(-800758524), 0x1);
                 }
                 catch (Exception ex0)
@@ -703,9 +700,9 @@ public sealed class SerialPortSession : SerialDevice4
         this.ReportResult(true, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757885)), picked);
     }
     /// <summary>
-    /// Reads the current value, then merges it into the second frame from index 3 onward. Bits set
-    /// in the key's mask come from the frame; all other bits keep the read value. Missing read
-    /// bytes count as 0.
+    /// Reads the current value, then merges it into a copy of the second frame from index 3
+    /// onward. Bits set in the key's mask come from the frame; all other bits keep the read value.
+    /// Missing read bytes count as 0.
     /// </summary>
     private void WriteMaskedValue(DeviceCommand c)
     {
@@ -716,6 +713,7 @@ public sealed class SerialPortSession : SerialDevice4
             this.ReportResult(false, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757775)), str0);
             return;
         }
+        byte[] frame = (byte[])c.Frames[1].Clone();
         for (int rd = 3; rd < c.Frames[1].Length; rd++)
         {
             byte pa = 0x0;
@@ -730,12 +728,12 @@ public sealed class SerialPortSession : SerialDevice4
             mask = (byte)(mask ^ 0xff);
             pa = (byte)(pa & mask);
             pa = (byte)(pa | actiData);
-            // This overwrites the command's own frame, so a repeat run merges into the already
-            // merged bytes.
-            c.Frames[1][rd] = pa;
+            // The merge goes into a copy, so the command's own frame keeps the new bits for a
+            // repeat run.
+            frame[rd] = pa;
         }
         Thread.Sleep(1000);
-        unlocked = Exchange(c.Frames[1]);
+        unlocked = Exchange(frame);
         if (unlocked.Length == 0 || (unlocked.Length > 1 && unlocked[1] == 0x7F))
         {
             string str0 = string.Empty;
@@ -831,13 +829,16 @@ public sealed class SerialPortSession : SerialDevice4
         byte[] trg = new byte[0x0];
         try
         {
-            // The check and set of isBusy are separate steps, so two threads can both pass the
-            // wait at once.
-            while (isBusy)
+            // The check and set of isBusy are one step under busyLock, so only one thread passes
+            // the wait at once.
+            lock (busyLock)
             {
-                Thread.Sleep(1);
+                while (isBusy)
+                {
+                    Thread.Sleep(1);
+                }
+                isBusy = true;
             }
-            isBusy = true;
             retryCount = SessionLog.ElapsedMilliseconds();
             trg = Transmit(pr);
             // Setting 3 retries up to two more times on an empty reply.

@@ -82,9 +82,9 @@ public sealed class SerialReader : SerialDevice4 {
                 simulationThread.Priority = System.Threading.ThreadPriority.Highest;
                 simulationThread.Start();
                 OnConnected();
-                // Simulation always ends by throwing; the catch logs it and closes, with the
-                // acquisition thread already running.
-                throw new System.Exception(ResourceStringTable.LoadString(-800737999));
+                // The simulated connect ends here as a success, with the acquisition thread
+                // running.
+                return;
             }
             try {
                 port = new SerialPort(AppSettings.DeviceName(), AppSettings.BaudRate(), Parity.None, 8, StopBits.One);
@@ -219,8 +219,7 @@ public sealed class SerialReader : SerialDevice4 {
         if (port != null) {
             if (port.IsOpen) {
                 try {
-                    SendAtCommand(ResourceStringTable.LoadString(-800758519));
-                    port.Close();
+                    try { SendAtCommand(ResourceStringTable.LoadString(-800758519)); } finally { port.Close(); }
                     SessionLog.Log(ResourceStringTable.LoadString(-800758524), 1);
                 } catch (System.Exception error) {
                     closeError = error;
@@ -248,8 +247,8 @@ public sealed class SerialReader : SerialDevice4 {
         }
         int count = reply[2];
         // Each fault takes 4 bytes from reply[4]: two code bytes, a failure-type byte and a status
-        // byte. The loop stops at reply[2] faults or when fewer than 3 bytes remain.
-        for (int found = 0, offset = 4; found < count && offset < reply.Length - 2; offset += 4) {
+        // byte. The loop stops at reply[2] faults or when fewer than 4 bytes remain.
+        for (int found = 0, offset = 4; found < count && offset < reply.Length - 3; offset += 4, found++) {
             byte failureType = 0;
             PageRecord record = new PageRecord();
             record.Label = EcuHelpers.ToHexString(new byte[2] { reply[offset], reply[offset + 1] }).Replace(ResourceStringTable.LoadString(-800756651), string.Empty);
@@ -487,10 +486,11 @@ public sealed class SerialReader : SerialDevice4 {
             string emptyReason = string.Empty;
             ReportResult(false, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757775)), emptyReason);
         } else {
-            // Builds the write frame in place: positions outside the
+            // Builds the write frame in a copy: positions outside the
             // SkipBytes..SkipBytes+MaxLength window (counted from position 3) copy the current
             // value, and inside it the Keys[0] mask bits are cleared and the setting ORed in.
-            // Frames[1] is overwritten, so a repeat run uses the merged bytes as settings.
+            // Frames[1] keeps the settings, so a repeat run merges the same bits again.
+            byte[] frame = (byte[])command.Frames[1].Clone();
             for (int position = 4; position < command.Frames[1].Length; ++position) {
                 byte value = 0x00;
                 if (reply.Length > position) {
@@ -503,10 +503,10 @@ public sealed class SerialReader : SerialDevice4 {
                     value = (byte)(value & mask);
                     value = (byte)(value | setting);
                 }
-                command.Frames[1][position] = value;
+                frame[position] = value;
             }
             System.Threading.Thread.Sleep(1000);
-            reply = SendRequest(command.Frames[1]);
+            reply = SendRequest(frame);
             if (reply.Length == 0 || (reply.Length > 1 && reply[1] == 0x7F)) {
                 string reason = string.Empty;
                 if (reply.Length > 3 && reply[3] == 0x22) {
@@ -678,10 +678,12 @@ public sealed class SerialReader : SerialDevice4 {
     private byte[] SendRequest(byte[] request) {
         byte[] reply = default(byte[]);
         try {
-            while (isBusy) {
-                System.Threading.Thread.Sleep(1);
+            lock (busyLock) {
+                while (isBusy) {
+                    System.Threading.Thread.Sleep(1);
+                }
+                isBusy = true;
             }
-            isBusy = true;
             // retryCount holds the time of the last bus activity; KeepAliveLoop waits
             // keepAliveInterval after it before pinging.
             retryCount = SessionLog.ElapsedMilliseconds();

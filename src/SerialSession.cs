@@ -108,9 +108,8 @@ public sealed class SerialSession : SerialDevice4
                 simPollThread.Priority = System.Threading.ThreadPriority.Highest;
                 simPollThread.Start();
                 OnConnected();
-                // Simulation always ends with this exception. The outer catch logs it and calls
-                // CloseDevice(true), because the message is not the init-failure text.
-                throw new System.Exception(ResourceStringTable.LoadString(-800737999));
+                // The simulated connect ends here as a success, with the poll thread running.
+                return;
             }
             try
             {
@@ -284,8 +283,7 @@ public sealed class SerialSession : SerialDevice4
             {
                 try
                 {
-                    SendAtCommand(ResourceStringTable.LoadString(-800758519));
-                    port.Close();
+                    try { SendAtCommand(ResourceStringTable.LoadString(-800758519)); } finally { port.Close(); }
                     SessionLog.Log(ResourceStringTable.LoadString(-800758524), 1);
                 }
                 catch (System.Exception ex)
@@ -316,13 +314,13 @@ public sealed class SerialSession : SerialDevice4
             return null;
         }
         // The fault reply holds a count at index 2, then 4-byte records starting at index 4: two
-        // code bytes, a type byte and a status byte. The loop also stops when fewer than 2 bytes
-        // are left. The count does not limit it, because recordIndex never increments.
+        // code bytes, a type byte and a status byte. The loop stops at the count or when fewer
+        // than 4 bytes are left.
         int count = response[2];
         int recordIndex = 0;
         int offset = 4;
         byte typeByte = 0;
-        for (; recordIndex < count && offset < response.Length - 2; offset += 4)
+        for (; recordIndex < count && offset < response.Length - 3; offset += 4, recordIndex++)
         {
             PageRecord record = new PageRecord();
             record.Label = EcuHelpers.ToHexString(new byte[]
@@ -633,8 +631,8 @@ public sealed class SerialSession : SerialDevice4
         this.ReportResult(true, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757885)), text);
     }
     /// <summary>
-    /// Read-modify-write. Frame 0 reads the current data, and frame 1 is filled from position 4
-    /// with the current bytes. Only bytes whose index minus 3 falls in [SkipBytes,
+    /// Read-modify-write. Frame 0 reads the current data, and a copy of frame 1 is filled from
+    /// position 4 with the current bytes. Only bytes whose index minus 3 falls in [SkipBytes,
     /// SkipBytes+MaxLength) are changed. In those, the bits of mask Keys[0] are cleared and the new
     /// bits from frame 1 are ORed in.
     /// </summary>
@@ -647,6 +645,7 @@ public sealed class SerialSession : SerialDevice4
             this.ReportResult(false, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757775)), detail);
             return;
         }
+        byte[] frame = (byte[])command.Frames[1].Clone();
         for (int position = 4; position < command.Frames[1].Length; position++)
         {
             byte value = 0;
@@ -664,12 +663,12 @@ public sealed class SerialSession : SerialDevice4
                 value = (byte)(value & mask);
                 value = (byte)(value | newBits);
             }
-            // The request frame itself is overwritten, so sending the same command again merges
-            // against the changed bytes.
-            command.Frames[1][position] = value;
+            // The merge goes into a copy, so the command's own frame keeps the new bits for a
+            // repeat run.
+            frame[position] = value;
         }
         System.Threading.Thread.Sleep(1000);
-        current = Exchange(command.Frames[1]);
+        current = Exchange(frame);
         if (current.Length == 0 || (current.Length > 1 && current[1] == 127))
         {
             string failure = string.Empty;
@@ -880,20 +879,23 @@ public sealed class SerialSession : SerialDevice4
         return result;
     }
     /// <summary>
-    /// Only one exchange uses the port at a time, guarded by the isBusy flag. It is polled, not
-    /// locked, so the keep-alive and poll threads can both pass the check in the same moment. An
-    /// empty reply is retried once.
+    /// Only one exchange uses the port at a time, guarded by the isBusy flag. It is polled under
+    /// busyLock, so the keep-alive and poll threads cannot both pass the check. An empty reply is
+    /// retried once.
     /// </summary>
     private byte[] Exchange(byte[] request)
     {
         byte[] response = null;
         try
         {
-            while (isBusy)
+            lock (busyLock)
             {
-                System.Threading.Thread.Sleep(1);
+                while (isBusy)
+                {
+                    System.Threading.Thread.Sleep(1);
+                }
+                isBusy = true;
             }
-            isBusy = true;
             // retryCount holds the time of the last bus traffic. KeepAliveLoop compares it with
             // idleTimeout, so any exchange puts off the next keep-alive.
             retryCount = SessionLog.ElapsedMilliseconds();

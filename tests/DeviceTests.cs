@@ -65,6 +65,7 @@ public class DeviceTests : IDisposable
         SerialDevice4 device = SerialDevice4.Create(ResourceStringTable.LoadString(interfaceId), string.Empty, 0x10, info, param);
         Assert.IsType(expected, device);
         Listener listener = new Listener(device);
+        string report = SessionLog.GetLogText();
         using (WarningDialog dialog = new WarningDialog("t", string.Empty, "d", false, 0))
         {
             device.Attach(dialog);
@@ -81,6 +82,10 @@ public class DeviceTests : IDisposable
         device.StartCommand(adjust);
         Assert.Equal(adjust.Title, listener.Started.arq());
         Assert.True(listener.Finished.WaitOne(10000));
+
+        // The simulated connect succeeded: no reason and no failure in the report.
+        Assert.Equal(string.Empty, device.nk());
+        Assert.DoesNotContain(ResourceStringTable.LoadString(-800737999), SessionLog.GetLogText().Substring(report.Length));
 
         device.SetFlags(false, true);
         Assert.True(listener.Closed.WaitOne(5000));
