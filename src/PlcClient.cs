@@ -240,9 +240,11 @@ public sealed class PlcClient : SerialDevice4
 		Thread.Sleep(500);
 		if (port != null && port.IsOpen)
 		{
+			// The closing command waits for an exchange that is still running.
+			lock (busyLock) { while (isBusy) Thread.Sleep(1); isBusy = true; }
 			try
 			{
-				try { SendText(ResourceStringTable.LoadString(-800758519)); } finally { port.Close(); }
+				try { SendText(ResourceStringTable.LoadString(-800758519)); } finally { port.Close(); isBusy = false; }
 				SessionLog.Log(ResourceStringTable.LoadString(-800758524), 1);
 			}
 			catch (Exception ex)

@@ -226,12 +226,14 @@ public sealed class SerialDevice3 : SerialDevice4
         {
             if (port.IsOpen)
             {
+                // The closing command waits for an exchange that is still running.
+                lock (busyLock) { while (isBusy) Thread.Sleep(1); isBusy = true; }
                 try
                 {
                     // A failure while sending the closing command or closing the port is only
                     // logged, so OnDisconnected(force) is still reached; the port is closed
                     // either way.
-                    try { SendAtCommand(ResourceStringTable.LoadString(-800758519)); } finally { port.Close(); }
+                    try { SendAtCommand(ResourceStringTable.LoadString(-800758519)); } finally { port.Close(); isBusy = false; }
                     SessionLog.Log(ResourceStringTable.LoadString(-800758524), 1);
                 }
                 catch (Exception ex1)

@@ -427,8 +427,8 @@ public sealed class SerialDeviceClient : SerialDevice4
         if (command.Options.Contains(ResourceStringTable.LoadString(-800757835))) delay = 500;
         else if (command.Options.Contains(ResourceStringTable.LoadString(-800757822))) delay = 1000;
         // Negative response 0x7F with code 0x78 means the ECU needs more time; further frames are
-        // read with the longer pending timeout until a different reply arrives or the read times
-        // out.
+        // read with the longer pending timeout until a different reply arrives. A read that fails
+        // or a final negative reply reports the routine as failed.
         if (response.Length > 3 && response[1] == 0x7F && response[3] == 0x78)
         {
             // Wait for next packet
@@ -439,10 +439,11 @@ public sealed class SerialDeviceClient : SerialDevice4
                 SessionLog.Log(ResourceStringTable.LoadString(-800772298), 1);
                 while (response.Length > 2 && response[1] == 0x7F && response[3] == 0x78) response = ReadMessage();
             }
-            catch (Exception) { }
+            catch (Exception) { response = new byte[0]; }
             if (response.Length > 2 && response[1] == 0x7B) SessionLog.Log(ResourceStringTable.LoadString(-800772265), 1);//Impossible command in current state
             //Need to resend 3E to maintain connection
-            TransmitRequest(testerPresentRequest); port.ReadTimeout = responseTimeout; isBusy = false;
+            try { TransmitRequest(testerPresentRequest); } catch (Exception) { } finally { port.ReadTimeout = responseTimeout; isBusy = false; }
+            if (response.Length < 2 || response[1] == 0x7F) { ReportResult(false, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757775)), string.Empty); return; }
         }
         else
         {

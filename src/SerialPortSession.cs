@@ -243,9 +243,11 @@ public sealed class SerialPortSession : SerialDevice4
         {
             if (port.IsOpen)
             {
+                // The closing command waits for an exchange that is still running.
+                lock (busyLock) { while (isBusy) Thread.Sleep(1); isBusy = true; }
                 try
                 {
-                    try { SendAtCommand(ResourceStringTable.LoadString(-800758519)); } finally { port.Close(); }
+                    try { SendAtCommand(ResourceStringTable.LoadString(-800758519)); } finally { port.Close(); isBusy = false; }
                     SessionLog.Log(ResourceStringTable.LoadString(-800758524), 0x1);
                 }
                 catch (Exception ex0)

@@ -281,9 +281,11 @@ public sealed class SerialSession : SerialDevice4
         {
             if (port.IsOpen)
             {
+                // The closing command waits for an exchange that is still running.
+                lock (busyLock) { while (isBusy) System.Threading.Thread.Sleep(1); isBusy = true; }
                 try
                 {
-                    try { SendAtCommand(ResourceStringTable.LoadString(-800758519)); } finally { port.Close(); }
+                    try { SendAtCommand(ResourceStringTable.LoadString(-800758519)); } finally { port.Close(); isBusy = false; }
                     SessionLog.Log(ResourceStringTable.LoadString(-800758524), 1);
                 }
                 catch (System.Exception ex)
