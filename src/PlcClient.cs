@@ -241,7 +241,7 @@ public sealed class PlcClient : SerialDevice4
 		if (port != null && port.IsOpen)
 		{
 			// The closing command waits for an exchange that is still running.
-			lock (busyLock) { while (isBusy) Thread.Sleep(1); isBusy = true; }
+			TakePort();
 			try
 			{
 				try { SendText(ResourceStringTable.LoadString(-800758519)); } finally { port.Close(); isBusy = false; }
@@ -446,14 +446,7 @@ public sealed class PlcClient : SerialDevice4
 		{
 			// isBusy keeps the poll thread, the keep-alive thread and commands from interleaving
 			// on the port.
-			lock (busyLock)
-			{
-				while (isBusy)
-				{
-					Thread.Sleep(1);
-				}
-				isBusy = true;
-			}
+			TakePort();
 			// Stamped both before and after the exchange, so keep-alive waits keepAliveInterval
 			// after the last traffic.
 			retryCount = SessionLog.ElapsedMilliseconds();

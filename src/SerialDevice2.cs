@@ -403,14 +403,8 @@ public sealed class SerialDevice2 : SerialDevice4 {
         byte[] response;
         List<byte> result = new List<byte>();
         try {
-            // isBusy gives one thread at a time the link, either polling or keep-alive. The check
-            // and the set happen under busyLock, so only one thread passes.
-            lock ( busyLock ) {
-                while ( isBusy ) {
-                    Thread.Sleep( 1 );
-                }
-                isBusy = true;
-            }
+            // isBusy gives one thread at a time the link, either polling or keep-alive.
+            TakePort( );
             response = SendBlock( request );
             for ( Int32 i = 0; i < response.Length; i++ ) {
                 result.Add( response[i] );

@@ -227,7 +227,7 @@ public sealed class SerialDevice3 : SerialDevice4
             if (port.IsOpen)
             {
                 // The closing command waits for an exchange that is still running.
-                lock (busyLock) { while (isBusy) Thread.Sleep(1); isBusy = true; }
+                TakePort();
                 try
                 {
                     // A failure while sending the closing command or closing the port is only
@@ -814,16 +814,7 @@ public sealed class SerialDevice3 : SerialDevice4
         byte[] response = default(byte[]);
         try
         {
-            // The isBusy check and the set that follows are one step under busyLock.
-            lock (busyLock)
-            {
-                while (isBusy)
-                {
-                    Thread.Sleep(1);
-                }
-                
-                (isBusy) = (true);
-            }
+            TakePort();
             // Busy-waits without sleeping until the gap since the last exchange has passed.
             do
             {

@@ -23,7 +23,7 @@ public abstract class SerialDevice4
 	/// <summary>
 	/// Held while a thread waits for isBusy to clear and sets it, so only one thread takes the port.
 	/// </summary>
-	protected readonly object busyLock = new object();
+	private readonly object busyLock = new object();
 
 	protected int retryCount;
 
@@ -98,6 +98,22 @@ public abstract class SerialDevice4
 	public abstract void Poll();
 
 	protected abstract void Send(DeviceCommand command);
+
+	/// <summary>
+	/// Waits until no other thread uses the port, then takes it by setting isBusy; the caller
+	/// clears isBusy when its exchange ends.
+	/// </summary>
+	protected void TakePort()
+	{
+		lock (busyLock)
+		{
+			while (isBusy)
+			{
+				Thread.Sleep(1);
+			}
+			isBusy = true;
+		}
+	}
 
 	/// <summary>
 	/// Makes the session class for an interface: the interface text, and for some interfaces the

@@ -432,7 +432,7 @@ public sealed class SerialDeviceClient : SerialDevice4
         if (response.Length > 3 && response[1] == 0x7F && response[3] == 0x78)
         {
             // Wait for next packet
-            lock (busyLock) { while (isBusy) Thread.Sleep(1); isBusy = true; }
+            TakePort();
             port.ReadTimeout = pendingResponseTimeout;
             try
             {
@@ -592,7 +592,7 @@ public sealed class SerialDeviceClient : SerialDevice4
     {
         try
         {
-            lock (busyLock) { while (isBusy) Thread.Sleep(1); isBusy = true; }
+            TakePort();
             byte[] response = TransmitRequest(request);
             isBusy = false;
             timeoutMs = 0;

@@ -670,15 +670,7 @@ public sealed class SerialDeviceReader : SerialDevice4
         {
             // Only one block exchange may be on the line at a time; the poll and keep-alive
             // threads both wait here, one at a time, for isBusy to clear.
-            lock (this.busyLock)
-            {
-                while (this.isBusy)
-                {
-                    Thread.Sleep(1);
-                }
-
-                this.isBusy = true;
-            }
+            this.TakePort();
             byte[] response = this.SendTelegram(command);
             for (int i = 0; i < response.Length; i++)
                 result.Add(response[i]);

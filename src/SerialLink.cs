@@ -1252,14 +1252,7 @@ public sealed class SerialLink : SerialDevice4
         byte[] array;
         try
         {
-            lock (busyLock)
-            {
-                while (isBusy)
-                {
-                    Thread.Sleep(1);
-                }
-                isBusy = true;
-            }
+            TakePort();
             retryCount = SessionLog.ElapsedMilliseconds();
             array = Transmit(request);
             if (array.Length == 0)

@@ -244,7 +244,7 @@ public sealed class SerialPortSession : SerialDevice4
             if (port.IsOpen)
             {
                 // The closing command waits for an exchange that is still running.
-                lock (busyLock) { while (isBusy) Thread.Sleep(1); isBusy = true; }
+                TakePort();
                 try
                 {
                     try { SendAtCommand(ResourceStringTable.LoadString(-800758519)); } finally { port.Close(); isBusy = false; }
@@ -831,16 +831,7 @@ public sealed class SerialPortSession : SerialDevice4
         byte[] trg = new byte[0x0];
         try
         {
-            // The check and set of isBusy are one step under busyLock, so only one thread passes
-            // the wait at once.
-            lock (busyLock)
-            {
-                while (isBusy)
-                {
-                    Thread.Sleep(1);
-                }
-                isBusy = true;
-            }
+            TakePort();
             retryCount = SessionLog.ElapsedMilliseconds();
             trg = Transmit(pr);
             // Setting 3 retries up to two more times on an empty reply.

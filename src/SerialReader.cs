@@ -219,7 +219,7 @@ public sealed class SerialReader : SerialDevice4 {
         if (port != null) {
             if (port.IsOpen) {
                 // The closing command waits for an exchange that is still running.
-                lock (busyLock) { while (isBusy) System.Threading.Thread.Sleep(1); isBusy = true; }
+                TakePort();
                 try {
                     try { SendAtCommand(ResourceStringTable.LoadString(-800758519)); } finally { port.Close(); isBusy = false; }
                     SessionLog.Log(ResourceStringTable.LoadString(-800758524), 1);
@@ -680,12 +680,7 @@ public sealed class SerialReader : SerialDevice4 {
     private byte[] SendRequest(byte[] request) {
         byte[] reply = default(byte[]);
         try {
-            lock (busyLock) {
-                while (isBusy) {
-                    System.Threading.Thread.Sleep(1);
-                }
-                isBusy = true;
-            }
+            TakePort();
             // retryCount holds the time of the last bus activity; KeepAliveLoop waits
             // keepAliveInterval after it before pinging.
             retryCount = SessionLog.ElapsedMilliseconds();

@@ -282,7 +282,7 @@ public sealed class SerialSession : SerialDevice4
             if (port.IsOpen)
             {
                 // The closing command waits for an exchange that is still running.
-                lock (busyLock) { while (isBusy) System.Threading.Thread.Sleep(1); isBusy = true; }
+                TakePort();
                 try
                 {
                     try { SendAtCommand(ResourceStringTable.LoadString(-800758519)); } finally { port.Close(); isBusy = false; }
@@ -881,23 +881,15 @@ public sealed class SerialSession : SerialDevice4
         return result;
     }
     /// <summary>
-    /// Only one exchange uses the port at a time, guarded by the isBusy flag. It is polled under
-    /// busyLock, so the keep-alive and poll threads cannot both pass the check. An empty reply is
-    /// retried once.
+    /// Only one exchange uses the port at a time, guarded by the isBusy flag, so the keep-alive
+    /// and poll threads cannot both pass the check. An empty reply is retried once.
     /// </summary>
     private byte[] Exchange(byte[] request)
     {
         byte[] response = null;
         try
         {
-            lock (busyLock)
-            {
-                while (isBusy)
-                {
-                    System.Threading.Thread.Sleep(1);
-                }
-                isBusy = true;
-            }
+            TakePort();
             // retryCount holds the time of the last bus traffic. KeepAliveLoop compares it with
             // idleTimeout, so any exchange puts off the next keep-alive.
             retryCount = SessionLog.ElapsedMilliseconds();
