@@ -1,33 +1,4 @@
 /// <summary>
-/// Holds the table for scan log rows. The table stays null until something assigns it.
-/// </summary>
-public sealed class ScanTables
-{
-    public System.Data.DataTable LogTable;
-
-    /// <summary>
-    /// The fault descriptions of the unit whose module label is name.
-    /// </summary>
-    public ScanTables(string name)
-    {
-        LogTable = ConfigTables.Load("faults.tsv", "Module", name);
-    }
-}
-
-public sealed class ReadingTables
-{
-    public System.Data.DataTable ReadingTable;
-
-    /// <summary>
-    /// The command definitions of the unit last chosen, whose id AppSettings.RetryCount holds.
-    /// </summary>
-    public ReadingTables()
-    {
-        ReadingTable = ConfigTables.Load("commands.tsv", "Unit", AppSettings.RetryCount().ToString(System.Globalization.CultureInfo.InvariantCulture));
-    }
-}
-
-/// <summary>
 /// Groups the configuration tables. Each field is null until assigned.
 /// </summary>
 public sealed class ConfigTables
