@@ -1,26 +1,27 @@
 /// <summary>
-/// Groups the configuration tables. Each field is null until assigned.
+/// Groups the selection tables and the units' identifiers and descriptions. VersionTable stays
+/// null.
 /// </summary>
 public sealed class ConfigTables
 {
-    public System.Data.DataTable CalibrationTable;
-    public System.Data.DataTable ParameterTable;
-    public System.Data.DataTable MapTable;
-    public System.Data.DataTable LimitTable;
-    public System.Data.DataTable ChannelTable;
+    public System.Data.DataTable UnitTable;
+    public System.Data.DataTable VehicleTable;
+    public System.Data.DataTable ModelTable;
+    public System.Data.DataTable DescriptionTable;
+    public System.Data.DataTable IdentifierTable;
     public System.Data.DataTable VersionTable;
 
     /// <summary>
-    /// Loads the vehicles (ParameterTable), their models (MapTable), the units (CalibrationTable),
-    /// the units' known identifiers (ChannelTable) and descriptions (LimitTable).
+    /// Loads the vehicles, their models, the units, and the units' known identifiers and
+    /// descriptions.
     /// </summary>
     public ConfigTables()
     {
-        ParameterTable = Load("vehicles.tsv", null, null);
-        MapTable = Load("models.tsv", null, null);
-        CalibrationTable = Load("units.tsv", null, null);
-        ChannelTable = Load("channels.tsv", null, null);
-        LimitTable = Load("limits.tsv", null, null);
+        VehicleTable = Load("vehicles.tsv", null, null);
+        ModelTable = Load("models.tsv", null, null);
+        UnitTable = Load("units.tsv", null, null);
+        IdentifierTable = Load("identifiers.tsv", null, null);
+        DescriptionTable = Load("descriptions.tsv", null, null);
     }
 
     /// <summary>

@@ -234,11 +234,11 @@ public sealed class MainForm : Form
 			string description = ResourceStringTable.LoadString(-800776401);
 			// The code is looked up in the channel table, then its key in the limit table; only
 			// the first match of each is used.
-			DataRow[] rows = tables.ChannelTable.Select(ResourceStringTable.LoadString(-800776375) + EscapeFilterValue(device.GetEcuCode()) + ResourceStringTable.LoadString(-800776359));
+			DataRow[] rows = tables.IdentifierTable.Select(ResourceStringTable.LoadString(-800776375) + EscapeFilterValue(device.GetEcuCode()) + ResourceStringTable.LoadString(-800776359));
 			if (rows.Length > 0)
 			{
 				string channelKey = (string)rows[0][ResourceStringTable.LoadString(-800794470)];
-				rows = tables.LimitTable.Select(ResourceStringTable.LoadString(-800776367) + EscapeFilterValue(channelKey) + ResourceStringTable.LoadString(-800776359));
+				rows = tables.DescriptionTable.Select(ResourceStringTable.LoadString(-800776367) + EscapeFilterValue(channelKey) + ResourceStringTable.LoadString(-800776359));
 				if (rows.Length > 0)
 				{
 					description = (string)rows[0][ResourceStringTable.LoadString(-800756606)];

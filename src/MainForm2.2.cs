@@ -325,12 +325,12 @@ public sealed partial class MainForm2 : Form
 
     private void OnVehicleSelected(object sender, EventArgs e)
     {
-        faultGrid.DataSource = RowsWith(selectionTables.MapTable, "Vehicle", SelectedCell(readingGrid, "Id"));
+        faultGrid.DataSource = RowsWith(selectionTables.ModelTable, "Vehicle", SelectedCell(readingGrid, "Id"));
     }
 
     private void OnModelSelected(object sender, EventArgs e)
     {
-        logGrid.DataSource = RowsWith(selectionTables.CalibrationTable, "Model", SelectedCell(faultGrid, "Id"));
+        logGrid.DataSource = RowsWith(selectionTables.UnitTable, "Model", SelectedCell(faultGrid, "Id"));
     }
 
     private static object SelectedCell(DataGridView grid, string column)
@@ -357,13 +357,13 @@ public sealed partial class MainForm2 : Form
     /// </summary>
     private void SelectRelatedRows()
     {
-        foreach (DataRow unit in selectionTables.CalibrationTable.Rows)
+        foreach (DataRow unit in selectionTables.UnitTable.Rows)
         {
             if ((int)unit["Id"] != AppSettings.RetryCount())
             {
                 continue;
             }
-            foreach (DataRow model in selectionTables.MapTable.Rows)
+            foreach (DataRow model in selectionTables.ModelTable.Rows)
             {
                 if (model["Id"].Equals(unit["Model"]))
                 {

@@ -90,7 +90,7 @@ public sealed partial class MainForm2 : Form
     {
         InitializeComponent();
         selectionTables = new ConfigTables();
-        readingGrid.DataSource = selectionTables.ParameterTable;
+        readingGrid.DataSource = selectionTables.VehicleTable;
         // Before the first session only the selection and the log are shown.
         SetDiagnosticTabsVisible(false);
         ApplyLocalization();

@@ -31,7 +31,7 @@ public sealed partial class MainForm2 : Form
           this.clearCommands.Clear();
           this.adjustCommands.Clear();
           ReadingTables obj1 = new ReadingTables();
-          DataView view = new DataView(obj1.ReadingTable);
+          DataView view = new DataView(obj1.CommandTable);
           foreach (DataRowView dataRowView in view)
           {
             int num1 = EcuHelpers.ToIntOrZero(dataRowView[ResourceStringTable.LoadString(-800794484)]);
@@ -95,7 +95,7 @@ public sealed partial class MainForm2 : Form
           // count as a match.
           this.knownIdentifiers = new List<string>();
           ConfigTables config = new ConfigTables();
-          foreach (DataRow dataRow in config.ChannelTable.Select(ResourceStringTable.LoadString(-800776367) + name + ResourceStringTable.LoadString(-800776359)))
+          foreach (DataRow dataRow in config.IdentifierTable.Select(ResourceStringTable.LoadString(-800776367) + name + ResourceStringTable.LoadString(-800776359)))
             this.knownIdentifiers.Add(EcuHelpers.FormatValue(dataRow[ResourceStringTable.LoadString(-800756523)]));
 
           EcuHelpers.RefreshCheckTime();
@@ -106,7 +106,7 @@ public sealed partial class MainForm2 : Form
             return;
           ScanTables obj1 = new ScanTables(name);
           PageRecord record = new PageRecord();
-          DataView view = new DataView(obj1.LogTable);
+          DataView view = new DataView(obj1.FaultTable);
           foreach (DataRowView dataRowView in view)
           {
             // A new record is made for each row because the list holds references. Reusing one

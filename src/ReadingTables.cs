@@ -1,12 +1,15 @@
+/// <summary>
+/// Holds the command definitions of one unit.
+/// </summary>
 public sealed class ReadingTables
 {
-    public System.Data.DataTable ReadingTable;
+    public System.Data.DataTable CommandTable;
 
     /// <summary>
     /// The command definitions of the unit last chosen, whose id AppSettings.RetryCount holds.
     /// </summary>
     public ReadingTables()
     {
-        ReadingTable = ConfigTables.Load("commands.tsv", "Unit", AppSettings.RetryCount().ToString(System.Globalization.CultureInfo.InvariantCulture));
+        CommandTable = ConfigTables.Load("commands.tsv", "Unit", AppSettings.RetryCount().ToString(System.Globalization.CultureInfo.InvariantCulture));
     }
 }

@@ -1,15 +1,15 @@
 /// <summary>
-/// Holds the table for scan log rows. The table stays null until something assigns it.
+/// Holds the fault descriptions of one unit.
 /// </summary>
 public sealed class ScanTables
 {
-    public System.Data.DataTable LogTable;
+    public System.Data.DataTable FaultTable;
 
     /// <summary>
     /// The fault descriptions of the unit whose module label is name.
     /// </summary>
     public ScanTables(string name)
     {
-        LogTable = ConfigTables.Load("faults.tsv", "Module", name);
+        FaultTable = ConfigTables.Load("faults.tsv", "Module", name);
     }
 }
