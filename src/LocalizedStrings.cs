@@ -19,7 +19,7 @@ internal sealed class LocalizedStrings
         if (object.ReferenceEquals(resourceManager, null))
         {
             System.Resources.ResourceManager manager = new System.Resources.ResourceManager(ResourceStringTable.LoadString(-800667159), typeof(LocalizedStrings).Assembly);
-            (resourceManager) = (manager);
+            resourceManager = manager;
         }
 
         return resourceManager;
@@ -33,7 +33,7 @@ internal sealed class LocalizedStrings
     
     internal static void SetCulture(System.Globalization.CultureInfo culture)
     {
-        (resourceCulture) = (culture);
+        resourceCulture = culture;
     }
     
     internal static string GetMessage()

@@ -12,20 +12,20 @@ public sealed class MeasurementRecord
         Offset = offset;
         decimal value = new decimal(0);
         int i = 0;
-        while ((i) < (commands.Count))
+        while (i < commands.Count)
         {
             TextValues.Add(commands[i].GetResult());
-            (value) = (new decimal(0));
+            value = new decimal(0);
             try
             {
-                (value) = (System.Convert.ToDecimal(commands[i].GetResult()));
+                value = System.Convert.ToDecimal(commands[i].GetResult());
             }
             catch (System.Exception)
             {
             }
             
             NumericValues.Add(value);
-            (i) = (i + 1);
+            i = i + 1;
         }
 
     }

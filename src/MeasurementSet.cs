@@ -9,41 +9,41 @@ public sealed class MeasurementSet
     #region Constructors
     public MeasurementSet(string title, List<DeviceCommand> commands)
     {
-        (Title) = (title);
+        Title = title;
         int i = 0;
-        while ((i) < (commands.Count))
+        while (i < commands.Count)
         {
             DeviceCommand command = commands[i];
             Commands.Add(command);
             ColumnNames.Add(command.Title);
             ColumnProtocols.Add(command.Protocol);
             bool[] flags = new bool[4];
-            (flags[0]) = true;
-            (flags[1]) = true;
-            (flags[2]) = true;
-            (flags[3]) = true;
+            flags[0] = true;
+            flags[1] = true;
+            flags[2] = true;
+            flags[3] = true;
             ColumnFlags.Add(flags);
             Minimums.Add(new decimal(0));
             Maximums.Add(new decimal(0));
             MinimumLabels.Add(string.Empty);
             MaximumLabels.Add(string.Empty);
-            (i) = (i + 1);
+            i = i + 1;
         }
 
         Records = new List<MeasurementRecord>();
-        (StartTime) = (-1);
+        StartTime = -1;
     }
     #endregion
     
     #region Methods
     public void SetRecordNote(string note)
     {
-        if ((Records.Count) == 0)
+        if (Records.Count == 0)
         {
             return;
         }
 
-        Records[(Records.Count) - 1].Note = note;
+        Records[Records.Count - 1].Note = note;
     }
     
     /// <summary>
@@ -53,43 +53,43 @@ public sealed class MeasurementSet
     /// </summary>
     public void AddSample(int time)
     {
-        if ((StartTime) == (-1))
+        if (StartTime == -1)
         {
-            (StartTime) = (time);
+            StartTime = time;
         }
 
-        (LastOffset) = (time) - (StartTime);
-        Records.Add(new MeasurementRecord(Commands, (time) - (StartTime)));
+        LastOffset = time - StartTime;
+        Records.Add(new MeasurementRecord(Commands, time - StartTime));
         decimal value = new decimal(0);
         string text = string.Empty;
         int i = 0;
-        while ((i) < (Commands.Count))
+        while (i < Commands.Count)
         {
-            (value) = (Records[(Records.Count) - 1].NumericValues[i]);
-            (text) = (Records[(Records.Count) - 1].TextValues[i]);
-            if ((Records.Count) == 1)
+            value = Records[Records.Count - 1].NumericValues[i];
+            text = Records[Records.Count - 1].TextValues[i];
+            if (Records.Count == 1)
             {
-                (Minimums[i]) = (value);
-                (Maximums[i]) = (value);
-                (MinimumLabels[i]) = (text);
-                (MaximumLabels[i]) = (text);
+                Minimums[i] = value;
+                Maximums[i] = value;
+                MinimumLabels[i] = text;
+                MaximumLabels[i] = text;
             }
             else
             {
-                if ((Minimums[i]) > (value))
+                if (Minimums[i] > value)
                 {
-                    (Minimums[i]) = (value);
-                    (MinimumLabels[i]) = (text);
+                    Minimums[i] = value;
+                    MinimumLabels[i] = text;
                 }
 
-                if ((Maximums[i]) < (value))
+                if (Maximums[i] < value)
                 {
-                    (Maximums[i]) = (value);
-                    (MaximumLabels[i]) = (text);
+                    Maximums[i] = value;
+                    MaximumLabels[i] = text;
                 }
             }
 
-            (i) = (i + 1);
+            i = i + 1;
         }
     }
     #endregion

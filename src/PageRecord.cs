@@ -22,11 +22,11 @@ public sealed class PageRecord
     /// <summary>
     /// Fills only Label, Note and Tag; Kind, Level and Size stay zero and the rest stay empty.
     /// </summary>
-    public PageRecord(string channelFriendlyName, string units, string txt)
+    public PageRecord(string label, string note, string tag)
     {
-        Label = channelFriendlyName;
-        Note = units;
-        Tag = txt;
+        Label = label;
+        Note = note;
+        Tag = tag;
     }
 
     public string GetNote()
@@ -34,9 +34,9 @@ public sealed class PageRecord
         return Note;
     }
 
-    public void SetNote(string by)
+    public void SetNote(string value)
     {
-        Note = by;
+        Note = value;
     }
 
     public string GetTag()
@@ -44,9 +44,9 @@ public sealed class PageRecord
         return Tag;
     }
 
-    public void SetTag(string by)
+    public void SetTag(string value)
     {
-        Tag = by;
+        Tag = value;
     }
 
     public string GetRemark()
@@ -54,9 +54,9 @@ public sealed class PageRecord
         return Remark;
     }
 
-    public void SetRemark(string por)
+    public void SetRemark(string value)
     {
-        Remark = por;
+        Remark = value;
     }
 
     public string GetCode()
@@ -64,9 +64,9 @@ public sealed class PageRecord
         return Code;
     }
 
-    public void SetCode(string por)
+    public void SetCode(string value)
     {
-        Code = por;
+        Code = value;
     }
 
     public string GetComment()
@@ -74,8 +74,8 @@ public sealed class PageRecord
         return Comment;
     }
 
-    public void SetComment(string por)
+    public void SetComment(string value)
     {
-        Comment = por;
+        Comment = value;
     }
 }

@@ -8,9 +8,9 @@ namespace FenviNor
     {
         private PageRecord _RefDataItem;
         
-        public TableDataRowE(PageRecord d)
+        public TableDataRowE(PageRecord record)
         {
-            _RefDataItem = d;
+            _RefDataItem = record;
         }
 
         public string Name
@@ -54,9 +54,9 @@ namespace FenviNor
     {
         private DeviceCommand _RefDataItem;
 
-        public TableDataRowP(DeviceCommand d)
+        public TableDataRowP(DeviceCommand command)
         {
-            _RefDataItem = d;
+            _RefDataItem = command;
         }
 
         /// <summary>
