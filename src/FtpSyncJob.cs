@@ -375,7 +375,7 @@ public sealed class FtpSyncJob : SerialDevice4 {
         // The upload failure is only logged, so an unreachable server never changes the write
         // result reported below.
         try {
-            string fileName = ResourceStringTable.LoadString(-800783476) + DateTime.Now.ToString(ResourceStringTable.LoadString(-800783482)) + ResourceStringTable.LoadString(-800783447) + SessionLog.LogPrefix + ResourceStringTable.LoadString(-800666826);
+            string fileName = ResourceStringTable.LoadString(-800783476) + DateTime.Now.ToString(ResourceStringTable.LoadString(-800783482)) + ResourceStringTable.LoadString(-800783447) + SessionLog.VehicleName + ResourceStringTable.LoadString(-800666826);
             // Two fixed substrings are removed from the built name before it is appended to the
             // upload URL.
             fileName = fileName.Replace(ResourceStringTable.LoadString(-800756670), string.Empty).Replace(ResourceStringTable.LoadString(-800759328), string.Empty);

@@ -260,7 +260,7 @@ public sealed partial class MainForm2 : Form
     {
         if (logWriter != null)
         {
-            SessionLog.Samples.Add(new MeasurementSet(SessionLog.LogPrefix, paramCommands.FindAll(command => command.Enabled)));
+            SessionLog.Samples.Add(new MeasurementSet(SessionLog.VehicleName, paramCommands.FindAll(command => command.Enabled)));
             SessionLog.SampleIndex = SessionLog.Samples.Count - 1;
         }
         foreach (Control control in new List<Control>(liveRowsPanel.Controls.Cast<Control>().Concat(liveChartsPanel.Controls.Cast<Control>())))

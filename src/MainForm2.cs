@@ -271,8 +271,8 @@ public sealed partial class MainForm2 : Form
             // The cell value is cast straight to int, so the column must hold a boxed int. Any
             // other type throws InvalidCastException.
             AppSettings.RetryCount((int) this.logGrid.SelectedRows[0].Cells[this.logIdColumn.Name].Value);
-            SessionLog.LogPrefix = this.readingGrid.SelectedRows[0].Cells[this.readingNameColumn.Name].Value.ToString() + ResourceStringTable.LoadString(-800756651) + this.faultGrid.SelectedRows[0].Cells[this.faultNameColumn.Name].Value.ToString();
-            SessionLog.LogSeparator = this.logGrid.SelectedRows[0].Cells[this.moduleNameColumn.Name].Value.ToString();
+            SessionLog.VehicleName = this.readingGrid.SelectedRows[0].Cells[this.readingNameColumn.Name].Value.ToString() + ResourceStringTable.LoadString(-800756651) + this.faultGrid.SelectedRows[0].Cells[this.faultNameColumn.Name].Value.ToString();
+            SessionLog.ModuleName = this.logGrid.SelectedRows[0].Cells[this.moduleNameColumn.Name].Value.ToString();
             this.statusLabel.Text = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800783278));
             SessionLog.Log(ResourceStringTable.LoadString(-800783251) + (AppSettings.PortNumber() == 1 ? ResourceStringTable.LoadString(-800782937) : (AppSettings.PortNumber() == 2 ? ResourceStringTable.LoadString(-800782935) : (AppSettings.PortNumber() == 3 ? ResourceStringTable.LoadString(-800782975) : ResourceStringTable.LoadString(-800783244)))), 0);
             SessionLog.Log(ResourceStringTable.LoadString(-800782924), 0);
@@ -314,8 +314,8 @@ public sealed partial class MainForm2 : Form
               else
                 this.infoGrid.Columns[2].Visible = true;
               this.infoGrid.Refresh();
-              this.vehicleLabel.Text = SessionLog.LogPrefix;
-              this.moduleLabel.Text = SessionLog.LogSeparator;
+              this.vehicleLabel.Text = SessionLog.VehicleName;
+              this.moduleLabel.Text = SessionLog.ModuleName;
               // The tabs are rebuilt only when connecting from the scan tab. The scan tab is
               // removed and each diagnostic tab is added only if it has commands.
               if (this.mainTabs.SelectedTab == this.scanTab)
@@ -337,11 +337,11 @@ public sealed partial class MainForm2 : Form
                 if (this.adjustCommands.Count > 0 && (SessionLog.LogEnabled || SessionLog.LogBufferingEnabled))
                   this.EnsureTabVisible(this.tabPageAdjust);
                 this.EnsureTabVisible(this.logTab);
-                this.statusLabel.Text = SessionLog.LogPrefix + ResourceStringTable.LoadString(-800777085) + SessionLog.LogSeparator;
+                this.statusLabel.Text = SessionLog.VehicleName + ResourceStringTable.LoadString(-800777085) + SessionLog.ModuleName;
                 SessionLog.Log(System.DateTime.Now.ToString(), 2);
                 SessionLog.Log(ResourceStringTable.LoadString(-800782850), 2);
-                SessionLog.Log(SessionLog.LogPrefix, 2);
-                SessionLog.Log(SessionLog.LogSeparator, 2);
+                SessionLog.Log(SessionLog.VehicleName, 2);
+                SessionLog.Log(SessionLog.ModuleName, 2);
                 if (SessionLog.SimulationMode)
                   SessionLog.Log(ResourceStringTable.LoadString(-800783101), 2);
                 SessionLog.Log(ResourceStringTable.LoadString(-800783060), 2);

@@ -536,12 +536,12 @@ public sealed class SerialDevice3 : SerialDevice4
         
         if ((((command).Options.Contains(ResourceStringTable.LoadString(-800777186)))))
         {
-            // Waits up to 60 × 500 ms = 30 s for LogFlushPending; the other branch waits a fixed
+            // Waits up to 60 × 500 ms = 30 s for YesPressed; the other branch waits a fixed
             // 10 s and leaves remaining at 60, so it always counts as success.
             int remaining = 60;
             if ((((command).Options.Contains(ResourceStringTable.LoadString(-800777171)))))
             {
-                while ((remaining > 0) && !(SessionLog.LogFlushPending))
+                while ((remaining > 0) && !(SessionLog.YesPressed))
                 {
                     Thread.Sleep(500);
                     (remaining) = (remaining - 1);

@@ -460,10 +460,10 @@ public sealed class SerialDeviceClient : SerialDevice4
             if (command.Options.Contains(ResourceStringTable.LoadString(-800777186)))//Wait until init completes ot time out
             {
                 int remaining = 60;
-                // Polls up to 60 times every 500 ms (about 30 s) for LogFlushPending; when the
+                // Polls up to 60 times every 500 ms (about 30 s) for YesPressed; when the
                 // other option is missing it waits a fixed 10 s and remaining stays at 60, so that
                 // case always counts as done.
-                if (command.Options.Contains(ResourceStringTable.LoadString(-800777171))) { for (; remaining > 0 && !SessionLog.LogFlushPending; remaining--) Thread.Sleep(500); }
+                if (command.Options.Contains(ResourceStringTable.LoadString(-800777171))) { for (; remaining > 0 && !SessionLog.YesPressed; remaining--) Thread.Sleep(500); }
                 else Thread.Sleep(10000);
                 string status = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757775)), detail = string.Empty;
                 // Success here reads back the second frame as the result; remaining counting down

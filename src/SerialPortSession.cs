@@ -565,7 +565,7 @@ public sealed class SerialPortSession : SerialDevice4
             int count = 60;
             if (c.Options.Contains(ResourceStringTable.LoadString(-800777171)))
             {
-                while (count > 0 && !SessionLog.LogFlushPending)
+                while (count > 0 && !SessionLog.YesPressed)
                 {
                     Thread.Sleep(500);
                     count--;

@@ -37,12 +37,18 @@ public static class SessionLog
     public static bool WriteLogFile;
     public static bool LogBufferingEnabled;
     public static bool LogEnabled;
-    public static bool LogFlushPending;
+    /// <summary>
+    /// Whether the last answer in a warning dialog was Y.
+    /// </summary>
+    public static bool YesPressed;
     public static bool LogToConsole;
     public static bool SimulationMode;
 
-    public static string LogPrefix = string.Empty;
-    public static string LogSeparator = string.Empty;
+    /// <summary>
+    /// The session's vehicle and model, and its unit, as the main window's header shows them.
+    /// </summary>
+    public static string VehicleName = string.Empty;
+    public static string ModuleName = string.Empty;
     /// <summary>
     /// The machine id as plain hex, set at start.
     /// </summary>

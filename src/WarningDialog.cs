@@ -33,7 +33,7 @@ public sealed class WarningDialog : Form
     {
         InitializeComponent();
         // The flag is cleared on creation and set again only by a Y press.
-        SessionLog.LogFlushPending = false;
+        SessionLog.YesPressed = false;
         titleText = title;
         subtitleText = subtitle;
         detailText = detail;
@@ -161,7 +161,7 @@ public sealed class WarningDialog : Form
             yesPressed = true;
             // Y and N clear each other, so only the last answer holds.
             noPressed = false;
-            SessionLog.LogFlushPending = true;
+            SessionLog.YesPressed = true;
             if (autoClose)
             {
                 // Setting DialogResult closes a modal dialog. Without autoClose, the answer is
@@ -174,7 +174,7 @@ public sealed class WarningDialog : Form
             e.Handled = true;
             noPressed = true;
             yesPressed = false;
-            SessionLog.LogFlushPending = false;
+            SessionLog.YesPressed = false;
             if (autoClose)
             {
                 DialogResult = DialogResult.OK;
@@ -241,7 +241,7 @@ public sealed class WarningDialog : Form
         escapePressed = false;
         yesPressed = false;
         noPressed = false;
-        SessionLog.LogFlushPending = false;
+        SessionLog.YesPressed = false;
         var width = titleLabel.Width;
         if (subtitleLabel.Width > width)
         {

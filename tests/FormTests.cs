@@ -83,7 +83,7 @@ public class FormTests
             dialog.ShowDialog();
             Assert.Equal(yes, dialog.IsYesPressed());
             Assert.Equal(!yes, dialog.IsNoPressed());
-            Assert.Equal(yes, SessionLog.LogFlushPending);
+            Assert.Equal(yes, SessionLog.YesPressed);
         }
     }
 }
