@@ -6,8 +6,8 @@ using System.Text;
 using System.Threading;
 
 public sealed class FtpSyncJob : SerialDevice4 {
-    public int CanErrorCount; public int ModifiedCount;
-    string address = string.Empty;
+    public int CanErrorCount; public int InternalErrorCount;
+    string variant = string.Empty;
     List<DeviceCommand> definitions = new List<DeviceCommand>();
     List<DeviceCommand> readings = new List<DeviceCommand>();
     string protocol = ResourceStringTable.LoadString(-800756851);
@@ -21,9 +21,9 @@ public sealed class FtpSyncJob : SerialDevice4 {
     byte[] internalErrorBits = new byte[8];
     public bool ChecksumMatches;
 
-    public FtpSyncJob(byte mode, string address, List<DeviceCommand> receiveQueue, List<DeviceCommand> sendQueue) {
+    public FtpSyncJob(byte mode, string variant, List<DeviceCommand> receiveQueue, List<DeviceCommand> sendQueue) {
         this.mode = mode;
-        this.address = address;
+        this.variant = variant;
         this.sendQueue = sendQueue;
         this.receiveQueue = receiveQueue;
     }
@@ -53,7 +53,7 @@ public sealed class FtpSyncJob : SerialDevice4 {
                 }
             }
 
-            SerialDevice4 device = SerialDevice4.Create(this.protocol, this.address, this.mode, this.readings, this.sendQueue);
+            SerialDevice4 device = SerialDevice4.Create(this.protocol, this.variant, this.mode, this.readings, this.sendQueue);
             device.ReadIdentification();
             if (dialog != null && dialog.IsEscapePressed()) throw new Exception(ResourceStringTable.LoadString(-800759542));
             // A label that matches none of the three keeps the previous array. If no reading
@@ -81,7 +81,7 @@ public sealed class FtpSyncJob : SerialDevice4 {
             // The second read must return hex text identical to the first for all three blocks.
             // Any difference clears valid and stops the comparison at the first mismatch.
             if (valid) {
-                device = SerialDevice4.Create(this.protocol, this.address, this.mode, this.readings, this.sendQueue);
+                device = SerialDevice4.Create(this.protocol, this.variant, this.mode, this.readings, this.sendQueue);
                 device.ReadIdentification();
                 if (dialog != null && dialog.IsEscapePressed()) throw new Exception(ResourceStringTable.LoadString(-800759542));
                 for (int i = 0; i < readings.Count; i++) {
@@ -112,7 +112,7 @@ public sealed class FtpSyncJob : SerialDevice4 {
                         if (dialog != null && dialog.IsEscapePressed()) throw new Exception(ResourceStringTable.LoadString(-800759542));
                     }
                 }
-                device = SerialDevice4.Create(this.protocol, this.address, this.mode, this.readings, this.sendQueue);
+                device = SerialDevice4.Create(this.protocol, this.variant, this.mode, this.readings, this.sendQueue);
                 device.ReadIdentification();
                 if (dialog != null && dialog.IsEscapePressed()) throw new Exception(ResourceStringTable.LoadString(-800759542));
                 for (int i = 0; i < readings.Count; i++) {
@@ -182,7 +182,7 @@ public sealed class FtpSyncJob : SerialDevice4 {
             this.sendQueue.Clear();
 
             //SWITCH
-            byte[][] frames = new byte[][] { new byte[] { (byte)0 } };
+            byte[][] frames = new byte[][] { new byte[] { 0 } };
             string[] noKeys = new string[0];
             this.receiveQueue.Add(new DeviceCommand(frames, 1, 1, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800768257)), ResourceStringTable.LoadString(-800783324), string.Empty, string.Empty, noKeys, string.Empty));
             SessionLog.Log(ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800768257)), 2);
@@ -236,7 +236,7 @@ public sealed class FtpSyncJob : SerialDevice4 {
                 if ((this.internalErrorBits[definition.SkipBytes - 1] & mask) == 0)
                     continue;
 
-                this.ModifiedCount++;
+                this.InternalErrorCount++;
                 if (!headerAdded) {
                     headerAdded = true;
                     this.receiveQueue.Add(new DeviceCommand(frames, 1, 1, string.Empty, string.Empty, string.Empty, string.Empty, noKeys, string.Empty));

@@ -407,7 +407,7 @@ public sealed partial class MainForm2 : Form
                   this.progressDialog = (WarningDialog) null;
                 }
                 // Returning here skips the second warning. Nothing follows in this branch.
-                if (((FtpSyncJob) this.logWriter).ModifiedCount <= 2)
+                if (((FtpSyncJob) this.logWriter).InternalErrorCount <= 2)
                   return;
                 SessionLog.Log(ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800756708)) + ResourceStringTable.LoadString(-800783007) + ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800782776)), 2);
                 this.progressDialog = new WarningDialog(ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800756708)), ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800782776)), ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800782787)), true, 0);
@@ -423,7 +423,7 @@ public sealed partial class MainForm2 : Form
                   this.progressDialog.ShowDialog();
                   this.progressDialog = (WarningDialog) null;
                 }
-                if (((FtpSyncJob) this.logWriter).ModifiedCount <= 2)
+                if (((FtpSyncJob) this.logWriter).InternalErrorCount <= 2)
                   return;
                 SessionLog.Log(ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800756708)) + ResourceStringTable.LoadString(-800783007) + ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800782776)), 2);
                 this.progressDialog = new WarningDialog(ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800756708)), ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800782776)), ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800782787)), true, 0);
