@@ -21,8 +21,8 @@ public sealed class FtpSyncJob : SerialDevice4 {
     byte[] internalErrorBits = new byte[8];
     public bool ChecksumMatches;
 
-    public FtpSyncJob(byte mode, string variant, List<DeviceCommand> receiveQueue, List<DeviceCommand> sendQueue) {
-        this.mode = mode;
+    public FtpSyncJob(byte address, string variant, List<DeviceCommand> receiveQueue, List<DeviceCommand> sendQueue) {
+        this.address = address;
         this.variant = variant;
         this.sendQueue = sendQueue;
         this.receiveQueue = receiveQueue;
@@ -53,7 +53,7 @@ public sealed class FtpSyncJob : SerialDevice4 {
                 }
             }
 
-            SerialDevice4 device = SerialDevice4.Create(this.protocol, this.variant, this.mode, this.readings, this.sendQueue);
+            SerialDevice4 device = SerialDevice4.Create(this.protocol, this.variant, this.address, this.readings, this.sendQueue);
             device.ReadIdentification();
             if (dialog != null && dialog.IsEscapePressed()) throw new Exception(ResourceStringTable.LoadString(-800759542));
             // A label that matches none of the three keeps the previous array. If no reading
@@ -81,7 +81,7 @@ public sealed class FtpSyncJob : SerialDevice4 {
             // The second read must return hex text identical to the first for all three blocks.
             // Any difference clears valid and stops the comparison at the first mismatch.
             if (valid) {
-                device = SerialDevice4.Create(this.protocol, this.variant, this.mode, this.readings, this.sendQueue);
+                device = SerialDevice4.Create(this.protocol, this.variant, this.address, this.readings, this.sendQueue);
                 device.ReadIdentification();
                 if (dialog != null && dialog.IsEscapePressed()) throw new Exception(ResourceStringTable.LoadString(-800759542));
                 for (int i = 0; i < readings.Count; i++) {
@@ -112,7 +112,7 @@ public sealed class FtpSyncJob : SerialDevice4 {
                         if (dialog != null && dialog.IsEscapePressed()) throw new Exception(ResourceStringTable.LoadString(-800759542));
                     }
                 }
-                device = SerialDevice4.Create(this.protocol, this.variant, this.mode, this.readings, this.sendQueue);
+                device = SerialDevice4.Create(this.protocol, this.variant, this.address, this.readings, this.sendQueue);
                 device.ReadIdentification();
                 if (dialog != null && dialog.IsEscapePressed()) throw new Exception(ResourceStringTable.LoadString(-800759542));
                 for (int i = 0; i < readings.Count; i++) {
@@ -136,7 +136,7 @@ public sealed class FtpSyncJob : SerialDevice4 {
             }
             if (!valid) {
                 SessionLog.Log(ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800768830)), 2);// checksum is not valid
-                deviceId = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800768830));
+                failureReason = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800768830));
                 throw new Exception(ResourceStringTable.LoadString(-800737999)); // checksum failed
             }
 
@@ -261,12 +261,12 @@ public sealed class FtpSyncJob : SerialDevice4 {
             }
 
             if (dialog != null && dialog.IsEscapePressed()) throw new Exception(ResourceStringTable.LoadString(-800759542));
-            this.isOpen = true;
+            this.isConnected = true;
             this.OnConnected();
         } catch (Exception ex) {
-            // A cancel is recorded under its own device id. Every failure path then logs and ends
+            // A cancel is recorded under its own failure reason. Every failure path then logs and ends
             // in CloseDevice(false).
-            if (ex.Message == ResourceStringTable.LoadString(-800759542)) this.deviceId = ResourceStringTable.LoadString(-800758343);
+            if (ex.Message == ResourceStringTable.LoadString(-800759542)) this.failureReason = ResourceStringTable.LoadString(-800758343);
             SessionLog.Log(ex.Message, 2);
             SessionLog.Log(ResourceStringTable.LoadString(-800758321), 1);
             this.CloseDevice(false);
@@ -368,8 +368,8 @@ public sealed class FtpSyncJob : SerialDevice4 {
             }
         }
         Thread.Sleep(1000);
-        // autoRetry is set only when every activated module answered.
-        this.autoRetry = allWritten;
+        // writeSucceeded is set only when every activated module answered.
+        this.writeSucceeded = allWritten;
 
 
         // The upload failure is only logged, so an unreachable server never changes the write

@@ -23,7 +23,7 @@ public sealed class PlcClient : SerialDevice4
 
 	private string[] faultTypeNames;
 
-	public PlcClient(byte d, List<DeviceCommand> startupCommands, List<DeviceCommand> monitoredCommands)
+	public PlcClient(byte address, List<DeviceCommand> startupCommands, List<DeviceCommand> monitoredCommands)
 	{
 		simulatedCommandDelay = 40;
 		keepAliveInterval = 350;
@@ -43,7 +43,7 @@ public sealed class PlcClient : SerialDevice4
 			ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800777318)), ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800777323)), ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800777312)), ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800777285)), ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800777290)), ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800777279)), ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800777252)), ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800777257)), ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800777246))
 		};
 		// Sent to the adapter in hex as part of the setup sequence.
-		mode = d;
+		this.address = address;
 		sendQueue = monitoredCommands;
 		receiveQueue = startupCommands;
 	}
@@ -87,7 +87,7 @@ public sealed class PlcClient : SerialDevice4
 				};
 				Thread.Sleep(2000);
 				SessionLog.Log(ResourceStringTable.LoadString(-800759548), 1);
-				portName = ResourceStringTable.LoadString(-800767759);
+				ecuCode = ResourceStringTable.LoadString(-800767759);
 				for (int i = 0; i < receiveQueue.Count; i++)
 				{
 					DeviceCommand command = receiveQueue[i];
@@ -95,15 +95,15 @@ public sealed class PlcClient : SerialDevice4
 					// unit identity rather than a unit reply.
 					if (command.Frames[0][0] == 0)
 					{
-						command.SetResult(portName);
+						command.SetResult(ecuCode);
 					}
 					else
 					{
 						command.SetResult(ExtractPayload(simulatedResponses[2], command.Options, command.SkipBytes, command.MaxLength, command.Keys));
 					}
 				}
-				isConnected = false;
-				isOpen = true;
+				isClosed = false;
+				isConnected = true;
 				Thread simulatedPollThread = new Thread(new ThreadStart(PollLoop));
 				simulatedPollThread.Priority = ThreadPriority.Highest;
 				simulatedPollThread.Start();
@@ -137,7 +137,7 @@ public sealed class PlcClient : SerialDevice4
 					port.ReadTimeout = 3000;
 					SendText(ResourceStringTable.LoadString(-800758611));
 					SendText(ResourceStringTable.LoadString(-800758600));
-					SendText(ResourceStringTable.LoadString(-800777466) + EcuHelpers.ToHexString(mode));
+					SendText(ResourceStringTable.LoadString(-800777466) + EcuHelpers.ToHexString(address));
 					SendText(ResourceStringTable.LoadString(-800667640));
 					SendText(ResourceStringTable.LoadString(-800777219));
 					SendText(ResourceStringTable.LoadString(-800667644));
@@ -154,7 +154,7 @@ public sealed class PlcClient : SerialDevice4
 					{
 						throw new Exception(ResourceStringTable.LoadString(-800777408));
 					}
-					portName = identification.Replace(ResourceStringTable.LoadString(-800667543), string.Empty).Replace(ResourceStringTable.LoadString(-800667550), string.Empty).Replace(ResourceStringTable.LoadString(-800667525), string.Empty)
+					ecuCode = identification.Replace(ResourceStringTable.LoadString(-800667543), string.Empty).Replace(ResourceStringTable.LoadString(-800667550), string.Empty).Replace(ResourceStringTable.LoadString(-800667525), string.Empty)
 						.Replace(ResourceStringTable.LoadString(-800667532), string.Empty)
 						.Replace(ResourceStringTable.LoadString(-800667251), string.Empty)
 						.Replace(ResourceStringTable.LoadString(-800778218), string.Empty)
@@ -164,12 +164,12 @@ public sealed class PlcClient : SerialDevice4
 					// it is.
 					try
 					{
-						portName = EcuHelpers.ToHexString(EcuHelpers.FromHexString(portName));
+						ecuCode = EcuHelpers.ToHexString(EcuHelpers.FromHexString(ecuCode));
 					}
 					catch (Exception)
 					{
 					}
-					SessionLog.Log(ResourceStringTable.LoadString(-800758380) + portName, 2);
+					SessionLog.Log(ResourceStringTable.LoadString(-800758380) + ecuCode, 2);
 				}
 				catch (Exception ex)
 				{
@@ -183,11 +183,11 @@ public sealed class PlcClient : SerialDevice4
 				{
 					throw new Exception(ResourceStringTable.LoadString(-800759542));
 				}
-				// The keep-alive thread starts before the poll thread. Both run until isConnected
+				// The keep-alive thread starts before the poll thread. Both run until isClosed
 				// becomes true, so it is reset to false first.
 				Thread keepAliveThread = new Thread(new ThreadStart(KeepAliveLoop));
 				keepAliveThread.Priority = ThreadPriority.Highest;
-				isConnected = false;
+				isClosed = false;
 				keepAliveThread.Start();
 				Thread pollThread = new Thread(new ThreadStart(PollLoop));
 				pollThread.Priority = ThreadPriority.Highest;
@@ -199,14 +199,14 @@ public sealed class PlcClient : SerialDevice4
 					DeviceCommand command2 = receiveQueue[i];
 					if (command2.Frames[0][0] == 0)
 					{
-						command2.SetResult(portName);
+						command2.SetResult(ecuCode);
 					}
 					else
 					{
 						command2.SetResult(BuildCommand(command2.Frames[0], command2.Options, command2.SkipBytes, command2.MaxLength, command2.Keys));
 					}
 				}
-				isOpen = true;
+				isConnected = true;
 				OnConnected();
 			}
 		}
@@ -219,13 +219,13 @@ public sealed class PlcClient : SerialDevice4
 	}
 
 	/// <summary>
-	/// Disconnects. Setting isConnected to true is what makes PollLoop and KeepAliveLoop leave
+	/// Disconnects. Setting isClosed to true is what makes PollLoop and KeepAliveLoop leave
 	/// their loops. Nothing happens if it is already true, and in simulation nothing changes unless
 	/// force is set.
 	/// </summary>
 	public override void SetFlags(bool userRequested, bool force)
 	{
-		if (isConnected)
+		if (isClosed)
 		{
 			return;
 		}
@@ -234,8 +234,8 @@ public sealed class PlcClient : SerialDevice4
 		{
 			return;
 		}
-		isConnected = true;
-		isOpen = false;
+		isClosed = true;
+		isConnected = false;
 		// Gives both loops time to notice the flag before the closing line is written to the port.
 		Thread.Sleep(500);
 		if (port != null && port.IsOpen)
@@ -449,9 +449,9 @@ public sealed class PlcClient : SerialDevice4
 			TakePort();
 			// Stamped both before and after the exchange, so keep-alive waits keepAliveInterval
 			// after the last traffic.
-			retryCount = SessionLog.ElapsedMilliseconds();
+			lastActivityTime = SessionLog.ElapsedMilliseconds();
 			result = Transmit(frame);
-			retryCount = SessionLog.ElapsedMilliseconds();
+			lastActivityTime = SessionLog.ElapsedMilliseconds();
 			isBusy = false;
 			return result;
 		}
@@ -459,7 +459,7 @@ public sealed class PlcClient : SerialDevice4
 		{
 			// Errors only trigger CloseDevice while the link is still meant to be up. Either way an empty
 			// array is returned, and callers test its length.
-			if (!isConnected)
+			if (!isClosed)
 			{
 				SessionLog.Log(ex.Message + ResourceStringTable.LoadString(-800778020), 1);
 				isBusy = false;
@@ -528,7 +528,7 @@ public sealed class PlcClient : SerialDevice4
 		SessionLog.Log(ResourceStringTable.LoadString(-800778177), 1);
 		SessionLog.LastPollTime = 0;
 		// In simulation the loop keeps running without a port.
-		while (isConnected == false)
+		while (isClosed == false)
 		{
 			Thread.Sleep(50);
 			if (port == null || !port.IsOpen)
@@ -610,7 +610,7 @@ public sealed class PlcClient : SerialDevice4
 					}
 					command.SetResult(BuildCommand(command.Frames[0], command.Options, command.SkipBytes, command.MaxLength, command.Keys));
 					// Stops at once if a disconnect happened during the exchange.
-					if (isConnected)
+					if (isClosed)
 					{
 						SessionLog.Log(ResourceStringTable.LoadString(-800778122), 1);
 						return;
@@ -620,7 +620,7 @@ public sealed class PlcClient : SerialDevice4
 				{
 					SessionLog.CurrentSample().AddSample(SessionLog.ElapsedMilliseconds());
 				}
-				logEnabled = true;
+				isUpdated = true;
 				int duration = (int)(SessionLog.ElapsedMilliseconds() - SessionLog.LastPollTime);
 				if (duration > SessionLog.MaxPollDuration)
 				{
@@ -645,7 +645,7 @@ public sealed class PlcClient : SerialDevice4
 	private void KeepAliveLoop()
 	{
 		SessionLog.Log(ResourceStringTable.LoadString(-800777813), 1);
-		while (!this.isConnected)
+		while (!this.isClosed)
 		{
 			Thread.Sleep(10);
 			if (this.port == null || !this.port.IsOpen)
@@ -654,15 +654,15 @@ public sealed class PlcClient : SerialDevice4
 				return;
 			}
 			// A keep-alive frame is sent only after 350 ms with no other traffic.
-			if (SessionLog.ElapsedMilliseconds() > retryCount + keepAliveInterval && !this.isBusy)
+			if (SessionLog.ElapsedMilliseconds() > lastActivityTime + keepAliveInterval && !this.isBusy)
 			{
 				byte[] response = this.SendFrame(keepAliveFrame);
 				if (response.Length < 2 || response[1] != 9)
 				{
 					SessionLog.Log(ResourceStringTable.LoadString(-800777792), 1);
-					// Only an empty reply, meaning a failed exchange, with timeoutMs above 1
+					// Only an empty reply, meaning a failed exchange, with failureCount above 1
 					// triggers CloseDevice. A wrong reply is just logged.
-					if (response.Length == 0 && timeoutMs > 1)
+					if (response.Length == 0 && failureCount > 1)
 					{
 						SessionLog.Log(ResourceStringTable.LoadString(-800777751), 1);
 						this.CloseDevice(true);

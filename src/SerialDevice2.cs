@@ -31,16 +31,16 @@ public sealed class SerialDevice2 : SerialDevice4 {
 	};
     public SerialDevice2( byte address, List<DeviceCommand> infoCommands,
 		List<DeviceCommand> pollCommands ) {
-        mode = address;
+        this.address = address;
         sendQueue = pollCommands;
         receiveQueue = infoCommands;
     }
     public override void ApplyDialogResult( WarningDialog dialog, bool quickInit ) {
         int index, attempts;
         try {
-            // timeoutMs counts consecutive failed blocks and is reset at the start of each
+            // failureCount counts consecutive failed blocks and is reset at the start of each
             // connection attempt.
-            timeoutMs = 0;
+            failureCount = 0;
             if ( !quickInit ) {
                 for ( index = 0; index < 5; index++ ) {
                     if ( dialog != null && dialog.IsEscapePressed() ) {
@@ -59,19 +59,19 @@ public sealed class SerialDevice2 : SerialDevice4 {
 				};
                 Thread.Sleep( 2000 );
                 SessionLog.Log( ResourceStringTable.LoadString( -800759548 ), 1 );
-                portName = ResourceStringTable.LoadString( -800767759 );
+                ecuCode = ResourceStringTable.LoadString( -800767759 );
                 index = 0;
                 while ( index < receiveQueue.Count ) {
                     DeviceCommand command = receiveQueue[index];
                     if ( command.Frames[0][0] == 0 ) {
-                        command.SetResult( portName );
+                        command.SetResult( ecuCode );
                     } else {
                         command.SetResult( FormatValue( simulatedResponses[2], command.Options, command.SkipBytes, command.MaxLength, command.Keys ) );
                     }
                     index = index + 1;
                 }
-                isConnected = false;
-                isOpen = true;
+                isClosed = false;
+                isConnected = true;
                 Thread simulationThread = new Thread( new ThreadStart( PollLoop ) );
                 simulationThread.Priority = ThreadPriority.Highest;
                 simulationThread.Start();
@@ -94,7 +94,7 @@ public sealed class SerialDevice2 : SerialDevice4 {
                 port.Open();
                 SessionLog.Log( ResourceStringTable.LoadString( -800758841 ), 1 );
             } catch ( Exception ex ) {
-                deviceId = ex.Message;
+                failureReason = ex.Message;
                 SessionLog.Log( ex.Message, 1 );
                 throw new Exception( ResourceStringTable.LoadString( -800758671 ) );
             }
@@ -110,8 +110,8 @@ public sealed class SerialDevice2 : SerialDevice4 {
                     // The unit is woken by clocking the address byte out bit by bit on the break
                     // and RTS lines, least significant bit first as BitArray orders it, each bit
                     // held for about 200 ms.
-                    BitArray bits = new BitArray( new byte[] { mode } );
-                    retryCount = SessionLog.ElapsedMilliseconds();
+                    BitArray bits = new BitArray( new byte[] { address } );
+                    lastActivityTime = SessionLog.ElapsedMilliseconds();
                     port.ReadTimeout = 1;
                     SessionLog.Log( ResourceStringTable.LoadString( -800772679 ), 1 );
                     // Step -1 is the start bit: the line is forced to break before the eight data
@@ -128,12 +128,12 @@ public sealed class SerialDevice2 : SerialDevice4 {
                         // Sleep through most of each 200 ms bit period, then spin for the rest so
                         // the edge lands close to the target time; sleeping for the whole period
                         // would drift by the scheduler's granularity.
-                        while ( retryCount + 130 > SessionLog.ElapsedMilliseconds() ) {
+                        while ( lastActivityTime + 130 > SessionLog.ElapsedMilliseconds() ) {
                             Thread.Sleep( 10 );
                         }
                         do {
-                        } while ( retryCount + 200 > SessionLog.ElapsedMilliseconds() );
-                        retryCount = SessionLog.ElapsedMilliseconds();
+                        } while ( lastActivityTime + 200 > SessionLog.ElapsedMilliseconds() );
+                        lastActivityTime = SessionLog.ElapsedMilliseconds();
                     }
                     // Releasing both lines after the last data bit leaves the line idle, which
                     // acts as the stop bit.
@@ -150,7 +150,7 @@ public sealed class SerialDevice2 : SerialDevice4 {
                     // ReadTimeout is raised from 1 ms to a full second, because the unit may take
                     // that long to answer after the address.
                     port.ReadTimeout = 1000;
-                    retryCount = SessionLog.ElapsedMilliseconds();
+                    lastActivityTime = SessionLog.ElapsedMilliseconds();
                     SessionLog.Log( ResourceStringTable.LoadString( -800772667 ), 1 );
                     // The sync byte, the four keyword bytes and the check byte are compared on
                     // their low 7 bits only. For example, a check byte of 0xD2 matches a sum of
@@ -181,16 +181,16 @@ public sealed class SerialDevice2 : SerialDevice4 {
                     }
                     // The keyword bytes and the raw check byte, in hex, become the identifier
                     // reported for commands whose first frame byte is zero.
-                    portName = EcuHelpers.ToHexString( new byte[] {
+                    ecuCode = EcuHelpers.ToHexString( new byte[] {
 						keyword1, keyword2, keyword3, keyword4, rawCheck
 					} );
-                    SessionLog.Log( ResourceStringTable.LoadString( -800758380 ) + portName, 2 );
+                    SessionLog.Log( ResourceStringTable.LoadString( -800758380 ) + ecuCode, 2 );
                     // Sending back the complement of the second keyword byte completes the
                     // wake-up. For example, 0x8A is sent back as 0x75. The unit's first block must
                     // then arrive, or this attempt counts as failed.
                     byte complement = (byte) ~
 					keyword2;
-                    retryCount = SessionLog.ElapsedMilliseconds();
+                    lastActivityTime = SessionLog.ElapsedMilliseconds();
                     WriteByte( complement );
                     ReadBlock();
                     attempts = 0;
@@ -214,11 +214,11 @@ public sealed class SerialDevice2 : SerialDevice4 {
             if ( dialog != null && dialog.IsEscapePressed() ) {
                 throw new Exception( ResourceStringTable.LoadString( -800759542 ) );
             }
-            // Both worker threads run until isConnected becomes true, so the flag is cleared
+            // Both worker threads run until isClosed becomes true, so the flag is cleared
             // before they start; otherwise they would exit at once.
             Thread keepAliveThread = new Thread( new ThreadStart( KeepAliveLoop ) );
             keepAliveThread.Priority = ThreadPriority.Highest;
-            isConnected = false;
+            isClosed = false;
             keepAliveThread.Start();
             Thread pollThread = new Thread( new ThreadStart( PollLoop ) );
             pollThread.Priority = ThreadPriority.Highest;
@@ -227,20 +227,20 @@ public sealed class SerialDevice2 : SerialDevice4 {
             while ( index < receiveQueue.Count ) {
                 DeviceCommand command = receiveQueue[index];
                 if ( command.Frames[0][0] == 0 ) {
-                    command.SetResult( portName );
+                    command.SetResult( ecuCode );
                 } else {
                     command.SetResult( BuildCommand( command.Frames[0], command.Options, command.SkipBytes, command.MaxLength, command.Keys ) );
                 }
                 index++;
             }
-            isOpen = true;
+            isConnected = true;
             OnConnected();
         } catch ( Exception ex ) {
             if ( ex.Message == ResourceStringTable.LoadString( -800759542 ) ) {
-                deviceId = ResourceStringTable.LoadString( -800758343 );
+                failureReason = ResourceStringTable.LoadString( -800758343 );
             }
             if ( ex.Message == ResourceStringTable.LoadString( -800737999 ) ) {
-                deviceId = ResourceStringTable.LoadString( -800772763 );
+                failureReason = ResourceStringTable.LoadString( -800772763 );
             }
             SessionLog.Log( ex.Message, 2 );
             SessionLog.Log( ResourceStringTable.LoadString( -800758321 ), 1 );
@@ -250,19 +250,19 @@ public sealed class SerialDevice2 : SerialDevice4 {
         }
     }
     /// <summary>
-    /// isConnected set to true means the link is closed. It is set first so both loops stop before
-    /// the port is closed, and the 500 ms pause lets them finish any exchange in progress.
+    /// isClosed is set first so both loops stop before the port is closed, and the 500 ms pause
+    /// lets them finish any exchange in progress.
     /// </summary>
     public override void SetFlags( bool showReason, bool force ) {
-        if ( isConnected ) {
+        if ( isClosed ) {
             return ;
         }
         SessionLog.Log( ResourceStringTable.LoadString( -800758319 ) + ( showReason ? ResourceStringTable.LoadString( -800758300 ) : String.Empty ), 1 );
         if ( SessionLog.SimulationMode && !force ) {
             return ;
         }
-        isConnected = true;
-        isOpen = false;
+        isClosed = true;
+        isConnected = false;
         Thread.Sleep( 500 );
         if ( port != null ) {
             if ( port.IsOpen ) {
@@ -435,8 +435,8 @@ public sealed class SerialDevice2 : SerialDevice4 {
         try {
             byte checksum = 0;
             // requestDelay spaces a new request after the last byte received, measured from
-            // retryCount, which holds the time of the last line activity.
-            while ( SessionLog.ElapsedMilliseconds() < retryCount + requestDelay ) {
+            // lastActivityTime, which holds the time of the last line activity.
+            while ( SessionLog.ElapsedMilliseconds() < lastActivityTime + requestDelay ) {
                 Thread.Sleep( 1 );
             }
             byte first = request[0];
@@ -450,19 +450,19 @@ public sealed class SerialDevice2 : SerialDevice4 {
             // 0x02 + 0x07 sends 0x09.
             WriteByte( checksum );
             byte[] response = ReadBlock();
-            timeoutMs = 0;
+            failureCount = 0;
             return response;
         } catch ( Exception ex ) {
             // Timeouts are only counted while connected. After more than two in a row, the link is
             // treated as lost and CloseDevice(true) is called.
-            if ( !isConnected ) {
+            if ( !isClosed ) {
                 SessionLog.Log( ex.Message + ResourceStringTable.LoadString( -800778020 ), 1 );
-                if ( timeoutMs > 2 ) {
+                if ( failureCount > 2 ) {
                     isBusy = false;
                     SessionLog.Log( ResourceStringTable.LoadString( -800778026 ), 1 );
                     CloseDevice( true );
                 }
-                timeoutMs++;
+                failureCount++;
             }
             isBusy = false;
             return new byte[0];
@@ -494,18 +494,18 @@ public sealed class SerialDevice2 : SerialDevice4 {
     void WriteByte( byte value ) {
         // This spins without sleeping because interByteDelay is only a few milliseconds, shorter
         // than a sleep can reliably time.
-        while ( SessionLog.ElapsedMilliseconds() < retryCount + interByteDelay ) {
+        while ( SessionLog.ElapsedMilliseconds() < lastActivityTime + interByteDelay ) {
             // wait
         }
         port.Write( new byte[] {
 			value
 		}, 0, 1 );
-        retryCount = SessionLog.ElapsedMilliseconds();
+        lastActivityTime = SessionLog.ElapsedMilliseconds();
         SessionLog.Log( ResourceStringTable.LoadString( -800772419 ) + EcuHelpers.ToHexString( value ), 0 );
         byte echo = ( byte ) port.ReadByte();
-        // An echo that arrives more than 15 ms late sets maxRetries to 25.
-        if ( retryCount + 15 < SessionLog.ElapsedMilliseconds() ) {
-            maxRetries = 25;
+        // An echo that arrives more than 15 ms late sets warningCountdown to 25.
+        if ( lastActivityTime + 15 < SessionLog.ElapsedMilliseconds() ) {
+            warningCountdown = 25;
         }
         if ( value != echo ) {
             SessionLog.Log( ResourceStringTable.LoadString( -800772406 ) + EcuHelpers.ToHexString( echo ), 0 );
@@ -535,7 +535,7 @@ public sealed class SerialDevice2 : SerialDevice4 {
         byte received = ( byte ) port.ReadByte();
         // Taking the time after the checksum arrives starts the spacing for the next request and
         // for the keep-alive interval.
-        retryCount = SessionLog.ElapsedMilliseconds();
+        lastActivityTime = SessionLog.ElapsedMilliseconds();
         SessionLog.Log( ResourceStringTable.LoadString( -800772358 ) + EcuHelpers.ToHexString( block ), 0 );
         if ( checksum != received ) {
             SessionLog.Log( ResourceStringTable.LoadString( -800772597 ) + EcuHelpers.ToHexString( received ) + ResourceStringTable.LoadString( -800772571 ), 0 );
@@ -545,7 +545,7 @@ public sealed class SerialDevice2 : SerialDevice4 {
     }
     void PollLoop() {
         SessionLog.Log( ResourceStringTable.LoadString( -800778177 ), 1 );
-        while ( !isConnected ) {
+        while ( !isClosed ) {
             Thread.Sleep( 50 );
             if ( port == null || !port.IsOpen ) {
                 if ( !SessionLog.SimulationMode ) {
@@ -605,7 +605,7 @@ public sealed class SerialDevice2 : SerialDevice4 {
                                 Thread.Sleep( pollDelay );
                             } else {
                                 command.SetResult( BuildCommand( command.Frames[0], command.Options, command.SkipBytes, command.MaxLength, command.Keys ) );
-                                if ( isConnected ) {
+                                if ( isClosed ) {
                                     SessionLog.Log( ResourceStringTable.LoadString( -800778122 ), 1 );
                                     return ;
                                 }
@@ -615,7 +615,7 @@ public sealed class SerialDevice2 : SerialDevice4 {
                     if ( SessionLog.AdaptivePolling && SessionLog.Samples.Count > 0 ) {
                         SessionLog.CurrentSample().AddSample( SessionLog.ElapsedMilliseconds() );
                     }
-                    logEnabled = true;
+                    isUpdated = true;
                     // The round's duration always raises MaxPollDuration. Without adaptive polling
                     // it is also lowered to the latest duration, so the period follows the most
                     // recent round.
@@ -636,7 +636,7 @@ public sealed class SerialDevice2 : SerialDevice4 {
     }
     void KeepAliveLoop() {
         SessionLog.Log( ResourceStringTable.LoadString( -800777813 ), 1 );
-        while ( !isConnected ) {
+        while ( !isClosed ) {
             Thread.Sleep( 10 );
             if ( port == null || !port.IsOpen ) {
                 SessionLog.Log( ResourceStringTable.LoadString( -800777796 ), 1 );
@@ -644,13 +644,13 @@ public sealed class SerialDevice2 : SerialDevice4 {
             }
             // The ack exchange keeps the unit's session alive whenever the link has been quiet for
             // longer than keepAliveInterval, measured from the last byte received.
-            if ( SessionLog.ElapsedMilliseconds() > retryCount + keepAliveInterval && !isBusy ) {
+            if ( SessionLog.ElapsedMilliseconds() > lastActivityTime + keepAliveInterval && !isBusy ) {
                 byte[] response = Exchange( ackCommand );
                 if ( response.Length < 2 || ( response[0] != 0x02 || response[1] != 0x09 ) ) {
                     SessionLog.Log( ResourceStringTable.LoadString( -800777792 ), 1 );
                     // The link is only dropped after an empty reply with more than one timeout
                     // counted. A wrong but non-empty reply is just logged.
-                    if ( response.Length == 0 && timeoutMs > 1 ) {
+                    if ( response.Length == 0 && failureCount > 1 ) {
                         SessionLog.Log( ResourceStringTable.LoadString( -800777751 ), 1 );
                         CloseDevice( true );
                     }

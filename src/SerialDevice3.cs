@@ -17,7 +17,7 @@ public sealed class SerialDevice3 : SerialDevice4
         simulatedRecordsResponse = new byte[] { 0x05, 0x58, 0x03, 0x07, 0x04, 0x38, 0x15, 0x55, 0x32, 0x02, 0x35, 0x30, 0xA1 };
         readRecordsCommand = new byte[] { 0x04, 0x18, 0x00, 0xFF, 0x00 };
         pollCommand = new byte[] { 0x03, 0x14, 0xFF, 0x00 };
-        mode = address;
+        this.address = address;
         sendQueue = paramCommands;
         receiveQueue = infoCommands;
     }
@@ -59,15 +59,15 @@ public sealed class SerialDevice3 : SerialDevice4
                     DeviceCommand command = receiveQueue[index];
                     string result = ParseResponse(simulatedResponses[index], command.Options, command.SkipBytes, command.MaxLength, command.Keys);
                     command.SetResult(result);
-                    // A result code of 1770 marks the command whose reply is stored in portName.
+                    // A result code of 1770 marks the command whose reply is stored in ecuCode.
                     if (command.ResultCode == 1770)
                     {
-                        (portName) = (result);
+                        (ecuCode) = (result);
                     }
                 }
 
-                (isConnected) = false;
-                (isOpen) = true;
+                (isClosed) = false;
+                (isConnected) = true;
                 // In simulation only the poll thread runs; no keep-alive thread is started because
                 // no port is open.
                 Thread simulatedPollThread = new Thread(new ThreadStart(PollLoop));
@@ -114,7 +114,7 @@ public sealed class SerialDevice3 : SerialDevice4
                     SendAtCommand(ResourceStringTable.LoadString(-800777003));
                     SendAtCommand(ResourceStringTable.LoadString(-800758570));
                     // The value of mode is inserted into this setup command as hex text.
-                    SendAtCommand((ResourceStringTable.LoadString(-800776991) + (EcuHelpers.ToHexString(mode)) + (ResourceStringTable.LoadString(-800758768))));
+                    SendAtCommand((ResourceStringTable.LoadString(-800776991) + (EcuHelpers.ToHexString(address)) + (ResourceStringTable.LoadString(-800758768))));
                     Thread.Sleep(100);
                     string reply = SendAtCommand((ResourceStringTable.LoadString(-800776961)));
                     // Only this last setup reply is checked; if it lacks the expected
@@ -129,9 +129,9 @@ public sealed class SerialDevice3 : SerialDevice4
                 catch (Exception ex)
                 {
                     SessionLog.Log((ex.Message), 1);
-                    // Keeps the raw error text in deviceId, because the exception thrown next
+                    // Keeps the raw error text in failureReason, because the exception thrown next
                     // replaces it with a fixed message.
-                    deviceId = ex.Message;
+                    failureReason = ex.Message;
                     throw new Exception(ResourceStringTable.LoadString(-800758671));
                 }
                 
@@ -146,9 +146,9 @@ public sealed class SerialDevice3 : SerialDevice4
                 {
                     Thread keepAliveThread = new Thread(new ThreadStart(KeepAliveLoop));
                     keepAliveThread.Priority = ThreadPriority.Highest;
-                    // isConnected is cleared before the threads start, because both loops exit as
+                    // isClosed is cleared before the threads start, because both loops exit as
                     // soon as it is true.
-                    isConnected = false;
+                    isClosed = false;
                     keepAliveThread.Start();
                     Thread pollThread = new Thread(new ThreadStart(PollLoop));
                     pollThread.Priority = ThreadPriority.Highest;
@@ -165,7 +165,7 @@ public sealed class SerialDevice3 : SerialDevice4
                     command.SetResult(result);
                     if (command.ResultCode == 1770)
                     {
-                        (portName) = (result);
+                        (ecuCode) = (result);
                         SessionLog.Log((ResourceStringTable.LoadString(-800758380) + (result)), 2);
                     }
                 }
@@ -176,17 +176,17 @@ public sealed class SerialDevice3 : SerialDevice4
                 }
                 else
                 {
-                    (isOpen) = true;
+                    (isConnected) = true;
                     OnConnected();
                 }
             }
         }
         catch (Exception ex1)
         {
-            // On cancel, deviceId is set to a fixed message in place of the error text.
+            // On cancel, failureReason is set to a fixed message in place of the error text.
             if ((ex1.Message) == (ResourceStringTable.LoadString(-800759542)))
             {
-                (deviceId) = ResourceStringTable.LoadString(-800758343);
+                (failureReason) = ResourceStringTable.LoadString(-800758343);
             }
 
             SessionLog.Log((ex1.Message), 1);
@@ -198,14 +198,14 @@ public sealed class SerialDevice3 : SerialDevice4
     }
     
     /// <summary>
-    /// Closes the session once; isConnected doubles as the stop flag for both worker loops, so
+    /// Closes the session once; isClosed doubles as the stop flag for both worker loops, so
     /// setting it ends them.
     /// </summary>
     public override void SetFlags(bool unexpected, bool force)
     {
         System.Exception ex;
 
-        if (isConnected)
+        if (isClosed)
         {
             return;
         }
@@ -217,9 +217,9 @@ public sealed class SerialDevice3 : SerialDevice4
             return;
         }
 
-        (isConnected) = true;
-        (isOpen) = false;
-        // The half-second pause gives the loops time to see isConnected and leave before the port
+        (isClosed) = true;
+        (isConnected) = false;
+        // The half-second pause gives the loops time to see isClosed and leave before the port
         // is closed.
         Thread.Sleep(500);
         if (port != null)
@@ -819,16 +819,16 @@ public sealed class SerialDevice3 : SerialDevice4
             do
             {
             }
-            while ((retryCount + (minCommandGap)) > SessionLog.ElapsedMilliseconds());
-            (retryCount) = (SessionLog.ElapsedMilliseconds());
+            while ((lastActivityTime + (minCommandGap)) > SessionLog.ElapsedMilliseconds());
+            (lastActivityTime) = (SessionLog.ElapsedMilliseconds());
             response = Transceive(request);
-            (retryCount) = (SessionLog.ElapsedMilliseconds());
+            (lastActivityTime) = (SessionLog.ElapsedMilliseconds());
             (isBusy) = (false);
             return response;
         }
         catch (Exception ex)
         {
-            if (!(isConnected))
+            if (!(isClosed))
             {
                 SessionLog.Log((ex.Message + ResourceStringTable.LoadString(-800778020)), 1);
                 (isBusy) = (false);
@@ -889,7 +889,7 @@ public sealed class SerialDevice3 : SerialDevice4
             SessionLog.Log((ResourceStringTable.LoadString(-800778226) + text + ResourceStringTable.LoadString(-800778234)), 0);
         }
 
-        (retryCount) = (SessionLog.ElapsedMilliseconds());
+        (lastActivityTime) = (SessionLog.ElapsedMilliseconds());
         return reply;
     }
     
@@ -912,13 +912,13 @@ public sealed class SerialDevice3 : SerialDevice4
     
     /// <summary>
     /// Runs every enabled command in sendQueue once per PollPeriod and records a sample. It stops
-    /// when isConnected is set or, on a real link, when the port is closed.
+    /// when isClosed is set or, on a real link, when the port is closed.
     /// </summary>
     private void PollLoop()
     {
         SessionLog.Log(ResourceStringTable.LoadString(-800778177), 1);
         (SessionLog.LastPollTime) = (0);
-        while (!isConnected)
+        while (!isClosed)
         {
             Thread.Sleep(50);
             if ((port == null) || !(port.IsOpen))
@@ -970,7 +970,7 @@ public sealed class SerialDevice3 : SerialDevice4
                             else
                             {
                                 command.SetResult((BuildCommand(command.Frames[0], command.Options, command.SkipBytes, command.MaxLength, command.Keys)));
-                                if (isConnected)
+                                if (isClosed)
                                 {
                                     SessionLog.Log(ResourceStringTable.LoadString(-800778122), 1);
                                     return;
@@ -986,7 +986,7 @@ public sealed class SerialDevice3 : SerialDevice4
                         SessionLog.CurrentSample().AddSample(SessionLog.ElapsedMilliseconds());
                     }
 
-                    (logEnabled) = (true);
+                    (isUpdated) = (true);
                     // Without adaptive polling, the period is set to the last cycle's duration,
                     // because MaxPollDuration is first raised and then lowered to that same value.
                     int duration = (SessionLog.ElapsedMilliseconds()) - (SessionLog.LastPollTime);
@@ -1018,7 +1018,7 @@ public sealed class SerialDevice3 : SerialDevice4
     private void KeepAliveLoop()
     {
         SessionLog.Log(ResourceStringTable.LoadString(-800777813), 1);
-        while (!isConnected)
+        while (!isClosed)
         {
             Thread.Sleep(10);
             if ((((port == null)) || !(port.IsOpen)))
@@ -1027,14 +1027,14 @@ public sealed class SerialDevice3 : SerialDevice4
                 return;
             }
             
-            if (((SessionLog.ElapsedMilliseconds()) > ((retryCount) + (keepAliveInterval))) && !(isBusy))
+            if (((SessionLog.ElapsedMilliseconds()) > ((lastActivityTime) + (keepAliveInterval))) && !(isBusy))
             {
                 byte[] response = Exchange(keepAliveCommand);
                 if (((response.Length) < 2) || ((response[1]) != 0x7E))
                 {
                     SessionLog.Log(ResourceStringTable.LoadString(-800777792), 1);
-                    (timeoutMs) = ((timeoutMs) + 1);
-                    if (((response.Length) == 0) && ((timeoutMs) > 1))
+                    (failureCount) = ((failureCount) + 1);
+                    if (((response.Length) == 0) && ((failureCount) > 1))
                     {
                         SessionLog.Log(ResourceStringTable.LoadString(-800777751), 1);
                         CloseDevice(true);
@@ -1042,7 +1042,7 @@ public sealed class SerialDevice3 : SerialDevice4
                 }
                 else
                 {
-                    (timeoutMs) = (0);
+                    (failureCount) = (0);
                 }
 
             }

@@ -12,11 +12,11 @@ using System.Windows.Forms;
 /// </summary>
 public abstract class SerialDevice4
 {
-	protected byte mode;
-
-	protected bool isOpen;
+	protected byte address;
 
 	protected bool isConnected;
+
+	protected bool isClosed;
 
 	protected bool isBusy;
 
@@ -25,29 +25,29 @@ public abstract class SerialDevice4
 	/// </summary>
 	private readonly object busyLock = new object();
 
-	protected int retryCount;
+	protected int lastActivityTime;
 
 	protected List<DeviceCommand> sendQueue;
 
 	protected List<DeviceCommand> receiveQueue;
 
-	protected bool logEnabled = true;
+	protected bool isUpdated = true;
 
-	protected int timeoutMs;
+	protected int failureCount;
 
 	protected int readIntervalMs;
 
-	protected int maxRetries;
+	protected int warningCountdown;
 
 	protected List<string> messages = new List<string>();
 
-	protected string portName = string.Empty;
+	protected string ecuCode = string.Empty;
 
-	protected string deviceId = string.Empty;
+	protected string failureReason = string.Empty;
 
-	protected string lastError = string.Empty;
+	protected string commandResponse = string.Empty;
 
-	protected bool autoRetry = true;
+	protected bool writeSucceeded = true;
 
 	protected Random random = new Random();
 
@@ -244,7 +244,7 @@ public abstract class SerialDevice4
 	/// </summary>
 	public string nk()
 	{
-		return deviceId;
+		return failureReason;
 	}
 
 	/// <summary>
@@ -335,36 +335,36 @@ public abstract class SerialDevice4
 
 	public string GetResponse()
 	{
-		return lastError;
+		return commandResponse;
 	}
 
 	public bool IsConnected()
 	{
-		return isOpen;
+		return isConnected;
 	}
 
 	public bool IsUpdated()
 	{
-		return logEnabled;
+		return isUpdated;
 	}
 
 	public void SetUpdated(bool value)
 	{
-		logEnabled = value;
+		isUpdated = value;
 	}
 
 	public string GetEcuCode()
 	{
-		return portName;
+		return ecuCode;
 	}
 
 	public int GetWarningCountdown()
 	{
-		return maxRetries;
+		return warningCountdown;
 	}
 
 	public void SetWarningCountdown(int value)
 	{
-		maxRetries = value;
+		warningCountdown = value;
 	}
 }

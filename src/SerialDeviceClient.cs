@@ -22,7 +22,7 @@ public sealed class SerialDeviceClient : SerialDevice4
 
     public SerialDeviceClient(byte address, List<DeviceCommand> identification, List<DeviceCommand> liveData)
     {
-        mode = address;
+        this.address = address;
         sendQueue = liveData;
         receiveQueue = identification;
     }
@@ -31,8 +31,8 @@ public sealed class SerialDeviceClient : SerialDevice4
     {
         try
         {
-            initPacket[1] = mode;
-            timeoutMs = 0;
+            initPacket[1] = address;
+            failureCount = 0;
             // Reset some global flags
             int sessionEnd = 0;
             byte keyByte = 0xEF;
@@ -72,12 +72,12 @@ public sealed class SerialDeviceClient : SerialDevice4
                     string value;
                     value = ExtractValue(simulated[index], command.Options, command.SkipBytes, command.MaxLength, command.Keys);
                     command.SetResult(value);
-                    // A command whose ResultCode is 0x06EA stores its value in portName, which is
+                    // A command whose ResultCode is 0x06EA stores its value in ecuCode, which is
                     // later compared to select the header format.
-                    if (command.ResultCode == 0x06EA) portName = value;
+                    if (command.ResultCode == 0x06EA) ecuCode = value;
                 }
-                isConnected = false;
-                isOpen = true;
+                isClosed = false;
+                isConnected = true;
                 Thread pollThread = new Thread(LiveDataLoop);
                 pollThread.Priority = ThreadPriority.Highest;
                 // The simulated connect ends here as a success, with the polling thread running.
@@ -95,7 +95,7 @@ public sealed class SerialDeviceClient : SerialDevice4
             }
             catch (Exception openError)
             {
-                deviceId = openError.Message;
+                failureReason = openError.Message;
                 SessionLog.Log(openError.Message, 1);
                 throw new Exception(ResourceStringTable.LoadString(-800758671));
             }
@@ -147,11 +147,11 @@ public sealed class SerialDeviceClient : SerialDevice4
                     // read is our own echo, not an ECU reply; the 1000 ms timeout set above bounds
                     // this wait.
                     byte echo = (byte)port.ReadByte();
-                    retryCount = SessionLog.ElapsedMilliseconds();
+                    lastActivityTime = SessionLog.ElapsedMilliseconds();
                     // sessionEnd marks 5 s after the init echo; the header-format decision at the
                     // end of this method waits until this point unless the session is dropped
                     // first.
-                    sessionEnd = retryCount + 5000;
+                    sessionEnd = lastActivityTime + 5000;
 
                     //Check fo valid keyword protocol initialization echo from ECU
                     if (initPacket[0] != echo) throw new Exception(ResourceStringTable.LoadString(-800772487));
@@ -208,7 +208,7 @@ public sealed class SerialDeviceClient : SerialDevice4
                     port.BreakState = false;//Reenabling UART
                     attempts--;
                     // After the last attempt this specific message is thrown; the outer catch
-                    // compares message text to choose deviceId and the argument passed to CloseDevice, so
+                    // compares message text to choose failureReason and the argument passed to CloseDevice, so
                     // the text must match exactly.
                     if (attempts == 0) throw new Exception(ResourceStringTable.LoadString(-800737999));//If we have latest trie without success, stop up program execution
                     if (dialog != null && dialog.IsEscapePressed()) throw new Exception(ResourceStringTable.LoadString(-800759542));
@@ -222,11 +222,11 @@ public sealed class SerialDeviceClient : SerialDevice4
 
             if (!quickRead)
             {
-                // isConnected is cleared before the worker threads start, because both loops exit
+                // isClosed is cleared before the worker threads start, because both loops exit
                 // as soon as it is true.
                 Thread keepAliveThread = new Thread(TesterPresentLoop);
                 keepAliveThread.Priority = ThreadPriority.Highest;
-                isConnected = false;
+                isClosed = false;
                 keepAliveThread.Start();// Start tester present sender
                 Thread pollThread = new Thread(LiveDataLoop);
                 pollThread.Priority = ThreadPriority.Highest;
@@ -241,22 +241,22 @@ public sealed class SerialDeviceClient : SerialDevice4
                 string value;
                 value = BuildCommand(command.Frames[0], command.Options, command.SkipBytes, command.MaxLength, command.Keys);
                 command.SetResult(value);
-                if (command.ResultCode == 0x06EA) { portName = value; SessionLog.Log(ResourceStringTable.LoadString(-800758380) + value, 2); }
+                if (command.ResultCode == 0x06EA) { ecuCode = value; SessionLog.Log(ResourceStringTable.LoadString(-800758380) + value, 2); }
             }
             if (quickRead)
             {
                 CloseDevice(false);
                 return;
             }
-            isOpen = true; OnConnected();
+            isConnected = true; OnConnected();
 
             //Check ECU protocol break speed
-            while ((sessionEnd > SessionLog.ElapsedMilliseconds() || isBusy) && !isConnected) Thread.Sleep(10);//Wait until requested timeout interval ended
-            if (!isConnected)//If command was not breaking auto update
+            while ((sessionEnd > SessionLog.ElapsedMilliseconds() || isBusy) && !isClosed) Thread.Sleep(10);//Wait until requested timeout interval ended
+            if (!isClosed)//If command was not breaking auto update
             {
-                // A particular portName value forces key byte 0xE9, which selects the long header
+                // A particular ecuCode value forces key byte 0xE9, which selects the long header
                 // with address bytes.
-                if (portName == ResourceStringTable.LoadString(-800772108)) keyByte = 0xE9;
+                if (ecuCode == ResourceStringTable.LoadString(-800772108)) keyByte = 0xE9;
                 // 0xEF selects the short header (length in the format byte only); 0xE9 selects the
                 // full header with target and source; any other key byte leaves shortHeader at
                 // false and only logs.
@@ -267,8 +267,8 @@ public sealed class SerialDeviceClient : SerialDevice4
         }
         catch (Exception error)
         {
-            if (error.Message == ResourceStringTable.LoadString(-800759542)) deviceId = ResourceStringTable.LoadString(-800758343);
-            if (error.Message == ResourceStringTable.LoadString(-800737999)) deviceId = ResourceStringTable.LoadString(-800772763);
+            if (error.Message == ResourceStringTable.LoadString(-800759542)) failureReason = ResourceStringTable.LoadString(-800758343);
+            if (error.Message == ResourceStringTable.LoadString(-800737999)) failureReason = ResourceStringTable.LoadString(-800772763);
             SessionLog.Log(error.Message, 2);
             SessionLog.Log(ResourceStringTable.LoadString(-800758321), 1);
             // CloseDevice gets false for cancel, port-open failure and connection failure, and true for any
@@ -279,15 +279,14 @@ public sealed class SerialDeviceClient : SerialDevice4
 
     public override void SetFlags(bool showReason, bool force)
     {
-        // isConnected set to true means the session is already closed, so a second call does
-        // nothing.
-        if (isConnected) return;
+        // Once isClosed is set the session is already closed, so a second call does nothing.
+        if (isClosed) return;
         SessionLog.Log(ResourceStringTable.LoadString(-800758319) + (showReason ? ResourceStringTable.LoadString(-800758300) : string.Empty), 1);
         if (SessionLog.SimulationMode && !force) return;
-        // Setting isConnected first makes both worker loops exit; the 500 ms sleep gives them time
+        // Setting isClosed first makes both worker loops exit; the 500 ms sleep gives them time
         // to leave before the port is closed under them.
-        isConnected = true;
-        isOpen = false;
+        isClosed = true;
+        isConnected = false;
         Thread.Sleep(500);
         if (port != null)
         {
@@ -570,7 +569,7 @@ public sealed class SerialDeviceClient : SerialDevice4
     private byte[] TransmitRequest(byte[] request)
     {
         // Wait until the minimum interval has passed, before continuing - this starts from a point in time after our last receive/transmit.
-        while (SessionLog.ElapsedMilliseconds() < retryCount + requestDelay) Thread.Sleep(1);
+        while (SessionLog.ElapsedMilliseconds() < lastActivityTime + requestDelay) Thread.Sleep(1);
 
         // Build up the command to transmit; start by sending the message key, if it's not the
         // default message key.
@@ -580,7 +579,7 @@ public sealed class SerialDeviceClient : SerialDevice4
         WriteByteWithEcho(format); checksum += format;
         if (!shortHeader)
         {
-            WriteByteWithEcho(mode); checksum += mode;
+            WriteByteWithEcho(address); checksum += address;
             WriteByteWithEcho(0xF1); checksum += 0xF1;
         }
         for (int byteIndex = 1; byteIndex < request.Length; byteIndex++) { WriteByteWithEcho(request[byteIndex]); checksum += request[byteIndex]; }
@@ -595,18 +594,18 @@ public sealed class SerialDeviceClient : SerialDevice4
             TakePort();
             byte[] response = TransmitRequest(request);
             isBusy = false;
-            timeoutMs = 0;
+            failureCount = 0;
             return response;
         }
         catch (Exception error)
         {
-            if (!isConnected)
+            if (!isClosed)
             {
                 SessionLog.Log(error.Message + ResourceStringTable.LoadString(-800778020), 1);
                 // After three failed transactions in a row the session is dropped through
                 // CloseDevice(true); any success resets the count to 0.
-                if (timeoutMs > 2) { isBusy = false; SessionLog.Log(ResourceStringTable.LoadString(-800778026), 1); CloseDevice(true); }
-                timeoutMs++;
+                if (failureCount > 2) { isBusy = false; SessionLog.Log(ResourceStringTable.LoadString(-800778026), 1); CloseDevice(true); }
+                failureCount++;
             }
             isBusy = false;
             // Failures return an empty array, never null, so callers check Length instead of
@@ -653,15 +652,15 @@ public sealed class SerialDeviceClient : SerialDevice4
         // Busy-waits for the inter-byte gap, because Sleep granularity exceeds the few
         // milliseconds involved.
         do { }
-        while (SessionLog.ElapsedMilliseconds() < retryCount + interByteDelay); // Wait for inter-byte pause
+        while (SessionLog.ElapsedMilliseconds() < lastActivityTime + interByteDelay); // Wait for inter-byte pause
 
         port.Write(new byte[1] { value }, 0, 1); // Send byte
-        retryCount = SessionLog.ElapsedMilliseconds();
+        lastActivityTime = SessionLog.ElapsedMilliseconds();
         SessionLog.Log(ResourceStringTable.LoadString(-800772419) + EcuHelpers.ToHexString(value), 0);
         // Every byte must come back as an echo; a mismatch means a collision or a line fault and
         // aborts the whole message.
         byte echo = (byte)port.ReadByte();
-        if (retryCount + 15 < SessionLog.ElapsedMilliseconds()) maxRetries = 25; // See if we suffered a long delay - PC IO subsystems can do funny things sometimes.
+        if (lastActivityTime + 15 < SessionLog.ElapsedMilliseconds()) warningCountdown = 25; // See if we suffered a long delay - PC IO subsystems can do funny things sometimes.
         if (value != echo) { SessionLog.Log(ResourceStringTable.LoadString(-800772406) + EcuHelpers.ToHexString(echo), 0); throw new Exception(ResourceStringTable.LoadString(-800772394)); } // Mismatch
     }
 
@@ -695,7 +694,7 @@ public sealed class SerialDeviceClient : SerialDevice4
         for (index = 0; index < length; index++) { message[index + 1] = (byte)port.ReadByte(); checksum += message[index + 1]; }
         byte received = (byte)port.ReadByte();
         // Receive time also restarts the request-delay clock used by TransmitRequest.
-        retryCount = SessionLog.ElapsedMilliseconds();
+        lastActivityTime = SessionLog.ElapsedMilliseconds();
         SessionLog.Log(ResourceStringTable.LoadString(-800772358) + header + EcuHelpers.ToHexString(message), 0);
 
         // Check the checksums.
@@ -706,7 +705,7 @@ public sealed class SerialDeviceClient : SerialDevice4
     private void LiveDataLoop()
     {
         SessionLog.Log(ResourceStringTable.LoadString(-800778177), 1);
-        while (!isConnected)
+        while (!isClosed)
         {
             Thread.Sleep(50);
             if (port == null || !port.IsOpen)
@@ -748,13 +747,13 @@ public sealed class SerialDeviceClient : SerialDevice4
                         else
                         {
                             command.SetResult(BuildCommand(command.Frames[0], command.Options, command.SkipBytes, command.MaxLength, command.Keys));
-                            if (isConnected) { SessionLog.Log(ResourceStringTable.LoadString(-800778122), 1); return; }
+                            if (isClosed) { SessionLog.Log(ResourceStringTable.LoadString(-800778122), 1); return; }
                         }
                     }
 
                 }
                 if (SessionLog.AdaptivePolling) { if (SessionLog.Samples.Count > 0) { SessionLog.CurrentSample().AddSample(SessionLog.ElapsedMilliseconds()); } }
-                logEnabled = true;
+                isUpdated = true;
                 // index is reused to hold this pass's duration in milliseconds.
                 index = SessionLog.ElapsedMilliseconds() - SessionLog.LastPollTime;
                 if (index > SessionLog.MaxPollDuration) SessionLog.MaxPollDuration = index;
@@ -769,13 +768,13 @@ public sealed class SerialDeviceClient : SerialDevice4
     private void TesterPresentLoop()
     {
         SessionLog.Log(ResourceStringTable.LoadString(-800777813), 1);
-        while (!isConnected)
+        while (!isClosed)
         {
             Thread.Sleep(10);
             if (port == null || !port.IsOpen) { SessionLog.Log(ResourceStringTable.LoadString(-800777796), 1); return; }
             // Keep-alive goes out only when no byte has moved for testerPresentInterval, so normal
             // polling traffic also keeps the session alive.
-            if (SessionLog.ElapsedMilliseconds() > retryCount + testerPresentInterval && !isBusy)//Send only if no request was sent within the interval
+            if (SessionLog.ElapsedMilliseconds() > lastActivityTime + testerPresentInterval && !isBusy)//Send only if no request was sent within the interval
             {
                 byte[] response = Transact(testerPresentRequest);//Send 3E: Tester present keep alive
                 // A positive tester-present reply is length 1 followed by 0x7E; the session is
@@ -783,7 +782,7 @@ public sealed class SerialDeviceClient : SerialDevice4
                 if (response.Length < 2 || (response[0] != 1 || response[1] != 0x7E))
                 {
                     SessionLog.Log(ResourceStringTable.LoadString(-800777792), 1);
-                    if (response.Length == 0 && timeoutMs > 1) { SessionLog.Log(ResourceStringTable.LoadString(-800777751), 1); CloseDevice(true); }
+                    if (response.Length == 0 && failureCount > 1) { SessionLog.Log(ResourceStringTable.LoadString(-800777751), 1); CloseDevice(true); }
                 }
             }
         }

@@ -97,7 +97,7 @@ public sealed class SerialDeviceReader : SerialDevice4
     /// <param name="pollCommands">Commands read periodically</param>
     public SerialDeviceReader(byte address, List<DeviceCommand> initCommands, List<DeviceCommand> pollCommands)
     {
-        this.mode = address;
+        this.address = address;
         this.sendQueue = pollCommands;
         this.receiveQueue = initCommands;
     }
@@ -111,7 +111,7 @@ public sealed class SerialDeviceReader : SerialDevice4
     {
         try
         {
-            this.timeoutMs = 0;
+            this.failureCount = 0;
             byte[] response = new byte[0];
             if (!reconnect)
             {
@@ -140,7 +140,7 @@ public sealed class SerialDeviceReader : SerialDevice4
                 Thread.Sleep(2000);
                 SessionLog.Log(ResourceStringTable.LoadString(-800759548), 1);
 
-                this.portName = ResourceStringTable.LoadString(-800767759);
+                this.ecuCode = ResourceStringTable.LoadString(-800767759);
                 int index = 0;
 
                 while (true)
@@ -151,13 +151,13 @@ public sealed class SerialDeviceReader : SerialDevice4
 
                     var command = this.receiveQueue[index];
                     if (command.Frames[0][0] == 0)
-                        command.SetResult(this.portName);
+                        command.SetResult(this.ecuCode);
                     else
                         command.SetResult(this.ReadText(samples[3], command.Options, command.SkipBytes, command.MaxLength, command.Keys));
                     ++index;
                 }
-                this.isConnected = false;
-                this.isOpen = true;
+                this.isClosed = false;
+                this.isConnected = true;
 
                 Thread simulationThread = new Thread(this.PollLoop);
                 simulationThread.Priority = ThreadPriority.Highest;
@@ -189,7 +189,7 @@ public sealed class SerialDeviceReader : SerialDevice4
             }
             catch (Exception ex)
             {
-                this.deviceId = ex.Message;
+                this.failureReason = ex.Message;
                 SessionLog.Log(ex.Message, 1);
                 throw new Exception(ResourceStringTable.LoadString(-800758671));
             }
@@ -213,8 +213,8 @@ public sealed class SerialDeviceReader : SerialDevice4
 
                 try
                 {
-                    var addressBits = new BitArray(new[] {mode});
-                    retryCount = SessionLog.ElapsedMilliseconds();
+                    var addressBits = new BitArray(new[] {address});
+                    lastActivityTime = SessionLog.ElapsedMilliseconds();
                     port.ReadTimeout = 1;
                     SessionLog.Log(ResourceStringTable.LoadString(-800772679), 1);
                     // The address goes out by toggling the line at 200 ms per bit: step -1 is the
@@ -239,16 +239,16 @@ public sealed class SerialDeviceReader : SerialDevice4
                             // The first 130 ms of each bit are spent sleeping to spare the
                             // processor; the remaining time up to 200 ms is busy-waited below so
                             // the bit edge lands on time despite coarse sleep resolution.
-                            if (retryCount + 130 <= SessionLog.ElapsedMilliseconds())
+                            if (lastActivityTime + 130 <= SessionLog.ElapsedMilliseconds())
                                 break;
                             Thread.Sleep(10);
                         }
 
                         do
                         {
-                        } while ((retryCount + 200) > SessionLog.ElapsedMilliseconds());
+                        } while ((lastActivityTime + 200) > SessionLog.ElapsedMilliseconds());
 
-                        retryCount = SessionLog.ElapsedMilliseconds();
+                        lastActivityTime = SessionLog.ElapsedMilliseconds();
                     }
 
                     // Releasing break after the last bit forms the stop bit and leaves the line
@@ -269,7 +269,7 @@ public sealed class SerialDeviceReader : SerialDevice4
 
                     // From here the ECU has up to one second per byte to answer.
                     port.ReadTimeout = 1000;
-                    retryCount = SessionLog.ElapsedMilliseconds();
+                    lastActivityTime = SessionLog.ElapsedMilliseconds();
 
                     SessionLog.Log(ResourceStringTable.LoadString(-800772667), 1);
                     byte checksum = 0;
@@ -305,13 +305,13 @@ public sealed class SerialDeviceReader : SerialDevice4
                         throw new Exception(ResourceStringTable.LoadString(-800772770));
                     }
 
-                    this.portName = EcuHelpers.ToHexString(new[] {key1, key2, key3, key4, lastByte});
-                    SessionLog.Log(ResourceStringTable.LoadString(-800758380) + this.portName, 2);
+                    this.ecuCode = EcuHelpers.ToHexString(new[] {key1, key2, key3, key4, lastByte});
+                    SessionLog.Log(ResourceStringTable.LoadString(-800758380) + this.ecuCode, 2);
                     // The second key byte is echoed back inverted; with key2 = 0x8A the answer
                     // sent is 0x75.
                     var answer = key2;
                     answer ^= 0xFF;
-                    retryCount = SessionLog.ElapsedMilliseconds();
+                    lastActivityTime = SessionLog.ElapsedMilliseconds();
                     SendByte(answer);
 
                     // The block counter restarts at 1 for every new connection; the first block
@@ -376,9 +376,9 @@ public sealed class SerialDeviceReader : SerialDevice4
                               Priority = ThreadPriority.Highest
                           };
 
-            // Both worker loops run only while isConnected is false; setting it to true elsewhere
+            // Both worker loops run only while isClosed is false; setting it to true elsewhere
             // is what stops them.
-            isConnected = false;
+            isClosed = false;
             keepAliveThread.Start();
 
             Thread pollThread = new Thread(this.PollLoop);
@@ -395,7 +395,7 @@ public sealed class SerialDeviceReader : SerialDevice4
                 // captured during the handshake instead of being sent.
                 if (command.Frames[0][0] == 0)
                 {
-                    command.SetResult(this.portName);
+                    command.SetResult(this.ecuCode);
                 }
                 else if (command.Frames[0].Length > 2 && response.Length > 0 && command.Frames[0][0] == 3 && command.Frames[0][2] == 0)
                 {
@@ -408,19 +408,19 @@ public sealed class SerialDeviceReader : SerialDevice4
                 ++commandIndex;
             }
 
-            this.isOpen = true;
+            this.isConnected = true;
             this.OnConnected();
         }
         catch (Exception error)
         {
             if (error.Message == ResourceStringTable.LoadString(-800759542))
             {
-                this.deviceId = ResourceStringTable.LoadString(-800758343);
+                this.failureReason = ResourceStringTable.LoadString(-800758343);
             }
 
             if (error.Message == ResourceStringTable.LoadString(-800737999))
             {
-                this.deviceId = ResourceStringTable.LoadString(-800772763);
+                this.failureReason = ResourceStringTable.LoadString(-800772763);
             }
 
             SessionLog.Log(error.Message, 2);
@@ -439,8 +439,8 @@ public sealed class SerialDeviceReader : SerialDevice4
     /// <param name="force">Specifies whether to disconnect also in simulation mode</param>
     public override void SetFlags(bool reset, bool force)
     {
-        // Once isConnected is true the disconnect has already run, so a second call does nothing.
-        if (this.isConnected)
+        // Once isClosed is true the disconnect has already run, so a second call does nothing.
+        if (this.isClosed)
         {
             return;
         }
@@ -450,10 +450,10 @@ public sealed class SerialDeviceReader : SerialDevice4
         if (SessionLog.SimulationMode && !force)
             return;
 
-        this.isConnected = true;
-        this.isOpen = false;
+        this.isClosed = true;
+        this.isConnected = false;
 
-        // The pause gives the worker loops, which poll every 10 to 50 ms, time to see isConnected
+        // The pause gives the worker loops, which poll every 10 to 50 ms, time to see isClosed
         // and leave before the port is closed under them.
         Thread.Sleep(500);
         if (this.port != null)
@@ -706,7 +706,7 @@ public sealed class SerialDeviceReader : SerialDevice4
         try
         {
             // At least blockDelay ms must pass since the last byte before a new block starts.
-            while (SessionLog.ElapsedMilliseconds() < retryCount + this.blockDelay)
+            while (SessionLog.ElapsedMilliseconds() < lastActivityTime + this.blockDelay)
             {
                 Thread.Sleep(1);
             }
@@ -740,23 +740,23 @@ public sealed class SerialDeviceReader : SerialDevice4
             // own block next.
             this.SendByte(0x03);
             byte[] response = ReceiveBlock();
-            // timeoutMs counts consecutive failed exchanges and is reset by every successful one.
-            timeoutMs = 0;
+            // failureCount counts consecutive failed exchanges and is reset by every successful one.
+            failureCount = 0;
             return response;
         }
         catch (Exception ex)
         {
-            if (!isConnected)
+            if (!isClosed)
             {
                 SessionLog.Log(ex.Message + ResourceStringTable.LoadString(-800778020), 1);
                 // On the fourth failure in a row without success in between, CloseDevice(true) is called.
-                if (timeoutMs > 2)
+                if (failureCount > 2)
                 {
                     isBusy = false;
                     SessionLog.Log(ResourceStringTable.LoadString(-800778026), 1);
                     CloseDevice(true);
                 }
-                timeoutMs++;
+                failureCount++;
             }
 
             isBusy = false; 
@@ -812,16 +812,16 @@ public sealed class SerialDeviceReader : SerialDevice4
         // between bytes and Sleep is too coarse for 3 ms.
         do
         {
-        } while (SessionLog.ElapsedMilliseconds() < retryCount + byteDelay);
+        } while (SessionLog.ElapsedMilliseconds() < lastActivityTime + byteDelay);
         this.port.Write(new[] {value}, 0, 1);
-        retryCount = SessionLog.ElapsedMilliseconds();
+        lastActivityTime = SessionLog.ElapsedMilliseconds();
         SessionLog.Log(ResourceStringTable.LoadString(-800772419) + EcuHelpers.ToHexString(value), 0);
         // The adapter reads back every byte it writes; this echo must match what was sent,
         // otherwise the exchange is aborted.
         byte echo = (byte) this.port.ReadByte();
-        if (retryCount + 0x0F < SessionLog.ElapsedMilliseconds())
+        if (lastActivityTime + 0x0F < SessionLog.ElapsedMilliseconds())
         {
-            this.maxRetries = 0x19;
+            this.warningCountdown = 0x19;
         }
 
         if (value != echo)
@@ -838,9 +838,9 @@ public sealed class SerialDeviceReader : SerialDevice4
     private byte[] ReceiveBlock()
     {
         // Each received byte except the end byte is acknowledged with its complement, and
-        // retryCount is refreshed so the next send keeps the inter-byte gap.
+        // lastActivityTime is refreshed so the next send keeps the inter-byte gap.
         var length = (byte) this.port.ReadByte();
-        retryCount = SessionLog.ElapsedMilliseconds();
+        lastActivityTime = SessionLog.ElapsedMilliseconds();
         SendByte(Complement(length));
         // Blocks longer than 15 bytes are rejected after the length has been acknowledged.
         if (length > 0xf)
@@ -855,21 +855,21 @@ public sealed class SerialDeviceReader : SerialDevice4
         block[0] = length;
         length -= 2;
         byte counter = (byte) this.port.ReadByte();
-        retryCount = SessionLog.ElapsedMilliseconds();
+        lastActivityTime = SessionLog.ElapsedMilliseconds();
 
         SendByte(Complement(counter));
         for (int i = 0; i < length; i++)
         {
             block[i + 1] = (byte) this.port.ReadByte();
-            retryCount = SessionLog.ElapsedMilliseconds();
+            lastActivityTime = SessionLog.ElapsedMilliseconds();
 
             SendByte(Complement(block[i + 1]));
         }
 
         byte end = (byte) this.port.ReadByte();
-        retryCount = SessionLog.ElapsedMilliseconds();
+        lastActivityTime = SessionLog.ElapsedMilliseconds();
 
-        retryCount = SessionLog.ElapsedMilliseconds();
+        lastActivityTime = SessionLog.ElapsedMilliseconds();
         SessionLog.Log(ResourceStringTable.LoadString(-800772358) + EcuHelpers.ToHexString(block), 0);
         if (this.blockCounter != counter)
         {
@@ -896,7 +896,7 @@ public sealed class SerialDeviceReader : SerialDevice4
     private void PollLoop()
     {
         SessionLog.Log(ResourceStringTable.LoadString(-800778177), 1);
-        while (!this.isConnected)
+        while (!this.isClosed)
         {
             Thread.Sleep(50);
             // Without an open port the loop ends, except in simulation mode where no port exists.
@@ -979,7 +979,7 @@ public sealed class SerialDeviceReader : SerialDevice4
                             {
                                 command.SetResult(this.BuildCommand(command.Frames[0], command.Options, command.SkipBytes, command.MaxLength, command.Keys));
                                 // A disconnect seen during a real exchange ends the loop at once.
-                                if (this.isConnected)
+                                if (this.isClosed)
                                 {
                                     SessionLog.Log(ResourceStringTable.LoadString(-800778122), 1);
                                     return;
@@ -993,7 +993,7 @@ public sealed class SerialDeviceReader : SerialDevice4
                         SessionLog.CurrentSample().AddSample(SessionLog.ElapsedMilliseconds());
                     }
 
-                    this.logEnabled = true;
+                    this.isUpdated = true;
                     int duration = SessionLog.ElapsedMilliseconds() - SessionLog.LastPollTime;
                     if (duration > SessionLog.MaxPollDuration)
                     {
@@ -1024,7 +1024,7 @@ public sealed class SerialDeviceReader : SerialDevice4
     private void KeepAliveLoop()
     {
         SessionLog.Log(ResourceStringTable.LoadString(-800777813), 1);
-        while (!this.isConnected)
+        while (!this.isClosed)
         {
             Thread.Sleep(10);
             if (this.port == null || !this.port.IsOpen)
@@ -1034,8 +1034,8 @@ public sealed class SerialDeviceReader : SerialDevice4
             }
 
             // A keep-alive block goes out only after 350 ms without any byte on the line, as every
-            // send and receive refreshes retryCount.
-            if (SessionLog.ElapsedMilliseconds() > (retryCount + this.keepAliveInterval) && !this.isBusy)
+            // send and receive refreshes lastActivityTime.
+            if (SessionLog.ElapsedMilliseconds() > (lastActivityTime + this.keepAliveInterval) && !this.isBusy)
             {
                 byte[] response = this.SendBlock(this.keepAliveCommand);
                 // A good answer is three bytes long with title 9.
@@ -1043,7 +1043,7 @@ public sealed class SerialDeviceReader : SerialDevice4
                 {
                     SessionLog.Log(ResourceStringTable.LoadString(-800777792), 1);
                     // An empty answer after more than one earlier failure calls CloseDevice(true).
-                    if (response.Length == 0 && timeoutMs > 1)
+                    if (response.Length == 0 && failureCount > 1)
                     {
                         SessionLog.Log(ResourceStringTable.LoadString(-800777751), 1);
                         CloseDevice(true);

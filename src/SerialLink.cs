@@ -39,7 +39,7 @@ public sealed class SerialLink : SerialDevice4
         clearFaultCodesRequest = new byte[] { 0x03, 0x14, 0xFF, 0x00 };
         normalModeCommand = ResourceStringTable.LoadString(-800663673);
         flowControlModeCommand = ResourceStringTable.LoadString(-800663660);
-        mode = address;
+        this.address = address;
         sendQueue = paramCommands;
         receiveQueue = infoCommands;
     }
@@ -181,11 +181,11 @@ public sealed class SerialLink : SerialDevice4
                     command.SetResult(text);
                     if (command.ResultCode == 1770)
                     {
-                        portName = text;
+                        ecuCode = text;
                     }
                 }
-                isConnected = false;
-                isOpen = true;
+                isClosed = false;
+                isConnected = true;
                 Thread thread = new Thread(PollLoop);
                 thread.Priority = ThreadPriority.Highest;
                 thread.Start();
@@ -270,7 +270,7 @@ public sealed class SerialLink : SerialDevice4
             catch (Exception ex)
             {
                 SessionLog.Log(ex.Message, 1);
-                deviceId = ex.Message;
+                failureReason = ex.Message;
                 throw new Exception(ResourceStringTable.LoadString(-800758671));
             }
             SessionLog.Log(ResourceStringTable.LoadString(-800758391), 1);
@@ -278,13 +278,13 @@ public sealed class SerialLink : SerialDevice4
             {
                 throw new Exception(ResourceStringTable.LoadString(-800759542));
             }
-            // isConnected false is the run condition both loops check, so it is cleared before
+            // isClosed false is the run condition both loops check, so it is cleared before
             // they start.
             if (!reconnect)
             {
                 Thread thread2 = new Thread(KeepAliveLoop);
                 thread2.Priority = ThreadPriority.Highest;
-                isConnected = false;
+                isClosed = false;
                 thread2.Start();
                 Thread thread3 = new Thread(PollLoop);
                 thread3.Priority = ThreadPriority.Highest;
@@ -330,35 +330,35 @@ public sealed class SerialLink : SerialDevice4
                     command2.SetResult(DecodePayload(array5, command2.Options, command2.SkipBytes, command2.MaxLength, command2.Keys));
                     sortedList.Add(EcuHelpers.ToHexString(command2.Frames[0]), array5);
                 }
-                // An item with result code 1770 supplies portName.
+                // An item with result code 1770 supplies ecuCode.
                 if (command2.ResultCode == 1770)
                 {
-                    portName = command2.GetResult();
+                    ecuCode = command2.GetResult();
                     SessionLog.Log(ResourceStringTable.LoadString(-800758380) + command2.GetResult(), 2);
                 }
             }
             // On reconnect, the command that was in progress is re-sent, and its raw reply is
-            // stored in lastError.
+            // stored in commandResponse.
             if (reconnect && currentCommand != null)
             {
                 byte[] array6 = Exchange(currentCommand.Frames[0]);
-                lastError = EcuHelpers.ToHexString(array6);
+                commandResponse = EcuHelpers.ToHexString(array6);
             }
             if (reconnect)
             {
                 CloseDevice(false);
                 return;
             }
-            isOpen = true;
+            isConnected = true;
             OnConnected();
         }
         catch (Exception ex2)
         {
-            // On cancel, deviceId gets its own text. The CloseDevice argument is false only
+            // On cancel, failureReason gets its own text. The CloseDevice argument is false only
             // for the rewrapped setup failure.
             if (ex2.Message == ResourceStringTable.LoadString(-800759542))
             {
-                deviceId = ResourceStringTable.LoadString(-800758343);
+                failureReason = ResourceStringTable.LoadString(-800758343);
             }
             SessionLog.Log(ex2.Message, 2);
             SessionLog.Log(ResourceStringTable.LoadString(-800758321), 1);
@@ -367,13 +367,13 @@ public sealed class SerialLink : SerialDevice4
     }
 
     /// <summary>
-    /// Ends the session. Setting isConnected stops PollLoop and KeepAliveLoop, and the 500 ms pause
+    /// Ends the session. Setting isClosed stops PollLoop and KeepAliveLoop, and the 500 ms pause
     /// gives them time to see the flag before the port closes. Repeat calls return at once. In
     /// simulation, only a forced call proceeds.
     /// </summary>
     public override void SetFlags(bool manual, bool force)
     {
-        if (isConnected)
+        if (isClosed)
         {
             return;
         }
@@ -382,8 +382,8 @@ public sealed class SerialLink : SerialDevice4
         {
             return;
         }
-        isConnected = true;
-        isOpen = false;
+        isClosed = true;
+        isConnected = false;
         Thread.Sleep(500);
         if (port != null)
         {
@@ -833,7 +833,7 @@ public sealed class SerialLink : SerialDevice4
                     byte b = array[3];
                     byte b2 = 0;
                     byte b3 = 0;
-                    lastError = EcuHelpers.ToHexString(array[3]);
+                    commandResponse = EcuHelpers.ToHexString(array[3]);
                     text = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757858)) + ResourceStringTable.LoadString(-800756651) + EcuHelpers.ToHexString(array[3]);
                     // Each key is a mask in hex, an expected value in hex, then text from
                     // character 4 on. For example, "0F03..." matches result byte 0x13, since 0x13
@@ -996,7 +996,7 @@ public sealed class SerialLink : SerialDevice4
         if (request.Length < 8)
         {
             list.Add(new byte[8]);
-            list[0][0] = mode;
+            list[0][0] = address;
             for (int i = 0; i < list[0].Length - 1; i++)
             {
                 if (i < request.Length)
@@ -1012,7 +1012,7 @@ public sealed class SerialLink : SerialDevice4
         else
         {
             list.Add(new byte[8]);
-            list[0][0] = mode;
+            list[0][0] = address;
             list[0][1] = 16;
             int num = 0;
             for (int j = 2; j < list[0].Length; j++)
@@ -1035,7 +1035,7 @@ public sealed class SerialLink : SerialDevice4
             {
                 list.Add(new byte[8]);
                 int index = list.Count - 1;
-                list[index][0] = mode;
+                list[index][0] = address;
                 list[index][1] = b;
                 b += 1;
                 for (int k = 2; k < list[index].Length; k++)
@@ -1057,7 +1057,7 @@ public sealed class SerialLink : SerialDevice4
             this.SendCommand(ResourceStringTable.LoadString(-800663647));
         }
         this.WriteLine(EcuHelpers.ToHexString(list[0]));
-        this.retryCount = SessionLog.ElapsedMilliseconds();
+        this.lastActivityTime = SessionLog.ElapsedMilliseconds();
         if (list.Count > 1)
         {
             SessionLog.Log(ResourceStringTable.LoadString(-800757923), 0);
@@ -1094,7 +1094,7 @@ public sealed class SerialLink : SerialDevice4
                     this.SendCommand(ResourceStringTable.LoadString(-800758734));
                 }
                 this.WriteLine(EcuHelpers.ToHexString(list[l]));
-                this.retryCount = SessionLog.ElapsedMilliseconds();
+                this.lastActivityTime = SessionLog.ElapsedMilliseconds();
                 if (l < list.Count - 1)
                 {
                     this.ReadResponse();
@@ -1106,11 +1106,11 @@ public sealed class SerialLink : SerialDevice4
         // marker, and each new reply replaces the old one.
         if (this.isReady && text2.Contains(ResourceStringTable.LoadString(-800757919)))
         {
-            this.WriteLine(EcuHelpers.ToHexString(this.mode) + ResourceStringTable.LoadString(-800757847));
+            this.WriteLine(EcuHelpers.ToHexString(this.address) + ResourceStringTable.LoadString(-800757847));
             text2 = this.ReadResponse();
             if (this.isReady && text2.Contains(ResourceStringTable.LoadString(-800757919)))
             {
-                this.WriteLine(EcuHelpers.ToHexString(this.mode) + ResourceStringTable.LoadString(-800757847));
+                this.WriteLine(EcuHelpers.ToHexString(this.address) + ResourceStringTable.LoadString(-800757847));
                 text2 = this.ReadResponse();
             }
         }
@@ -1160,7 +1160,7 @@ public sealed class SerialLink : SerialDevice4
                 {
                     this.SendCommand(this.flowControlModeCommand);
                 }
-                this.WriteLine(EcuHelpers.ToHexString(this.mode) + ResourceStringTable.LoadString(-800663605));
+                this.WriteLine(EcuHelpers.ToHexString(this.address) + ResourceStringTable.LoadString(-800663605));
                 text2 = this.ReadResponse();
                 if (AppSettings.PortNumber() == 4)
                 {
@@ -1174,11 +1174,11 @@ public sealed class SerialLink : SerialDevice4
                     if (text2.Contains(ResourceStringTable.LoadString(-800757919)))
                     {
                         this.WriteLine(EcuHelpers.ToHexString(list[0]));
-                        this.retryCount = SessionLog.ElapsedMilliseconds();
-                        while (this.retryCount + 180 > SessionLog.ElapsedMilliseconds())
+                        this.lastActivityTime = SessionLog.ElapsedMilliseconds();
+                        while (this.lastActivityTime + 180 > SessionLog.ElapsedMilliseconds())
                         {
                         }
-                        this.WriteLine(EcuHelpers.ToHexString(this.mode) + ResourceStringTable.LoadString(-800663605));
+                        this.WriteLine(EcuHelpers.ToHexString(this.address) + ResourceStringTable.LoadString(-800663605));
                         text2 = this.ReadResponse();
                         if (text2.Contains(ResourceStringTable.LoadString(-800757919)) || text2.Contains(ResourceStringTable.LoadString(-800757889)) || text2.Contains(ResourceStringTable.LoadString(-800778101)))
                         {
@@ -1244,7 +1244,7 @@ public sealed class SerialLink : SerialDevice4
 
     /// <summary>
     /// Serialises every adapter exchange across the UI, poll and keep-alive threads through isBusy.
-    /// An empty reply is retried once after 100 ms. retryCount is stamped on each exchange so
+    /// An empty reply is retried once after 100 ms. lastActivityTime is stamped on each exchange so
     /// KeepAliveLoop only fires after real idle time.
     /// </summary>
     private byte[] Exchange(byte[] request)
@@ -1253,20 +1253,20 @@ public sealed class SerialLink : SerialDevice4
         try
         {
             TakePort();
-            retryCount = SessionLog.ElapsedMilliseconds();
+            lastActivityTime = SessionLog.ElapsedMilliseconds();
             array = Transmit(request);
             if (array.Length == 0)
             {
                 Thread.Sleep(100);
                 array = Transmit(request);
             }
-            retryCount = SessionLog.ElapsedMilliseconds();
+            lastActivityTime = SessionLog.ElapsedMilliseconds();
             isBusy = false;
             return array;
         }
         catch (Exception ex)
         {
-            if (!isConnected)
+            if (!isClosed)
             {
                 SessionLog.Log(ex.Message + ResourceStringTable.LoadString(-800778020), 1);
                 isBusy = false;
@@ -1326,7 +1326,7 @@ public sealed class SerialLink : SerialDevice4
 
     /// <summary>
     /// Sends an adapter command and reads its reply. A reply without the expected marker is only
-    /// logged. retryCount is stamped so the keep-alive timer restarts.
+    /// logged. lastActivityTime is stamped so the keep-alive timer restarts.
     /// </summary>
     private void SendCommand(string command)
     {
@@ -1336,7 +1336,7 @@ public sealed class SerialLink : SerialDevice4
         {
             SessionLog.Log(ResourceStringTable.LoadString(-800778226) + command + ResourceStringTable.LoadString(-800778234), 0);
         }
-        retryCount = SessionLog.ElapsedMilliseconds();
+        lastActivityTime = SessionLog.ElapsedMilliseconds();
     }
 
     /// <summary>
@@ -1355,7 +1355,7 @@ public sealed class SerialLink : SerialDevice4
     }
 
     /// <summary>
-    /// Runs while isConnected is false. Outside simulation it exits when the port closes. A cycle
+    /// Runs while isClosed is false. Outside simulation it exits when the port closes. A cycle
     /// starts only after PollPeriod has passed and no exchange is in progress.
     /// </summary>
     private void PollLoop()
@@ -1363,7 +1363,7 @@ public sealed class SerialLink : SerialDevice4
         SessionLog.Log(ResourceStringTable.LoadString(-800778177), 1);
         SessionLog.LastPollTime = 0;
         SortedList<string, byte[]> sortedList = new SortedList<string, byte[]>();
-        while (!isConnected)
+        while (!isClosed)
         {
             Thread.Sleep(50);
             if (port == null || !port.IsOpen)
@@ -1544,7 +1544,7 @@ public sealed class SerialLink : SerialDevice4
                                 }
                                 // A session that ended during this exchange stops the loop at
                                 // once.
-                                if (isConnected)
+                                if (isClosed)
                                 {
                                     SessionLog.Log(ResourceStringTable.LoadString(-800778122), 1);
                                     return;
@@ -1552,7 +1552,7 @@ public sealed class SerialLink : SerialDevice4
                             }
                         }
                     }
-                    logEnabled = true;
+                    isUpdated = true;
                     // MaxPollDuration only grows under adaptive polling. Otherwise it ends up
                     // equal to the last cycle's duration, and PollPeriod follows it.
                     int num = SessionLog.ElapsedMilliseconds() - SessionLog.LastPollTime;
@@ -1582,7 +1582,7 @@ public sealed class SerialLink : SerialDevice4
     private void KeepAliveLoop()
     {
         SessionLog.Log(ResourceStringTable.LoadString(-800777813), 1);
-        while (!isConnected)
+        while (!isClosed)
         {
             Thread.Sleep(10);
             if (port == null || !port.IsOpen)
@@ -1590,17 +1590,17 @@ public sealed class SerialLink : SerialDevice4
                 SessionLog.Log(ResourceStringTable.LoadString(-800777796), 1);
                 return;
             }
-            if (SessionLog.ElapsedMilliseconds() > retryCount + keepAliveInterval && !isBusy)
+            if (SessionLog.ElapsedMilliseconds() > lastActivityTime + keepAliveInterval && !isBusy)
             {
                 byte[] array = Exchange(keepAliveRequest);
                 if (array.Length < 2 || array[1] != 126)
                 {
                     SessionLog.Log(ResourceStringTable.LoadString(-800777792), 1);
-                    timeoutMs++;
+                    failureCount++;
                     // A reconnect starts only on an empty reply once the failure counter is above
                     // 1, so the first miss is tolerated. A non-empty bad reply only adds to the
                     // counter.
-                    if (array.Length == 0 && timeoutMs > 1)
+                    if (array.Length == 0 && failureCount > 1)
                     {
                         SessionLog.Log(ResourceStringTable.LoadString(-800777751), 1);
                         CloseDevice(true);
@@ -1608,7 +1608,7 @@ public sealed class SerialLink : SerialDevice4
                 }
                 else
                 {
-                    timeoutMs = 0;
+                    failureCount = 0;
                 }
             }
         }

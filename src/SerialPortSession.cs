@@ -22,7 +22,7 @@ public sealed class SerialPortSession : SerialDevice4
         simulatedFaults = new byte[] { 0x05, 0x58, 0x03, 0x07, 0x04, 0x38, 0x15, 0x55, 0x32, 0x02, 0x35, 0x30, 0xA1 };
         readFaultsRequest = new byte[] { 0x04, 0x18, 0x00, 0xFF, 0x00 };
         clearFaultsRequest = new byte[] { 0x03, 0x14, 0xFF, 0x00 };
-        mode = address;
+        this.address = address;
         sendQueue = paramCommands;
         receiveQueue = infoCommands;
     }
@@ -96,11 +96,11 @@ public sealed class SerialPortSession : SerialDevice4
                     bl0.SetResult(str);
                     if (bl0.ResultCode == 1770)
                     {
-                        portName = str;
+                        ecuCode = str;
                     }
                 }
-                isConnected = false;
-                isOpen = true;
+                isClosed = false;
+                isConnected = true;
                 Thread thr = new Thread(PollLoop);
                 thr.Priority = ThreadPriority.Highest;
                 thr.Start();
@@ -155,7 +155,7 @@ public sealed class SerialPortSession : SerialDevice4
                 SendAtCommand(ResourceStringTable.LoadString(-800777000));
                 SendAtCommand(ResourceStringTable.LoadString(-800777003));
                 SendAtCommand(ResourceStringTable.LoadString(-800758570));
-                SendAtCommand(ResourceStringTable.LoadString(-800776991) + EcuHelpers.ToHexString(mode) + ResourceStringTable.LoadString(-800758768));
+                SendAtCommand(ResourceStringTable.LoadString(-800776991) + EcuHelpers.ToHexString(address) + ResourceStringTable.LoadString(-800758768));
                 str = SendAtCommand(ResourceStringTable.LoadString(-800776961));
                 if (!str.Contains(ResourceStringTable.LoadString(-800777995)))
                 {
@@ -165,7 +165,7 @@ public sealed class SerialPortSession : SerialDevice4
             catch (Exception ex0)
             {
                 SessionLog.Log(ex0.Message, 0x1);
-                deviceId = ex0.Message;
+                failureReason = ex0.Message;
                 throw new Exception(ResourceStringTable.LoadString(-800758671));
             }
             SessionLog.Log(ResourceStringTable.LoadString(-800758391), 0x1);
@@ -173,13 +173,13 @@ public sealed class SerialPortSession : SerialDevice4
             {
                 throw new Exception(ResourceStringTable.LoadString(-800759542));
             }
-            // The background threads start only for a full connect. Both exit once isConnected
+            // The background threads start only for a full connect. Both exit once isClosed
             // turns true, so it is cleared just before they start.
             if (!aq)
             {
                 Thread thr0 = new Thread(KeepAliveLoop);
                 thr0.Priority = ThreadPriority.Highest;
-                isConnected = false;
+                isClosed = false;
                 thr0.Start();
                 Thread thr1 = new Thread(PollLoop);
                 thr1.Priority = ThreadPriority.Highest;
@@ -192,27 +192,27 @@ public sealed class SerialPortSession : SerialDevice4
                 bl0.SetResult(str);
                 if (bl0.ResultCode == 1770)
                 {
-                    portName = str;
+                    ecuCode = str;
                     SessionLog.Log(ResourceStringTable.LoadString(-800758380) + str, 0x2);
                 }
             }
-            // With aq the port stays open but isOpen is not set, and the state is reported as not
+            // With aq the port stays open but isConnected is not set, and the state is reported as not
             // connected.
             if (aq)
             {
                 CloseDevice(false);
                 return;
             }
-            isOpen = true;
+            isConnected = true;
             OnConnected();
         }
         catch (Exception ex1)
         {
-            // A cancel via Escape gets its own deviceId text. Only the port-setup failure message
+            // A cancel via Escape gets its own failureReason text. Only the port-setup failure message
             // passes false to CloseDevice.
             if (ex1.Message == ResourceStringTable.LoadString(-800759542))
             {
-                deviceId = ResourceStringTable.LoadString(-800758343);
+                failureReason = ResourceStringTable.LoadString(-800758343);
             }
             SessionLog.Log(ex1.Message, 0x1);
             SessionLog.Log(ResourceStringTable.LoadString(-800758321), 0x1);
@@ -221,11 +221,11 @@ public sealed class SerialPortSession : SerialDevice4
     }
     /// <summary>
     /// Closes the session. It does nothing when already closed, and in simulation it returns early
-    /// unless aq is set. Setting isConnected first makes the poll and keep-alive loops exit.
+    /// unless aq is set. Setting isClosed first makes the poll and keep-alive loops exit.
     /// </summary>
     public override void SetFlags(bool c, bool aq)
     {
-        if (isConnected)
+        if (isClosed)
         {
             return;
         }
@@ -234,9 +234,9 @@ public sealed class SerialPortSession : SerialDevice4
         {
             return;
         }
-        isConnected = true;
-        isOpen = false;
-        // The pause lets the loops see isConnected and finish any exchange in progress before the
+        isClosed = true;
+        isConnected = false;
+        // The pause lets the loops see isClosed and finish any exchange in progress before the
         // port closes.
         Thread.Sleep(500);
         if (port != null)
@@ -832,7 +832,7 @@ public sealed class SerialPortSession : SerialDevice4
         try
         {
             TakePort();
-            retryCount = SessionLog.ElapsedMilliseconds();
+            lastActivityTime = SessionLog.ElapsedMilliseconds();
             trg = Transmit(pr);
             // Setting 3 retries up to two more times on an empty reply.
             if (AppSettings.PortNumber() == 3)
@@ -846,13 +846,13 @@ public sealed class SerialPortSession : SerialDevice4
                     trg = Transmit(pr);
                 }
             }
-            retryCount = SessionLog.ElapsedMilliseconds();
+            lastActivityTime = SessionLog.ElapsedMilliseconds();
             isBusy = false;
             return (trg);
         }
         catch (Exception ex0)
         {
-            if (!isConnected)
+            if (!isClosed)
             {
                 SessionLog.Log(ex0.Message + ResourceStringTable.LoadString(-800778020), 0x1);
                 isBusy = false;
@@ -928,7 +928,7 @@ public sealed class SerialPortSession : SerialDevice4
                 SessionLog.Log(ResourceStringTable.LoadString(-800778194) + res, 0x0);
             }
         }
-        retryCount = SessionLog.ElapsedMilliseconds();
+        lastActivityTime = SessionLog.ElapsedMilliseconds();
         return res;
     }
     /// <summary>
@@ -951,7 +951,7 @@ public sealed class SerialPortSession : SerialDevice4
         SessionLog.LastPollTime = 0;
         // Polls every enabled command once per PollPeriod while no other exchange is running. The
         // loop stops when the session closes or the port closes.
-        while (!isConnected)
+        while (!isClosed)
         {
             Thread.Sleep(50);
             if ((port == null || !port.IsOpen) && !SessionLog.SimulationMode)
@@ -975,7 +975,7 @@ public sealed class SerialPortSession : SerialDevice4
                         if (!SessionLog.SimulationMode)
                         {
                             ic.SetResult(BuildCommand(ic.Frames[0], ic.Options, ic.SkipBytes, ic.MaxLength, ic.Keys));
-                            if (isConnected)
+                            if (isClosed)
                             {
                                 SessionLog.Log(ResourceStringTable.LoadString(-800778122), 0x1);
                                 return;
@@ -1035,7 +1035,7 @@ public sealed class SerialPortSession : SerialDevice4
                 {
                     SessionLog.CurrentSample().AddSample(SessionLog.ElapsedMilliseconds());
                 }
-                logEnabled = true;
+                isUpdated = true;
                 int nw = SessionLog.ElapsedMilliseconds() - SessionLog.LastPollTime;
                 if (nw > SessionLog.MaxPollDuration)
                 {
@@ -1058,7 +1058,7 @@ public sealed class SerialPortSession : SerialDevice4
     private void KeepAliveLoop()
     {
         SessionLog.Log(ResourceStringTable.LoadString(-800777813), 0x1);
-        while (!isConnected)
+        while (!isClosed)
         {
             Thread.Sleep(10);
             if (port == null || !port.IsOpen)
@@ -1067,8 +1067,8 @@ public sealed class SerialPortSession : SerialDevice4
                 return;
             }
             // A keep-alive is sent only after keepAliveInterval ms without traffic. Every exchange
-            // resets that timer through retryCount.
-            if (SessionLog.ElapsedMilliseconds() <= (retryCount + keepAliveInterval) || isBusy)
+            // resets that timer through lastActivityTime.
+            if (SessionLog.ElapsedMilliseconds() <= (lastActivityTime + keepAliveInterval) || isBusy)
             {
                 continue;
             }
@@ -1078,15 +1078,15 @@ public sealed class SerialPortSession : SerialDevice4
             if (ehl.Length < 2 || ehl[1] != 0x7E)
             {
                 SessionLog.Log(ResourceStringTable.LoadString(-800777792), 0x1);
-                timeoutMs++;
-                if (ehl.Length == 0 && timeoutMs > 1)
+                failureCount++;
+                if (ehl.Length == 0 && failureCount > 1)
                 {
                     SessionLog.Log(ResourceStringTable.LoadString(-800777751), 0x1);
                     CloseDevice(true);
                 }
                 continue;
             }
-            timeoutMs = 0x0;
+            failureCount = 0x0;
         }
         SessionLog.Log(ResourceStringTable.LoadString(-800777733), 0x1);
     }

@@ -22,7 +22,7 @@ public sealed class SerialReader : SerialDevice4 {
         simulatedFaultReply = new byte[] { 0x0B, 0x59, 0x02, 0xCF, 0x01, 0x23, 0x45, 0x2F, 0x42, 0x10, 0x00, 0x08 };
         readFaultsRequest = new byte[] { 0x03, 0x19, 0x02, 0xFF };
         clearFaultsRequest = new byte[] { 0x04, 0x14, 0xFF, 0xFF, 0xFF };
-        mode = address;
+        this.address = address;
         sendQueue = paramCommands;
         receiveQueue = infoCommands;
     }
@@ -73,11 +73,11 @@ public sealed class SerialReader : SerialDevice4 {
                     }
                     command.SetResult(value);
                     if (command.ResultCode == 1770) {
-                        portName = value;
+                        ecuCode = value;
                     }
                 }
-                isConnected = false;
-                isOpen = true;
+                isClosed = false;
+                isConnected = true;
                 System.Threading.Thread simulationThread = new System.Threading.Thread(AcquisitionLoop);
                 simulationThread.Priority = System.Threading.ThreadPriority.Highest;
                 simulationThread.Start();
@@ -132,8 +132,8 @@ public sealed class SerialReader : SerialDevice4 {
                 }
                 SendAtCommand(ResourceStringTable.LoadString(-800758570));
                 SendAtCommand(ResourceStringTable.LoadString(-800758559));
-                SendAtCommand(ResourceStringTable.LoadString(-800758529) + EcuHelpers.ToHexString(mode));
-                SendAtCommand(ResourceStringTable.LoadString(-800758782) + EcuHelpers.ToHexString(mode) + ResourceStringTable.LoadString(-800758768));
+                SendAtCommand(ResourceStringTable.LoadString(-800758529) + EcuHelpers.ToHexString(address));
+                SendAtCommand(ResourceStringTable.LoadString(-800758782) + EcuHelpers.ToHexString(address) + ResourceStringTable.LoadString(-800758768));
                 SendAtCommand(ResourceStringTable.LoadString(-800758743));
                 if (!SessionLog.StopRequested) {
                     SendAtCommand(ResourceStringTable.LoadString(-800758734));
@@ -150,7 +150,7 @@ public sealed class SerialReader : SerialDevice4 {
                 }
             } catch (System.Exception initError) {
                 SessionLog.Log(initError.Message, 1);
-                deviceId = initError.Message;
+                failureReason = initError.Message;
                 // Wrapping every init error in this message makes the outer catch call
                 // CloseDevice(false) for it.
                 throw new System.Exception(ResourceStringTable.LoadString(-800758671));
@@ -164,9 +164,9 @@ public sealed class SerialReader : SerialDevice4 {
             if (!reconnect) {
                 System.Threading.Thread keepAliveThread = new System.Threading.Thread(KeepAliveLoop);
                 keepAliveThread.Priority = System.Threading.ThreadPriority.Highest;
-                // isConnected false is the run condition both loops wait on; it must be false
+                // isClosed false is the run condition both loops wait on; it must be false
                 // before they start.
-                isConnected = false;
+                isClosed = false;
                 keepAliveThread.Start();
                 System.Threading.Thread acquisitionThread = new System.Threading.Thread(AcquisitionLoop);
                 acquisitionThread.Priority = System.Threading.ThreadPriority.Highest;
@@ -177,26 +177,26 @@ public sealed class SerialReader : SerialDevice4 {
                 string result = BuildCommand(request.Frames[0], request.Options, request.SkipBytes, request.MaxLength, request.Keys);
                 request.SetResult(result);
                 if (request.ResultCode == 1770) {
-                    portName = result;
+                    ecuCode = result;
                     SessionLog.Log(ResourceStringTable.LoadString(-800758380) + result, 2);
                 }
             }
             // On reconnect the interrupted request is resent once and its raw reply kept in
-            // lastError, then the device is closed again.
+            // commandResponse, then the device is closed again.
             if (reconnect && (currentCommand != null)) {
                 System.Threading.Thread.Sleep(200);
                 byte[] reply = SendRequest(currentCommand.Frames[0]);
-                lastError = EcuHelpers.ToHexString(reply);
+                commandResponse = EcuHelpers.ToHexString(reply);
             }
             if (reconnect) {
                 CloseDevice(false);
             } else {
-                isOpen = true;
+                isConnected = true;
                 OnConnected();
             }
         } catch (System.Exception error) {
             if (error.Message == ResourceStringTable.LoadString(-800759542)) {
-                deviceId = ResourceStringTable.LoadString(-800758343);
+                failureReason = ResourceStringTable.LoadString(-800758343);
             }
             SessionLog.Log(error.Message, 2);
             SessionLog.Log(ResourceStringTable.LoadString(-800758321), 1);
@@ -205,16 +205,16 @@ public sealed class SerialReader : SerialDevice4 {
     }
 
     /// <summary>
-    /// Ends the session once. A second call returns at once, since isConnected is set before the
+    /// Ends the session once. A second call returns at once, since isClosed is set before the
     /// port is closed. Simulation ignores it unless force is set.
     /// </summary>
     public override void SetFlags(bool flag, bool force) {
         System.Exception closeError = default(System.Exception);
-        if (isConnected) return;
+        if (isClosed) return;
         SessionLog.Log(ResourceStringTable.LoadString(-800758319) + (flag ? ResourceStringTable.LoadString(-800758300) : string.Empty), 1);
         if (SessionLog.SimulationMode && !force) return;
-        isConnected = true;
-        isOpen = false;
+        isClosed = true;
+        isConnected = false;
         System.Threading.Thread.Sleep(500);
         if (port != null) {
             if (port.IsOpen) {
@@ -455,7 +455,7 @@ public sealed class SerialReader : SerialDevice4 {
                     byte status = reply[4];
                     byte mask = 0x00;
                     byte expected = 0x00;
-                    lastError = EcuHelpers.ToHexString(reply[4]);
+                    commandResponse = EcuHelpers.ToHexString(reply[4]);
                     result = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757858)) + ResourceStringTable.LoadString(-800756651) + EcuHelpers.ToHexString(reply[4]);
                     // Each key is "MMEE" plus text, with the mask and expected value in hex. The
                     // first key where status AND mask equals the expected value wins, and the last
@@ -585,7 +585,7 @@ public sealed class SerialReader : SerialDevice4 {
             SendAtCommand(ResourceStringTable.LoadString(-800757964));
         }
         WriteCommand(EcuHelpers.ToHexString(frames[0]));
-        retryCount = SessionLog.ElapsedMilliseconds();
+        lastActivityTime = SessionLog.ElapsedMilliseconds();
         // The first frame must be acknowledged with the expected prefix before the rest are sent;
         // otherwise the setting is restored and the request fails empty.
         if (frames.Count > 1 && !SessionLog.StopRequested) {
@@ -605,7 +605,7 @@ public sealed class SerialReader : SerialDevice4 {
                     SendAtCommand(ResourceStringTable.LoadString(-800758734));
                 }
                 WriteCommand(EcuHelpers.ToHexString(frames[frameIndex]));
-                retryCount = SessionLog.ElapsedMilliseconds();
+                lastActivityTime = SessionLog.ElapsedMilliseconds();
                 if (frameIndex < frames.Count - 1) {
                     ReadResponse();
                 }
@@ -681,20 +681,20 @@ public sealed class SerialReader : SerialDevice4 {
         byte[] reply = default(byte[]);
         try {
             TakePort();
-            // retryCount holds the time of the last bus activity; KeepAliveLoop waits
+            // lastActivityTime holds the time of the last bus activity; KeepAliveLoop waits
             // keepAliveInterval after it before pinging.
-            retryCount = SessionLog.ElapsedMilliseconds();
+            lastActivityTime = SessionLog.ElapsedMilliseconds();
             byte[] firstTry = Exchange(request);
             if (firstTry.Length != 0) {
                 reply = firstTry;
             } else {
                 reply = Exchange(request);
             }
-            retryCount = SessionLog.ElapsedMilliseconds();
+            lastActivityTime = SessionLog.ElapsedMilliseconds();
             isBusy = false;
             return reply;
         } catch (System.Exception error) {
-            if (!isConnected) {
+            if (!isClosed) {
                 SessionLog.Log(error.Message + ResourceStringTable.LoadString(-800778020), 1);
                 isBusy = false;
                 SessionLog.Log(ResourceStringTable.LoadString(-800778026), 1);
@@ -750,7 +750,7 @@ public sealed class SerialReader : SerialDevice4 {
                 response = ReadResponse();
             }
         }
-        retryCount = SessionLog.ElapsedMilliseconds();
+        lastActivityTime = SessionLog.ElapsedMilliseconds();
     }
 
     private string ReadResponse() {
@@ -765,14 +765,14 @@ public sealed class SerialReader : SerialDevice4 {
     }
 
     /// <summary>
-    /// Polls enabled send commands every PollPeriod until isConnected turns true. Identical request
+    /// Polls enabled send commands every PollPeriod until isClosed turns true. Identical request
     /// frames within one cycle are sent once and served from the cache.
     /// </summary>
     private void AcquisitionLoop() {
         SessionLog.Log(ResourceStringTable.LoadString(-800778177), 1);
         SessionLog.LastPollTime = 0;
         SortedList<string, byte[]> cache = new SortedList<string, byte[]>();
-        while (!isConnected) {
+        while (!isClosed) {
             System.Threading.Thread.Sleep(50);
             if (port == null || !port.IsOpen) {
                 if (!SessionLog.SimulationMode) {
@@ -822,7 +822,7 @@ public sealed class SerialReader : SerialDevice4 {
                                     command.SetResult(DecodePayload(reply, command.Options, command.SkipBytes, command.MaxLength, command.Keys));
                                     cache.Add(EcuHelpers.ToHexString(command.Frames[0]), reply);
                                 }
-                                if (isConnected)
+                                if (isClosed)
                                 {
                                     SessionLog.Log(ResourceStringTable.LoadString(-800778122), 1);
                                     return;
@@ -833,7 +833,7 @@ public sealed class SerialReader : SerialDevice4 {
                     if (SessionLog.AdaptivePolling && SessionLog.Samples.Count > 0) {
                         (SessionLog.CurrentSample()).AddSample(SessionLog.ElapsedMilliseconds());
                     }
-                    logEnabled = true;
+                    isUpdated = true;
                     int duration = SessionLog.ElapsedMilliseconds() - SessionLog.LastPollTime;
                     if (duration > SessionLog.MaxPollDuration) {
                         SessionLog.MaxPollDuration = duration;
@@ -860,23 +860,23 @@ public sealed class SerialReader : SerialDevice4 {
     /// </summary>
     private void KeepAliveLoop() {
         SessionLog.Log(ResourceStringTable.LoadString(-800777813), 1);
-        while (!isConnected) {
+        while (!isClosed) {
             System.Threading.Thread.Sleep(10);
             if (port == null || !port.IsOpen) {
                 SessionLog.Log(ResourceStringTable.LoadString(-800777796), 1);
                 return;
             }
-            if ((SessionLog.ElapsedMilliseconds() > retryCount + keepAliveInterval && !isBusy)) {
+            if ((SessionLog.ElapsedMilliseconds() > lastActivityTime + keepAliveInterval && !isBusy)) {
                 byte[] reply = SendRequest(keepAliveRequest);
                 if (reply.Length < 2 || reply[1] != 126) {
                     SessionLog.Log(ResourceStringTable.LoadString(-800777792), 1);
-                    timeoutMs++;
-                    if (reply.Length==0 && timeoutMs>1) {
+                    failureCount++;
+                    if (reply.Length==0 && failureCount>1) {
                         SessionLog.Log(ResourceStringTable.LoadString(-800777751), 1);
                         CloseDevice(true);
                     }
                 } else {
-                    timeoutMs = 0;
+                    failureCount = 0;
                 }
             }
         }

@@ -25,7 +25,7 @@ public sealed class SerialSession : SerialDevice4
         simulatedFaultResponse = new byte[] { 0x0B, 0x59, 0x02, 0xCF, 0x01, 0x23, 0x45, 0x2F, 0x42, 0x10, 0x00, 0x08 };
         readFaultsRequest = new byte[] { 0x03, 0x19, 0x02, 0xFF };
         clearFaultsRequest = new byte[] { 0x04, 0x14, 0xFF, 0xFF, 0xFF };
-        mode = address;
+        this.address = address;
         sendQueue = paramCommands;
         receiveQueue = infoCommands;
     }
@@ -96,14 +96,14 @@ public sealed class SerialSession : SerialDevice4
                         }
                     }
                     simCommand.SetResult(simResult);
-                    // Result code 1770 stores the reply as portName.
+                    // Result code 1770 stores the reply as ecuCode.
                     if (simCommand.ResultCode == 1770)
                     {
-                        portName = simResult;
+                        ecuCode = simResult;
                     }
                 }
-                isConnected = false;
-                isOpen = true;
+                isClosed = false;
+                isConnected = true;
                 System.Threading.Thread simPollThread = new System.Threading.Thread(PollLoop);
                 simPollThread.Priority = System.Threading.ThreadPriority.Highest;
                 simPollThread.Start();
@@ -170,8 +170,8 @@ public sealed class SerialSession : SerialDevice4
                 }
                 SendAtCommand(ResourceStringTable.LoadString(-800758570));
                 SendAtCommand(ResourceStringTable.LoadString(-800758559));
-                SendAtCommand(ResourceStringTable.LoadString(-800758529) + EcuHelpers.ToHexString(mode));
-                SendAtCommand(ResourceStringTable.LoadString(-800758782) + EcuHelpers.ToHexString(mode) + ResourceStringTable.LoadString(-800758768));
+                SendAtCommand(ResourceStringTable.LoadString(-800758529) + EcuHelpers.ToHexString(address));
+                SendAtCommand(ResourceStringTable.LoadString(-800758782) + EcuHelpers.ToHexString(address) + ResourceStringTable.LoadString(-800758768));
                 SendAtCommand(ResourceStringTable.LoadString(-800758743));
                 SendAtCommand(ResourceStringTable.LoadString(-800758747));
                 if (SessionLog.StopRequested == false)
@@ -193,19 +193,19 @@ public sealed class SerialSession : SerialDevice4
             catch (System.Exception initError)
             {
                 SessionLog.Log(initError.Message, 1);
-                deviceId = initError.Message;
+                failureReason = initError.Message;
                 throw new System.Exception(ResourceStringTable.LoadString(-800758671));
             }
             SessionLog.Log(ResourceStringTable.LoadString(-800758391), 1);
             if (dialog != null && dialog.IsEscapePressed())
                 throw new Exception(ResourceStringTable.LoadString(-800759542));
-            // The keep-alive and poll threads run while isConnected is false. Setting it to false
+            // The keep-alive and poll threads run while isClosed is false. Setting it to false
             // here before Start keeps them from exiting at once.
             if (!reconnect)
             {
                 System.Threading.Thread keepAliveThread = new System.Threading.Thread(KeepAliveLoop);
                 keepAliveThread.Priority = System.Threading.ThreadPriority.Highest;
-                isConnected = false;
+                isClosed = false;
                 keepAliveThread.Start();
                 System.Threading.Thread pollThread = new System.Threading.Thread(PollLoop);
                 pollThread.Priority = System.Threading.ThreadPriority.Highest;
@@ -219,23 +219,23 @@ public sealed class SerialSession : SerialDevice4
                 command.SetResult(result);
                 if (command.ResultCode == 1770)
                 {
-                    portName = result;
+                    ecuCode = result;
                     SessionLog.Log(ResourceStringTable.LoadString(-800758380) + result, 2);
                 }
 
             }
             // After a reconnect the current command is sent twice, with a 200 ms pause first, and
-            // only the last reply is kept in lastError.
+            // only the last reply is kept in commandResponse.
             if (reconnect && currentCommand != null)
             {
                 System.Threading.Thread.Sleep(200);
                 byte[] response = Exchange(currentCommand.Frames[0]);
-                lastError = EcuHelpers.ToHexString(response);
+                commandResponse = EcuHelpers.ToHexString(response);
             }
             if (reconnect == true && currentCommand != null)
             {
                 byte[] repeatResponse = Exchange(currentCommand.Frames[0]);
-                lastError = EcuHelpers.ToHexString(repeatResponse);
+                commandResponse = EcuHelpers.ToHexString(repeatResponse);
             }
             if (reconnect)
             {
@@ -243,14 +243,14 @@ public sealed class SerialSession : SerialDevice4
             }
             else
             {
-                isOpen = true;
+                isConnected = true;
                 OnConnected();
             }
         }
         catch (System.Exception ex)
         {
             if (ex.Message == ResourceStringTable.LoadString(-800759542))
-                deviceId = ResourceStringTable.LoadString(-800758343);
+                failureReason = ResourceStringTable.LoadString(-800758343);
             SessionLog.Log(ex.Message, 2);
             SessionLog.Log(ResourceStringTable.LoadString(-800758321), 1);
             CloseDevice(ex.Message != ResourceStringTable.LoadString(-800758671));
@@ -258,12 +258,12 @@ public sealed class SerialSession : SerialDevice4
         }
     }
     /// <summary>
-    /// This shuts down once. The isConnected flag (true here means stopped) also ends both
+    /// This shuts down once. The isClosed flag also ends both
     /// background loops. In simulation it returns early unless force is set.
     /// </summary>
     public override void SetFlags(bool error, bool force)
     {
-        if (isConnected)
+        if (isClosed)
         {
             return;
         }
@@ -272,9 +272,9 @@ public sealed class SerialSession : SerialDevice4
         {
             return;
         }
-        isConnected = true;
-        isOpen = false;
-        // The pause gives the polling threads time to see isConnected and stop before the port
+        isClosed = true;
+        isConnected = false;
+        // The pause gives the polling threads time to see isClosed and stop before the port
         // closes.
         System.Threading.Thread.Sleep(500);
         if (port != null)
@@ -599,7 +599,7 @@ public sealed class SerialSession : SerialDevice4
                     byte value = response[4];
                     byte mask = 0;
                     byte expected = 0;
-                    lastError = EcuHelpers.ToHexString(response[4]);
+                    commandResponse = EcuHelpers.ToHexString(response[4]);
                     text = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757858)) + ResourceStringTable.LoadString(-800756651) + EcuHelpers.ToHexString(response[4]);
                     int keyIndex;
                     for (keyIndex = 0; keyIndex < command.Keys.Length; keyIndex++)
@@ -759,7 +759,7 @@ public sealed class SerialSession : SerialDevice4
         {
             WriteLine(EcuHelpers.ToHexString(frames[0]));
         }
-        retryCount = SessionLog.ElapsedMilliseconds();
+        lastActivityTime = SessionLog.ElapsedMilliseconds();
         if (frames.Count > 1 && SessionLog.StopRequested == false)
         {
             SessionLog.Log(ResourceStringTable.LoadString(-800757923), 0);
@@ -785,7 +785,7 @@ public sealed class SerialSession : SerialDevice4
                 {
                     WriteLine(EcuHelpers.ToHexString(frames[frame]));
                 }
-                retryCount = SessionLog.ElapsedMilliseconds();
+                lastActivityTime = SessionLog.ElapsedMilliseconds();
                 if (frame < frames.Count - 1)
                 {
                     ReadUntilPrompt();
@@ -890,15 +890,15 @@ public sealed class SerialSession : SerialDevice4
         try
         {
             TakePort();
-            // retryCount holds the time of the last bus traffic. KeepAliveLoop compares it with
+            // lastActivityTime holds the time of the last bus traffic. KeepAliveLoop compares it with
             // idleTimeout, so any exchange puts off the next keep-alive.
-            retryCount = SessionLog.ElapsedMilliseconds();
+            lastActivityTime = SessionLog.ElapsedMilliseconds();
             response = Transfer(request);
             if (response.Length == 0)
             {
                 response = Transfer(request);
             }
-            retryCount = SessionLog.ElapsedMilliseconds();
+            lastActivityTime = SessionLog.ElapsedMilliseconds();
             isBusy = false;
             return response;
         }
@@ -906,7 +906,7 @@ public sealed class SerialSession : SerialDevice4
         {
             // A port fault while the session is still up starts a reconnect through CloseDevice(true).
             // After a disconnect it only returns an empty array.
-            if (isConnected == false)
+            if (isClosed == false)
             {
                 SessionLog.Log(ex.Message + ResourceStringTable.LoadString(-800778020), 1);
                 isBusy = false;
@@ -979,7 +979,7 @@ public sealed class SerialSession : SerialDevice4
                 reply = ReadUntilPrompt();
             }
         }
-        retryCount = SessionLog.ElapsedMilliseconds();
+        lastActivityTime = SessionLog.ElapsedMilliseconds();
     }
     /// <summary>
     /// This blocks until the prompt string arrives. A ReadTimeout during the read throws out of the
@@ -1002,7 +1002,7 @@ public sealed class SerialSession : SerialDevice4
         // A cache keyed by request hex means a request shared by several commands goes to the ECU
         // only once per cycle. It is cleared after each cycle.
         SortedList<string, byte[]> cache = new SortedList<string, byte[]>();
-        while (!isConnected)
+        while (!isClosed)
         {
             System.Threading.Thread.Sleep(50);
             if (port == null || !port.IsOpen)
@@ -1076,7 +1076,7 @@ public sealed class SerialSession : SerialDevice4
                                     command.SetResult(ParseSegment(response, command.Options, command.SkipBytes, command.MaxLength, command.Keys));
                                     cache.Add(EcuHelpers.ToHexString(command.Frames[0]), response);
                                 }
-                                if (isConnected == true)
+                                if (isClosed == true)
                                 {
                                     SessionLog.Log(ResourceStringTable.LoadString(-800778122), 1);
                                     return;
@@ -1088,7 +1088,7 @@ public sealed class SerialSession : SerialDevice4
                     {
                         SessionLog.CurrentSample().AddSample(SessionLog.ElapsedMilliseconds());
                     }
-                    logEnabled = true;
+                    isUpdated = true;
                     // Without adaptive polling, the period follows the last cycle's length.
                     // MaxPollDuration is first raised, then set back to the duration, so
                     // PollPeriod equals it.
@@ -1114,7 +1114,7 @@ public sealed class SerialSession : SerialDevice4
     private void KeepAliveLoop()
     {
         SessionLog.Log(ResourceStringTable.LoadString(-800777813), 1);
-        while (!isConnected)
+        while (!isClosed)
         {
             System.Threading.Thread.Sleep(10);
             if (port == null || !port.IsOpen)
@@ -1124,16 +1124,16 @@ public sealed class SerialSession : SerialDevice4
             }
             // A keep-alive is sent once idleTimeout ms pass without traffic. The expected reply
             // code is 0x7E (126).
-            if (SessionLog.ElapsedMilliseconds() > retryCount + idleTimeout && !isBusy)
+            if (SessionLog.ElapsedMilliseconds() > lastActivityTime + idleTimeout && !isBusy)
             {
                 byte[] reply = Exchange(keepAliveRequest);
                 if (reply.Length < 2 || reply[1] != 126)
                 {
                     SessionLog.Log(ResourceStringTable.LoadString(-800777792), 1);
-                    timeoutMs++;
+                    failureCount++;
                     // A reconnect is triggered only after at least two failures in a row, where
                     // the latest one has no reply at all. Any good reply resets the counter.
-                    if (reply.Length == 0 && timeoutMs > 1)
+                    if (reply.Length == 0 && failureCount > 1)
                     {
                         SessionLog.Log(ResourceStringTable.LoadString(-800777751), 1);
                         CloseDevice(true);
@@ -1141,7 +1141,7 @@ public sealed class SerialSession : SerialDevice4
                 }
                 else
                 {
-                    timeoutMs = 0;
+                    failureCount = 0;
                 }
             }
         }
