@@ -28,7 +28,7 @@ public sealed class FtpSyncJob : SerialDevice4 {
         this.receiveQueue = receiveQueue;
     }
 
-    public override void ApplyDialogResult(WarningDialog dialog, bool flag) {
+    public override void Connect(WarningDialog dialog, bool flag) {
         Thread.Sleep(500);
         // The incoming queues are copied into definitions and readings before being cleared later.
         // The row-building loops and WriteConfiguration depend on these copies.
@@ -273,7 +273,7 @@ public sealed class FtpSyncJob : SerialDevice4 {
         }
     }
 
-    public override void SetFlags(bool first, bool second) {
+    public override void Disconnect(bool first, bool second) {
         this.OnDisconnected(second);
     }
 
@@ -281,7 +281,7 @@ public sealed class FtpSyncJob : SerialDevice4 {
         return new List<PageRecord>();
     }
 
-    public override void Poll() { }
+    public override void ClearFaults() { }
 
     protected override void Send(DeviceCommand command) {
         // In simulation or after a stop request, no bus traffic happens. The 3 s pause stands in
@@ -434,7 +434,7 @@ public sealed class FtpSyncJob : SerialDevice4 {
         return result;
     }
 
-    public override string BuildCommand(byte[] data, string format, int offset, int length, string[] keys) {
+    public override string ReadValue(byte[] data, string format, int offset, int length, string[] keys) {
         // The data argument is ignored: segments are always cut from configData.
         return this.ExtractSegment(this.configData, format, offset, length, keys);
     }

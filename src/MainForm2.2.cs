@@ -130,7 +130,7 @@ public sealed partial class MainForm2 : Form
 
         // The report is taken before logWriter is set to null below. Swapping these two steps
         // would fail.
-        reportText = logWriter.nk();
+        reportText = logWriter.GetFailureReason();
         // The export button is shown only when the log has more than 20 entries.
         exportButton2.Visible = SessionLog.GetLogLength() > 20;
         SessionLog.FlushLogToFile();
@@ -439,7 +439,7 @@ public sealed partial class MainForm2 : Form
         StopLiveView();
         if (logWriter != null)
         {
-            logWriter.SetFlags(false, true);
+            logWriter.Disconnect(false, true);
         }
         AppSettings.SaveToRegistry();
     }

@@ -437,7 +437,7 @@ public sealed partial class MainForm2 : Form
         private void ResetConnectionView(object sender, EventArgs e)
         {
           SessionLog.Log(ResourceStringTable.LoadString(-800782754), 1);
-          this.logWriter.SetFlags(false, true);
+          this.logWriter.Disconnect(false, true);
           this.statusLabel.Text = string.Empty;
         }
         
@@ -532,7 +532,7 @@ public sealed partial class MainForm2 : Form
           // The pauses run on the worker thread so the modal dialog stays responsive. Invoke then
           // moves the text update onto the UI thread.
           Thread.Sleep(500);
-          this.logWriter.Poll();
+          this.logWriter.ClearFaults();
           Thread.Sleep(900);
           // Invoke waits until the UI thread runs the update. It can do so because ShowDialog
           // keeps pumping messages.

@@ -48,7 +48,7 @@ public sealed class PlcClient : SerialDevice4
 		receiveQueue = startupCommands;
 	}
 
-	public override void ApplyDialogResult(WarningDialog dialog, bool interactive)
+	public override void Connect(WarningDialog dialog, bool interactive)
 	{
 		try
 		{
@@ -203,7 +203,7 @@ public sealed class PlcClient : SerialDevice4
 					}
 					else
 					{
-						command2.SetResult(BuildCommand(command2.Frames[0], command2.Options, command2.SkipBytes, command2.MaxLength, command2.Keys));
+						command2.SetResult(ReadValue(command2.Frames[0], command2.Options, command2.SkipBytes, command2.MaxLength, command2.Keys));
 					}
 				}
 				isConnected = true;
@@ -223,7 +223,7 @@ public sealed class PlcClient : SerialDevice4
 	/// their loops. Nothing happens if it is already true, and in simulation nothing changes unless
 	/// force is set.
 	/// </summary>
-	public override void SetFlags(bool userRequested, bool force)
+	public override void Disconnect(bool userRequested, bool force)
 	{
 		if (isClosed)
 		{
@@ -331,7 +331,7 @@ public sealed class PlcClient : SerialDevice4
 	/// Clears the fault codes. In simulation the canned reply shrinks to the header alone, so later
 	/// reads return an empty list.
 	/// </summary>
-	public override void Poll()
+	public override void ClearFaults()
 	{
 		if (SessionLog.SimulationMode)
 		{
@@ -408,7 +408,7 @@ public sealed class PlcClient : SerialDevice4
 		}
 	}
 
-	public override string BuildCommand(byte[] frame, string options, int skipBytes, int maxLength, string[] keys)
+	public override string ReadValue(byte[] frame, string options, int skipBytes, int maxLength, string[] keys)
 	{
 		byte[] response = SendFrame(frame);
 		return ExtractPayload(response, options, skipBytes, maxLength, keys);
@@ -608,7 +608,7 @@ public sealed class PlcClient : SerialDevice4
 						Thread.Sleep(simulatedCommandDelay);
 						continue;
 					}
-					command.SetResult(BuildCommand(command.Frames[0], command.Options, command.SkipBytes, command.MaxLength, command.Keys));
+					command.SetResult(ReadValue(command.Frames[0], command.Options, command.SkipBytes, command.MaxLength, command.Keys));
 					// Stops at once if a disconnect happened during the exchange.
 					if (isClosed)
 					{

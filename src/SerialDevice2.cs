@@ -35,7 +35,7 @@ public sealed class SerialDevice2 : SerialDevice4 {
         sendQueue = pollCommands;
         receiveQueue = infoCommands;
     }
-    public override void ApplyDialogResult( WarningDialog dialog, bool quickInit ) {
+    public override void Connect( WarningDialog dialog, bool quickInit ) {
         int index, attempts;
         try {
             // failureCount counts consecutive failed blocks and is reset at the start of each
@@ -229,7 +229,7 @@ public sealed class SerialDevice2 : SerialDevice4 {
                 if ( command.Frames[0][0] == 0 ) {
                     command.SetResult( ecuCode );
                 } else {
-                    command.SetResult( BuildCommand( command.Frames[0], command.Options, command.SkipBytes, command.MaxLength, command.Keys ) );
+                    command.SetResult( ReadValue( command.Frames[0], command.Options, command.SkipBytes, command.MaxLength, command.Keys ) );
                 }
                 index++;
             }
@@ -253,7 +253,7 @@ public sealed class SerialDevice2 : SerialDevice4 {
     /// isClosed is set first so both loops stop before the port is closed, and the 500 ms pause
     /// lets them finish any exchange in progress.
     /// </summary>
-    public override void SetFlags( bool showReason, bool force ) {
+    public override void Disconnect( bool showReason, bool force ) {
         if ( isClosed ) {
             return ;
         }
@@ -340,10 +340,10 @@ public sealed class SerialDevice2 : SerialDevice4 {
         return records;
     }
     /// <summary>
-    /// Poll sends the clear-faults command. In simulation it empties the stored list by replacing
-    /// it with a bare two-byte header.
+    /// Sends the clear-faults command. In simulation it empties the stored list by replacing it
+    /// with a bare two-byte header.
     /// </summary>
-    public override void Poll() {
+    public override void ClearFaults() {
         if ( SessionLog.SimulationMode ) {
             simulatedFaults = new byte[] {
 				0x02, 0xFC
@@ -395,7 +395,7 @@ public sealed class SerialDevice2 : SerialDevice4 {
         }
         ReportResult( false, ResourceCatalog.GetValue( ResourceStringTable.LoadString( -800757885 ) ), String.Empty );
     }
-    public override String BuildCommand( byte[] frame, string options, int skipBytes, int maxLength, string[] keys ) {
+    public override String ReadValue( byte[] frame, string options, int skipBytes, int maxLength, string[] keys ) {
         byte[] response = Exchange( frame );
         return FormatValue( response, options, skipBytes, maxLength, keys );
     }
@@ -604,7 +604,7 @@ public sealed class SerialDevice2 : SerialDevice4 {
                                 }
                                 Thread.Sleep( pollDelay );
                             } else {
-                                command.SetResult( BuildCommand( command.Frames[0], command.Options, command.SkipBytes, command.MaxLength, command.Keys ) );
+                                command.SetResult( ReadValue( command.Frames[0], command.Options, command.SkipBytes, command.MaxLength, command.Keys ) );
                                 if ( isClosed ) {
                                     SessionLog.Log( ResourceStringTable.LoadString( -800778122 ), 1 );
                                     return ;

@@ -28,7 +28,7 @@ public sealed class SerialDevice3 : SerialDevice4
     /// worker threads. With probeOnly set it skips the startup wait and the threads, and closes
     /// again through CloseDevice(false) once identification has been read.
     /// </summary>
-    public override void ApplyDialogResult(WarningDialog dialog, bool probeOnly)
+    public override void Connect(WarningDialog dialog, bool probeOnly)
     {
         try
         {
@@ -161,7 +161,7 @@ public sealed class SerialDevice3 : SerialDevice4
                 for (int i = 0; i < receiveQueue.Count; i++)
                 {
                     DeviceCommand command = receiveQueue[i];
-                    string result = BuildCommand(command.Frames[0], command.Options, command.SkipBytes, command.MaxLength, command.Keys);
+                    string result = ReadValue(command.Frames[0], command.Options, command.SkipBytes, command.MaxLength, command.Keys);
                     command.SetResult(result);
                     if (command.ResultCode == 1770)
                     {
@@ -201,7 +201,7 @@ public sealed class SerialDevice3 : SerialDevice4
     /// Closes the session once; isClosed doubles as the stop flag for both worker loops, so
     /// setting it ends them.
     /// </summary>
-    public override void SetFlags(bool unexpected, bool force)
+    public override void Disconnect(bool unexpected, bool force)
     {
         System.Exception ex;
 
@@ -437,7 +437,7 @@ public sealed class SerialDevice3 : SerialDevice4
     /// In simulation this only loads the canned reply that ReadRecords will use. On a real link, a
     /// reply shorter than 3 bytes or with a second byte other than 0x54 is only logged.
     /// </summary>
-    public override void Poll()
+    public override void ClearFaults()
     {
         if (SessionLog.SimulationMode)
         {
@@ -557,7 +557,7 @@ public sealed class SerialDevice3 : SerialDevice4
             if (remaining > 0)
             {
                 (state) = (ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757885)));
-                (message) = ((ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757858))) + (BuildCommand(command.Frames[1], ResourceStringTable.LoadString(-800756291), (command).SkipBytes, ((command).MaxLength), ((command).Keys))));
+                (message) = ((ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757858))) + (ReadValue(command.Frames[1], ResourceStringTable.LoadString(-800756291), (command).SkipBytes, ((command).MaxLength), ((command).Keys))));
             }
 
             ReportResult(false, state, message);
@@ -733,7 +733,7 @@ public sealed class SerialDevice3 : SerialDevice4
     /// Repeats the request up to three more times while the reply is negative with code 0x21, then
     /// parses whatever the last reply was.
     /// </summary>
-    public override string BuildCommand(byte[] request, string options, int skipBytes, int maxLength, string[] keys)
+    public override string ReadValue(byte[] request, string options, int skipBytes, int maxLength, string[] keys)
     {
         byte[] response = Exchange(request);
         if ((response.Length) > 3)
@@ -969,7 +969,7 @@ public sealed class SerialDevice3 : SerialDevice4
                             }
                             else
                             {
-                                command.SetResult((BuildCommand(command.Frames[0], command.Options, command.SkipBytes, command.MaxLength, command.Keys)));
+                                command.SetResult((ReadValue(command.Frames[0], command.Options, command.SkipBytes, command.MaxLength, command.Keys)));
                                 if (isClosed)
                                 {
                                     SessionLog.Log(ResourceStringTable.LoadString(-800778122), 1);

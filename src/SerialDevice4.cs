@@ -87,15 +87,15 @@ public abstract class SerialDevice4
 
 	private RowChangedHandler secondRowChangedHandler;
 
-	public abstract string BuildCommand(byte[] data, string format, int start, int count, string[] keys);
+	public abstract string ReadValue(byte[] frame, string format, int skipBytes, int maxLength, string[] keys);
 
-	public abstract void ApplyDialogResult(WarningDialog dialog, bool value);
+	public abstract void Connect(WarningDialog dialog, bool probeOnly);
 
-	public abstract void SetFlags(bool first, bool second);
+	public abstract void Disconnect(bool showReason, bool force);
 
 	public abstract List<PageRecord> ReadRecords();
 
-	public abstract void Poll();
+	public abstract void ClearFaults();
 
 	protected abstract void Send(DeviceCommand command);
 
@@ -192,7 +192,7 @@ public abstract class SerialDevice4
 	/// </summary>
 	public void Attach(WarningDialog dialog)
 	{
-		new Thread(() => ApplyDialogResult(dialog, false)).Start();
+		new Thread(() => Connect(dialog, false)).Start();
 	}
 
 	/// <summary>
@@ -236,13 +236,13 @@ public abstract class SerialDevice4
 	/// </summary>
 	public void CloseDevice(bool unexpected)
 	{
-		SetFlags(unexpected, false);
+		Disconnect(unexpected, false);
 	}
 
 	/// <summary>
 	/// Why the last connect failed.
 	/// </summary>
-	public string nk()
+	public string GetFailureReason()
 	{
 		return failureReason;
 	}
@@ -305,7 +305,7 @@ public abstract class SerialDevice4
 	/// </summary>
 	public void ReadIdentification()
 	{
-		ApplyDialogResult(null, true);
+		Connect(null, true);
 	}
 
 	/// <summary>
@@ -316,7 +316,7 @@ public abstract class SerialDevice4
 	{
 		currentCommand = command;
 		isReady = flag;
-		ApplyDialogResult(null, true);
+		Connect(null, true);
 	}
 
 	/// <summary>

@@ -27,7 +27,7 @@ public sealed class SerialDeviceClient : SerialDevice4
         receiveQueue = identification;
     }
 
-    public override void ApplyDialogResult(WarningDialog dialog, bool quickRead)
+    public override void Connect(WarningDialog dialog, bool quickRead)
     {
         try
         {
@@ -239,7 +239,7 @@ public sealed class SerialDeviceClient : SerialDevice4
             {
                 DeviceCommand command = receiveQueue[commandIndex];
                 string value;
-                value = BuildCommand(command.Frames[0], command.Options, command.SkipBytes, command.MaxLength, command.Keys);
+                value = ReadValue(command.Frames[0], command.Options, command.SkipBytes, command.MaxLength, command.Keys);
                 command.SetResult(value);
                 if (command.ResultCode == 0x06EA) { ecuCode = value; SessionLog.Log(ResourceStringTable.LoadString(-800758380) + value, 2); }
             }
@@ -277,7 +277,7 @@ public sealed class SerialDeviceClient : SerialDevice4
         }
     }
 
-    public override void SetFlags(bool showReason, bool force)
+    public override void Disconnect(bool showReason, bool force)
     {
         // Once isClosed is set the session is already closed, so a second call does nothing.
         if (isClosed) return;
@@ -377,7 +377,7 @@ public sealed class SerialDeviceClient : SerialDevice4
         return text;
     }
 
-    public override void Poll()
+    public override void ClearFaults()
     {
         // In simulation a clear replaces the canned DTC reply with one that has a count of zero,
         // so a following read returns an empty list.
@@ -467,7 +467,7 @@ public sealed class SerialDeviceClient : SerialDevice4
                 string status = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757775)), detail = string.Empty;
                 // Success here reads back the second frame as the result; remaining counting down
                 // to 0 means the wait timed out.
-                if (remaining > 0) { status = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757885)); detail = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757858)) + BuildCommand(command.Frames[1], ResourceStringTable.LoadString(-800756291), command.SkipBytes, command.MaxLength, command.Keys); }
+                if (remaining > 0) { status = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757885)); detail = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757858)) + ReadValue(command.Frames[1], ResourceStringTable.LoadString(-800756291), command.SkipBytes, command.MaxLength, command.Keys); }
                 ReportResult(false, status, detail);
                 return;
             }
@@ -555,7 +555,7 @@ public sealed class SerialDeviceClient : SerialDevice4
         ReportResult(false, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757885)), string.Empty);//all success
     }
 
-    public override string BuildCommand(byte[] request, string options, int skipBytes, int maxLength, string[] keys)
+    public override string ReadValue(byte[] request, string options, int skipBytes, int maxLength, string[] keys)
     {
         byte[] response = Transact(request);
         // A negative reply with code 0x21 is retried up to three more times, four requests at
@@ -746,7 +746,7 @@ public sealed class SerialDeviceClient : SerialDevice4
                         }
                         else
                         {
-                            command.SetResult(BuildCommand(command.Frames[0], command.Options, command.SkipBytes, command.MaxLength, command.Keys));
+                            command.SetResult(ReadValue(command.Frames[0], command.Options, command.SkipBytes, command.MaxLength, command.Keys));
                             if (isClosed) { SessionLog.Log(ResourceStringTable.LoadString(-800778122), 1); return; }
                         }
                     }

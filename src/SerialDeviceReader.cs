@@ -107,7 +107,7 @@ public sealed class SerialDeviceReader : SerialDevice4
     /// </summary>
     /// <param name="dialog">The dialog that can cancel the connection</param>
     /// <param name="reconnect">Specifies whether this is a reconnection</param>
-    public override void ApplyDialogResult(WarningDialog dialog, bool reconnect)
+    public override void Connect(WarningDialog dialog, bool reconnect)
     {
         try
         {
@@ -403,7 +403,7 @@ public sealed class SerialDeviceReader : SerialDevice4
                 }
                 else
                 {
-                    command.SetResult(this.BuildCommand(command.Frames[0], command.Options, command.SkipBytes, command.MaxLength, command.Keys));
+                    command.SetResult(this.ReadValue(command.Frames[0], command.Options, command.SkipBytes, command.MaxLength, command.Keys));
                 }
                 ++commandIndex;
             }
@@ -437,7 +437,7 @@ public sealed class SerialDeviceReader : SerialDevice4
     /// </summary>
     /// <param name="reset">Adds a reset note to the log</param>
     /// <param name="force">Specifies whether to disconnect also in simulation mode</param>
-    public override void SetFlags(bool reset, bool force)
+    public override void Disconnect(bool reset, bool force)
     {
         // Once isClosed is true the disconnect has already run, so a second call does nothing.
         if (this.isClosed)
@@ -560,7 +560,7 @@ public sealed class SerialDeviceReader : SerialDevice4
     /// <summary>
     ///   Clears the trouble codes
     /// </summary>
-    public override void Poll()
+    public override void ClearFaults()
     {
         if (SessionLog.SimulationMode)
         {
@@ -652,7 +652,7 @@ public sealed class SerialDeviceReader : SerialDevice4
     /// <param name="maxLength">Length</param>
     /// <param name="keys">Bits</param>
     /// <returns>What was requested in string format</returns>
-    public override string BuildCommand(byte[] command, string options, int skipBytes, int maxLength, string[] keys)
+    public override string ReadValue(byte[] command, string options, int skipBytes, int maxLength, string[] keys)
     {
         byte[] response = this.SendBlock(command);
         return this.ReadText(response, options, skipBytes, maxLength, keys);
@@ -977,7 +977,7 @@ public sealed class SerialDeviceReader : SerialDevice4
                             }
                             else
                             {
-                                command.SetResult(this.BuildCommand(command.Frames[0], command.Options, command.SkipBytes, command.MaxLength, command.Keys));
+                                command.SetResult(this.ReadValue(command.Frames[0], command.Options, command.SkipBytes, command.MaxLength, command.Keys));
                                 // A disconnect seen during a real exchange ends the loop at once.
                                 if (this.isClosed)
                                 {

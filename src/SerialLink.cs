@@ -50,7 +50,7 @@ public sealed class SerialLink : SerialDevice4
     /// CloseDevice(false). Every failure is funnelled to the outer catch, which also calls
     /// CloseDevice.
     /// </summary>
-    public override void ApplyDialogResult(WarningDialog dialog, bool reconnect)
+    public override void Connect(WarningDialog dialog, bool reconnect)
     {
         try
         {
@@ -371,7 +371,7 @@ public sealed class SerialLink : SerialDevice4
     /// gives them time to see the flag before the port closes. Repeat calls return at once. In
     /// simulation, only a forced call proceeds.
     /// </summary>
-    public override void SetFlags(bool manual, bool force)
+    public override void Disconnect(bool manual, bool force)
     {
         if (isClosed)
         {
@@ -631,7 +631,7 @@ public sealed class SerialLink : SerialDevice4
     /// Clears fault codes. In simulation it only swaps in a reply with a zero count, so a later
     /// ReadRecords reports no faults.
     /// </summary>
-    public override void Poll()
+    public override void ClearFaults()
     {
         if (SessionLog.SimulationMode)
         {
@@ -972,7 +972,7 @@ public sealed class SerialLink : SerialDevice4
         this.ReportResult(false, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757885)), string.Empty);
     }
 
-    public override string BuildCommand(byte[] request, string format, int skip, int maxLength, string[] keys)
+    public override string ReadValue(byte[] request, string format, int skip, int maxLength, string[] keys)
     {
         byte[] array = Exchange(request);
         return DecodePayload(array, format, skip, maxLength, keys);

@@ -28,29 +28,28 @@ public sealed class SerialPortSession : SerialDevice4
     }
 
     /// <summary>
-    /// Opens the link and fills in the identification commands. When aq is true it only reads the
+    /// Opens the link and fills in the identification commands. With probeOnly it only reads the
     /// identification values and then reports the state, without starting the keep-alive and poll
     /// threads. All failures end in the outer catch, which reports through CloseDevice.
     /// </summary>
-    public override void ApplyDialogResult(WarningDialog c, bool aq)
+    public override void Connect(WarningDialog dialog, bool probeOnly)
     {
         int i;
-        byte[][] aot;
-        int i0;
-        DeviceCommand bl0;
-        string str;
-        byte[][] an;
+        int index;
+        DeviceCommand command;
+        string text;
+        byte[][] simulatedResponses;
 
         try
         {
-            if (!aq)
+            if (!probeOnly)
             {
                 // Waits about half a second in 100 ms steps, so Escape can cancel before the port
                 // is touched.
                 for (i = 0; i < 5; i++)
                 {
 
-                    if (c != null && c.IsEscapePressed())
+                    if (dialog != null && dialog.IsEscapePressed())
                     {
                         throw new Exception(ResourceStringTable.LoadString(-800759542));
                     }
@@ -62,7 +61,7 @@ public sealed class SerialPortSession : SerialDevice4
             // throws.
             if (SessionLog.SimulationMode)
             {
-                an = new byte[][]{
+                simulatedResponses = new byte[][]{
                     new byte[] {
                               0x07, 0x5A, 0x97, 0xFD, 0x86, 0x15, 0x01, 0x6E
                           }, new byte[] {
@@ -85,25 +84,23 @@ public sealed class SerialPortSession : SerialDevice4
                                     0x06, 0x5A, 0x99, 0x20, 0x03, 0x07, 0x13
                                 }
                 };
-                aot = an;
                 Thread.Sleep(2000);
-                SessionLog.Log(ResourceStringTable.LoadString(-800759548), 0x1);
-                for (i0 = 0; i0 < receiveQueue.Count; i0++)
+                SessionLog.Log(ResourceStringTable.LoadString(-800759548), 1);
+                for (index = 0; index < receiveQueue.Count; index++)
                 {
-                    bl0 = receiveQueue[i0];
-                    str = ExtractPayload(aot[i0
-                    ], bl0.Options, bl0.SkipBytes, bl0.MaxLength, bl0.Keys);
-                    bl0.SetResult(str);
-                    if (bl0.ResultCode == 1770)
+                    command = receiveQueue[index];
+                    text = ExtractPayload(simulatedResponses[index], command.Options, command.SkipBytes, command.MaxLength, command.Keys);
+                    command.SetResult(text);
+                    if (command.ResultCode == 1770)
                     {
-                        ecuCode = str;
+                        ecuCode = text;
                     }
                 }
                 isClosed = false;
                 isConnected = true;
-                Thread thr = new Thread(PollLoop);
-                thr.Priority = ThreadPriority.Highest;
-                thr.Start();
+                Thread simulationThread = new Thread(PollLoop);
+                simulationThread.Priority = ThreadPriority.Highest;
+                simulationThread.Start();
                 OnConnected();
                 // The simulated connect ends here as a success, with the poll thread running.
                 return;
@@ -118,8 +115,8 @@ public sealed class SerialPortSession : SerialDevice4
                 port.Handshake = Handshake.None;
                 port.NewLine = ResourceStringTable.LoadString(-800758834);
                 port.Open();
-                SessionLog.Log(ResourceStringTable.LoadString(-800758841), 0x1);
-                SessionLog.Log(ResourceStringTable.LoadString(-800758815), 0x1);
+                SessionLog.Log(ResourceStringTable.LoadString(-800758841), 1);
+                SessionLog.Log(ResourceStringTable.LoadString(-800758815), 1);
                 // Setting 3 gets longer timeouts throughout: 5 s for the first reply here, and 2 s
                 // rather than 1 s afterwards.
                 if (AppSettings.PortNumber() == 3)
@@ -131,13 +128,13 @@ public sealed class SerialPortSession : SerialDevice4
                     port.ReadTimeout = 3000;
                 }
                 SendText(ResourceStringTable.LoadString(-800759040));
-                SessionLog.Log(ResourceStringTable.LoadString(-800759014), 0x1);
-                str = ReadResponse();
+                SessionLog.Log(ResourceStringTable.LoadString(-800759014), 1);
+                text = ReadResponse();
                 // The reply to the first command must contain the expected marker, or the adapter
                 // is treated as absent.
-                if (!str.Contains(ResourceStringTable.LoadString(-800759002)))
+                if (!text.Contains(ResourceStringTable.LoadString(-800759002)))
                 {
-                    SessionLog.Log(ResourceStringTable.LoadString(-800758990), 0x1);
+                    SessionLog.Log(ResourceStringTable.LoadString(-800758990), 1);
                     throw new Exception(ResourceStringTable.LoadString(-800758990));
                 }
                 if (AppSettings.PortNumber() == 3)
@@ -156,49 +153,49 @@ public sealed class SerialPortSession : SerialDevice4
                 SendAtCommand(ResourceStringTable.LoadString(-800777003));
                 SendAtCommand(ResourceStringTable.LoadString(-800758570));
                 SendAtCommand(ResourceStringTable.LoadString(-800776991) + EcuHelpers.ToHexString(address) + ResourceStringTable.LoadString(-800758768));
-                str = SendAtCommand(ResourceStringTable.LoadString(-800776961));
-                if (!str.Contains(ResourceStringTable.LoadString(-800777995)))
+                text = SendAtCommand(ResourceStringTable.LoadString(-800776961));
+                if (!text.Contains(ResourceStringTable.LoadString(-800777995)))
                 {
                     throw new Exception(ResourceStringTable.LoadString(-800758692));
                 }
             }
-            catch (Exception ex0)
+            catch (Exception ex)
             {
-                SessionLog.Log(ex0.Message, 0x1);
-                failureReason = ex0.Message;
+                SessionLog.Log(ex.Message, 1);
+                failureReason = ex.Message;
                 throw new Exception(ResourceStringTable.LoadString(-800758671));
             }
-            SessionLog.Log(ResourceStringTable.LoadString(-800758391), 0x1);
-            if (c != null && c.IsEscapePressed())
+            SessionLog.Log(ResourceStringTable.LoadString(-800758391), 1);
+            if (dialog != null && dialog.IsEscapePressed())
             {
                 throw new Exception(ResourceStringTable.LoadString(-800759542));
             }
             // The background threads start only for a full connect. Both exit once isClosed
             // turns true, so it is cleared just before they start.
-            if (!aq)
+            if (!probeOnly)
             {
-                Thread thr0 = new Thread(KeepAliveLoop);
-                thr0.Priority = ThreadPriority.Highest;
+                Thread keepAliveThread = new Thread(KeepAliveLoop);
+                keepAliveThread.Priority = ThreadPriority.Highest;
                 isClosed = false;
-                thr0.Start();
-                Thread thr1 = new Thread(PollLoop);
-                thr1.Priority = ThreadPriority.Highest;
-                thr1.Start();
+                keepAliveThread.Start();
+                Thread pollThread = new Thread(PollLoop);
+                pollThread.Priority = ThreadPriority.Highest;
+                pollThread.Start();
             }
-            for (i0 = 0; i0 < receiveQueue.Count; i0++)
+            for (index = 0; index < receiveQueue.Count; index++)
             {
-                bl0 = receiveQueue[i0];
-                str = BuildCommand(bl0.Frames[0], bl0.Options, bl0.SkipBytes, bl0.MaxLength, bl0.Keys);
-                bl0.SetResult(str);
-                if (bl0.ResultCode == 1770)
+                command = receiveQueue[index];
+                text = ReadValue(command.Frames[0], command.Options, command.SkipBytes, command.MaxLength, command.Keys);
+                command.SetResult(text);
+                if (command.ResultCode == 1770)
                 {
-                    ecuCode = str;
-                    SessionLog.Log(ResourceStringTable.LoadString(-800758380) + str, 0x2);
+                    ecuCode = text;
+                    SessionLog.Log(ResourceStringTable.LoadString(-800758380) + text, 2);
                 }
             }
-            // With aq the port stays open but isConnected is not set, and the state is reported as not
-            // connected.
-            if (aq)
+            // With probeOnly the session ends here through CloseDevice without setting isConnected,
+            // so the state is reported as not connected.
+            if (probeOnly)
             {
                 CloseDevice(false);
                 return;
@@ -206,31 +203,31 @@ public sealed class SerialPortSession : SerialDevice4
             isConnected = true;
             OnConnected();
         }
-        catch (Exception ex1)
+        catch (Exception ex)
         {
             // A cancel via Escape gets its own failureReason text. Only the port-setup failure message
             // passes false to CloseDevice.
-            if (ex1.Message == ResourceStringTable.LoadString(-800759542))
+            if (ex.Message == ResourceStringTable.LoadString(-800759542))
             {
                 failureReason = ResourceStringTable.LoadString(-800758343);
             }
-            SessionLog.Log(ex1.Message, 0x1);
-            SessionLog.Log(ResourceStringTable.LoadString(-800758321), 0x1);
-            CloseDevice(!ex1.Message.Equals(ResourceStringTable.LoadString(-800758671)));
+            SessionLog.Log(ex.Message, 1);
+            SessionLog.Log(ResourceStringTable.LoadString(-800758321), 1);
+            CloseDevice(!ex.Message.Equals(ResourceStringTable.LoadString(-800758671)));
         }
     }
     /// <summary>
     /// Closes the session. It does nothing when already closed, and in simulation it returns early
-    /// unless aq is set. Setting isClosed first makes the poll and keep-alive loops exit.
+    /// unless force is set. Setting isClosed first makes the poll and keep-alive loops exit.
     /// </summary>
-    public override void SetFlags(bool c, bool aq)
+    public override void Disconnect(bool showReason, bool force)
     {
         if (isClosed)
         {
             return;
         }
-        SessionLog.Log(ResourceStringTable.LoadString(-800758319) + (c ? ResourceStringTable.LoadString(-800758300) : string.Empty), 0x1);
-        if (SessionLog.SimulationMode && !aq)
+        SessionLog.Log(ResourceStringTable.LoadString(-800758319) + (showReason ? ResourceStringTable.LoadString(-800758300) : string.Empty), 1);
+        if (SessionLog.SimulationMode && !force)
         {
             return;
         }
@@ -248,17 +245,17 @@ public sealed class SerialPortSession : SerialDevice4
                 try
                 {
                     try { SendAtCommand(ResourceStringTable.LoadString(-800758519)); } finally { port.Close(); isBusy = false; }
-                    SessionLog.Log(ResourceStringTable.LoadString(-800758524), 0x1);
+                    SessionLog.Log(ResourceStringTable.LoadString(-800758524), 1);
                 }
-                catch (Exception ex0)
+                catch (Exception ex)
                 {
-                    SessionLog.Log(ResourceStringTable.LoadString(-800758482) + ex0.Message, 0x1);
+                    SessionLog.Log(ResourceStringTable.LoadString(-800758482) + ex.Message, 1);
                 }
-                SessionLog.Log(ResourceStringTable.LoadString(-800758439), 0x1);
-                SessionLog.Log(ResourceStringTable.LoadString(-800756651), 0x1);
+                SessionLog.Log(ResourceStringTable.LoadString(-800758439), 1);
+                SessionLog.Log(ResourceStringTable.LoadString(-800756651), 1);
             }
         }
-        OnDisconnected(aq);
+        OnDisconnected(force);
     }
     /// <summary>
     /// Returns null when the reply is shorter than 3 bytes, which includes an empty reply after a
@@ -266,233 +263,233 @@ public sealed class SerialPortSession : SerialDevice4
     /// </summary>
     public override List<PageRecord> ReadRecords()
     {
-        List<PageRecord> li = new List<PageRecord>();
-        byte[] res;
+        List<PageRecord> records = new List<PageRecord>();
+        byte[] response;
         if (SessionLog.SimulationMode)
         {
-            res = simulatedFaults;
+            response = simulatedFaults;
         }
         else
         {
-            res = Exchange(readFaultsRequest);
+            response = Exchange(readFaultsRequest);
         }
-        if (res.Length < 3)
+        if (response.Length < 3)
         {
-            SessionLog.Log(ResourceStringTable.LoadString(-800758411), 0x1);
+            SessionLog.Log(ResourceStringTable.LoadString(-800758411), 1);
             return null;
         }
-        int dts = res[0x2];
+        int count = response[2];
         // Each fault record is 3 bytes starting at index 3, and the count byte at index 2 caps how
         // many are read. Example: a count of 2 in a 10-byte reply reads records at 3 and 6. The
         // loop stops early if fewer bytes arrived than the count claims.
-        for (int aof = 0x0, i = 0x3; aof < dts && i < (res.Length - 2); i += 0x3, aof++)
+        for (int entry = 0, i = 3; entry < count && i < (response.Length - 2); i += 3, entry++)
         {
-            PageRecord li0 = new PageRecord();
-            byte[] b = { res[i], res[i + 1] };
-            li0.Label = EcuHelpers.ToHexString(b).Replace(ResourceStringTable.LoadString(-800756651), string.Empty);
-            li0.Kind = res[i + 2];
-            li0.Remark = DescribeStatusBits(li0.Kind);
-            li0.Code = DescribeStatusType(li0.Kind);
-            li0.Comment = DescribeLampBit(li0.Kind);
-            string str0 = string.Empty;
+            PageRecord record = new PageRecord();
+            byte[] code = { response[i], response[i + 1] };
+            record.Label = EcuHelpers.ToHexString(code).Replace(ResourceStringTable.LoadString(-800756651), string.Empty);
+            record.Kind = response[i + 2];
+            record.Remark = DescribeStatusBits(record.Kind);
+            record.Code = DescribeStatusType(record.Kind);
+            record.Comment = DescribeLampBit(record.Kind);
+            string prefix = string.Empty;
             // The top two bits of the first code byte pick one of four prefixes. The remaining 6
             // bits plus the second byte form the shown number.
-            if ((res[i] & 0xc0) == 0x0)
+            if ((response[i] & 0xc0) == 0x0)
             {
-                str0 = ResourceStringTable.LoadString(-800758111);
+                prefix = ResourceStringTable.LoadString(-800758111);
             }
             else
             {
-                if ((res[i] & 0xc0) == 0x40)
+                if ((response[i] & 0xc0) == 0x40)
                 {
-                    str0 = ResourceStringTable.LoadString(-800758087);
+                    prefix = ResourceStringTable.LoadString(-800758087);
                 }
                 else
                 {
-                    if ((res[i] & 0xc0) == 0x80)
+                    if ((response[i] & 0xc0) == 0x80)
                     {
-                        str0 = ResourceStringTable.LoadString(-800758095);
+                        prefix = ResourceStringTable.LoadString(-800758095);
                     }
                     else
                     {
-                        if ((res[i] & 0xc0) == 0xc0)
+                        if ((response[i] & 0xc0) == 0xc0)
                         {
-                            str0 = ResourceStringTable.LoadString(-800758071);
+                            prefix = ResourceStringTable.LoadString(-800758071);
                         }
                     }
                 }
             }
             // Masking with 0x3f drops the two prefix bits. Example: 0x43 0x01 gives a prefix from
             // the 0x40 branch and the digits 0301.
-            byte[] cs = { (byte)(res[i] & 0x3f), res[i + 1] };
-            li0.Note = str0 + EcuHelpers.ToHexString(cs).Replace(ResourceStringTable.LoadString(-800756651), string.Empty);
+            byte[] maskedCode = { (byte)(response[i] & 0x3f), response[i + 1] };
+            record.Note = prefix + EcuHelpers.ToHexString(maskedCode).Replace(ResourceStringTable.LoadString(-800756651), string.Empty);
             // Only the highest set bit among 0x8, 0x4, 0x2 and 0x1 adds a tag, because the checks
             // are an else-chain. 0x0C therefore tags as 0x8 only.
-            if ((li0.Kind & 0x8) != 0)
+            if ((record.Kind & 0x8) != 0)
             {
-                li0.Tag += ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800777866)) + ResourceStringTable.LoadString(-800756651);
+                record.Tag += ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800777866)) + ResourceStringTable.LoadString(-800756651);
             }
             else
             {
-                if ((li0.Kind & 0x4) != 0)
+                if ((record.Kind & 0x4) != 0)
                 {
-                    li0.Tag += ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800777599)) + ResourceStringTable.LoadString(-800756651);
+                    record.Tag += ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800777599)) + ResourceStringTable.LoadString(-800756651);
                 }
                 else
                 {
-                    if ((li0.Kind & 0x2) != 0)
+                    if ((record.Kind & 0x2) != 0)
                     {
-                        li0.Tag += ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800777572)) + ResourceStringTable.LoadString(-800756651);
+                        record.Tag += ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800777572)) + ResourceStringTable.LoadString(-800756651);
                     }
                     else
                     {
-                        if ((li0.Kind & 0x1) != 0)
+                        if ((record.Kind & 0x1) != 0)
                         {
-                            li0.Tag += ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800777577)) + ResourceStringTable.LoadString(-800756651);
+                            record.Tag += ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800777577)) + ResourceStringTable.LoadString(-800756651);
                         }
                     }
                 }
             }
             // Bits 0x60 are a two-bit field whose four values are all covered, so exactly one of
             // these tags is always appended.
-            if ((li0.Kind & 0x60) == 0x0)
+            if ((record.Kind & 0x60) == 0x0)
             {
-                li0.Tag += ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800777566)) + ResourceStringTable.LoadString(-800756651);
+                record.Tag += ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800777566)) + ResourceStringTable.LoadString(-800756651);
             }
             else
             {
-                if ((li0.Kind & 0x60) == 0x20)
+                if ((record.Kind & 0x60) == 0x20)
                 {
-                    li0.Tag += ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800777539)) + ResourceStringTable.LoadString(-800756651);
+                    record.Tag += ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800777539)) + ResourceStringTable.LoadString(-800756651);
                 }
                 else
                 {
-                    if ((li0.Kind & 0x60) == 0x40)
+                    if ((record.Kind & 0x60) == 0x40)
                     {
-                        li0.Tag += ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800758079)) + ResourceStringTable.LoadString(-800756651);
+                        record.Tag += ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800758079)) + ResourceStringTable.LoadString(-800756651);
                     }
                     else
                     {
-                        if ((li0.Kind & 0x60) == 0x60)
+                        if ((record.Kind & 0x60) == 0x60)
                         {
-                            li0.Tag += ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800758052)) + ResourceStringTable.LoadString(-800756651);
+                            record.Tag += ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800758052)) + ResourceStringTable.LoadString(-800756651);
                         }
                     }
                 }
             }
             // Bit 0x80 always adds one of two tags. The same bit drives DescribeLampBit.
-            if ((li0.Kind & 0x80) == 0x0)
+            if ((record.Kind & 0x80) == 0x0)
             {
-                li0.Tag += ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800758057)) + ResourceStringTable.LoadString(-800756651);
+                record.Tag += ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800758057)) + ResourceStringTable.LoadString(-800756651);
             }
             else
             {
-                li0.Tag += ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800758046)) + ResourceStringTable.LoadString(-800756651);
+                record.Tag += ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800758046)) + ResourceStringTable.LoadString(-800756651);
             }
-            li.Add(li0);
+            records.Add(record);
         }
-        return li;
+        return records;
     }
     /// <summary>
     /// Text for the highest set bit among the low four status bits, or empty when none are set.
     /// </summary>
-    private string DescribeStatusBits(byte dte)
+    private string DescribeStatusBits(byte status)
     {
-        string str = string.Empty;
-        if ((dte & 0x8) != 0)
+        string text = string.Empty;
+        if ((status & 0x8) != 0)
         {
-            str = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800777528));
+            text = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800777528));
         }
         else
         {
-            if ((dte & 0x4) != 0)
+            if ((status & 0x4) != 0)
             {
-                str = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800777533));
+                text = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800777533));
             }
             else
             {
-                if ((dte & 0x2) != 0)
+                if ((status & 0x2) != 0)
                 {
-                    str = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800777506));
+                    text = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800777506));
                 }
                 else
                 {
-                    if ((dte & 0x1) != 0)
+                    if ((status & 0x1) != 0)
                     {
-                        str = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800777495));
+                        text = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800777495));
                     }
                 }
             }
         }
-        return (str);
+        return text;
     }
     /// <summary>
     /// Text for the two-bit field in 0x60; values 0, 32, 64 and 96 cover every case.
     /// </summary>
-    private string DescribeStatusType(byte dte)
+    private string DescribeStatusType(byte status)
     {
-        string str = string.Empty;
-        if ((dte & 96) == 0)
+        string text = string.Empty;
+        if ((status & 96) == 0)
         {
-            str = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800777500));
+            text = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800777500));
         }
         else
         {
-            if ((dte & 96) == 32)
+            if ((status & 96) == 32)
             {
-                str = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800777473));
+                text = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800777473));
             }
             else
             {
-                if ((dte & 96) == 64)
+                if ((status & 96) == 64)
                 {
-                    str = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800758209));
+                    text = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800758209));
                 }
                 else
                 {
-                    if ((dte & 96) == 96)
+                    if ((status & 96) == 96)
                     {
-                        str = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800777718));
+                        text = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800777718));
                     }
                 }
             }
         }
-        return (str);
+        return text;
 
     }
-    private string DescribeLampBit(byte dte)
+    private string DescribeLampBit(byte status)
     {
-        string str = string.Empty;
-        if ((dte & 128) != 0)
+        string text = string.Empty;
+        if ((status & 128) != 0)
         {
-            str = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800758203));
+            text = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800758203));
         }
-        return (str);
+        return text;
     }
     /// <summary>
     /// Sends the clear request. Simulation mode instead replaces the canned fault reply with one
     /// that has a count of 0, so a later ReadRecords returns an empty list. A real reply counts as
     /// success only if byte 1 is 0x54.
     /// </summary>
-    public override void Poll()
+    public override void ClearFaults()
     {
         if (SessionLog.SimulationMode)
         {
             simulatedFaults = new byte[] { 0x02, 0x58, 0x00, 0x5A };
             return;
         }
-        byte[] by = Exchange(clearFaultsRequest);
-        if (by.Length < 3 || by[1] != 0x54)
+        byte[] response = Exchange(clearFaultsRequest);
+        if (response.Length < 3 || response[1] != 0x54)
         {
-            SessionLog.Log(ResourceStringTable.LoadString(-800758192), 0x1);
+            SessionLog.Log(ResourceStringTable.LoadString(-800758192), 1);
         }
     }
-    protected override void Send(DeviceCommand c)
+    protected override void Send(DeviceCommand command)
     {
         if (SessionLog.SimulationMode)
         {
             Thread.Sleep(3000);
-            if (c.Options.Contains(ResourceStringTable.LoadString(-800757880)))
+            if (command.Options.Contains(ResourceStringTable.LoadString(-800757880)))
             {
                 this.ReportResult(true, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757885)), ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757858)) + ResourceStringTable.LoadString(-800757847));
             }
@@ -508,62 +505,62 @@ public sealed class SerialPortSession : SerialDevice4
             this.ReportResult(false, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757775)), ResourceStringTable.LoadString(-800777206));
             return;
         }
-        if (c.Options.Contains(ResourceStringTable.LoadString(-800757880)))
+        if (command.Options.Contains(ResourceStringTable.LoadString(-800757880)))
         {
-            RunRoutine(c);
+            RunRoutine(command);
             return;
         }
-        if (c.Options.Contains(ResourceStringTable.LoadString(-800757853)))
+        if (command.Options.Contains(ResourceStringTable.LoadString(-800757853)))
         {
-            WriteMaskedValue(c);
+            WriteMaskedValue(command);
             return;
         }
-        RunAction(c);
+        RunAction(command);
     }
     /// <summary>
     /// Sends the first frame, then the remaining frames with a pause chosen from the options: 500
     /// ms, 1000 ms, or 2000 ms by default.
     /// </summary>
-    private void RunAction(DeviceCommand c)
+    private void RunAction(DeviceCommand command)
     {
-        byte[] holder = Exchange(c.Frames[0]);
+        byte[] response = Exchange(command.Frames[0]);
         int delay = 2000;
-        if (c.Options.Contains(ResourceStringTable.LoadString(-800757835)))
+        if (command.Options.Contains(ResourceStringTable.LoadString(-800757835)))
         {
             delay = 500;
         }
         else
         {
-            if (c.Options.Contains(ResourceStringTable.LoadString(-800757822)))
+            if (command.Options.Contains(ResourceStringTable.LoadString(-800757822)))
             {
                 delay = 1000;
             }
         }
         // A negative reply has 0x7F at index 1 and the reason code at index 3. An empty reply,
         // meaning the exchange failed, is treated the same way.
-        if (holder.Length == 0 || (holder.Length > 1 && holder[1] == 0x7F))
+        if (response.Length == 0 || (response.Length > 1 && response[1] == 0x7F))
         {
-            string err = string.Empty;
-            if ((holder.Length > 3) && (holder[3] == 0x22))
+            string reason = string.Empty;
+            if ((response.Length > 3) && (response[3] == 0x22))
             {
-                err = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757781));
+                reason = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757781));
             }
             else
             {
-                if ((holder.Length > 3) && (holder[3] == 0x11))
+                if ((response.Length > 3) && (response[3] == 0x11))
                 {
-                    err = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757786));
+                    reason = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757786));
                 }
             }
-            this.ReportResult(false, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757775)), err);
+            this.ReportResult(false, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757775)), reason);
             return;
         }
-        if (c.Options.Contains(ResourceStringTable.LoadString(-800777186)))
+        if (command.Options.Contains(ResourceStringTable.LoadString(-800777186)))
         {
-            // Waits up to 60 × 500 ms = 30 s for the flush flag, or a fixed 10 s otherwise. In the
+            // Waits up to 60 × 500 ms = 30 s for a Y answer, or a fixed 10 s otherwise. In the
             // fixed case count stays 60, so success is always reported.
             int count = 60;
-            if (c.Options.Contains(ResourceStringTable.LoadString(-800777171)))
+            if (command.Options.Contains(ResourceStringTable.LoadString(-800777171)))
             {
                 while (count > 0 && !SessionLog.YesPressed)
                 {
@@ -575,39 +572,39 @@ public sealed class SerialPortSession : SerialDevice4
             {
                 Thread.Sleep(10000);
             }
-            string m = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757775));
-            string time = string.Empty;
+            string title = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757775));
+            string detail = string.Empty;
             if (count > 0)
             {
-                m = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757885));
-                time = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757858)) + BuildCommand(c.Frames[1], ResourceStringTable.LoadString(-800756291), c.SkipBytes, c.MaxLength, c.Keys);
+                title = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757885));
+                detail = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757858)) + ReadValue(command.Frames[1], ResourceStringTable.LoadString(-800756291), command.SkipBytes, command.MaxLength, command.Keys);
             }
-            this.ReportResult(false, m, time);
+            this.ReportResult(false, title, detail);
         }
         else
         {
-            if ((c.Frames.Length > 2))
+            if (command.Frames.Length > 2)
             {
-                for (int i = 1; i < c.Frames.Length; i++)
+                for (int i = 1; i < command.Frames.Length; i++)
                 {
                     Thread.Sleep(delay);
-                    Exchange(c.Frames[i]);
+                    Exchange(command.Frames[i]);
                 }
             }
             else
             {
                 // With exactly two frames and the default 2000 ms delay, the pause is 2000 + 6000
                 // = 8000 ms before the second frame. With a single frame it is 2000 + 8000 ms.
-                if (c.Frames.Length == 2)
+                if (command.Frames.Length == 2)
                 {
-                    for (int i = 1; i < c.Frames.Length; i++)
+                    for (int i = 1; i < command.Frames.Length; i++)
                     {
                         Thread.Sleep(delay);
                         if (delay > 1000)
                         {
                             Thread.Sleep(3 * delay);
                         }
-                        Exchange(c.Frames[i]);
+                        Exchange(command.Frames[i]);
                     }
                 }
                 else
@@ -626,131 +623,131 @@ public sealed class SerialPortSession : SerialDevice4
     /// Starts a routine, then polls its result with a request built from the routine id at byte 2
     /// of the first frame. It runs at most 1800 × 500 ms = 15 min.
     /// </summary>
-    private void RunRoutine(DeviceCommand c)
+    private void RunRoutine(DeviceCommand command)
     {
-        byte[] by = Exchange(c.Frames[0]);
-        byte[] send = new byte[] { 0x02, 0x33, c.Frames[0][2] };
-        int counting = 1800;
-        bool check = true;
-        while (counting > 0 && check != false)
+        byte[] response = Exchange(command.Frames[0]);
+        byte[] statusRequest = new byte[] { 0x02, 0x33, command.Frames[0][2] };
+        int remaining = 1800;
+        bool pending = true;
+        while (remaining > 0 && pending != false)
         {
             Thread.Sleep(500);
-            SessionLog.Log(ResourceStringTable.LoadString(-800758004), 0x1);
-            by = Exchange(send);
+            SessionLog.Log(ResourceStringTable.LoadString(-800758004), 1);
+            response = Exchange(statusRequest);
             // Polling continues only while the ECU answers with a negative 0x33 reply whose code
             // is 0x21 or 0x23. Any other reply ends the wait.
-            if (by.Length <= 3 || by[1] != 0x7F || by[2] != 0x33 || ((by[3] != 0x21) && (by[3] != 0x23)))
+            if (response.Length <= 3 || response[1] != 0x7F || response[2] != 0x33 || ((response[3] != 0x21) && (response[3] != 0x23)))
             {
-                check = false;
+                pending = false;
             }
-            counting--;
+            remaining--;
         }
-        string picked = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757972));
-        if (by.Length > 3 && by[1] == 0x73)
+        string result = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757972));
+        if (response.Length > 3 && response[1] == 0x73)
         {
-            if (c.Keys.Length > 0)
+            if (command.Keys.Length > 0)
             {
-                byte got = by[3];
-                byte rw, re;
-                string ot;
-                picked = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757858)) + ResourceStringTable.LoadString(-800756651) + EcuHelpers.ToHexString(by[3]);
+                byte value = response[3];
+                byte mask, expected;
+                string key;
+                result = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757858)) + ResourceStringTable.LoadString(-800756651) + EcuHelpers.ToHexString(response[3]);
                 // Each key is two hex bytes, mask then value, followed by the text. The first key
                 // whose masked result matches wins. The last key is the fallback, so it is taken
                 // even without a match.
-                for (int rd = 0; rd < c.Keys.Length; rd++)
+                for (int keyIndex = 0; keyIndex < command.Keys.Length; keyIndex++)
                 {
-                    ot = c.Keys[rd];
-                    rw = byte.Parse(ot.Substring(0, 2), System.Globalization.NumberStyles.HexNumber);
-                    re = byte.Parse(ot.Substring(2, 2), System.Globalization.NumberStyles.HexNumber);
-                    if ((got & rw) == re || rd == c.Keys.Length - 1)
+                    key = command.Keys[keyIndex];
+                    mask = byte.Parse(key.Substring(0, 2), System.Globalization.NumberStyles.HexNumber);
+                    expected = byte.Parse(key.Substring(2, 2), System.Globalization.NumberStyles.HexNumber);
+                    if ((value & mask) == expected || keyIndex == command.Keys.Length - 1)
                     {
-                        picked = ot.Substring(4);
+                        result = key.Substring(4);
                         break;
                     }
                 }
             }
             else
             {
-                if (by.Length == 4)
+                if (response.Length == 4)
                 {
-                    picked = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757858)) + ResourceStringTable.LoadString(-800756651) + EcuHelpers.ToHexString(by[3]);
+                    result = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757858)) + ResourceStringTable.LoadString(-800756651) + EcuHelpers.ToHexString(response[3]);
                 }
                 else
                 {
-                    if (by.Length == 5)
+                    if (response.Length == 5)
                     {
-                        picked = string.Concat(ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757858)), ResourceStringTable.LoadString(-800756651), EcuHelpers.ToHexString(by[3]), ResourceStringTable.LoadString(-800756651), EcuHelpers.ToHexString(by[4]));
+                        result = string.Concat(ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757858)), ResourceStringTable.LoadString(-800756651), EcuHelpers.ToHexString(response[3]), ResourceStringTable.LoadString(-800756651), EcuHelpers.ToHexString(response[4]));
                     }
                     else
                     {
-                        if (by.Length > 5)
+                        if (response.Length > 5)
                         {
-                            picked = string.Concat(new string[] {
+                            result = string.Concat(new string[] {
                                 ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757858)),
                                 ResourceStringTable.LoadString(-800756651),
-                                EcuHelpers.ToHexString(by[3]),
+                                EcuHelpers.ToHexString(response[3]),
                                 ResourceStringTable.LoadString(-800756651),
-                                EcuHelpers.ToHexString(by[4]),
+                                EcuHelpers.ToHexString(response[4]),
                                 ResourceStringTable.LoadString(-800756651),
-                                EcuHelpers.ToHexString(by[5])
+                                EcuHelpers.ToHexString(response[5])
                             });
                         }
                     }
                 }
             }
         }
-        this.ReportResult(true, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757885)), picked);
+        this.ReportResult(true, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757885)), result);
     }
     /// <summary>
     /// Reads the current value, then merges it into a copy of the second frame from index 3
     /// onward. Bits set in the key's mask come from the frame; all other bits keep the read value.
     /// Missing read bytes count as 0.
     /// </summary>
-    private void WriteMaskedValue(DeviceCommand c)
+    private void WriteMaskedValue(DeviceCommand command)
     {
-        byte[] unlocked = Exchange(c.Frames[0]);
-        if (unlocked.Length < 4)
+        byte[] response = Exchange(command.Frames[0]);
+        if (response.Length < 4)
         {
-            string str0 = string.Empty;
-            this.ReportResult(false, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757775)), str0);
+            string reason = string.Empty;
+            this.ReportResult(false, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757775)), reason);
             return;
         }
-        byte[] frame = (byte[])c.Frames[1].Clone();
-        for (int rd = 3; rd < c.Frames[1].Length; rd++)
+        byte[] frame = (byte[])command.Frames[1].Clone();
+        for (int index = 3; index < command.Frames[1].Length; index++)
         {
-            byte pa = 0x0;
-            if (unlocked.Length > rd)
+            byte value = 0;
+            if (response.Length > index)
             {
-                pa = unlocked[rd];
+                value = response[index];
             }
-            byte actiData = c.Frames[1][rd];
+            byte newBits = command.Frames[1][index];
             // Example: key "0F", so the mask inverts to 0xF0. Read 0xA5 with frame 0x03 gives
             // (0xA5 & 0xF0) | 0x03 = 0xA3.
-            byte mask = byte.Parse(c.Keys[0].Substring(0, 2), System.Globalization.NumberStyles.HexNumber);
+            byte mask = byte.Parse(command.Keys[0].Substring(0, 2), System.Globalization.NumberStyles.HexNumber);
             mask = (byte)(mask ^ 0xff);
-            pa = (byte)(pa & mask);
-            pa = (byte)(pa | actiData);
+            value = (byte)(value & mask);
+            value = (byte)(value | newBits);
             // The merge goes into a copy, so the command's own frame keeps the new bits for a
             // repeat run.
-            frame[rd] = pa;
+            frame[index] = value;
         }
         Thread.Sleep(1000);
-        unlocked = Exchange(frame);
-        if (unlocked.Length == 0 || (unlocked.Length > 1 && unlocked[1] == 0x7F))
+        response = Exchange(frame);
+        if (response.Length == 0 || (response.Length > 1 && response[1] == 0x7F))
         {
-            string str0 = string.Empty;
-            if ((unlocked.Length > 3) && (unlocked[3] == 0x22))
+            string reason = string.Empty;
+            if ((response.Length > 3) && (response[3] == 0x22))
             {
-                str0 = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757781));
+                reason = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757781));
             }
             else
             {
-                if ((unlocked.Length > 3) && (unlocked[3] == 0x11))
+                if ((response.Length > 3) && (response[3] == 0x11))
                 {
-                    str0 = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757786));
+                    reason = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757786));
                 }
             }
-            this.ReportResult(false, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757775)), str0);
+            this.ReportResult(false, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757775)), reason);
             return;
         }
         Thread.Sleep(1000);
@@ -760,27 +757,27 @@ public sealed class SerialPortSession : SerialDevice4
     /// Retries up to three more times while the ECU replies negatively with code 0x21, then decodes
     /// whatever came last.
     /// </summary>
-    public override string BuildCommand(byte[] ui, string dts, int aq, int pid, string[] dn)
+    public override string ReadValue(byte[] request, string options, int skipBytes, int maxLength, string[] keys)
     {
-        byte[] holder = Exchange(ui);
-        if (holder.Length > 3)
+        byte[] response = Exchange(request);
+        if (response.Length > 3)
         {
-            if ((holder[1] == 0x7F) && (holder[3] == 0x21))
+            if ((response[1] == 0x7F) && (response[3] == 0x21))
             {
-                holder = Exchange(ui);
+                response = Exchange(request);
             }
         }
-        if ((holder.Length > 3) && (holder[1] == 0x7F) && (holder[3] == 0x21))
+        if ((response.Length > 3) && (response[1] == 0x7F) && (response[3] == 0x21))
         {
-            holder = Exchange(ui);
+            response = Exchange(request);
         }
-        if ((holder.Length > 3) && (holder[1] == 0x7F) && (holder[3] == 0x21))
+        if ((response.Length > 3) && (response[1] == 0x7F) && (response[3] == 0x21))
         {
-            holder = Exchange(ui);
+            response = Exchange(request);
         }
-        return (ExtractPayload(holder, dts, aq, pid, dn));
+        return ExtractPayload(response, options, skipBytes, maxLength, keys);
     }
-    private byte[] Transmit(byte[] pr)
+    private byte[] Transmit(byte[] request)
     {
         // Drops stale input so the reply read next belongs to this request.
         if (port.BytesToRead > 0)
@@ -788,148 +785,148 @@ public sealed class SerialPortSession : SerialDevice4
             port.ReadExisting();
         }
         // Byte 0 of a request is its length and is not sent; only the rest goes out as hex.
-        byte[] pld = new byte[pr.Length - 1];
-        int io;
-        for (io = 0x1; io < pr.Length; io++)
+        byte[] payload = new byte[request.Length - 1];
+        int i;
+        for (i = 0x1; i < request.Length; i++)
         {
-            pld[io - 1] = pr[io];
+            payload[i - 1] = request[i];
         }
-        SendText(EcuHelpers.ToHexString(pld));
-        string res = ReadResponse();
-        StringBuilder sb = new StringBuilder();
-        string ps = string.Empty;
+        SendText(EcuHelpers.ToHexString(payload));
+        string reply = ReadResponse();
+        StringBuilder line = new StringBuilder();
+        string lastLine = string.Empty;
         // Keeps only the last line longer than one character before the prompt or newline, so
         // echoes and status lines are ignored.
-        for (int aof = 0x0; aof < res.Length; aof++)
+        for (int k = 0; k < reply.Length; k++)
         {
-            if ((res[aof] != '\r') && (res[aof] != '\n') && (res[aof] != '>'))
+            if ((reply[k] != '\r') && (reply[k] != '\n') && (reply[k] != '>'))
             {
-                sb.Append(res[aof]);
+                line.Append(reply[k]);
             }
             else
             {
-                if (sb.Length > 1)
+                if (line.Length > 1)
                 {
-                    ps = sb.ToString();
+                    lastLine = line.ToString();
                 }
-                sb = new StringBuilder();
+                line = new StringBuilder();
             }
         }
         // A fixed prefix is put back in front of the hex before parsing, so that replies line up
         // with the length-prefixed layout used by the parsers.
-        ps = ResourceStringTable.LoadString(-800760158) + ps;
-        SessionLog.Log(ResourceStringTable.LoadString(-800778061) + ps, 0x0);
-        return EcuHelpers.FromHexString(ps);
+        lastLine = ResourceStringTable.LoadString(-800760158) + lastLine;
+        SessionLog.Log(ResourceStringTable.LoadString(-800778061) + lastLine, 0);
+        return EcuHelpers.FromHexString(lastLine);
     }
     /// <summary>
     /// Serialises port access between the UI and the background threads through isBusy. The
     /// timestamp also drives the keep-alive timer. It returns an empty array on any exception and
     /// reports the link lost only while the session is open.
     /// </summary>
-    private byte[] Exchange(byte[] pr)
+    private byte[] Exchange(byte[] request)
     {
-        byte[] trg = new byte[0x0];
+        byte[] response = new byte[0x0];
         try
         {
             TakePort();
             lastActivityTime = SessionLog.ElapsedMilliseconds();
-            trg = Transmit(pr);
+            response = Transmit(request);
             // Setting 3 retries up to two more times on an empty reply.
             if (AppSettings.PortNumber() == 3)
             {
-                if (trg.Length == 0)
+                if (response.Length == 0)
                 {
-                    trg = Transmit(pr);
+                    response = Transmit(request);
                 }
-                if (trg.Length == 0)
+                if (response.Length == 0)
                 {
-                    trg = Transmit(pr);
+                    response = Transmit(request);
                 }
             }
             lastActivityTime = SessionLog.ElapsedMilliseconds();
             isBusy = false;
-            return (trg);
+            return response;
         }
-        catch (Exception ex0)
+        catch (Exception ex)
         {
             if (!isClosed)
             {
-                SessionLog.Log(ex0.Message + ResourceStringTable.LoadString(-800778020), 0x1);
+                SessionLog.Log(ex.Message + ResourceStringTable.LoadString(-800778020), 1);
                 isBusy = false;
-                SessionLog.Log(ResourceStringTable.LoadString(-800778026), 0x1);
+                SessionLog.Log(ResourceStringTable.LoadString(-800778026), 1);
                 CloseDevice(true);
             }
             isBusy = false;
-            return (new byte[] { });
+            return new byte[] { };
         }
     }
     /// <summary>
-    /// aq counts data bytes to skip after the two header bytes, and pid caps how many are taken.
-    /// Example: aq 1 and pid 2 on a 6-byte reply takes bytes 3 and 4. Replies that are too short or
-    /// negative give an empty string.
+    /// skipBytes counts data bytes to skip after the two header bytes, and maxLength caps how many
+    /// are taken. Example: skipBytes 1 and maxLength 2 on a 6-byte reply takes bytes 3 and 4.
+    /// Replies that are too short or negative give an empty string.
     /// </summary>
-    public string ExtractPayload(byte[] ui, string dts, int aq, int pid, string[] dn)
+    public string ExtractPayload(byte[] data, string options, int skipBytes, int maxLength, string[] keys)
     {
-        string str = string.Empty;
-        aq += 0x2;
-        if (ui.Length <= aq)
+        string result = string.Empty;
+        skipBytes += 0x2;
+        if (data.Length <= skipBytes)
         {
-            return str;
+            return result;
         }
-        if (ui[1] == 0x7F)
+        if (data[1] == 0x7F)
         {
-            return str;
+            return result;
         }
-        int end = ui.Length - aq;
-        if (pid < end)
+        int count = data.Length - skipBytes;
+        if (maxLength < count)
         {
-            end = pid;
+            count = maxLength;
         }
-        byte[] by = new byte[end];
-        for (int io = 0; io < by.Length; io++)
+        byte[] value = new byte[count];
+        for (int i = 0; i < value.Length; i++)
         {
-            by[io] = ui[io + aq];
+            value[i] = data[i + skipBytes];
         }
-        str = this.DecodeValue(by, dts, dn);
-        return (str);
+        result = this.DecodeValue(value, options, keys);
+        return result;
     }
-    private void SendText(string pr)
+    private void SendText(string text)
     {
-        SessionLog.Log(ResourceStringTable.LoadString(-800777992) + pr, 0x0);
+        SessionLog.Log(ResourceStringTable.LoadString(-800777992) + text, 0);
         // Setting 3 writes one character at a time and then the line ending.
         if (AppSettings.PortNumber() == 3)
         {
-            for (int io = 0; io < pr.Length; io++)
+            for (int i = 0; i < text.Length; i++)
             {
-                port.Write(pr.Substring(io, 0x1));
+                port.Write(text.Substring(i, 0x1));
             }
             port.Write(port.NewLine);
         }
         else
         {
-            port.WriteLine(pr);
+            port.WriteLine(text);
         }
     }
     /// <summary>
     /// When the reply lacks the OK marker, setting 3 reads one extra reply, since the first may be
     /// an echo.
     /// </summary>
-    private string SendAtCommand(string pr)
+    private string SendAtCommand(string command)
     {
-        SendText(pr);
-        string res = ReadResponse();
-        SessionLog.Log(ResourceStringTable.LoadString(-800778194) + res, 0x0);
-        if (!res.Contains(ResourceStringTable.LoadString(-800777995)))
+        SendText(command);
+        string reply = ReadResponse();
+        SessionLog.Log(ResourceStringTable.LoadString(-800778194) + reply, 0);
+        if (!reply.Contains(ResourceStringTable.LoadString(-800777995)))
         {
-            SessionLog.Log(ResourceStringTable.LoadString(-800778226) + pr + ResourceStringTable.LoadString(-800778234), 0x0);
+            SessionLog.Log(ResourceStringTable.LoadString(-800778226) + command + ResourceStringTable.LoadString(-800778234), 0);
             if (AppSettings.PortNumber() == 3)
             {
-                res = ReadResponse();
-                SessionLog.Log(ResourceStringTable.LoadString(-800778194) + res, 0x0);
+                reply = ReadResponse();
+                SessionLog.Log(ResourceStringTable.LoadString(-800778194) + reply, 0);
             }
         }
         lastActivityTime = SessionLog.ElapsedMilliseconds();
-        return res;
+        return reply;
     }
     /// <summary>
     /// Blocks until the terminator text arrives. A read timeout throws TimeoutException to the
@@ -937,17 +934,17 @@ public sealed class SerialPortSession : SerialDevice4
     /// </summary>
     private string ReadResponse()
     {
-        string res = string.Empty;
-        while (!res.EndsWith(ResourceStringTable.LoadString(-800778218)))
+        string response = string.Empty;
+        while (!response.EndsWith(ResourceStringTable.LoadString(-800778218)))
         {
-            res += (char)port.ReadByte();
+            response += (char)port.ReadByte();
         }
-        SessionLog.Log(ResourceStringTable.LoadString(-800778194) + res, 0x0);
-        return (res);
+        SessionLog.Log(ResourceStringTable.LoadString(-800778194) + response, 0);
+        return response;
     }
     private void PollLoop()
     {
-        SessionLog.Log(ResourceStringTable.LoadString(-800778177), 0x1);
+        SessionLog.Log(ResourceStringTable.LoadString(-800778177), 1);
         SessionLog.LastPollTime = 0;
         // Polls every enabled command once per PollPeriod while no other exchange is running. The
         // loop stops when the session closes or the port closes.
@@ -956,7 +953,7 @@ public sealed class SerialPortSession : SerialDevice4
             Thread.Sleep(50);
             if ((port == null || !port.IsOpen) && !SessionLog.SimulationMode)
             {
-                SessionLog.Log(ResourceStringTable.LoadString(-800778176), 0x1);
+                SessionLog.Log(ResourceStringTable.LoadString(-800778176), 1);
                 return;
             }
             if ((SessionLog.ElapsedMilliseconds() > (SessionLog.LastPollTime + SessionLog.PollPeriod)) && isBusy == false)
@@ -967,23 +964,23 @@ public sealed class SerialPortSession : SerialDevice4
                     Thread.Sleep(100);
                     continue;
                 }
-                for (int io = 0; io < sendQueue.Count; io++)
+                for (int i = 0; i < sendQueue.Count; i++)
                 {
-                    DeviceCommand ic = sendQueue[io];
-                    if (ic.Enabled == true)
+                    DeviceCommand command = sendQueue[i];
+                    if (command.Enabled == true)
                     {
                         if (!SessionLog.SimulationMode)
                         {
-                            ic.SetResult(BuildCommand(ic.Frames[0], ic.Options, ic.SkipBytes, ic.MaxLength, ic.Keys));
+                            command.SetResult(ReadValue(command.Frames[0], command.Options, command.SkipBytes, command.MaxLength, command.Keys));
                             if (isClosed)
                             {
-                                SessionLog.Log(ResourceStringTable.LoadString(-800778122), 0x1);
+                                SessionLog.Log(ResourceStringTable.LoadString(-800778122), 1);
                                 return;
                             }
                         }
                         else
                         {
-                            byte[][] cmds = new byte[][]{
+                            byte[][] samples = new byte[][]{
                                new byte[] {
                                                 0x04, 0x61, 0x48, 0x01, 0x0E
                                             }, new byte[] {
@@ -1008,22 +1005,22 @@ public sealed class SerialPortSession : SerialDevice4
                         };
                             // Simulation mode first gives a random 0–99 and then overrides it with
                             // a canned reply for recognised protocols and options.
-                            ic.SetResult(string.Concat(random.Next(0, 100)));
-                            if (ic.Protocol == ResourceStringTable.LoadString(-800778156))
+                            command.SetResult(string.Concat(random.Next(0, 100)));
+                            if (command.Protocol == ResourceStringTable.LoadString(-800778156))
                             {
-                                ic.SetResult(ExtractPayload(cmds[0], ic.Options, ic.SkipBytes, ic.MaxLength, ic.Keys));
+                                command.SetResult(ExtractPayload(samples[0], command.Options, command.SkipBytes, command.MaxLength, command.Keys));
                             }
                             else
                             {
-                                if (ic.Options.StartsWith(ResourceStringTable.LoadString(-800756291)))
+                                if (command.Options.StartsWith(ResourceStringTable.LoadString(-800756291)))
                                 {
-                                    ic.SetResult(ExtractPayload(cmds[0], ic.Options, ic.SkipBytes, ic.MaxLength, ic.Keys));
+                                    command.SetResult(ExtractPayload(samples[0], command.Options, command.SkipBytes, command.MaxLength, command.Keys));
                                 }
                                 else
                                 {
-                                    if (ic.Options.StartsWith(ResourceStringTable.LoadString(-800756280)))
+                                    if (command.Options.StartsWith(ResourceStringTable.LoadString(-800756280)))
                                     {
-                                        ic.SetResult(ExtractPayload(cmds[7], ic.Options, ic.SkipBytes, ic.MaxLength, ic.Keys));
+                                        command.SetResult(ExtractPayload(samples[7], command.Options, command.SkipBytes, command.MaxLength, command.Keys));
                                     }
                                 }
                             }
@@ -1036,34 +1033,34 @@ public sealed class SerialPortSession : SerialDevice4
                     SessionLog.CurrentSample().AddSample(SessionLog.ElapsedMilliseconds());
                 }
                 isUpdated = true;
-                int nw = SessionLog.ElapsedMilliseconds() - SessionLog.LastPollTime;
-                if (nw > SessionLog.MaxPollDuration)
+                int duration = SessionLog.ElapsedMilliseconds() - SessionLog.LastPollTime;
+                if (duration > SessionLog.MaxPollDuration)
                 {
-                    SessionLog.MaxPollDuration = nw;
+                    SessionLog.MaxPollDuration = duration;
                 }
                 // Without adaptive polling, the period follows the last cycle's duration, so the
                 // next cycle starts as soon as this one would have finished.
                 if (SessionLog.AdaptivePolling == false)
                 {
-                    if (nw < SessionLog.MaxPollDuration)
+                    if (duration < SessionLog.MaxPollDuration)
                     {
-                        SessionLog.MaxPollDuration = nw;
+                        SessionLog.MaxPollDuration = duration;
                     }
                     SessionLog.PollPeriod = SessionLog.MaxPollDuration;
                 }
             }
         }
-        SessionLog.Log(ResourceStringTable.LoadString(-800777830), 0x1);
+        SessionLog.Log(ResourceStringTable.LoadString(-800777830), 1);
     }
     private void KeepAliveLoop()
     {
-        SessionLog.Log(ResourceStringTable.LoadString(-800777813), 0x1);
+        SessionLog.Log(ResourceStringTable.LoadString(-800777813), 1);
         while (!isClosed)
         {
             Thread.Sleep(10);
             if (port == null || !port.IsOpen)
             {
-                SessionLog.Log(ResourceStringTable.LoadString(-800777796), 0x1);
+                SessionLog.Log(ResourceStringTable.LoadString(-800777796), 1);
                 return;
             }
             // A keep-alive is sent only after keepAliveInterval ms without traffic. Every exchange
@@ -1072,22 +1069,22 @@ public sealed class SerialPortSession : SerialDevice4
             {
                 continue;
             }
-            byte[] ehl = Exchange(keepAliveRequest);
+            byte[] response = Exchange(keepAliveRequest);
             // A valid keep-alive reply has 0x7E at index 1. After repeated failures, an empty
             // reply reports the link as lost.
-            if (ehl.Length < 2 || ehl[1] != 0x7E)
+            if (response.Length < 2 || response[1] != 0x7E)
             {
-                SessionLog.Log(ResourceStringTable.LoadString(-800777792), 0x1);
+                SessionLog.Log(ResourceStringTable.LoadString(-800777792), 1);
                 failureCount++;
-                if (ehl.Length == 0 && failureCount > 1)
+                if (response.Length == 0 && failureCount > 1)
                 {
-                    SessionLog.Log(ResourceStringTable.LoadString(-800777751), 0x1);
+                    SessionLog.Log(ResourceStringTable.LoadString(-800777751), 1);
                     CloseDevice(true);
                 }
                 continue;
             }
-            failureCount = 0x0;
+            failureCount = 0;
         }
-        SessionLog.Log(ResourceStringTable.LoadString(-800777733), 0x1);
+        SessionLog.Log(ResourceStringTable.LoadString(-800777733), 1);
     }
 }

@@ -31,7 +31,7 @@ public sealed class SerialReader : SerialDevice4 {
     /// Opens the session, or in simulation fills every queued receive command from canned replies.
     /// Without reconnect, it waits about 0.5 s first and honours Escape.
     /// </summary>
-    public override void ApplyDialogResult(WarningDialog dialog, bool reconnect) {
+    public override void Connect(WarningDialog dialog, bool reconnect) {
         int attempt = default(int);
         byte[][] replies = default(byte[][]);
         int index = default(int);
@@ -174,7 +174,7 @@ public sealed class SerialReader : SerialDevice4 {
             }
             for (int i = 0; i < receiveQueue.Count; ++i) {
                 DeviceCommand request = receiveQueue[i];
-                string result = BuildCommand(request.Frames[0], request.Options, request.SkipBytes, request.MaxLength, request.Keys);
+                string result = ReadValue(request.Frames[0], request.Options, request.SkipBytes, request.MaxLength, request.Keys);
                 request.SetResult(result);
                 if (request.ResultCode == 1770) {
                     ecuCode = result;
@@ -208,7 +208,7 @@ public sealed class SerialReader : SerialDevice4 {
     /// Ends the session once. A second call returns at once, since isClosed is set before the
     /// port is closed. Simulation ignores it unless force is set.
     /// </summary>
-    public override void SetFlags(bool flag, bool force) {
+    public override void Disconnect(bool flag, bool force) {
         System.Exception closeError = default(System.Exception);
         if (isClosed) return;
         SessionLog.Log(ResourceStringTable.LoadString(-800758319) + (flag ? ResourceStringTable.LoadString(-800758300) : string.Empty), 1);
@@ -326,7 +326,7 @@ public sealed class SerialReader : SerialDevice4 {
         return description;
     }
 
-    public override void Poll() {
+    public override void ClearFaults() {
         if (SessionLog.SimulationMode) {
             // In simulation, clearing replaces the canned fault list with a reply that reads back
             // as no faults.
@@ -524,7 +524,7 @@ public sealed class SerialReader : SerialDevice4 {
         }
     }
 
-    public override string BuildCommand(byte[] request, string format, int offset, int length, string[] keys) {
+    public override string ReadValue(byte[] request, string format, int offset, int length, string[] keys) {
         byte[] reply = SendRequest(request);
         return DecodePayload(reply, format, offset, length, keys);
     }

@@ -35,7 +35,7 @@ public sealed class SerialSession : SerialDevice4
     /// true, the 0.5 s escape wait and starting a new thread are skipped, and the last command is
     /// repeated.
     /// </summary>
-    public override void ApplyDialogResult(WarningDialog dialog, bool reconnect)
+    public override void Connect(WarningDialog dialog, bool reconnect)
     {
         try
         {
@@ -215,7 +215,7 @@ public sealed class SerialSession : SerialDevice4
             for (index = 0; index < receiveQueue.Count; index++)
             {
                 DeviceCommand command = receiveQueue[index];
-                string result = BuildCommand(command.Frames[0], command.Options, command.SkipBytes, command.MaxLength, command.Keys);
+                string result = ReadValue(command.Frames[0], command.Options, command.SkipBytes, command.MaxLength, command.Keys);
                 command.SetResult(result);
                 if (command.ResultCode == 1770)
                 {
@@ -261,7 +261,7 @@ public sealed class SerialSession : SerialDevice4
     /// This shuts down once. The isClosed flag also ends both
     /// background loops. In simulation it returns early unless force is set.
     /// </summary>
-    public override void SetFlags(bool error, bool force)
+    public override void Disconnect(bool error, bool force)
     {
         if (isClosed)
         {
@@ -435,7 +435,7 @@ public sealed class SerialSession : SerialDevice4
     /// This clears the stored faults. In simulation it replaces the simulated fault reply with an
     /// empty list (count 2, no records).
     /// </summary>
-    public override void Poll()
+    public override void ClearFaults()
     {
         if (SessionLog.SimulationMode == true)
         {
@@ -688,7 +688,7 @@ public sealed class SerialSession : SerialDevice4
         System.Threading.Thread.Sleep(1000);
         this.ReportResult(false, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757885)), string.Empty);
     }
-    public override string BuildCommand(byte[] request, string format, int offset, int length, string[] keys)
+    public override string ReadValue(byte[] request, string format, int offset, int length, string[] keys)
     {
         byte[] response = Exchange(request);
         return ParseSegment(response, format, offset, length, keys);

@@ -75,7 +75,7 @@ public class DeviceTests : IDisposable
         Assert.All(info, command => Assert.NotEqual(string.Empty, command.GetResult()));
 
         Assert.NotEmpty(device.ReadRecords());
-        device.Poll();
+        device.ClearFaults();
         Assert.Empty(device.ReadRecords());
 
         DeviceCommand adjust = Command("023101", 0, string.Empty);
@@ -84,10 +84,10 @@ public class DeviceTests : IDisposable
         Assert.True(listener.Finished.WaitOne(10000));
 
         // The simulated connect succeeded: no reason and no failure in the report.
-        Assert.Equal(string.Empty, device.nk());
+        Assert.Equal(string.Empty, device.GetFailureReason());
         Assert.DoesNotContain(ResourceStringTable.LoadString(-800737999), SessionLog.GetLogText().Substring(report.Length));
 
-        device.SetFlags(false, true);
+        device.Disconnect(false, true);
         Assert.True(listener.Closed.WaitOne(5000));
         Assert.True(listener.ClosedConfirmed);
         Assert.False(device.IsConnected());
@@ -107,7 +107,7 @@ public class DeviceTests : IDisposable
         Listener listener = new Listener(job);
         job.Attach((WarningDialog)null);
         Assert.True(listener.Closed.WaitOne(15000));
-        Assert.Equal(ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800768830)), job.nk());
+        Assert.Equal(ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800768830)), job.GetFailureReason());
         Assert.False(job.IsConnected());
     }
 
@@ -138,7 +138,7 @@ public class DeviceTests : IDisposable
         Assert.True(listener.Closed.WaitOne(10000));
         Assert.False(listener.ClosedConfirmed);
         Assert.False(listener.Connected.WaitOne(0));
-        Assert.NotEqual(string.Empty, device.nk());
+        Assert.NotEqual(string.Empty, device.GetFailureReason());
     }
 
     [Fact]
