@@ -18,7 +18,7 @@ public sealed partial class MainForm2 : Form
     {
         ShowWarningHandler handler = new ShowWarningHandler(ShowWarning);
         object[] args = new object[5];
-        args[0] = e.arq();
+        args[0] = e.GetMessage();
         // Passing this subtitle makes the dialog treat the message as waiting, so the subtitle
         // gets the animated suffix.
         args[1] = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800783759));
@@ -33,17 +33,17 @@ public sealed partial class MainForm2 : Form
     {
         // The three entries are logged in the scanner's thread before the UI update, and the empty
         // entry separates records.
-        SessionLog.Log(e.arq(), 2);
-        SessionLog.Log(e.lt(), 2);
+        SessionLog.Log(e.GetMessage(), 2);
+        SessionLog.Log(e.GetDetails(), 2);
         SessionLog.Log(string.Empty, 2);
         ShowWarningHandler handler = new ShowWarningHandler(ShowWarning);
         object[] args = new object[5];
-        args[0] = e.arq();
-        args[1] = e.lt();
+        args[0] = e.GetMessage();
+        args[1] = e.GetDetails();
         string detail;
-        // The ls() result controls three arguments: the extra detail text, whether Y/N closes the
+        // The answer flag controls three arguments: the extra detail text, whether Y/N closes the
         // dialog, and the timeout.
-        if (e.ls())
+        if (e.NeedsAnswer())
         {
             detail = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800782787));
         }
@@ -52,10 +52,10 @@ public sealed partial class MainForm2 : Form
             detail = string.Empty;
         }
         args[2] = detail;
-        args[3] = e.ls();
+        args[3] = e.NeedsAnswer();
         // A status that waits for an answer never times out. Other statuses close after 2000 ms,
         // which is about five 400 ms blink ticks.
-        args[4] = (e.ls() ? 0 : 2000);
+        args[4] = (e.NeedsAnswer() ? 0 : 2000);
         this.Invoke(handler, args);
     }
 

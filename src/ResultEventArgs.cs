@@ -1,35 +1,36 @@
 using System;
 
 /// <summary>
-/// Carries an outcome flag, a message and details for result notifications.
+/// Carries a message and its details for a command's notifications, and whether the user is
+/// asked to answer it.
 /// </summary>
 public sealed class ResultEventArgs : EventArgs
 {
-	private bool success;
+	private bool needsAnswer;
 
 	private string message;
 
 	private string details;
 
-	public ResultEventArgs(bool success, string message, string details)
+	public ResultEventArgs(bool needsAnswer, string message, string details)
 	{
-		this.success = success;
+		this.needsAnswer = needsAnswer;
 		this.message = message;
 		this.details = details;
 	}
 
-	public string arq()
+	public string GetMessage()
 	{
 		return message;
 	}
 
-	public string lt()
+	public string GetDetails()
 	{
 		return details;
 	}
 
-	public bool ls()
+	public bool NeedsAnswer()
 	{
-		return success;
+		return needsAnswer;
 	}
 }

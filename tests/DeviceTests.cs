@@ -80,7 +80,7 @@ public class DeviceTests : IDisposable
 
         DeviceCommand adjust = Command("023101", 0, string.Empty);
         device.StartCommand(adjust);
-        Assert.Equal(adjust.Title, listener.Started.arq());
+        Assert.Equal(adjust.Title, listener.Started.GetMessage());
         Assert.True(listener.Finished.WaitOne(10000));
 
         // The simulated connect succeeded: no reason and no failure in the report.
