@@ -28,7 +28,7 @@ public sealed class FtpSyncJob : SerialDevice4 {
         this.receiveQueue = receiveQueue;
     }
 
-    public override void Connect(WarningDialog dialog, bool flag) {
+    public override void Connect(WarningDialog dialog, bool probeOnly) {
         Thread.Sleep(500);
         // The incoming queues are copied into definitions and readings before being cleared later.
         // The row-building loops and WriteConfiguration depend on these copies.
@@ -273,8 +273,8 @@ public sealed class FtpSyncJob : SerialDevice4 {
         }
     }
 
-    public override void Disconnect(bool first, bool second) {
-        this.OnDisconnected(second);
+    public override void Disconnect(bool showReason, bool force) {
+        this.OnDisconnected(force);
     }
 
     public override List<PageRecord> ReadRecords() {

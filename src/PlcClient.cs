@@ -48,7 +48,7 @@ public sealed class PlcClient : SerialDevice4
 		receiveQueue = startupCommands;
 	}
 
-	public override void Connect(WarningDialog dialog, bool interactive)
+	public override void Connect(WarningDialog dialog, bool probeOnly)
 	{
 		try
 		{
@@ -223,13 +223,13 @@ public sealed class PlcClient : SerialDevice4
 	/// their loops. Nothing happens if it is already true, and in simulation nothing changes unless
 	/// force is set.
 	/// </summary>
-	public override void Disconnect(bool userRequested, bool force)
+	public override void Disconnect(bool showReason, bool force)
 	{
 		if (isClosed)
 		{
 			return;
 		}
-		SessionLog.Log(ResourceStringTable.LoadString(-800758319) + (userRequested ? ResourceStringTable.LoadString(-800758300) : string.Empty), 1);
+		SessionLog.Log(ResourceStringTable.LoadString(-800758319) + (showReason ? ResourceStringTable.LoadString(-800758300) : string.Empty), 1);
 		if (SessionLog.SimulationMode && !force)
 		{
 			return;

@@ -35,13 +35,13 @@ public sealed class SerialDevice2 : SerialDevice4 {
         sendQueue = pollCommands;
         receiveQueue = infoCommands;
     }
-    public override void Connect( WarningDialog dialog, bool quickInit ) {
+    public override void Connect( WarningDialog dialog, bool probeOnly ) {
         int index, attempts;
         try {
             // failureCount counts consecutive failed blocks and is reset at the start of each
             // connection attempt.
             failureCount = 0;
-            if ( !quickInit ) {
+            if ( !probeOnly ) {
                 for ( index = 0; index < 5; index++ ) {
                     if ( dialog != null && dialog.IsEscapePressed() ) {
                         throw new Exception( ResourceStringTable.LoadString( -800759542 ) );
@@ -102,7 +102,7 @@ public sealed class SerialDevice2 : SerialDevice4 {
                 throw new Exception( ResourceStringTable.LoadString( -800759542 ) );
             }
             attempts = 3;
-            if ( quickInit ) {
+            if ( probeOnly ) {
                 attempts = 1;
             }
             while ( attempts > 0 ) {
@@ -207,7 +207,7 @@ public sealed class SerialDevice2 : SerialDevice4 {
                 }
             }
             SessionLog.Log( ResourceStringTable.LoadString( -800758391 ), 1 );
-            if ( quickInit ) {
+            if ( probeOnly ) {
                 CloseDevice( false );
                 return ;
             }

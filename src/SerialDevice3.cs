@@ -201,7 +201,7 @@ public sealed class SerialDevice3 : SerialDevice4
     /// Closes the session once; isClosed doubles as the stop flag for both worker loops, so
     /// setting it ends them.
     /// </summary>
-    public override void Disconnect(bool unexpected, bool force)
+    public override void Disconnect(bool showReason, bool force)
     {
         System.Exception ex;
 
@@ -210,7 +210,7 @@ public sealed class SerialDevice3 : SerialDevice4
             return;
         }
 
-        SessionLog.Log((ResourceStringTable.LoadString(-800758319) + (unexpected ? (ResourceStringTable.LoadString(-800758300)) : string.Empty)), 1);
+        SessionLog.Log((ResourceStringTable.LoadString(-800758319) + (showReason ? (ResourceStringTable.LoadString(-800758300)) : string.Empty)), 1);
         // In simulation nothing is closed unless force is set.
         if ((SessionLog.SimulationMode) && !force)
         {

@@ -232,11 +232,11 @@ public abstract class SerialDevice4
 	}
 
 	/// <summary>
-	/// Ends the session; unexpected only adds the reason to the log.
+	/// Ends the session; showReason only adds the reason to the log.
 	/// </summary>
-	public void CloseDevice(bool unexpected)
+	public void CloseDevice(bool showReason)
 	{
-		Disconnect(unexpected, false);
+		Disconnect(showReason, false);
 	}
 
 	/// <summary>

@@ -27,7 +27,7 @@ public sealed class SerialDeviceClient : SerialDevice4
         receiveQueue = identification;
     }
 
-    public override void Connect(WarningDialog dialog, bool quickRead)
+    public override void Connect(WarningDialog dialog, bool probeOnly)
     {
         try
         {
@@ -41,7 +41,7 @@ public sealed class SerialDeviceClient : SerialDevice4
             shortHeader = false;
             int index;
 
-            if (!quickRead)
+            if (!probeOnly)
             {
                 for (index = 0; index < 5; index++)
                 {
@@ -105,7 +105,7 @@ public sealed class SerialDeviceClient : SerialDevice4
             // Three wake-up attempts normally, one in quick-read mode, each separated by a 5 s
             // pause.
             int attempts = 3;
-            if (quickRead) attempts = 1;
+            if (probeOnly) attempts = 1;
             while (attempts > 0)
             {
                 try
@@ -220,7 +220,7 @@ public sealed class SerialDeviceClient : SerialDevice4
             SessionLog.Log(ResourceStringTable.LoadString(-800758391), 1);
             if (dialog != null && dialog.IsEscapePressed()) throw new Exception(ResourceStringTable.LoadString(-800759542));
 
-            if (!quickRead)
+            if (!probeOnly)
             {
                 // isClosed is cleared before the worker threads start, because both loops exit
                 // as soon as it is true.
@@ -243,7 +243,7 @@ public sealed class SerialDeviceClient : SerialDevice4
                 command.SetResult(value);
                 if (command.ResultCode == 0x06EA) { ecuCode = value; SessionLog.Log(ResourceStringTable.LoadString(-800758380) + value, 2); }
             }
-            if (quickRead)
+            if (probeOnly)
             {
                 CloseDevice(false);
                 return;

@@ -106,14 +106,14 @@ public sealed class SerialDeviceReader : SerialDevice4
     ///   Initiates communication between PC and ECU
     /// </summary>
     /// <param name="dialog">The dialog that can cancel the connection</param>
-    /// <param name="reconnect">Specifies whether this is a reconnection</param>
-    public override void Connect(WarningDialog dialog, bool reconnect)
+    /// <param name="probeOnly">Reads the identification once and closes again</param>
+    public override void Connect(WarningDialog dialog, bool probeOnly)
     {
         try
         {
             this.failureCount = 0;
             byte[] response = new byte[0];
-            if (!reconnect)
+            if (!probeOnly)
             {
                 // Five 100 ms waits give the ECU about half a second of idle line before the
                 // address is sent; Escape is checked each time so the wait can be cancelled.
@@ -202,7 +202,7 @@ public sealed class SerialDeviceReader : SerialDevice4
             int attempts = 3;
             // A reconnection gets a single attempt and returns right after the handshake without
             // starting the worker threads again.
-            if (reconnect)
+            if (probeOnly)
             {
                 attempts = 1;
             }
@@ -360,7 +360,7 @@ public sealed class SerialDeviceReader : SerialDevice4
 
             SessionLog.Log(ResourceStringTable.LoadString(-800758391), 1);
 
-            if (reconnect)
+            if (probeOnly)
             {
                 CloseDevice(false);
                 return;
@@ -435,9 +435,9 @@ public sealed class SerialDeviceReader : SerialDevice4
     /// <summary>
     ///   Disconnect the communication between PC and ECU
     /// </summary>
-    /// <param name="reset">Adds a reset note to the log</param>
+    /// <param name="showReason">Adds the reason note to the log</param>
     /// <param name="force">Specifies whether to disconnect also in simulation mode</param>
-    public override void Disconnect(bool reset, bool force)
+    public override void Disconnect(bool showReason, bool force)
     {
         // Once isClosed is true the disconnect has already run, so a second call does nothing.
         if (this.isClosed)
@@ -445,7 +445,7 @@ public sealed class SerialDeviceReader : SerialDevice4
             return;
         }
 
-        SessionLog.Log(ResourceStringTable.LoadString(-800758319) + (reset ? ResourceStringTable.LoadString(-800758300) : string.Empty), 1);
+        SessionLog.Log(ResourceStringTable.LoadString(-800758319) + (showReason ? ResourceStringTable.LoadString(-800758300) : string.Empty), 1);
         // In simulation mode nothing is closed unless force is set.
         if (SessionLog.SimulationMode && !force)
             return;

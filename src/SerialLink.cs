@@ -45,16 +45,15 @@ public sealed class SerialLink : SerialDevice4
     }
 
     /// <summary>
-    /// Opens the adapter and ECU session, or refreshes it when reconnect is true. The background
-    /// loops are started only on a first connect, and a reconnect finishes through
-    /// CloseDevice(false). Every failure is funnelled to the outer catch, which also calls
+    /// Opens the adapter and ECU session, or with probeOnly reads it once. The background loops
+    /// are started only on a full connect, and a probe finishes through CloseDevice(false). Every failure is funnelled to the outer catch, which also calls
     /// CloseDevice.
     /// </summary>
-    public override void Connect(WarningDialog dialog, bool reconnect)
+    public override void Connect(WarningDialog dialog, bool probeOnly)
     {
         try
         {
-            if (!reconnect)
+            if (!probeOnly)
             {
                 // On a first connect the user gets about 500 ms, checked every 100 ms, to cancel
                 // through the dialog before any port work starts.
@@ -280,7 +279,7 @@ public sealed class SerialLink : SerialDevice4
             }
             // isClosed false is the run condition both loops check, so it is cleared before
             // they start.
-            if (!reconnect)
+            if (!probeOnly)
             {
                 Thread thread2 = new Thread(KeepAliveLoop);
                 thread2.Priority = ThreadPriority.Highest;
@@ -337,14 +336,14 @@ public sealed class SerialLink : SerialDevice4
                     SessionLog.Log(ResourceStringTable.LoadString(-800758380) + command2.GetResult(), 2);
                 }
             }
-            // On reconnect, the command that was in progress is re-sent, and its raw reply is
-            // stored in commandResponse.
-            if (reconnect && currentCommand != null)
+            // On a probe, the current command is sent, and its raw reply is stored in
+            // commandResponse.
+            if (probeOnly && currentCommand != null)
             {
                 byte[] array6 = Exchange(currentCommand.Frames[0]);
                 commandResponse = EcuHelpers.ToHexString(array6);
             }
-            if (reconnect)
+            if (probeOnly)
             {
                 CloseDevice(false);
                 return;
@@ -371,13 +370,13 @@ public sealed class SerialLink : SerialDevice4
     /// gives them time to see the flag before the port closes. Repeat calls return at once. In
     /// simulation, only a forced call proceeds.
     /// </summary>
-    public override void Disconnect(bool manual, bool force)
+    public override void Disconnect(bool showReason, bool force)
     {
         if (isClosed)
         {
             return;
         }
-        SessionLog.Log(ResourceStringTable.LoadString(-800758319) + (manual ? ResourceStringTable.LoadString(-800758300) : string.Empty), 1);
+        SessionLog.Log(ResourceStringTable.LoadString(-800758319) + (showReason ? ResourceStringTable.LoadString(-800758300) : string.Empty), 1);
         if (SessionLog.SimulationMode && !force)
         {
             return;
@@ -1597,7 +1596,7 @@ public sealed class SerialLink : SerialDevice4
                 {
                     SessionLog.Log(ResourceStringTable.LoadString(-800777792), 1);
                     failureCount++;
-                    // A reconnect starts only on an empty reply once the failure counter is above
+                    // The session ends only on an empty reply once the failure counter is above
                     // 1, so the first miss is tolerated. A non-empty bad reply only adds to the
                     // counter.
                     if (array.Length == 0 && failureCount > 1)

@@ -29,9 +29,9 @@ public sealed class SerialReader : SerialDevice4 {
 
     /// <summary>
     /// Opens the session, or in simulation fills every queued receive command from canned replies.
-    /// Without reconnect, it waits about 0.5 s first and honours Escape.
+    /// Without probeOnly, it waits about 0.5 s first and honours Escape.
     /// </summary>
-    public override void Connect(WarningDialog dialog, bool reconnect) {
+    public override void Connect(WarningDialog dialog, bool probeOnly) {
         int attempt = default(int);
         byte[][] replies = default(byte[][]);
         int index = default(int);
@@ -39,7 +39,7 @@ public sealed class SerialReader : SerialDevice4 {
         string value = default(string);
         byte[][] simulated = default(byte[][]);
         try {
-            if (!reconnect) {
+            if (!probeOnly) {
                 for (attempt = 0; attempt < 5; ++attempt) {
                     if ((dialog != null) && dialog.IsEscapePressed()) {
                         // The message text is compared in the outer catch to tell a user cancel
@@ -159,9 +159,8 @@ public sealed class SerialReader : SerialDevice4 {
             if ((dialog != null) && dialog.IsEscapePressed()) {
                 throw new System.Exception(ResourceStringTable.LoadString(-800759542));
             }
-            // Background threads start only on the first connect; a reconnect reuses the running
-            // ones.
-            if (!reconnect) {
+            // Background threads start only on a full connect, not on a probe.
+            if (!probeOnly) {
                 System.Threading.Thread keepAliveThread = new System.Threading.Thread(KeepAliveLoop);
                 keepAliveThread.Priority = System.Threading.ThreadPriority.Highest;
                 // isClosed false is the run condition both loops wait on; it must be false
@@ -181,14 +180,14 @@ public sealed class SerialReader : SerialDevice4 {
                     SessionLog.Log(ResourceStringTable.LoadString(-800758380) + result, 2);
                 }
             }
-            // On reconnect the interrupted request is resent once and its raw reply kept in
+            // On a probe the current command is sent once and its raw reply kept in
             // commandResponse, then the device is closed again.
-            if (reconnect && (currentCommand != null)) {
+            if (probeOnly && (currentCommand != null)) {
                 System.Threading.Thread.Sleep(200);
                 byte[] reply = SendRequest(currentCommand.Frames[0]);
                 commandResponse = EcuHelpers.ToHexString(reply);
             }
-            if (reconnect) {
+            if (probeOnly) {
                 CloseDevice(false);
             } else {
                 isConnected = true;
@@ -208,10 +207,10 @@ public sealed class SerialReader : SerialDevice4 {
     /// Ends the session once. A second call returns at once, since isClosed is set before the
     /// port is closed. Simulation ignores it unless force is set.
     /// </summary>
-    public override void Disconnect(bool flag, bool force) {
+    public override void Disconnect(bool showReason, bool force) {
         System.Exception closeError = default(System.Exception);
         if (isClosed) return;
-        SessionLog.Log(ResourceStringTable.LoadString(-800758319) + (flag ? ResourceStringTable.LoadString(-800758300) : string.Empty), 1);
+        SessionLog.Log(ResourceStringTable.LoadString(-800758319) + (showReason ? ResourceStringTable.LoadString(-800758300) : string.Empty), 1);
         if (SessionLog.SimulationMode && !force) return;
         isClosed = true;
         isConnected = false;

@@ -31,16 +31,16 @@ public sealed class SerialSession : SerialDevice4
     }
 
     /// <summary>
-    /// This opens and sets up the adapter and starts the background threads. When reconnect is
-    /// true, the 0.5 s escape wait and starting a new thread are skipped, and the last command is
-    /// repeated.
+    /// This opens and sets up the adapter and starts the background threads. With probeOnly, the
+    /// 0.5 s escape wait and starting the threads are skipped, and the current command is sent
+    /// twice.
     /// </summary>
-    public override void Connect(WarningDialog dialog, bool reconnect)
+    public override void Connect(WarningDialog dialog, bool probeOnly)
     {
         try
         {
             byte attempt;
-            if (!reconnect)
+            if (!probeOnly)
             {
                 // This waits 5 × 100 ms and can be cancelled with Escape during that time. The
                 // thrown message text is compared again in the outer catch.
@@ -201,7 +201,7 @@ public sealed class SerialSession : SerialDevice4
                 throw new Exception(ResourceStringTable.LoadString(-800759542));
             // The keep-alive and poll threads run while isClosed is false. Setting it to false
             // here before Start keeps them from exiting at once.
-            if (!reconnect)
+            if (!probeOnly)
             {
                 System.Threading.Thread keepAliveThread = new System.Threading.Thread(KeepAliveLoop);
                 keepAliveThread.Priority = System.Threading.ThreadPriority.Highest;
@@ -224,20 +224,20 @@ public sealed class SerialSession : SerialDevice4
                 }
 
             }
-            // After a reconnect the current command is sent twice, with a 200 ms pause first, and
+            // On a probe the current command is sent twice, with a 200 ms pause first, and
             // only the last reply is kept in commandResponse.
-            if (reconnect && currentCommand != null)
+            if (probeOnly && currentCommand != null)
             {
                 System.Threading.Thread.Sleep(200);
                 byte[] response = Exchange(currentCommand.Frames[0]);
                 commandResponse = EcuHelpers.ToHexString(response);
             }
-            if (reconnect == true && currentCommand != null)
+            if (probeOnly == true && currentCommand != null)
             {
                 byte[] repeatResponse = Exchange(currentCommand.Frames[0]);
                 commandResponse = EcuHelpers.ToHexString(repeatResponse);
             }
-            if (reconnect)
+            if (probeOnly)
             {
                 CloseDevice(false);
             }
@@ -261,13 +261,13 @@ public sealed class SerialSession : SerialDevice4
     /// This shuts down once. The isClosed flag also ends both
     /// background loops. In simulation it returns early unless force is set.
     /// </summary>
-    public override void Disconnect(bool error, bool force)
+    public override void Disconnect(bool showReason, bool force)
     {
         if (isClosed)
         {
             return;
         }
-        SessionLog.Log(ResourceStringTable.LoadString(-800758319) + (error ? ResourceStringTable.LoadString(-800758300) : string.Empty), 1);
+        SessionLog.Log(ResourceStringTable.LoadString(-800758319) + (showReason ? ResourceStringTable.LoadString(-800758300) : string.Empty), 1);
         if (SessionLog.SimulationMode && !force)
         {
             return;
@@ -904,7 +904,7 @@ public sealed class SerialSession : SerialDevice4
         }
         catch (System.Exception ex)
         {
-            // A port fault while the session is still up starts a reconnect through CloseDevice(true).
+            // A port fault while the session is still up ends it through CloseDevice(true).
             // After a disconnect it only returns an empty array.
             if (isClosed == false)
             {
@@ -1131,7 +1131,7 @@ public sealed class SerialSession : SerialDevice4
                 {
                     SessionLog.Log(ResourceStringTable.LoadString(-800777792), 1);
                     failureCount++;
-                    // A reconnect is triggered only after at least two failures in a row, where
+                    // The session ends only after at least two failures in a row, where
                     // the latest one has no reply at all. Any good reply resets the counter.
                     if (reply.Length == 0 && failureCount > 1)
                     {
