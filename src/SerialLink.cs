@@ -70,7 +70,7 @@ public sealed class SerialLink : SerialDevice4
             // has to match the queue order.
             if (SessionLog.SimulationMode)
             {
-                byte[][] array = new byte[8][]
+                byte[][] simulatedResponses = new byte[8][]
                 {
                     new byte[]
                     {
@@ -170,13 +170,12 @@ public sealed class SerialLink : SerialDevice4
                         19
                     }
                 };
-                byte[][] array2 = array;
                 Thread.Sleep(2000);
                 SessionLog.Log(ResourceStringTable.LoadString(-800759548), 1);
                 for (int i = 0; i < receiveQueue.Count; i++)
                 {
                     DeviceCommand command = receiveQueue[i];
-                    string text = DecodePayload(array2[i], command.Options, command.SkipBytes, command.MaxLength, command.Keys);
+                    string text = DecodePayload(simulatedResponses[i], command.Options, command.SkipBytes, command.MaxLength, command.Keys);
                     command.SetResult(text);
                     if (command.ResultCode == 1770)
                     {
@@ -185,9 +184,9 @@ public sealed class SerialLink : SerialDevice4
                 }
                 isClosed = false;
                 isConnected = true;
-                Thread thread = new Thread(PollLoop);
-                thread.Priority = ThreadPriority.Highest;
-                thread.Start();
+                Thread simulationThread = new Thread(PollLoop);
+                simulationThread.Priority = ThreadPriority.Highest;
+                simulationThread.Start();
                 OnConnected();
                 // The simulated connect ends here as a success, with the poll thread running.
                 return;
@@ -207,10 +206,10 @@ public sealed class SerialLink : SerialDevice4
                 port.ReadTimeout = 5000;
                 WriteLine(ResourceStringTable.LoadString(-800759040));
                 SessionLog.Log(ResourceStringTable.LoadString(-800664013), 1);
-                string text2 = ReadResponse();
+                string banner = ReadResponse();
                 // The first reply must contain this marker, otherwise the adapter is treated as
                 // absent.
-                if (!text2.Contains(ResourceStringTable.LoadString(-800783244)))
+                if (!banner.Contains(ResourceStringTable.LoadString(-800783244)))
                 {
                     SessionLog.Log(ResourceStringTable.LoadString(-800663969), 1);
                     throw new Exception(ResourceStringTable.LoadString(-800663969));
@@ -222,17 +221,17 @@ public sealed class SerialLink : SerialDevice4
                 {
                     port.ReadTimeout = 100;
                     WriteLine(ResourceStringTable.LoadString(-800663937));
-                    string text3 = ((char)port.ReadByte()).ToString();
-                    while (!text3.Contains(ResourceStringTable.LoadString(-800663667)) && !text3.Contains(ResourceStringTable.LoadString(-800778101)) && text3.Length < 20)
+                    string reply = ((char)port.ReadByte()).ToString();
+                    while (!reply.Contains(ResourceStringTable.LoadString(-800663667)) && !reply.Contains(ResourceStringTable.LoadString(-800778101)) && reply.Length < 20)
                     {
-                        text3 += (char)port.ReadByte();
+                        reply += (char)port.ReadByte();
                     }
                     port.BaudRate = 250000;
                     port.ReadTimeout = 80;
-                    text3 = ((char)port.ReadByte()).ToString();
-                    while (!text3.Contains(ResourceStringTable.LoadString(-800773887)) && text3.Length < 20)
+                    reply = ((char)port.ReadByte()).ToString();
+                    while (!reply.Contains(ResourceStringTable.LoadString(-800773887)) && reply.Length < 20)
                     {
-                        text3 += (char)port.ReadByte();
+                        reply += (char)port.ReadByte();
                     }
                     SendCommand(string.Empty);
                 }
@@ -258,10 +257,10 @@ public sealed class SerialLink : SerialDevice4
                 }
                 SendCommand(normalModeCommand);
                 SendCommand(ResourceStringTable.LoadString(-800773850));
-                byte[] array3 = Exchange(startSessionRequest);
+                byte[] sessionReply = Exchange(startSessionRequest);
                 // The session-start reply must be at least 3 bytes long, with byte 1 equal to 80
                 // and byte 2 equal to 129. Anything else aborts the setup.
-                if (array3.Length < 3 || array3[1] != 80 || array3[2] != 129)
+                if (sessionReply.Length < 3 || sessionReply[1] != 80 || sessionReply[2] != 129)
                 {
                     throw new Exception(ResourceStringTable.LoadString(-800758692));
                 }
@@ -281,19 +280,19 @@ public sealed class SerialLink : SerialDevice4
             // they start.
             if (!probeOnly)
             {
-                Thread thread2 = new Thread(KeepAliveLoop);
-                thread2.Priority = ThreadPriority.Highest;
+                Thread keepAliveThread = new Thread(KeepAliveLoop);
+                keepAliveThread.Priority = ThreadPriority.Highest;
                 isClosed = false;
-                thread2.Start();
-                Thread thread3 = new Thread(PollLoop);
-                thread3.Priority = ThreadPriority.Highest;
-                thread3.Start();
+                keepAliveThread.Start();
+                Thread pollThread = new Thread(PollLoop);
+                pollThread.Priority = ThreadPriority.Highest;
+                pollThread.Start();
             }
             // Replies are cached by the hex of the request. Two requests are fetched up front, and
             // each new first frame is fetched once, so queue items that share a request cost one
             // exchange.
-            SortedList<string, byte[]> sortedList = new SortedList<string, byte[]>();
-            sortedList.Add(EcuHelpers.ToHexString(new byte[]
+            SortedList<string, byte[]> cachedReplies = new SortedList<string, byte[]>();
+            cachedReplies.Add(EcuHelpers.ToHexString(new byte[]
             {
                 2,
                 33,
@@ -304,7 +303,7 @@ public sealed class SerialLink : SerialDevice4
                 33,
                 162
             }));
-            sortedList.Add(EcuHelpers.ToHexString(new byte[]
+            cachedReplies.Add(EcuHelpers.ToHexString(new byte[]
             {
                 2,
                 33,
@@ -317,31 +316,31 @@ public sealed class SerialLink : SerialDevice4
             }));
             for (int j = 0; j < receiveQueue.Count; j++)
             {
-                DeviceCommand command2 = receiveQueue[j];
-                if (sortedList.ContainsKey(EcuHelpers.ToHexString(command2.Frames[0])))
+                DeviceCommand command = receiveQueue[j];
+                if (cachedReplies.ContainsKey(EcuHelpers.ToHexString(command.Frames[0])))
                 {
-                    byte[] array4 = sortedList[EcuHelpers.ToHexString(command2.Frames[0])];
-                    command2.SetResult(DecodePayload(array4, command2.Options, command2.SkipBytes, command2.MaxLength, command2.Keys));
+                    byte[] cached = cachedReplies[EcuHelpers.ToHexString(command.Frames[0])];
+                    command.SetResult(DecodePayload(cached, command.Options, command.SkipBytes, command.MaxLength, command.Keys));
                 }
                 else
                 {
-                    byte[] array5 = Exchange(command2.Frames[0]);
-                    command2.SetResult(DecodePayload(array5, command2.Options, command2.SkipBytes, command2.MaxLength, command2.Keys));
-                    sortedList.Add(EcuHelpers.ToHexString(command2.Frames[0]), array5);
+                    byte[] response = Exchange(command.Frames[0]);
+                    command.SetResult(DecodePayload(response, command.Options, command.SkipBytes, command.MaxLength, command.Keys));
+                    cachedReplies.Add(EcuHelpers.ToHexString(command.Frames[0]), response);
                 }
                 // An item with result code 1770 supplies ecuCode.
-                if (command2.ResultCode == 1770)
+                if (command.ResultCode == 1770)
                 {
-                    ecuCode = command2.GetResult();
-                    SessionLog.Log(ResourceStringTable.LoadString(-800758380) + command2.GetResult(), 2);
+                    ecuCode = command.GetResult();
+                    SessionLog.Log(ResourceStringTable.LoadString(-800758380) + command.GetResult(), 2);
                 }
             }
             // On a probe, the current command is sent, and its raw reply is stored in
             // commandResponse.
             if (probeOnly && currentCommand != null)
             {
-                byte[] array6 = Exchange(currentCommand.Frames[0]);
-                commandResponse = EcuHelpers.ToHexString(array6);
+                byte[] response = Exchange(currentCommand.Frames[0]);
+                commandResponse = EcuHelpers.ToHexString(response);
             }
             if (probeOnly)
             {
@@ -351,17 +350,17 @@ public sealed class SerialLink : SerialDevice4
             isConnected = true;
             OnConnected();
         }
-        catch (Exception ex2)
+        catch (Exception ex)
         {
             // On cancel, failureReason gets its own text. The CloseDevice argument is false only
             // for the rewrapped setup failure.
-            if (ex2.Message == ResourceStringTable.LoadString(-800759542))
+            if (ex.Message == ResourceStringTable.LoadString(-800759542))
             {
                 failureReason = ResourceStringTable.LoadString(-800758343);
             }
-            SessionLog.Log(ex2.Message, 2);
+            SessionLog.Log(ex.Message, 2);
             SessionLog.Log(ResourceStringTable.LoadString(-800758321), 1);
-            CloseDevice(ex2.Message != ResourceStringTable.LoadString(-800758671));
+            CloseDevice(ex.Message != ResourceStringTable.LoadString(-800758671));
         }
     }
 
@@ -427,25 +426,25 @@ public sealed class SerialLink : SerialDevice4
     /// </summary>
     public override List<PageRecord> ReadRecords()
     {
-        List<PageRecord> list = new List<PageRecord>();
-        byte[] array = (!SessionLog.SimulationMode) ? Exchange(readFaultCodesRequest) : faultCodeResponse;
-        if (array.Length < 3)
+        List<PageRecord> records = new List<PageRecord>();
+        byte[] response = (!SessionLog.SimulationMode) ? Exchange(readFaultCodesRequest) : faultCodeResponse;
+        if (response.Length < 3)
         {
             SessionLog.Log(ResourceStringTable.LoadString(-800758411), 1);
             return null;
         }
-        byte b = array[2];
+        byte count = response[2];
         int i = 0;
-        int num = 3;
-        while (i < (int)b && num < array.Length - 2)
+        int offset = 3;
+        while (i < count && offset < response.Length - 2)
         {
             PageRecord record = new PageRecord();
             record.Label = EcuHelpers.ToHexString(new byte[]
             {
-                array[num],
-                array[num + 1]
+                response[offset],
+                response[offset + 1]
             }).Replace(ResourceStringTable.LoadString(-800756651), string.Empty);
-            record.Kind = array[num + 2];
+            record.Kind = response[offset + 2];
             record.Remark = GetFaultStateText(record.Kind);
             record.Code = GetFaultTypeText(record.Kind);
             record.Comment = GetWarningLampText(record.Kind);
@@ -453,25 +452,25 @@ public sealed class SerialLink : SerialDevice4
             // The top two bits of the first byte choose the prefix, and the low 6 bits with the
             // second byte form the number. For example, 0x41,0x23 gives the prefix for 64 followed
             // by 0123.
-            if ((array[num] & 192) == 0)
+            if ((response[offset] & 192) == 0)
             {
                 text = ResourceStringTable.LoadString(-800758111);
             }
             else
             {
-                if ((array[num] & 192) == 64)
+                if ((response[offset] & 192) == 64)
                 {
                     text = ResourceStringTable.LoadString(-800758087);
                 }
                 else
                 {
-                    if ((array[num] & 192) == 128)
+                    if ((response[offset] & 192) == 128)
                     {
                         text = ResourceStringTable.LoadString(-800758095);
                     }
                     else
                     {
-                        if ((array[num] & 192) == 192)
+                        if ((response[offset] & 192) == 192)
                         {
                             text = ResourceStringTable.LoadString(-800758071);
                         }
@@ -480,8 +479,8 @@ public sealed class SerialLink : SerialDevice4
             }
             record.Note = text + EcuHelpers.ToHexString(new byte[]
             {
-                (byte)(array[num] & 63),
-                array[num + 1]
+                (byte)(response[offset] & 63),
+                response[offset + 1]
             }).Replace(ResourceStringTable.LoadString(-800756651), string.Empty);
             // Status bits are checked in priority order 8, 4, 2, 1, so only the highest set bit
             // adds text. Bits 5 and 6 (mask 96) add one of four texts, and bit 7 adds one of two.
@@ -543,11 +542,11 @@ public sealed class SerialLink : SerialDevice4
             {
                 record.Tag = record.Tag + ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800758046)) + ResourceStringTable.LoadString(-800756651);
             }
-            list.Add(record);
-            num += 3;
+            records.Add(record);
+            offset += 3;
             i++;
         }
-        return list;
+        return records;
     }
 
     /// <summary>
@@ -643,10 +642,10 @@ public sealed class SerialLink : SerialDevice4
             };
             return;
         }
-        byte[] array = Exchange(clearFaultCodesRequest);
+        byte[] response = Exchange(clearFaultCodesRequest);
         // A reply shorter than 3 bytes, or with byte 1 not equal to 84, is only logged. No error
         // reaches the caller.
-        if (array.Length < 3 || array[1] != 84)
+        if (response.Length < 3 || response[1] != 84)
         {
             SessionLog.Log(ResourceStringTable.LoadString(-800758192), 1);
         }
@@ -696,53 +695,53 @@ public sealed class SerialLink : SerialDevice4
     /// </summary>
     private void SendSequence(DeviceCommand command)
     {
-        byte[] array = Exchange(command.Frames[0]);
-        int num = 2000;
+        byte[] response = Exchange(command.Frames[0]);
+        int delay = 2000;
         if (command.Options.Contains(ResourceStringTable.LoadString(-800757835)))
         {
-            num = 500;
+            delay = 500;
         }
         else
         {
             if (command.Options.Contains(ResourceStringTable.LoadString(-800757822)))
             {
-                num = 1000;
+                delay = 1000;
             }
         }
         // With this option an empty first reply is accepted. A reply whose byte 1 is 127 always
         // fails, and byte 3 (34 or 17) selects the message.
-        bool flag = command.Options.Contains(ResourceStringTable.LoadString(-800757795));
-        int num2 = 0;
-        if ((!flag && array.Length == 0) || (array.Length > 1 && array[1] == 127))
+        bool emptyAccepted = command.Options.Contains(ResourceStringTable.LoadString(-800757795));
+        int answered = 0;
+        if ((!emptyAccepted && response.Length == 0) || (response.Length > 1 && response[1] == 127))
         {
-            string text = string.Empty;
-            if (array.Length <= 3 || array[3] != 34)
+            string reason = string.Empty;
+            if (response.Length <= 3 || response[3] != 34)
             {
-                if (array.Length > 3 && array[3] == 17)
+                if (response.Length > 3 && response[3] == 17)
                 {
-                    text = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757786));
+                    reason = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757786));
                 }
             }
             else
             {
-                text = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757781));
+                reason = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757781));
             }
-            this.ReportResult(false, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757775)), text);
+            this.ReportResult(false, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757775)), reason);
             return;
         }
         if (command.Frames.Length > 2)
         {
-            if (array.Length > 1 && array[1] != 127)
+            if (response.Length > 1 && response[1] != 127)
             {
-                num2++;
+                answered++;
             }
             for (int i = 1; i < command.Frames.Length; i++)
             {
-                Thread.Sleep(num);
-                array = Exchange(command.Frames[i]);
-                if (array.Length > 1 && array[1] != 127)
+                Thread.Sleep(delay);
+                response = Exchange(command.Frames[i]);
+                if (response.Length > 1 && response[1] != 127)
                 {
-                    num2++;
+                    answered++;
                 }
             }
         }
@@ -750,42 +749,42 @@ public sealed class SerialLink : SerialDevice4
         {
             if (command.Frames.Length == 2)
             {
-                if (array.Length > 1 && array[1] != 127)
+                if (response.Length > 1 && response[1] != 127)
                 {
-                    num2++;
+                    answered++;
                 }
                 for (int j = 1; j < command.Frames.Length; j++)
                 {
-                    Thread.Sleep(num);
+                    Thread.Sleep(delay);
                     // With the 2000 ms gap, a two-frame command waits 2000 + 6000 = 8000 ms before
                     // the second frame.
-                    if (num > 1000)
+                    if (delay > 1000)
                     {
-                        Thread.Sleep(3 * num);
+                        Thread.Sleep(3 * delay);
                     }
-                    array = Exchange(command.Frames[j]);
-                    if (array.Length > 1 && array[1] != 127)
+                    response = Exchange(command.Frames[j]);
+                    if (response.Length > 1 && response[1] != 127)
                     {
-                        num2++;
+                        answered++;
                     }
                 }
             }
             else
             {
-                if (array.Length > 1 && array[1] != 127)
+                if (response.Length > 1 && response[1] != 127)
                 {
-                    num2++;
+                    answered++;
                 }
-                Thread.Sleep(num);
+                Thread.Sleep(delay);
                 // A single-frame command with the 2000 ms gap waits 2000 + 8000 = 10000 ms after
                 // sending.
-                if (num > 1000)
+                if (delay > 1000)
                 {
-                    Thread.Sleep(4 * num);
+                    Thread.Sleep(4 * delay);
                 }
             }
         }
-        if (num2 == 0)
+        if (answered == 0)
         {
             this.ReportResult(false, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757775)), string.Empty);
             return;
@@ -800,50 +799,50 @@ public sealed class SerialLink : SerialDevice4
     /// </summary>
     private void RunRoutine(DeviceCommand command)
     {
-        byte[] array = Exchange(command.Frames[0]);
+        byte[] response = Exchange(command.Frames[0]);
         // The status request reuses byte 2 of the start frame, so Frames[0] needs at least 3
         // bytes.
-        byte[] array2 = new byte[]
+        byte[] statusRequest = new byte[]
         {
             2,
             51,
             command.Frames[0][2]
         };
-        int num = 1800;
-        bool flag = true;
-        while (num > 0 && flag)
+        int remaining = 1800;
+        bool pending = true;
+        while (remaining > 0 && pending)
         {
             Thread.Sleep(500);
             SessionLog.Log(ResourceStringTable.LoadString(-800758004), 1);
-            array = Exchange(array2);
-            if (array.Length <= 3 || array[1] != 127 || array[2] != 51 || (array[3] != 33 && array[3] != 35))
+            response = Exchange(statusRequest);
+            if (response.Length <= 3 || response[1] != 127 || response[2] != 51 || (response[3] != 33 && response[3] != 35))
             {
-                flag = false;
+                pending = false;
             }
-            num--;
+            remaining--;
         }
-        string text = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757972));
-        if (array.Length > 3)
+        string result = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757972));
+        if (response.Length > 3)
         {
-            if (array[1] == 115)
+            if (response[1] == 115)
             {
                 if (command.Keys.Length > 0)
                 {
-                    byte b = array[3];
-                    byte b2 = 0;
-                    byte b3 = 0;
-                    commandResponse = EcuHelpers.ToHexString(array[3]);
-                    text = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757858)) + ResourceStringTable.LoadString(-800756651) + EcuHelpers.ToHexString(array[3]);
+                    byte value = response[3];
+                    byte mask = 0;
+                    byte expected = 0;
+                    commandResponse = EcuHelpers.ToHexString(response[3]);
+                    result = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757858)) + ResourceStringTable.LoadString(-800756651) + EcuHelpers.ToHexString(response[3]);
                     // Each key is a mask in hex, an expected value in hex, then text from
                     // character 4 on. For example, "0F03..." matches result byte 0x13, since 0x13
                     // & 0x0F = 0x03. The last key is used when no earlier key matches.
                     for (int i = 0; i < command.Keys.Length; i++)
                     {
-                        b2 = byte.Parse(command.Keys[i].Substring(0, 2), System.Globalization.NumberStyles.HexNumber);
-                        b3 = byte.Parse(command.Keys[i].Substring(2, 2), System.Globalization.NumberStyles.HexNumber);
-                        if ((b & b2) == b3 || i == command.Keys.Length - 1)
+                        mask = byte.Parse(command.Keys[i].Substring(0, 2), System.Globalization.NumberStyles.HexNumber);
+                        expected = byte.Parse(command.Keys[i].Substring(2, 2), System.Globalization.NumberStyles.HexNumber);
+                        if ((value & mask) == expected || i == command.Keys.Length - 1)
                         {
-                            text = command.Keys[i].Substring(4);
+                            result = command.Keys[i].Substring(4);
                             break;
                         }
                     }
@@ -852,28 +851,28 @@ public sealed class SerialLink : SerialDevice4
                 {
                     // Without keys, up to three result bytes from index 3 are shown, depending on
                     // the reply length.
-                    if (array.Length == 4)
+                    if (response.Length == 4)
                     {
-                        text = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757858)) + ResourceStringTable.LoadString(-800756651) + EcuHelpers.ToHexString(array[3]);
+                        result = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757858)) + ResourceStringTable.LoadString(-800756651) + EcuHelpers.ToHexString(response[3]);
                     }
                     else
                     {
-                        if (array.Length == 5)
+                        if (response.Length == 5)
                         {
-                            text = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757858)) + ResourceStringTable.LoadString(-800756651) + EcuHelpers.ToHexString(array[3]) + ResourceStringTable.LoadString(-800756651) + EcuHelpers.ToHexString(array[4]);
+                            result = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757858)) + ResourceStringTable.LoadString(-800756651) + EcuHelpers.ToHexString(response[3]) + ResourceStringTable.LoadString(-800756651) + EcuHelpers.ToHexString(response[4]);
                         }
                         else
                         {
-                            if (array.Length > 5)
+                            if (response.Length > 5)
                             {
-                                text = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757858)) + ResourceStringTable.LoadString(-800756651) + EcuHelpers.ToHexString(array[3]) + ResourceStringTable.LoadString(-800756651) + EcuHelpers.ToHexString(array[4]) + ResourceStringTable.LoadString(-800756651) + EcuHelpers.ToHexString(array[5]);
+                                result = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757858)) + ResourceStringTable.LoadString(-800756651) + EcuHelpers.ToHexString(response[3]) + ResourceStringTable.LoadString(-800756651) + EcuHelpers.ToHexString(response[4]) + ResourceStringTable.LoadString(-800756651) + EcuHelpers.ToHexString(response[5]);
                             }
                         }
                     }
                 }
             }
         }
-        this.ReportResult(true, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757885)), text);
+        this.ReportResult(true, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757885)), result);
     }
 
     /// <summary>
@@ -883,36 +882,36 @@ public sealed class SerialLink : SerialDevice4
     /// </summary>
     private void WriteMaskedByte(DeviceCommand command)
     {
-        byte[] array = Exchange(command.Frames[0]);
-        if (array.Length < 4)
+        byte[] response = Exchange(command.Frames[0]);
+        if (response.Length < 4)
         {
             string message = string.Empty;
             this.ReportResult(false, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757775)), message);
             return;
         }
-        byte b = array[3];
-        byte b2 = byte.Parse(command.Keys[0].Substring(0, 2), System.Globalization.NumberStyles.HexNumber);
-        byte b3 = byte.Parse(command.Keys[0].Substring(2, 2), System.Globalization.NumberStyles.HexNumber);
-        b = (byte)(b & b2);
-        b = (byte)(b ^ b3);
+        byte value = response[3];
+        byte mask = byte.Parse(command.Keys[0].Substring(0, 2), System.Globalization.NumberStyles.HexNumber);
+        byte xor = byte.Parse(command.Keys[0].Substring(2, 2), System.Globalization.NumberStyles.HexNumber);
+        value = (byte)(value & mask);
+        value = (byte)(value ^ xor);
         Thread.Sleep(1000);
-        command.Frames[1][3] = b;
-        array = Exchange(command.Frames[1]);
-        if (array.Length == 0 || (array.Length > 1 && array[1] == 127))
+        command.Frames[1][3] = value;
+        response = Exchange(command.Frames[1]);
+        if (response.Length == 0 || (response.Length > 1 && response[1] == 127))
         {
-            string text = string.Empty;
-            if (array.Length <= 3 || array[3] != 34)
+            string reason = string.Empty;
+            if (response.Length <= 3 || response[3] != 34)
             {
-                if (array.Length > 3 && array[3] == 17)
+                if (response.Length > 3 && response[3] == 17)
                 {
-                    text = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757786));
+                    reason = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757786));
                 }
             }
             else
             {
-                text = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757781));
+                reason = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757781));
             }
-            this.ReportResult(false, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757775)), text);
+            this.ReportResult(false, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757775)), reason);
             return;
         }
         Thread.Sleep(1000);
@@ -926,8 +925,8 @@ public sealed class SerialLink : SerialDevice4
     /// </summary>
     private void WriteMaskedBlock(DeviceCommand command)
     {
-        byte[] array = Exchange(command.Frames[0]);
-        if (array.Length < 4)
+        byte[] response = Exchange(command.Frames[0]);
+        if (response.Length < 4)
         {
             string message = string.Empty;
             this.ReportResult(false, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757775)), message);
@@ -936,35 +935,35 @@ public sealed class SerialLink : SerialDevice4
         byte[] frame = (byte[])command.Frames[1].Clone();
         for (int i = 3; i < command.Frames[1].Length; i++)
         {
-            byte b = 0;
-            if (array.Length > i)
+            byte value = 0;
+            if (response.Length > i)
             {
-                b = array[i];
+                value = response[i];
             }
-            byte b2 = command.Frames[1][i];
-            byte b3 = byte.Parse(command.Keys[0].Substring(0, 2), System.Globalization.NumberStyles.HexNumber);
-            b3 = (byte)(b3 ^ 255);
-            b = (byte)(b & b3);
-            b = (byte)(b | b2);
-            frame[i] = b;
+            byte newBits = command.Frames[1][i];
+            byte mask = byte.Parse(command.Keys[0].Substring(0, 2), System.Globalization.NumberStyles.HexNumber);
+            mask = (byte)(mask ^ 255);
+            value = (byte)(value & mask);
+            value = (byte)(value | newBits);
+            frame[i] = value;
         }
         Thread.Sleep(1000);
-        array = Exchange(frame);
-        if (array.Length == 0 || (array.Length > 1 && array[1] == 127))
+        response = Exchange(frame);
+        if (response.Length == 0 || (response.Length > 1 && response[1] == 127))
         {
-            string text = string.Empty;
-            if (array.Length <= 3 || array[3] != 34)
+            string reason = string.Empty;
+            if (response.Length <= 3 || response[3] != 34)
             {
-                if (array.Length > 3 && array[3] == 17)
+                if (response.Length > 3 && response[3] == 17)
                 {
-                    text = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757786));
+                    reason = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757786));
                 }
             }
             else
             {
-                text = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757781));
+                reason = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757781));
             }
-            this.ReportResult(false, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757775)), text);
+            this.ReportResult(false, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800757775)), reason);
             return;
         }
         Thread.Sleep(1000);
@@ -973,14 +972,14 @@ public sealed class SerialLink : SerialDevice4
 
     public override string ReadValue(byte[] request, string format, int skip, int maxLength, string[] keys)
     {
-        byte[] array = Exchange(request);
-        return DecodePayload(array, format, skip, maxLength, keys);
+        byte[] response = Exchange(request);
+        return DecodePayload(response, format, skip, maxLength, keys);
     }
 
     /// <summary>
-    /// Builds 8-byte frames, each starting with mode. A request shorter than 8 bytes fits one
-    /// frame: mode, then up to 7 request bytes, zero-padded. For example {2,33,162} becomes
-    /// [mode,2,33,162,0,0,0,0]. Longer requests use a first frame marked 16 that carries 6 bytes,
+    /// Builds 8-byte frames, each starting with the address. A request shorter than 8 bytes fits
+    /// one frame: the address, then up to 7 request bytes, zero-padded. For example {2,33,162}
+    /// becomes [address,2,33,162,0,0,0,0]. Longer requests use a first frame marked 16 that carries 6 bytes,
     /// then continuation frames numbered 32 upward that carry 6 bytes each.
     /// </summary>
     private byte[] Transmit(byte[] request)
@@ -991,80 +990,80 @@ public sealed class SerialLink : SerialDevice4
         {
             port.ReadExisting();
         }
-        List<byte[]> list = new List<byte[]>();
+        List<byte[]> frames = new List<byte[]>();
         if (request.Length < 8)
         {
-            list.Add(new byte[8]);
-            list[0][0] = address;
-            for (int i = 0; i < list[0].Length - 1; i++)
+            frames.Add(new byte[8]);
+            frames[0][0] = address;
+            for (int i = 0; i < frames[0].Length - 1; i++)
             {
                 if (i < request.Length)
                 {
-                    list[0][i + 1] = request[i];
+                    frames[0][i + 1] = request[i];
                 }
                 else
                 {
-                    list[0][i + 1] = 0;
+                    frames[0][i + 1] = 0;
                 }
             }
         }
         else
         {
-            list.Add(new byte[8]);
-            list[0][0] = address;
-            list[0][1] = 16;
-            int num = 0;
-            for (int j = 2; j < list[0].Length; j++)
+            frames.Add(new byte[8]);
+            frames[0][0] = address;
+            frames[0][1] = 16;
+            int position = 0;
+            for (int j = 2; j < frames[0].Length; j++)
             {
-                if (num < request.Length)
+                if (position < request.Length)
                 {
-                    list[0][j] = request[num];
-                    num++;
+                    frames[0][j] = request[position];
+                    position++;
                 }
                 else
                 {
-                    list[0][j] = 0;
+                    frames[0][j] = 0;
                 }
             }
             // The counter stops before 47, which allows at most 15 continuation frames. A request
             // can therefore carry up to 6 + 15*6 = 96 bytes; bytes past that are never sent. For a
             // 10-byte request, frame 32 holds bytes 6..9 plus two zero pads.
-            byte b = 32;
-            while (num < request.Length && b < 47)
+            byte frameNumber = 32;
+            while (position < request.Length && frameNumber < 47)
             {
-                list.Add(new byte[8]);
-                int index = list.Count - 1;
-                list[index][0] = address;
-                list[index][1] = b;
-                b += 1;
-                for (int k = 2; k < list[index].Length; k++)
+                frames.Add(new byte[8]);
+                int index = frames.Count - 1;
+                frames[index][0] = address;
+                frames[index][1] = frameNumber;
+                frameNumber += 1;
+                for (int k = 2; k < frames[index].Length; k++)
                 {
-                    if (num < request.Length)
+                    if (position < request.Length)
                     {
-                        list[index][k] = request[num];
-                        num++;
+                        frames[index][k] = request[position];
+                        position++;
                     }
                     else
                     {
-                        list[index][k] = 0;
+                        frames[index][k] = 0;
                     }
                 }
             }
         }
-        if (list.Count > 1 && this.isReady)
+        if (frames.Count > 1 && this.isReady)
         {
             this.SendCommand(ResourceStringTable.LoadString(-800663647));
         }
-        this.WriteLine(EcuHelpers.ToHexString(list[0]));
+        this.WriteLine(EcuHelpers.ToHexString(frames[0]));
         this.lastActivityTime = SessionLog.ElapsedMilliseconds();
-        if (list.Count > 1)
+        if (frames.Count > 1)
         {
             SessionLog.Log(ResourceStringTable.LoadString(-800757923), 0);
-            string text = this.ReadResponse();
+            string firstReply = this.ReadResponse();
             // Without isReady, the adapter's reply to the first frame decides whether the rest is
             // sent. Any of these markers, or a missing expected marker, ends the exchange with an
             // empty reply.
-            if (!this.isReady && (text.Contains(ResourceStringTable.LoadString(-800757919)) || text.Contains(ResourceStringTable.LoadString(-800757889)) || text.Contains(ResourceStringTable.LoadString(-800778101)) || !text.Contains(ResourceStringTable.LoadString(-800777708))))
+            if (!this.isReady && (firstReply.Contains(ResourceStringTable.LoadString(-800757919)) || firstReply.Contains(ResourceStringTable.LoadString(-800757889)) || firstReply.Contains(ResourceStringTable.LoadString(-800778101)) || !firstReply.Contains(ResourceStringTable.LoadString(-800777708))))
             {
                 return new byte[0];
             }
@@ -1086,81 +1085,81 @@ public sealed class SerialLink : SerialDevice4
             // Before the last continuation frame an extra adapter command is sent. Only the frames
             // before the last wait for an intermediate reply; the last one's reply is read below
             // as the answer.
-            for (int l = 1; l < list.Count; l++)
+            for (int i = 1; i < frames.Count; i++)
             {
-                if (l == list.Count - 1)
+                if (i == frames.Count - 1)
                 {
                     this.SendCommand(ResourceStringTable.LoadString(-800758734));
                 }
-                this.WriteLine(EcuHelpers.ToHexString(list[l]));
+                this.WriteLine(EcuHelpers.ToHexString(frames[i]));
                 this.lastActivityTime = SessionLog.ElapsedMilliseconds();
-                if (l < list.Count - 1)
+                if (i < frames.Count - 1)
                 {
                     this.ReadResponse();
                 }
             }
         }
-        string text2 = this.ReadResponse();
-        // With isReady, up to two extra mode-prefixed lines are sent when the reply holds this
+        string reply = this.ReadResponse();
+        // With isReady, up to two extra address-prefixed lines are sent when the reply holds this
         // marker, and each new reply replaces the old one.
-        if (this.isReady && text2.Contains(ResourceStringTable.LoadString(-800757919)))
+        if (this.isReady && reply.Contains(ResourceStringTable.LoadString(-800757919)))
         {
             this.WriteLine(EcuHelpers.ToHexString(this.address) + ResourceStringTable.LoadString(-800757847));
-            text2 = this.ReadResponse();
-            if (this.isReady && text2.Contains(ResourceStringTable.LoadString(-800757919)))
+            reply = this.ReadResponse();
+            if (this.isReady && reply.Contains(ResourceStringTable.LoadString(-800757919)))
             {
                 this.WriteLine(EcuHelpers.ToHexString(this.address) + ResourceStringTable.LoadString(-800757847));
-                text2 = this.ReadResponse();
+                reply = this.ReadResponse();
             }
         }
         // Multi-frame sends switched the adapter mode, so it is put back to normalModeCommand
         // before the reply is parsed.
-        if (list.Count > 1)
+        if (frames.Count > 1)
         {
             this.SendCommand(this.normalModeCommand);
         }
-        if (text2.Contains(ResourceStringTable.LoadString(-800757919)) || text2.Contains(ResourceStringTable.LoadString(-800757889)) || text2.Contains(ResourceStringTable.LoadString(-800778101)))
+        if (reply.Contains(ResourceStringTable.LoadString(-800757919)) || reply.Contains(ResourceStringTable.LoadString(-800757889)) || reply.Contains(ResourceStringTable.LoadString(-800778101)))
         {
             return new byte[0];
         }
         // Only the first line of the reply is decoded, up to CR, LF or '>'. Its first byte must be
         // 241, otherwise the reply counts as empty.
-        int num2 = 0;
-        while (num2 < text2.Length && text2[num2] != '\r' && text2[num2] != '\n' && text2[num2] != '>')
+        int lineEnd = 0;
+        while (lineEnd < reply.Length && reply[lineEnd] != '\r' && reply[lineEnd] != '\n' && reply[lineEnd] != '>')
         {
-            num2++;
+            lineEnd++;
         }
-        string text3 = text2.Substring(0, num2);
-        byte[] array = EcuHelpers.FromHexString(text3);
-        if (array.Length < 2 || array[0] != 241)
+        string line = reply.Substring(0, lineEnd);
+        byte[] lineBytes = EcuHelpers.FromHexString(line);
+        if (lineBytes.Length < 2 || lineBytes[0] != 241)
         {
             return new byte[0];
         }
-        List<byte> list2 = new List<byte>();
+        List<byte> data = new List<byte>();
         // A second byte below 16 marks a single-frame reply, and its data starts at index 1. A
         // value from 16 to 31 marks a first frame, whose data starts at index 2 and which needs a
         // flow-control line before the adapter delivers the rest.
-        if (array[1] < 16)
+        if (lineBytes[1] < 16)
         {
-            for (int m = 1; m < array.Length; m++)
+            for (int i = 1; i < lineBytes.Length; i++)
             {
-                list2.Add(array[m]);
+                data.Add(lineBytes[i]);
             }
         }
         else
         {
-            if (array[1] >= 16 && array[1] < 32)
+            if (lineBytes[1] >= 16 && lineBytes[1] < 32)
             {
-                for (int n = 2; n < array.Length; n++)
+                for (int i = 2; i < lineBytes.Length; i++)
                 {
-                    list2.Add(array[n]);
+                    data.Add(lineBytes[i]);
                 }
                 if (AppSettings.PortNumber() == 4)
                 {
                     this.SendCommand(this.flowControlModeCommand);
                 }
                 this.WriteLine(EcuHelpers.ToHexString(this.address) + ResourceStringTable.LoadString(-800663605));
-                text2 = this.ReadResponse();
+                reply = this.ReadResponse();
                 if (AppSettings.PortNumber() == 4)
                 {
                     this.SendCommand(this.normalModeCommand);
@@ -1170,75 +1169,75 @@ public sealed class SerialLink : SerialDevice4
                 // replaced by the new first frame's data.
                 if (AppSettings.PortNumber() == 5)
                 {
-                    if (text2.Contains(ResourceStringTable.LoadString(-800757919)))
+                    if (reply.Contains(ResourceStringTable.LoadString(-800757919)))
                     {
-                        this.WriteLine(EcuHelpers.ToHexString(list[0]));
+                        this.WriteLine(EcuHelpers.ToHexString(frames[0]));
                         this.lastActivityTime = SessionLog.ElapsedMilliseconds();
                         while (this.lastActivityTime + 180 > SessionLog.ElapsedMilliseconds())
                         {
                         }
                         this.WriteLine(EcuHelpers.ToHexString(this.address) + ResourceStringTable.LoadString(-800663605));
-                        text2 = this.ReadResponse();
-                        if (text2.Contains(ResourceStringTable.LoadString(-800757919)) || text2.Contains(ResourceStringTable.LoadString(-800757889)) || text2.Contains(ResourceStringTable.LoadString(-800778101)))
+                        reply = this.ReadResponse();
+                        if (reply.Contains(ResourceStringTable.LoadString(-800757919)) || reply.Contains(ResourceStringTable.LoadString(-800757889)) || reply.Contains(ResourceStringTable.LoadString(-800778101)))
                         {
                             return new byte[0];
                         }
-                        num2 = 0;
-                        while (num2 < text2.Length && text2[num2] != '\r' && text2[num2] != '\n' && text2[num2] != '>')
+                        lineEnd = 0;
+                        while (lineEnd < reply.Length && reply[lineEnd] != '\r' && reply[lineEnd] != '\n' && reply[lineEnd] != '>')
                         {
-                            num2++;
+                            lineEnd++;
                         }
-                        text3 = text2.Substring(0, num2);
-                        array = EcuHelpers.FromHexString(text3);
-                        if (array.Length < 2 || array[0] != 241)
+                        line = reply.Substring(0, lineEnd);
+                        lineBytes = EcuHelpers.FromHexString(line);
+                        if (lineBytes.Length < 2 || lineBytes[0] != 241)
                         {
                             return new byte[0];
                         }
-                        list2.Clear();
-                        for (int num3 = 2; num3 < array.Length; num3++)
+                        data.Clear();
+                        for (int i = 2; i < lineBytes.Length; i++)
                         {
-                            list2.Add(array[num3]);
+                            data.Add(lineBytes[i]);
                         }
-                        text2 = this.ReadResponse();
+                        reply = this.ReadResponse();
                     }
                 }
                 // Each further line that starts with this prefix is one continuation frame. Only
                 // lines with leading byte 241 and a second byte of at least 32 add data.
-                while (text2.StartsWith(ResourceStringTable.LoadString(-800758768)))
+                while (reply.StartsWith(ResourceStringTable.LoadString(-800758768)))
                 {
-                    num2 = 0;
-                    text3 = string.Empty;
-                    while (num2 < text2.Length && text2[num2] != '\r' && text2[num2] != '\n' && text2[num2] != '>')
+                    lineEnd = 0;
+                    line = string.Empty;
+                    while (lineEnd < reply.Length && reply[lineEnd] != '\r' && reply[lineEnd] != '\n' && reply[lineEnd] != '>')
                     {
-                        num2++;
+                        lineEnd++;
                     }
-                    text3 = text2.Substring(0, num2);
-                    text2 = text2.Substring(num2 + 1);
-                    array = EcuHelpers.FromHexString(text3);
-                    if (array.Length > 2 && array[0] == 241 && array[1] >= 32)
+                    line = reply.Substring(0, lineEnd);
+                    reply = reply.Substring(lineEnd + 1);
+                    lineBytes = EcuHelpers.FromHexString(line);
+                    if (lineBytes.Length > 2 && lineBytes[0] == 241 && lineBytes[1] >= 32)
                     {
-                        for (int num4 = 2; num4 < array.Length; num4++)
+                        for (int i = 2; i < lineBytes.Length; i++)
                         {
-                            list2.Add(array[num4]);
+                            data.Add(lineBytes[i]);
                         }
                     }
                 }
             }
         }
-        SessionLog.Log(ResourceStringTable.LoadString(-800778061) + EcuHelpers.ToHexString(list2.ToArray()), 0);
-        byte[] array2 = new byte[0];
-        // list2[0] is the length byte. The result keeps it plus that many bytes, and only when
+        SessionLog.Log(ResourceStringTable.LoadString(-800778061) + EcuHelpers.ToHexString(data.ToArray()), 0);
+        byte[] result = new byte[0];
+        // data[0] is the length byte. The result keeps it plus that many bytes, and only when
         // enough bytes arrived. For example, {3,97,50,118,0,0} yields {3,97,50,118}. If the length
         // is zero or larger than the data, the result is empty.
-        if (list2.Count > 0 && (int)list2[0] > 0 && (int)list2[0] < list2.Count)
+        if (data.Count > 0 && data[0] > 0 && data[0] < data.Count)
         {
-            array2 = new byte[(int)list2[0] + 1];
-            for (int num5 = 0; num5 <= (int)list2[0]; num5++)
+            result = new byte[data[0] + 1];
+            for (int i = 0; i <= data[0]; i++)
             {
-                array2[num5] = list2[num5];
+                result[i] = data[i];
             }
         }
-        return array2;
+        return result;
     }
 
     /// <summary>
@@ -1248,20 +1247,20 @@ public sealed class SerialLink : SerialDevice4
     /// </summary>
     private byte[] Exchange(byte[] request)
     {
-        byte[] array;
+        byte[] response;
         try
         {
             TakePort();
             lastActivityTime = SessionLog.ElapsedMilliseconds();
-            array = Transmit(request);
-            if (array.Length == 0)
+            response = Transmit(request);
+            if (response.Length == 0)
             {
                 Thread.Sleep(100);
-                array = Transmit(request);
+                response = Transmit(request);
             }
             lastActivityTime = SessionLog.ElapsedMilliseconds();
             isBusy = false;
-            return array;
+            return response;
         }
         catch (Exception ex)
         {
@@ -1294,17 +1293,17 @@ public sealed class SerialLink : SerialDevice4
         {
             return result;
         }
-        int num = response.Length - skip;
-        if (maxLength < num)
+        int count = response.Length - skip;
+        if (maxLength < count)
         {
-            num = maxLength;
+            count = maxLength;
         }
-        byte[] array = new byte[num];
-        for (int i = 0; i < array.Length; i++)
+        byte[] data = new byte[count];
+        for (int i = 0; i < data.Length; i++)
         {
-            array[i] = response[i + skip];
+            data[i] = response[i + skip];
         }
-        return this.DecodeValue(array, format, keys);
+        return this.DecodeValue(data, format, keys);
     }
 
     /// <summary>
@@ -1330,8 +1329,8 @@ public sealed class SerialLink : SerialDevice4
     private void SendCommand(string command)
     {
         WriteLine(command);
-        string text = ReadResponse();
-        if (!text.Contains(ResourceStringTable.LoadString(-800777995)))
+        string reply = ReadResponse();
+        if (!reply.Contains(ResourceStringTable.LoadString(-800777995)))
         {
             SessionLog.Log(ResourceStringTable.LoadString(-800778226) + command + ResourceStringTable.LoadString(-800778234), 0);
         }
@@ -1344,13 +1343,13 @@ public sealed class SerialLink : SerialDevice4
     /// </summary>
     private string ReadResponse()
     {
-        string text = string.Empty;
-        while (!text.EndsWith(ResourceStringTable.LoadString(-800778218)))
+        string response = string.Empty;
+        while (!response.EndsWith(ResourceStringTable.LoadString(-800778218)))
         {
-            text += (char)port.ReadByte();
+            response += (char)port.ReadByte();
         }
-        SessionLog.Log(ResourceStringTable.LoadString(-800778194) + text, 0);
-        return text;
+        SessionLog.Log(ResourceStringTable.LoadString(-800778194) + response, 0);
+        return response;
     }
 
     /// <summary>
@@ -1361,7 +1360,7 @@ public sealed class SerialLink : SerialDevice4
     {
         SessionLog.Log(ResourceStringTable.LoadString(-800778177), 1);
         SessionLog.LastPollTime = 0;
-        SortedList<string, byte[]> sortedList = new SortedList<string, byte[]>();
+        SortedList<string, byte[]> cachedReplies = new SortedList<string, byte[]>();
         while (!isClosed)
         {
             Thread.Sleep(50);
@@ -1389,7 +1388,7 @@ public sealed class SerialLink : SerialDevice4
                         {
                             if (SessionLog.SimulationMode)
                             {
-                                byte[][] array = new byte[][]
+                                byte[][] samples = new byte[][]
                                 {
                                     new byte[]
                                     {
@@ -1501,25 +1500,25 @@ public sealed class SerialLink : SerialDevice4
                                 command.SetResult(random.Next(0, 100).ToString());
                                 if (command.Protocol == ResourceStringTable.LoadString(-800778156))
                                 {
-                                    command.SetResult(DecodePayload(array[0], command.Options, command.SkipBytes, command.MaxLength, command.Keys));
+                                    command.SetResult(DecodePayload(samples[0], command.Options, command.SkipBytes, command.MaxLength, command.Keys));
                                 }
                                 else
                                 {
                                     if (command.Options.StartsWith(ResourceStringTable.LoadString(-800756291)))
                                     {
-                                        command.SetResult(DecodePayload(array[0], command.Options, command.SkipBytes, command.MaxLength, command.Keys));
+                                        command.SetResult(DecodePayload(samples[0], command.Options, command.SkipBytes, command.MaxLength, command.Keys));
                                     }
                                     else
                                     {
                                         if (command.Options.StartsWith(ResourceStringTable.LoadString(-800756280)))
                                         {
-                                            command.SetResult(DecodePayload(array[6], command.Options, command.SkipBytes, command.MaxLength, command.Keys));
+                                            command.SetResult(DecodePayload(samples[6], command.Options, command.SkipBytes, command.MaxLength, command.Keys));
                                         }
                                         else
                                         {
                                             if (command.Title == ResourceStringTable.LoadString(-800778132))
                                             {
-                                                command.SetResult(DecodePayload(array[7], command.Options, command.SkipBytes, command.MaxLength, command.Keys));
+                                                command.SetResult(DecodePayload(samples[7], command.Options, command.SkipBytes, command.MaxLength, command.Keys));
                                             }
                                         }
                                     }
@@ -1530,16 +1529,16 @@ public sealed class SerialLink : SerialDevice4
                             {
                                 // Within one cycle, commands with the same first frame share one
                                 // reply. The cache is cleared at the end of each cycle.
-                                if (sortedList.ContainsKey(EcuHelpers.ToHexString(command.Frames[0])))
+                                if (cachedReplies.ContainsKey(EcuHelpers.ToHexString(command.Frames[0])))
                                 {
-                                    byte[] array2 = sortedList[EcuHelpers.ToHexString(command.Frames[0])];
-                                    command.SetResult(DecodePayload(array2, command.Options, command.SkipBytes, command.MaxLength, command.Keys));
+                                    byte[] cached = cachedReplies[EcuHelpers.ToHexString(command.Frames[0])];
+                                    command.SetResult(DecodePayload(cached, command.Options, command.SkipBytes, command.MaxLength, command.Keys));
                                 }
                                 else
                                 {
-                                    byte[] array3 = Exchange(command.Frames[0]);
-                                    command.SetResult(DecodePayload(array3, command.Options, command.SkipBytes, command.MaxLength, command.Keys));
-                                    sortedList.Add(EcuHelpers.ToHexString(command.Frames[0]), array3);
+                                    byte[] response = Exchange(command.Frames[0]);
+                                    command.SetResult(DecodePayload(response, command.Options, command.SkipBytes, command.MaxLength, command.Keys));
+                                    cachedReplies.Add(EcuHelpers.ToHexString(command.Frames[0]), response);
                                 }
                                 // A session that ended during this exchange stops the loop at
                                 // once.
@@ -1554,20 +1553,20 @@ public sealed class SerialLink : SerialDevice4
                     isUpdated = true;
                     // MaxPollDuration only grows under adaptive polling. Otherwise it ends up
                     // equal to the last cycle's duration, and PollPeriod follows it.
-                    int num = SessionLog.ElapsedMilliseconds() - SessionLog.LastPollTime;
-                    if (num > SessionLog.MaxPollDuration)
+                    int duration = SessionLog.ElapsedMilliseconds() - SessionLog.LastPollTime;
+                    if (duration > SessionLog.MaxPollDuration)
                     {
-                        SessionLog.MaxPollDuration = num;
+                        SessionLog.MaxPollDuration = duration;
                     }
                     if (!SessionLog.AdaptivePolling)
                     {
-                        if (num < SessionLog.MaxPollDuration)
+                        if (duration < SessionLog.MaxPollDuration)
                         {
-                            SessionLog.MaxPollDuration = num;
+                            SessionLog.MaxPollDuration = duration;
                         }
                         SessionLog.PollPeriod = SessionLog.MaxPollDuration;
                     }
-                    sortedList.Clear();
+                    cachedReplies.Clear();
                 }
             }
         }
@@ -1591,15 +1590,15 @@ public sealed class SerialLink : SerialDevice4
             }
             if (SessionLog.ElapsedMilliseconds() > lastActivityTime + keepAliveInterval && !isBusy)
             {
-                byte[] array = Exchange(keepAliveRequest);
-                if (array.Length < 2 || array[1] != 126)
+                byte[] response = Exchange(keepAliveRequest);
+                if (response.Length < 2 || response[1] != 126)
                 {
                     SessionLog.Log(ResourceStringTable.LoadString(-800777792), 1);
                     failureCount++;
                     // The session ends only on an empty reply once the failure counter is above
                     // 1, so the first miss is tolerated. A non-empty bad reply only adds to the
                     // counter.
-                    if (array.Length == 0 && failureCount > 1)
+                    if (response.Length == 0 && failureCount > 1)
                     {
                         SessionLog.Log(ResourceStringTable.LoadString(-800777751), 1);
                         CloseDevice(true);
