@@ -196,25 +196,25 @@ public sealed class PlcClient : SerialDevice4
 				// two threads just started.
 				for (int i = 0; i < receiveQueue.Count; i++)
 				{
-					DeviceCommand command2 = receiveQueue[i];
-					if (command2.Frames[0][0] == 0)
+					DeviceCommand command = receiveQueue[i];
+					if (command.Frames[0][0] == 0)
 					{
-						command2.SetResult(ecuCode);
+						command.SetResult(ecuCode);
 					}
 					else
 					{
-						command2.SetResult(ReadValue(command2.Frames[0], command2.Options, command2.SkipBytes, command2.MaxLength, command2.Keys));
+						command.SetResult(ReadValue(command.Frames[0], command.Options, command.SkipBytes, command.MaxLength, command.Keys));
 					}
 				}
 				isConnected = true;
 				OnConnected();
 			}
 		}
-		catch (Exception ex2)
+		catch (Exception ex)
 		{
-			SessionLog.Log(ex2.Message, 2);
+			SessionLog.Log(ex.Message, 2);
 			SessionLog.Log(ResourceStringTable.LoadString(-800758321), 1);
-			CloseDevice(ex2.Message != ResourceStringTable.LoadString(-800758671));
+			CloseDevice(ex.Message != ResourceStringTable.LoadString(-800758671));
 		}
 	}
 
@@ -263,7 +263,7 @@ public sealed class PlcClient : SerialDevice4
 	/// </summary>
 	public override List<PageRecord> ReadRecords()
 	{
-		List<PageRecord> list = new List<PageRecord>();
+		List<PageRecord> records = new List<PageRecord>();
 		byte[] response;
 		if (SessionLog.SimulationMode)
 		{
@@ -322,9 +322,9 @@ public sealed class PlcClient : SerialDevice4
 			record.Tag = record.Tag + ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800777048)) + ResourceStringTable.LoadString(-800756651) + flags + ResourceStringTable.LoadString(-800777345);
 			record.Tag = record.Tag + ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800777053)) + ResourceStringTable.LoadString(-800756651) + record.Level + ResourceStringTable.LoadString(-800777345);
 			record.Comment = "" + record.Level;
-			list.Add(record);
+			records.Add(record);
 		}
-		return list;
+		return records;
 	}
 
 	/// <summary>
@@ -418,25 +418,25 @@ public sealed class PlcClient : SerialDevice4
 	/// Appends a checksum that is the byte sum wrapped at 256. For example 2, 7 is sent as 2, 7, 9.
 	/// The reply is decoded up to the first CR, LF or '&gt;'.
 	/// </summary>
-	private byte[] Transmit(byte[] bytes)
+	private byte[] Transmit(byte[] frame)
 	{
-		byte[] array = new byte[bytes.Length + 1];
-		byte b = 0;
-		for (int i = 0; i < bytes.Length; i++)
+		byte[] request = new byte[frame.Length + 1];
+		byte checksum = 0;
+		for (int i = 0; i < frame.Length; i++)
 		{
-			array[i] = bytes[i];
-			b += bytes[i];
+			request[i] = frame[i];
+			checksum += frame[i];
 		}
-		array[array.Length - 1] = b;
-		port.WriteLine(EcuHelpers.ToHexString(array));
-		SessionLog.Log(ResourceStringTable.LoadString(-800777992) + EcuHelpers.ToHexString(array), 0);
-		string text = ReadResponse();
-		int j;
-		for (j = 0; j < text.Length && (text[j] != '\r' && text[j] != '\n' && text[j] != '>'); j++)
+		request[request.Length - 1] = checksum;
+		port.WriteLine(EcuHelpers.ToHexString(request));
+		SessionLog.Log(ResourceStringTable.LoadString(-800777992) + EcuHelpers.ToHexString(request), 0);
+		string reply = ReadResponse();
+		int lineEnd;
+		for (lineEnd = 0; lineEnd < reply.Length && (reply[lineEnd] != '\r' && reply[lineEnd] != '\n' && reply[lineEnd] != '>'); lineEnd++)
 		{
 		}
-		string text2 = text.Substring(0, j);
-		return EcuHelpers.FromHexString(text2);
+		string line = reply.Substring(0, lineEnd);
+		return EcuHelpers.FromHexString(line);
 	}
 
 	private byte[] SendFrame(byte[] frame)
@@ -471,28 +471,27 @@ public sealed class PlcClient : SerialDevice4
 		}
 	}
 
-	public string ExtractPayload(byte[] bytes, string options, int skipBytes, int maxLength, string[] keys)
+	public string ExtractPayload(byte[] data, string options, int skipBytes, int maxLength, string[] keys)
 	{
-		string text = string.Empty;
 		// The extra skipped byte steps over the leading length byte. With 4, 251, 0, 145,
 		// skipBytes 1 and maxLength 1, the payload is the single byte 0. A reply no longer than
 		// the skip gives an empty string.
 		skipBytes++;
-		if (bytes.Length > skipBytes)
+		if (data.Length > skipBytes)
 		{
-			int num = bytes.Length - skipBytes;
-			if (maxLength < num)
+			int count = data.Length - skipBytes;
+			if (maxLength < count)
 			{
-				num = maxLength;
+				count = maxLength;
 			}
-			byte[] array = new byte[num];
-			for (int i = 0; i < array.Length; i++)
+			byte[] value = new byte[count];
+			for (int i = 0; i < value.Length; i++)
 			{
-				array[i] = bytes[i + skipBytes];
+				value[i] = data[i + skipBytes];
 			}
-			return text = this.DecodeValue(array, options, keys);
+			return this.DecodeValue(value, options, keys);
 		}
-		return text;
+		return string.Empty;
 	}
 
 	private string SendText(string line)
