@@ -12,11 +12,11 @@ public sealed class DeviceCommand
     public DeviceCommand(byte[][] frames, int skipBytes, int maxLength, string title, string options, string protocol, string note, string[] keys, string label)
     {
         this.Frames = frames;
-        (Title) = (title);
-        (Label) = (label);
+        Title = title;
+        Label = label;
         Options = options;
-        (Protocol) = (protocol);
-        (Note) = (note);
+        Protocol = protocol;
+        Note = note;
         SkipBytes = skipBytes;
         MaxLength = maxLength;
         Keys = keys;
@@ -32,7 +32,7 @@ public sealed class DeviceCommand
     
     public void SetResult(string value)
     {
-        (result) = (value);
+        result = value;
     }
     #endregion
     

@@ -612,7 +612,7 @@ public sealed class SerialPortSession : SerialDevice4
                     Thread.Sleep(delay);
                     if (delay > 1000)
                     {
-                        Thread.Sleep(4 * (delay));
+                        Thread.Sleep(4 * delay);
                     }
                 }
             }

@@ -779,7 +779,7 @@ public sealed class SerialReader : SerialDevice4 {
                     return;
                 }
             }
-            if ((SessionLog.ElapsedMilliseconds() > SessionLog.LastPollTime + SessionLog.PollPeriod && !isBusy)) {
+            if (SessionLog.ElapsedMilliseconds() > SessionLog.LastPollTime + SessionLog.PollPeriod && !isBusy) {
                 SessionLog.LastPollTime = SessionLog.ElapsedMilliseconds();
                 if (!SessionLog.SendPollCommands) {
                     System.Threading.Thread.Sleep(100);
@@ -801,7 +801,7 @@ public sealed class SerialReader : SerialDevice4 {
 
                                 // A random value is set first, then replaced for commands that
                                 // match a canned reply.
-                                command.SetResult((random.Next(0, 100)).ToString());
+                                command.SetResult(random.Next(0, 100).ToString());
                                 if (command.Protocol == ResourceStringTable.LoadString(-800778156)) {
                                     command.SetResult(DecodePayload(replies[0], command.Options, command.SkipBytes, command.MaxLength, command.Keys));
                                 } else if (command.Options.StartsWith(ResourceStringTable.LoadString(-800756291))) {
@@ -830,7 +830,7 @@ public sealed class SerialReader : SerialDevice4 {
                         }
                     }
                     if (SessionLog.AdaptivePolling && SessionLog.Samples.Count > 0) {
-                        (SessionLog.CurrentSample()).AddSample(SessionLog.ElapsedMilliseconds());
+                        SessionLog.CurrentSample().AddSample(SessionLog.ElapsedMilliseconds());
                     }
                     isUpdated = true;
                     int duration = SessionLog.ElapsedMilliseconds() - SessionLog.LastPollTime;
@@ -865,7 +865,7 @@ public sealed class SerialReader : SerialDevice4 {
                 SessionLog.Log(ResourceStringTable.LoadString(-800777796), 1);
                 return;
             }
-            if ((SessionLog.ElapsedMilliseconds() > lastActivityTime + keepAliveInterval && !isBusy)) {
+            if (SessionLog.ElapsedMilliseconds() > lastActivityTime + keepAliveInterval && !isBusy) {
                 byte[] reply = SendRequest(keepAliveRequest);
                 if (reply.Length < 2 || reply[1] != 126) {
                     SessionLog.Log(ResourceStringTable.LoadString(-800777792), 1);
