@@ -527,7 +527,7 @@ public sealed class PlcClient : SerialDevice4
 		SessionLog.Log(ResourceStringTable.LoadString(-800778177), 1);
 		SessionLog.LastPollTime = 0;
 		// In simulation the loop keeps running without a port.
-		while (isClosed == false)
+		while (!isClosed)
 		{
 			Thread.Sleep(50);
 			if (port == null || !port.IsOpen)

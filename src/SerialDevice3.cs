@@ -809,7 +809,7 @@ public sealed class SerialDevice3 : SerialDevice4
     /// </summary>
     private byte[] Exchange(byte[] request)
     {
-        byte[] response = default(byte[]);
+        byte[] response = null;
         try
         {
             TakePort();

@@ -629,7 +629,7 @@ public sealed class SerialPortSession : SerialDevice4
         byte[] statusRequest = new byte[] { 0x02, 0x33, command.Frames[0][2] };
         int remaining = 1800;
         bool pending = true;
-        while (remaining > 0 && pending != false)
+        while (remaining > 0 && pending)
         {
             Thread.Sleep(500);
             SessionLog.Log(ResourceStringTable.LoadString(-800758004), 1);
@@ -956,10 +956,10 @@ public sealed class SerialPortSession : SerialDevice4
                 SessionLog.Log(ResourceStringTable.LoadString(-800778176), 1);
                 return;
             }
-            if ((SessionLog.ElapsedMilliseconds() > (SessionLog.LastPollTime + SessionLog.PollPeriod)) && isBusy == false)
+            if ((SessionLog.ElapsedMilliseconds() > (SessionLog.LastPollTime + SessionLog.PollPeriod)) && !isBusy)
             {
                 SessionLog.LastPollTime = SessionLog.ElapsedMilliseconds();
-                if (SessionLog.SendPollCommands == false)
+                if (!SessionLog.SendPollCommands)
                 {
                     Thread.Sleep(100);
                     continue;
@@ -967,7 +967,7 @@ public sealed class SerialPortSession : SerialDevice4
                 for (int i = 0; i < sendQueue.Count; i++)
                 {
                     DeviceCommand command = sendQueue[i];
-                    if (command.Enabled == true)
+                    if (command.Enabled)
                     {
                         if (!SessionLog.SimulationMode)
                         {
@@ -1040,7 +1040,7 @@ public sealed class SerialPortSession : SerialDevice4
                 }
                 // Without adaptive polling, the period follows the last cycle's duration, so the
                 // next cycle starts as soon as this one would have finished.
-                if (SessionLog.AdaptivePolling == false)
+                if (!SessionLog.AdaptivePolling)
                 {
                     if (duration < SessionLog.MaxPollDuration)
                     {

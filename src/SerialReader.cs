@@ -32,12 +32,12 @@ public sealed class SerialReader : SerialDevice4 {
     /// Without probeOnly, it waits about 0.5 s first and honours Escape.
     /// </summary>
     public override void Connect(WarningDialog dialog, bool probeOnly) {
-        int attempt = default(int);
-        byte[][] replies = default(byte[][]);
-        int index = default(int);
-        DeviceCommand command = default(DeviceCommand);
-        string value = default(string);
-        byte[][] simulated = default(byte[][]);
+        int attempt = 0;
+        byte[][] replies = null;
+        int index = 0;
+        DeviceCommand command = null;
+        string value = null;
+        byte[][] simulated = null;
         try {
             if (!probeOnly) {
                 for (attempt = 0; attempt < 5; ++attempt) {
@@ -208,7 +208,7 @@ public sealed class SerialReader : SerialDevice4 {
     /// port is closed. Simulation ignores it unless force is set.
     /// </summary>
     public override void Disconnect(bool showReason, bool force) {
-        System.Exception closeError = default(System.Exception);
+        System.Exception closeError = null;
         if (isClosed) return;
         SessionLog.Log(ResourceStringTable.LoadString(-800758319) + (showReason ? ResourceStringTable.LoadString(-800758300) : string.Empty), 1);
         if (SessionLog.SimulationMode && !force) return;
@@ -235,7 +235,7 @@ public sealed class SerialReader : SerialDevice4 {
 
     public override System.Collections.Generic.List<PageRecord> ReadRecords() {
         System.Collections.Generic.List<PageRecord> records = new System.Collections.Generic.List<PageRecord>();
-        byte[] reply = default(byte[]);
+        byte[] reply = null;
         if (SessionLog.SimulationMode) {
             reply = simulatedFaultReply;
         } else {
@@ -439,7 +439,7 @@ public sealed class SerialReader : SerialDevice4 {
         int remaining = 1800;
         // Polls every 500 ms for up to 1800 tries, about 15 minutes, while the ECU answers 0x7F
         // with code 0x21 or 0x23.
-        for (bool pending = true; remaining > 0 && pending != false; --remaining) {
+        for (bool pending = true; remaining > 0 && pending; --remaining) {
             System.Threading.Thread.Sleep(500);
             SessionLog.Log(ResourceStringTable.LoadString(-800758004), 1);
             reply = SendRequest(resultRequest);
@@ -575,8 +575,8 @@ public sealed class SerialReader : SerialDevice4 {
                 }
             }
         }
-        string firstReply = default(string);
-        int frameIndex = default(int);
+        string firstReply = null;
+        int frameIndex = 0;
         // For multi-frame sends the adapter is reconfigured before the first frame and restored
         // after the final reply, except when a stop is requested.
         if (frames.Count > 1 && !SessionLog.StopRequested) {
@@ -677,7 +677,7 @@ public sealed class SerialReader : SerialDevice4 {
     /// in progress, and an empty array is returned.
     /// </summary>
     private byte[] SendRequest(byte[] request) {
-        byte[] reply = default(byte[]);
+        byte[] reply = null;
         try {
             TakePort();
             // lastActivityTime holds the time of the last bus activity; KeepAliveLoop waits

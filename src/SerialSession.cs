@@ -140,7 +140,7 @@ public sealed class SerialSession : SerialDevice4
                 {
                     SessionLog.Log(ResourceStringTable.LoadString(-800758990), 1);
                 }
-                if (SessionLog.StopRequested == false)
+                if (!SessionLog.StopRequested)
                 {
                     SendAtCommand(ResourceStringTable.LoadString(-800758945));
                     SendAtCommand(ResourceStringTable.LoadString(-800758940));
@@ -174,7 +174,7 @@ public sealed class SerialSession : SerialDevice4
                 SendAtCommand(ResourceStringTable.LoadString(-800758782) + EcuHelpers.ToHexString(address) + ResourceStringTable.LoadString(-800758768));
                 SendAtCommand(ResourceStringTable.LoadString(-800758743));
                 SendAtCommand(ResourceStringTable.LoadString(-800758747));
-                if (SessionLog.StopRequested == false)
+                if (!SessionLog.StopRequested)
                 {
                     SendAtCommand(ResourceStringTable.LoadString(-800758734));
                 }
@@ -232,7 +232,7 @@ public sealed class SerialSession : SerialDevice4
                 byte[] response = Exchange(currentCommand.Frames[0]);
                 commandResponse = EcuHelpers.ToHexString(response);
             }
-            if (probeOnly == true && currentCommand != null)
+            if (probeOnly && currentCommand != null)
             {
                 byte[] repeatResponse = Exchange(currentCommand.Frames[0]);
                 commandResponse = EcuHelpers.ToHexString(repeatResponse);
@@ -437,7 +437,7 @@ public sealed class SerialSession : SerialDevice4
     /// </summary>
     public override void ClearFaults()
     {
-        if (SessionLog.SimulationMode == true)
+        if (SessionLog.SimulationMode)
         {
             simulatedFaultResponse = new byte[] { 3, 89, 2, 207 };
             return;
@@ -450,7 +450,7 @@ public sealed class SerialSession : SerialDevice4
     }
     protected override void Send(DeviceCommand command)
     {
-        if (SessionLog.SimulationMode == true)
+        if (SessionLog.SimulationMode)
         {
             System.Threading.Thread.Sleep(3000);
             if (command.Options.Contains(ResourceStringTable.LoadString(-800757880)))
@@ -579,7 +579,7 @@ public sealed class SerialSession : SerialDevice4
         resultRequest[4] = command.Frames[0][4];
         resultRequest[5] = command.Frames[0][5];
         int attemptsLeft = 1800;
-        for (bool waiting = true; attemptsLeft > 0 && waiting != false; attemptsLeft--)
+        for (bool waiting = true; attemptsLeft > 0 && waiting; attemptsLeft--)
         {
             System.Threading.Thread.Sleep(500);
             SessionLog.Log(ResourceStringTable.LoadString(-800758004), 1);
@@ -748,7 +748,7 @@ public sealed class SerialSession : SerialDevice4
                 }
             }
         }
-        if (frames.Count > 1 && SessionLog.StopRequested == false)
+        if (frames.Count > 1 && !SessionLog.StopRequested)
         {
             SendAtCommand(ResourceStringTable.LoadString(-800757977));
             SendAtCommand(ResourceStringTable.LoadString(-800757964));
@@ -760,7 +760,7 @@ public sealed class SerialSession : SerialDevice4
             WriteLine(EcuHelpers.ToHexString(frames[0]));
         }
         lastActivityTime = SessionLog.ElapsedMilliseconds();
-        if (frames.Count > 1 && SessionLog.StopRequested == false)
+        if (frames.Count > 1 && !SessionLog.StopRequested)
         {
             SessionLog.Log(ResourceStringTable.LoadString(-800757923), 0);
             string ack = ReadUntilPrompt();
@@ -795,7 +795,7 @@ public sealed class SerialSession : SerialDevice4
         string reply = ReadUntilPrompt();
         // These adapter settings are put back after every multi-frame send, whatever the reply
         // was.
-        if (frames.Count > 1 && SessionLog.StopRequested == false)
+        if (frames.Count > 1 && !SessionLog.StopRequested)
         {
             SendAtCommand(ResourceStringTable.LoadString(-800778084));
             SendAtCommand(ResourceStringTable.LoadString(-800758743));
@@ -906,7 +906,7 @@ public sealed class SerialSession : SerialDevice4
         {
             // A port fault while the session is still up ends it through CloseDevice(true).
             // After a disconnect it only returns an empty array.
-            if (isClosed == false)
+            if (!isClosed)
             {
                 SessionLog.Log(ex.Message + ResourceStringTable.LoadString(-800778020), 1);
                 isBusy = false;
@@ -1076,7 +1076,7 @@ public sealed class SerialSession : SerialDevice4
                                     command.SetResult(ParseSegment(response, command.Options, command.SkipBytes, command.MaxLength, command.Keys));
                                     cache.Add(EcuHelpers.ToHexString(command.Frames[0]), response);
                                 }
-                                if (isClosed == true)
+                                if (isClosed)
                                 {
                                     SessionLog.Log(ResourceStringTable.LoadString(-800778122), 1);
                                     return;
