@@ -79,13 +79,13 @@ public abstract class SerialDevice4
 
 	protected bool isReady;
 
-	private ScanStatusHandler scanStatusHandler;
+	private ScanStatusHandler connectedHandler;
 
-	private ProgressHandler progressHandler;
+	private ProgressHandler disconnectedHandler;
 
-	private RowChangedHandler firstRowChangedHandler;
+	private RowChangedHandler commandStartedHandler;
 
-	private RowChangedHandler secondRowChangedHandler;
+	private RowChangedHandler commandResultHandler;
 
 	public abstract string ReadValue(byte[] frame, string format, int skipBytes, int maxLength, string[] keys);
 
@@ -168,22 +168,22 @@ public abstract class SerialDevice4
 
 	public void Attach(ProgressHandler handler)
 	{
-		progressHandler = handler;
+		disconnectedHandler = handler;
 	}
 
 	public void Attach(ScanStatusHandler handler)
 	{
-		scanStatusHandler = handler;
+		connectedHandler = handler;
 	}
 
 	public void Attach(RowChangedHandler handler)
 	{
-		firstRowChangedHandler = handler;
+		commandStartedHandler = handler;
 	}
 
 	public void AttachStatusHandler(RowChangedHandler handler)
 	{
-		secondRowChangedHandler = handler;
+		commandResultHandler = handler;
 	}
 
 	/// <summary>
@@ -200,7 +200,7 @@ public abstract class SerialDevice4
 	/// </summary>
 	protected void OnConnected()
 	{
-		ScanStatusHandler handler = scanStatusHandler;
+		ScanStatusHandler handler = connectedHandler;
 		if (handler != null)
 		{
 			handler(this, new ScanEventArgs());
@@ -212,7 +212,7 @@ public abstract class SerialDevice4
 	/// </summary>
 	protected void OnDisconnected(bool force)
 	{
-		ProgressHandler handler = progressHandler;
+		ProgressHandler handler = disconnectedHandler;
 		if (handler != null)
 		{
 			handler(this, new ScanEventArgs2(force));
@@ -224,7 +224,7 @@ public abstract class SerialDevice4
 	/// </summary>
 	protected void ReportResult(bool needsAnswer, string title, string detail)
 	{
-		RowChangedHandler handler = secondRowChangedHandler;
+		RowChangedHandler handler = commandResultHandler;
 		if (handler != null)
 		{
 			handler(this, new ResultEventArgs(needsAnswer, title, detail));
@@ -325,7 +325,7 @@ public abstract class SerialDevice4
 	/// </summary>
 	public void StartCommand(DeviceCommand command)
 	{
-		RowChangedHandler handler = firstRowChangedHandler;
+		RowChangedHandler handler = commandStartedHandler;
 		if (handler != null)
 		{
 			handler(this, new ResultEventArgs(false, command.Title, string.Empty));
