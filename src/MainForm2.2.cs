@@ -11,10 +11,10 @@ using FenviNor;
 public sealed partial class MainForm2 : Form
 {
     /// <summary>
-    /// Runs on the scanner's thread. Invoke marshals the call to the UI thread and blocks until
+    /// Runs on the session's thread. Invoke marshals the call to the UI thread and blocks until
     /// ShowWarning returns.
     /// </summary>
-    private void HandleScanError(object sender, ResultEventArgs e)
+    private void HandleCommandStarted(object sender, ResultEventArgs e)
     {
         ShowWarningHandler handler = new ShowWarningHandler(ShowWarning);
         object[] args = new object[5];
@@ -29,9 +29,9 @@ public sealed partial class MainForm2 : Form
         this.Invoke(handler, args);
     }
 
-    private void HandleScanStatus(object sender, ResultEventArgs e)
+    private void HandleCommandResult(object sender, ResultEventArgs e)
     {
-        // The three entries are logged in the scanner's thread before the UI update, and the empty
+        // The three entries are logged in the session's thread before the UI update, and the empty
         // entry separates records.
         SessionLog.Log(e.GetMessage(), 2);
         SessionLog.Log(e.GetDetails(), 2);
@@ -60,7 +60,7 @@ public sealed partial class MainForm2 : Form
     }
 
     /// <summary>
-    /// This does nothing when no overlay is open, so a late scanner event after CloseWarningDialog
+    /// This does nothing when no overlay is open, so a late session event after CloseWarningDialog
     /// is dropped.
     /// </summary>
     private void ShowWarning(string title, string subtitle, string detail, bool closeOnAnswer, int timeout)
@@ -71,7 +71,7 @@ public sealed partial class MainForm2 : Form
         }
     }
 
-    private void HandleClosing(object sender, EventArgs e)
+    private void HandleConnected(object sender, EventArgs e)
     {
         // Closing must happen on the UI thread, because the form was created there.
         this.Invoke(new CloseHandler(CloseWarningDialog));
@@ -88,55 +88,55 @@ public sealed partial class MainForm2 : Form
     }
 
     /// <summary>
-    /// Arrives on the scanner's thread. Only the confirmed flag is passed across to the UI thread.
+    /// Arrives on the session's thread. Only the confirmed flag is passed across to the UI thread.
     /// </summary>
-    private void HandleScanResult(object sender, ScanEventArgs2 e)
+    private void HandleDisconnected(object sender, ScanEventArgs2 e)
     {
-        SetStateHandler handler = new SetStateHandler(ApplyScanResult);
+        SetStateHandler handler = new SetStateHandler(ApplySessionClosed);
         object[] args = new object[1];
         args[0] = e.IsConfirmed();
         this.Invoke(handler, args);
     }
 
-    private void ApplyScanResult(bool confirmed)
+    private void ApplySessionClosed(bool confirmed)
     {
-        readButton.Enabled = true;
-        clearButton2.Enabled = true;
-        dtcReadButton.Enabled = false;
-        cancelButton.Enabled = true;
+        connectButton.Enabled = true;
+        settingsButton.Enabled = true;
+        disconnectButton.Enabled = false;
+        scanButton.Enabled = true;
         statusLabel.Text = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800769071));
-        // The scan tab is inserted at the front only once, so repeated results do not add it
-        // twice.
-        if (!mainTabs.TabPages.Contains(scanTab))
+        // The selection tab is inserted at the front only once, so repeated closings do not add
+        // it twice.
+        if (!mainTabs.TabPages.Contains(selectionTab))
         {
-            mainTabs.TabPages.Insert(0, scanTab);
-            mainTabs.SelectedTab = scanTab;
+            mainTabs.TabPages.Insert(0, selectionTab);
+            mainTabs.SelectedTab = selectionTab;
         }
 
         // In simulation mode, the diagnostic tabs and the timers change only when the result is
         // confirmed. Otherwise they are always applied.
         if ((SessionLog.SimulationMode == false) || (confirmed))
         {
-            SetDiagnosticTabsVisible(true);
+            HideDiagnosticTabs(true);
         }
 
         EnsureTabVisible(resultsTab);
         EnsureTabVisible(logTab);
         if ((SessionLog.SimulationMode == false) || (confirmed))
         {
-            refreshTimer.Enabled = false;
-            pollTimer.Enabled = false;
+            faultRefreshTimer.Enabled = false;
+            uiTimer.Enabled = false;
         }
 
-        // The report is taken before logWriter is set to null below. Swapping these two steps
+        // The report is taken before session is set to null below. Swapping these two steps
         // would fail.
-        reportText = logWriter.GetFailureReason();
+        reportText = session.GetFailureReason();
         // The export button is shown only when the log has more than 20 entries.
-        exportButton2.Visible = SessionLog.GetLogLength() > 20;
+        exportButton.Visible = SessionLog.GetLogLength() > 20;
         SessionLog.FlushLogToFile();
         // Simulation mode ends after every result, so the next scan starts in normal mode.
         SessionLog.SimulationMode = false;
-        logWriter = null;
+        session = null;
         if (progressDialog != null)
         {
             progressDialog.Close();
@@ -144,7 +144,7 @@ public sealed partial class MainForm2 : Form
         progressDialog = null;
     }
     
-    private void OpenAboutDialog(object sender, EventArgs e)
+    private void OpenScanWindow(object sender, EventArgs e)
     {
         using (MainForm about = new MainForm())
         {
@@ -229,7 +229,7 @@ public sealed partial class MainForm2 : Form
     private void RefreshParamList(object sender, EventArgs e)
     {
         List<TableDataRowP> rows = EcuHelpers.ToTableRows(paramCommands);
-        if (autoRefreshCheckBox.Checked)
+        if (selectedOnlyCheckBox.Checked)
         {
             rows = rows.FindAll(row => row.Selected);
         }
@@ -237,7 +237,7 @@ public sealed partial class MainForm2 : Form
         paramGrid.DataSource = rows;
     }
 
-    private void OnToggleClicked(object sender, EventArgs e)
+    private void OnSortClicked(object sender, EventArgs e)
     {
         sortByCategory = !sortByCategory;
         RefreshParamList(sender, e);
@@ -258,7 +258,7 @@ public sealed partial class MainForm2 : Form
     /// </summary>
     private void StartLiveView()
     {
-        if (logWriter != null)
+        if (session != null)
         {
             SessionLog.Samples.Add(new MeasurementSet(SessionLog.VehicleName, paramCommands.FindAll(command => command.Enabled)));
             SessionLog.SampleIndex = SessionLog.Samples.Count - 1;
@@ -310,7 +310,7 @@ public sealed partial class MainForm2 : Form
     private void ApplyLocalization()
     {
         List<Control> controls = SettingsForm.CollectControls(this, 1);
-        controls.AddRange(new Control[] { scanTab, tabPageDtcs, tabPageFaults, tabPageLogs, resultsTab, tabPageClear, tabPageAdjust, logTab });
+        controls.AddRange(new Control[] { selectionTab, identificationTab, faultsTab, parametersTab, resultsTab, routinesTab, adjustmentsTab, logTab });
         foreach (Control control in controls)
         {
             string text = control.Tag == null ? null : ResourceCatalog.GetValue(control.Tag.ToString());
@@ -325,12 +325,12 @@ public sealed partial class MainForm2 : Form
 
     private void OnVehicleSelected(object sender, EventArgs e)
     {
-        faultGrid.DataSource = RowsWith(selectionTables.ModelTable, "Vehicle", SelectedCell(readingGrid, "Id"));
+        modelGrid.DataSource = RowsWith(selectionTables.ModelTable, "Vehicle", SelectedCell(vehicleGrid, "Id"));
     }
 
     private void OnModelSelected(object sender, EventArgs e)
     {
-        logGrid.DataSource = RowsWith(selectionTables.UnitTable, "Model", SelectedCell(faultGrid, "Id"));
+        unitGrid.DataSource = RowsWith(selectionTables.UnitTable, "Model", SelectedCell(modelGrid, "Id"));
     }
 
     private static object SelectedCell(DataGridView grid, string column)
@@ -367,11 +367,11 @@ public sealed partial class MainForm2 : Form
             {
                 if (model["Id"].Equals(unit["Model"]))
                 {
-                    SelectRow(readingGrid, "Id", model["Vehicle"]);
+                    SelectRow(vehicleGrid, "Id", model["Vehicle"]);
                 }
             }
-            SelectRow(faultGrid, "Id", unit["Model"]);
-            SelectRow(logGrid, "Id", unit["Id"]);
+            SelectRow(modelGrid, "Id", unit["Model"]);
+            SelectRow(unitGrid, "Id", unit["Id"]);
         }
     }
 
@@ -395,7 +395,7 @@ public sealed partial class MainForm2 : Form
     /// </summary>
     private void RunSelectedCommand(object sender, DataGridViewCellEventArgs e)
     {
-        if (e.RowIndex < 0 || logWriter == null || progressDialog != null)
+        if (e.RowIndex < 0 || session == null || progressDialog != null)
         {
             return;
         }
@@ -414,7 +414,7 @@ public sealed partial class MainForm2 : Form
             command = new DeviceCommand(frames, command.SkipBytes, command.MaxLength, command.Title, command.Options, command.Protocol, command.Note, new string[] { command.Keys[choice] }, command.Label);
         }
         progressDialog = new WarningDialog(command.Title, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800783759)), string.Empty, false, 0);
-        logWriter.StartCommand(command);
+        session.StartCommand(command);
         progressDialog.ShowDialog();
         progressDialog = null;
     }
@@ -437,9 +437,9 @@ public sealed partial class MainForm2 : Form
     private void EndSession(object sender, FormClosingEventArgs e)
     {
         StopLiveView();
-        if (logWriter != null)
+        if (session != null)
         {
-            logWriter.Disconnect(false, true);
+            session.Disconnect(false, true);
         }
         AppSettings.SaveToRegistry();
     }

@@ -17,11 +17,11 @@ public sealed partial class MainForm2 : Form
           // The state object is filled before its Run method is started on its own thread.
           MainForm2.SelectionState state = new MainForm2.SelectionState();
           state.owner = this;
-          state.label = this.logGrid.SelectedRows[0].Cells[this.moduleColumn.Name].Value.ToString();
-          string text1 = this.logGrid.SelectedRows[0].Cells[this.interfaceColumn.Name].Value.ToString();
-          string text2 = this.logGrid.SelectedRows[0].Cells[this.addressColumn.Name].Value.ToString();
-          string text3 = this.logGrid.SelectedRows[0].Cells[this.variantColumn.Name].Value.ToString();
-          string text4 = this.logGrid.SelectedRows[0].Cells[this.supportColumn.Name].Value.ToString();
+          state.label = this.unitGrid.SelectedRows[0].Cells[this.moduleColumn.Name].Value.ToString();
+          string text1 = this.unitGrid.SelectedRows[0].Cells[this.interfaceColumn.Name].Value.ToString();
+          string text2 = this.unitGrid.SelectedRows[0].Cells[this.addressColumn.Name].Value.ToString();
+          string text3 = this.unitGrid.SelectedRows[0].Cells[this.variantColumn.Name].Value.ToString();
+          string text4 = this.unitGrid.SelectedRows[0].Cells[this.supportColumn.Name].Value.ToString();
           // Logging is enabled only when the support cell equals the resource string exactly.
           SessionLog.LogEnabled = text4 == ResourceStringTable.LoadString(-800737999);
           // The four lists are cleared so a reconnect does not append commands to those from the
@@ -70,10 +70,10 @@ public sealed partial class MainForm2 : Form
           byte num2 = byte.Parse(text2, NumberStyles.HexNumber);
           this.paramGrid.DataSource = (object) EcuHelpers.ToTableRows(this.paramCommands);
           this.infoGrid.DataSource = (object) EcuHelpers.ToTableRows(this.infoCommands);
-          this.clearGrid.DataSource = (object) EcuHelpers.ToTableRows(this.clearCommands);
+          this.routineGrid.DataSource = (object) EcuHelpers.ToTableRows(this.clearCommands);
           this.adjustGrid.DataSource = (object) EcuHelpers.ToTableRows(this.adjustCommands);
-          // The worker thread starts before logWriter is assigned below, so state.Run runs
-          // alongside the rest of this method and must not rely on logWriter being set yet.
+          // The worker thread starts before session is assigned below, so state.Run runs
+          // alongside the rest of this method and must not rely on session being set yet.
           new Thread(new ThreadStart(state.Run)).Start();
           // Simulation forces LogEnabled on, overriding the value taken from the support cell
           // above.
@@ -82,11 +82,11 @@ public sealed partial class MainForm2 : Form
           // The first matching prefix picks the session type, so the order of these checks
           // matters. A label matching neither prefix falls through to SerialDevice4.Create.
           if (state.label.StartsWith(ResourceStringTable.LoadString(-800794503)))
-            this.logWriter = new FtpSyncJob(num2, text3, this.infoCommands, this.paramCommands);
+            this.session = new FtpSyncJob(num2, text3, this.infoCommands, this.paramCommands);
           else if (state.label.StartsWith(ResourceStringTable.LoadString(-800783347)))
-            this.logWriter = new FtpSyncJob(num2, text3, this.infoCommands, this.paramCommands);
+            this.session = new FtpSyncJob(num2, text3, this.infoCommands, this.paramCommands);
           else
-            this.logWriter = SerialDevice4.Create(text1, text3, num2, this.infoCommands, this.paramCommands);
+            this.session = SerialDevice4.Create(text1, text3, num2, this.infoCommands, this.paramCommands);
         }
         
         private void LoadTableRows(string name)
@@ -120,20 +120,20 @@ public sealed partial class MainForm2 : Form
           }
         }
         
-        private void ColorRowByStatus(object sender, DataGridViewRowPrePaintEventArgs e)
+        private void ColorUnitRow(object sender, DataGridViewRowPrePaintEventArgs e)
         {
-          string text = this.logGrid.Rows[e.RowIndex].Cells[this.supportColumn.Name].Value.ToString();
+          string text = this.unitGrid.Rows[e.RowIndex].Cells[this.supportColumn.Name].Value.ToString();
           // A row is red only when log-file writing is off and the support cell does not match.
           // Otherwise it is navy.
           if (!SessionLog.WriteLogFile && !(text == ResourceStringTable.LoadString(-800737999)))
           {
-            this.logGrid.Rows[e.RowIndex].DefaultCellStyle.ForeColor = Color.Red;
-            this.logGrid.Rows[e.RowIndex].DefaultCellStyle.SelectionForeColor = Color.Red;
+            this.unitGrid.Rows[e.RowIndex].DefaultCellStyle.ForeColor = Color.Red;
+            this.unitGrid.Rows[e.RowIndex].DefaultCellStyle.SelectionForeColor = Color.Red;
           }
           else
           {
-            this.logGrid.Rows[e.RowIndex].DefaultCellStyle.ForeColor = Color.Navy;
-            this.logGrid.Rows[e.RowIndex].DefaultCellStyle.SelectionForeColor = Color.Navy;
+            this.unitGrid.Rows[e.RowIndex].DefaultCellStyle.ForeColor = Color.Navy;
+            this.unitGrid.Rows[e.RowIndex].DefaultCellStyle.SelectionForeColor = Color.Navy;
           }
         }
 
@@ -143,14 +143,14 @@ public sealed partial class MainForm2 : Form
             this.mainTabs.TabPages.Add(page);
         }
 
-        private void SetDiagnosticTabsVisible(bool includeLog)
+        private void HideDiagnosticTabs(bool includeLog)
         {
-          this.mainTabs.TabPages.Remove(this.tabPageDtcs);
-          this.mainTabs.TabPages.Remove(this.tabPageFaults);
-          this.mainTabs.TabPages.Remove(this.tabPageLogs);
+          this.mainTabs.TabPages.Remove(this.identificationTab);
+          this.mainTabs.TabPages.Remove(this.faultsTab);
+          this.mainTabs.TabPages.Remove(this.parametersTab);
           this.mainTabs.TabPages.Remove(this.resultsTab);
-          this.mainTabs.TabPages.Remove(this.tabPageClear);
-          this.mainTabs.TabPages.Remove(this.tabPageAdjust);
+          this.mainTabs.TabPages.Remove(this.routinesTab);
+          this.mainTabs.TabPages.Remove(this.adjustmentsTab);
           // Without includeLog the log tab stays. With it, the log tab is removed as well.
           if (!includeLog)
             return;
@@ -159,39 +159,39 @@ public sealed partial class MainForm2 : Form
 
         private void OnTabSelectedChanged(object sender, EventArgs e)
         {
-          if (this.mainTabs.SelectedTab == this.scanTab)
+          if (this.mainTabs.SelectedTab == this.selectionTab)
           {
-            this.logGrid.Focus();
+            this.unitGrid.Focus();
             this.SelectRelatedRows();
           }
           else if (this.mainTabs.SelectedTab == this.logTab)
             this.logTextBox.Text = SessionLog.GetLogText();
-          else if (this.mainTabs.SelectedTab == this.tabPageFaults)
+          else if (this.mainTabs.SelectedTab == this.faultsTab)
             this.faultListGrid.Focus();
-          else if (this.mainTabs.SelectedTab == this.tabPageLogs)
+          else if (this.mainTabs.SelectedTab == this.parametersTab)
           {
-            this.toggleButton.Enabled = SessionLog.WriteLogFile;
-            this.autoRefreshCheckBox.Enabled = SessionLog.WriteLogFile;
+            this.sortButton.Enabled = SessionLog.WriteLogFile;
+            this.selectedOnlyCheckBox.Enabled = SessionLog.WriteLogFile;
             this.paramGrid.Focus();
           }
-          else if (this.mainTabs.SelectedTab == this.tabPageClear)
-            this.clearGrid.Focus();
-          else if (this.mainTabs.SelectedTab == this.tabPageAdjust)
+          else if (this.mainTabs.SelectedTab == this.routinesTab)
+            this.routineGrid.Focus();
+          else if (this.mainTabs.SelectedTab == this.adjustmentsTab)
             this.adjustGrid.Focus();
-          // Entering the results tab switches to live mode and flags the writer so fresh values
+          // Entering the results tab switches to live mode and flags the session so fresh values
           // are pushed.
           if (this.mainTabs.SelectedTab == this.resultsTab)
           {
             this.SetLiveMode(true);
-            if (this.logWriter != null)
-              this.logWriter.SetUpdated(true);
+            if (this.session != null)
+              this.session.SetUpdated(true);
           }
           if (this.mainTabs.SelectedTab == this.resultsTab)
             this.StartLiveView();
           // Leaving the results tab by any route stops the live view.
           if (this.mainTabs.SelectedTab != this.resultsTab)
             this.StopLiveView();
-          if (this.mainTabs.SelectedTab == this.tabPageClear)
+          if (this.mainTabs.SelectedTab == this.routinesTab)
           {
             // Up to nine enabled parameters are copied. The break happens once the count passes 8.
             // With log-file writing off, the list stays empty.
@@ -209,16 +209,16 @@ public sealed partial class MainForm2 : Form
               }
             }
             this.selectedParamGrid.DataSource = (object) list;
-            // logWriter is used without a null check. These tabs are shown only after a successful
+            // session is used without a null check. These tabs are shown only after a successful
             // connect.
-            this.logWriter.SetUpdated(true);
+            this.session.SetUpdated(true);
           }
           // Poll commands are sent only while one of the three live-data tabs is selected.
           // Switching away stops them.
-          SessionLog.SendPollCommands = this.mainTabs.SelectedTab == this.tabPageLogs || this.mainTabs.SelectedTab == this.resultsTab || this.mainTabs.SelectedTab == this.tabPageClear;
+          SessionLog.SendPollCommands = this.mainTabs.SelectedTab == this.parametersTab || this.mainTabs.SelectedTab == this.resultsTab || this.mainTabs.SelectedTab == this.routinesTab;
         }
 
-        private void ColorConnectedRow(object sender, DataGridViewRowPrePaintEventArgs e)
+        private void ColorHeaderRow(object sender, DataGridViewRowPrePaintEventArgs e)
         {
           // Only rows whose Options equal this value get white on navy. Other rows keep the
           // default style.
@@ -233,10 +233,10 @@ public sealed partial class MainForm2 : Form
         private void OnConnectClicked(object sender, EventArgs e)
         {
           // This guards against re-entry while a session exists or a dialog is open.
-          if (this.logWriter != null || this.progressDialog != null)
+          if (this.session != null || this.progressDialog != null)
             return;
-          string text1 = this.logGrid.SelectedRows[0].Cells[this.interfaceColumn.Name].Value.ToString();
-          string text2 = this.logGrid.SelectedRows[0].Cells[this.moduleColumn.Name].Value.ToString();
+          string text1 = this.unitGrid.SelectedRows[0].Cells[this.interfaceColumn.Name].Value.ToString();
+          string text2 = this.unitGrid.SelectedRows[0].Cells[this.moduleColumn.Name].Value.ToString();
           string empty = string.Empty;
 
           // Each interface type allows only certain port numbers. A non-empty warning blocks the
@@ -257,12 +257,12 @@ public sealed partial class MainForm2 : Form
           }
           else
           {
-            this.readButton.Enabled = false;
-            this.clearButton2.Enabled = false;
-            this.dtcReadButton.Enabled = true;
-            this.cancelButton.Enabled = false;
-            this.applyButton.Enabled = false;
-            this.statusMessageLabel.Visible = false;
+            this.connectButton.Enabled = false;
+            this.settingsButton.Enabled = false;
+            this.disconnectButton.Enabled = true;
+            this.scanButton.Enabled = false;
+            this.clearFaultsButton.Enabled = false;
+            this.adapterWarningLabel.Visible = false;
             // The start switch --simulate runs every connect in simulation, which each session's
             // end switches off again.
             SessionLog.SimulationMode = Program.SimulateConnects;
@@ -270,32 +270,32 @@ public sealed partial class MainForm2 : Form
             EcuSerialSession.ReadEcuIdentifier();
             // The cell value is cast straight to int, so the column must hold a boxed int. Any
             // other type throws InvalidCastException.
-            AppSettings.RetryCount((int) this.logGrid.SelectedRows[0].Cells[this.logIdColumn.Name].Value);
-            SessionLog.VehicleName = this.readingGrid.SelectedRows[0].Cells[this.readingNameColumn.Name].Value.ToString() + ResourceStringTable.LoadString(-800756651) + this.faultGrid.SelectedRows[0].Cells[this.faultNameColumn.Name].Value.ToString();
-            SessionLog.ModuleName = this.logGrid.SelectedRows[0].Cells[this.moduleNameColumn.Name].Value.ToString();
+            AppSettings.RetryCount((int) this.unitGrid.SelectedRows[0].Cells[this.unitIdColumn.Name].Value);
+            SessionLog.VehicleName = this.vehicleGrid.SelectedRows[0].Cells[this.vehicleNameColumn.Name].Value.ToString() + ResourceStringTable.LoadString(-800756651) + this.modelGrid.SelectedRows[0].Cells[this.modelNameColumn.Name].Value.ToString();
+            SessionLog.ModuleName = this.unitGrid.SelectedRows[0].Cells[this.moduleNameColumn.Name].Value.ToString();
             this.statusLabel.Text = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800783278));
             SessionLog.Log(ResourceStringTable.LoadString(-800783251) + (AppSettings.PortNumber() == 1 ? ResourceStringTable.LoadString(-800782937) : (AppSettings.PortNumber() == 2 ? ResourceStringTable.LoadString(-800782935) : (AppSettings.PortNumber() == 3 ? ResourceStringTable.LoadString(-800782975) : ResourceStringTable.LoadString(-800783244)))), 0);
             SessionLog.Log(ResourceStringTable.LoadString(-800782924), 0);
-            // This assigns logWriter. It must run before the Attach calls below.
+            // This assigns session. It must run before the Attach calls below.
             this.LoadSelectedRowData();
             SessionLog.Log(ResourceStringTable.LoadString(-800782906), 0);
-            this.logWriter.Attach(new ProgressHandler(this.HandleScanResult));
-            this.logWriter.Attach(new ScanStatusHandler(this.HandleClosing));
-            this.logWriter.Attach(new RowChangedHandler(this.HandleScanError));
-            this.logWriter.AttachStatusHandler(new RowChangedHandler(this.HandleScanStatus));
+            this.session.Attach(new ProgressHandler(this.HandleDisconnected));
+            this.session.Attach(new ScanStatusHandler(this.HandleConnected));
+            this.session.Attach(new RowChangedHandler(this.HandleCommandStarted));
+            this.session.AttachStatusHandler(new RowChangedHandler(this.HandleCommandResult));
             this.reportText = string.Empty;
             // Buffering is switched on before the connect dialog. The tab checks below read it
             // after the dialog returns.
             SessionLog.LogBufferingEnabled = true;
             this.progressDialog = new WarningDialog(ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800782872)), ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800783759)), ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800782877)), false, 0);
-            this.logWriter.Attach(this.progressDialog);
+            this.session.Attach(this.progressDialog);
             // ShowDialog blocks until the session closes the dialog it was attached to. Connection
             // state is only checked after that.
             this.progressDialog.ShowDialog();
             this.progressDialog = (WarningDialog) null;
             // A failed or dropped connect shows the collected reportText in a warning and stops
             // here.
-            if (this.logWriter == null || !this.logWriter.IsConnected())
+            if (this.session == null || !this.session.IsConnected())
             {
               this.EnsureTabVisible(this.logTab);
               this.progressDialog = new WarningDialog(ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800783289)), this.reportText, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800782781)), false, 4000);
@@ -316,26 +316,26 @@ public sealed partial class MainForm2 : Form
               this.infoGrid.Refresh();
               this.vehicleLabel.Text = SessionLog.VehicleName;
               this.moduleLabel.Text = SessionLog.ModuleName;
-              // The tabs are rebuilt only when connecting from the scan tab. The scan tab is
+              // The tabs are rebuilt only when connecting from the selection tab. That tab is
               // removed and each diagnostic tab is added only if it has commands.
-              if (this.mainTabs.SelectedTab == this.scanTab)
+              if (this.mainTabs.SelectedTab == this.selectionTab)
               {
-                this.SetDiagnosticTabsVisible(true);
-                this.mainTabs.TabPages.Remove(this.scanTab);
-                this.EnsureTabVisible(this.tabPageDtcs);
+                this.HideDiagnosticTabs(true);
+                this.mainTabs.TabPages.Remove(this.selectionTab);
+                this.EnsureTabVisible(this.identificationTab);
                 if (this.faultDescriptions.Count > 0 && (SessionLog.LogEnabled || SessionLog.LogBufferingEnabled))
                 {
-                  this.EnsureTabVisible(this.tabPageFaults);
+                  this.EnsureTabVisible(this.faultsTab);
                   this.faultListGrid.DataSource = (object) EcuHelpers.ToTableRows(new List<PageRecord>());
                   this.faultListGrid.Invalidate();
                 }
                 if (this.paramCommands.Count > 0 && (SessionLog.LogEnabled || SessionLog.LogBufferingEnabled))
-                  this.EnsureTabVisible(this.tabPageLogs);
+                  this.EnsureTabVisible(this.parametersTab);
                 this.EnsureTabVisible(this.resultsTab);
                 if (this.clearCommands.Count > 0 && (SessionLog.LogEnabled || SessionLog.LogBufferingEnabled))
-                  this.EnsureTabVisible(this.tabPageClear);
+                  this.EnsureTabVisible(this.routinesTab);
                 if (this.adjustCommands.Count > 0 && (SessionLog.LogEnabled || SessionLog.LogBufferingEnabled))
-                  this.EnsureTabVisible(this.tabPageAdjust);
+                  this.EnsureTabVisible(this.adjustmentsTab);
                 this.EnsureTabVisible(this.logTab);
                 this.statusLabel.Text = SessionLog.VehicleName + ResourceStringTable.LoadString(-800777085) + SessionLog.ModuleName;
                 SessionLog.Log(System.DateTime.Now.ToString(), 2);
@@ -353,7 +353,7 @@ public sealed partial class MainForm2 : Form
               bool flag2 = false;
               for (int index3 = 0; index3 < this.knownIdentifiers.Count; ++index3)
               {
-                if (this.knownIdentifiers[index3] == this.logWriter.GetEcuCode())
+                if (this.knownIdentifiers[index3] == this.session.GetEcuCode())
                 {
                   flag2 = true;
                   break;
@@ -362,9 +362,9 @@ public sealed partial class MainForm2 : Form
               // These prefixes count as known whatever identifier the unit reports.
               if (text2.StartsWith(ResourceStringTable.LoadString(-800783338)) || text2.StartsWith(ResourceStringTable.LoadString(-800783347)))
                 flag2 = true;
-              this.pollTimer.Enabled = true;
+              this.uiTimer.Enabled = true;
               if (this.faultDescriptions.Count > 0)
-                this.refreshTimer.Enabled = true;
+                this.faultRefreshTimer.Enabled = true;
               this.unknownIdLabel.Visible = !flag2;
               if (!flag2)
                 SessionLog.Log(this.unknownIdLabel.Text, 2);
@@ -378,13 +378,13 @@ public sealed partial class MainForm2 : Form
                 if (this.progressDialog != null && this.progressDialog.IsNoPressed())
                 {
                   SessionLog.Log(ResourceStringTable.LoadString(-800782720), 1);
-                  this.logWriter.CloseDevice(false);
+                  this.session.CloseDevice(false);
                 }
                 this.progressDialog = (WarningDialog) null;
                 // In simulation the warning label blinks for 25 timer ticks, one decrement per
                 // tick.
                 if (SessionLog.SimulationMode)
-                  this.logWriter.SetWarningCountdown(25);
+                  this.session.SetWarningCountdown(25);
               }
               // With both logging flags off, the session is stopped right after the message.
               if (!SessionLog.LogEnabled && !SessionLog.LogBufferingEnabled)
@@ -392,14 +392,14 @@ public sealed partial class MainForm2 : Form
                 this.progressDialog = new WarningDialog(ResourceStringTable.LoadString(-800782702), ResourceStringTable.LoadString(-800782671), ResourceStringTable.LoadString(-800782624), true, 4000);
                 this.progressDialog.ShowDialog();
                 SessionLog.Log(ResourceStringTable.LoadString(-800782832), 1);
-                this.logWriter.CloseDevice(false);
+                this.session.CloseDevice(false);
                 this.progressDialog = (WarningDialog) null;
               }
               else if (text2.StartsWith(ResourceStringTable.LoadString(-800794503)))
               {
                 // A dialog is shown only when the count is above 2. A count of 2 or less passes
                 // silently.
-                if (((FtpSyncJob) this.logWriter).CanErrorCount > 2)
+                if (((FtpSyncJob) this.session).CanErrorCount > 2)
                 {
                   SessionLog.Log(ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800756708)) + ResourceStringTable.LoadString(-800783007) + ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800782814)), 2);
                   this.progressDialog = new WarningDialog(ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800756708)), ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800782814)), ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800782787)), true, 0);
@@ -407,7 +407,7 @@ public sealed partial class MainForm2 : Form
                   this.progressDialog = (WarningDialog) null;
                 }
                 // Returning here skips the second warning. Nothing follows in this branch.
-                if (((FtpSyncJob) this.logWriter).InternalErrorCount <= 2)
+                if (((FtpSyncJob) this.session).InternalErrorCount <= 2)
                   return;
                 SessionLog.Log(ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800756708)) + ResourceStringTable.LoadString(-800783007) + ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800782776)), 2);
                 this.progressDialog = new WarningDialog(ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800756708)), ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800782776)), ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800782787)), true, 0);
@@ -416,14 +416,14 @@ public sealed partial class MainForm2 : Form
               }
               else if (text2.StartsWith(ResourceStringTable.LoadString(-800783347)))
               {
-                if (((FtpSyncJob) this.logWriter).CanErrorCount > 2)
+                if (((FtpSyncJob) this.session).CanErrorCount > 2)
                 {
                   SessionLog.Log(ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800756708)) + ResourceStringTable.LoadString(-800783007) + ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800782814)), 2);
                   this.progressDialog = new WarningDialog(ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800756708)), ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800782814)), ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800782787)), true, 0);
                   this.progressDialog.ShowDialog();
                   this.progressDialog = (WarningDialog) null;
                 }
-                if (((FtpSyncJob) this.logWriter).InternalErrorCount <= 2)
+                if (((FtpSyncJob) this.session).InternalErrorCount <= 2)
                   return;
                 SessionLog.Log(ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800756708)) + ResourceStringTable.LoadString(-800783007) + ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800782776)), 2);
                 this.progressDialog = new WarningDialog(ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800756708)), ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800782776)), ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800782787)), true, 0);
@@ -434,10 +434,10 @@ public sealed partial class MainForm2 : Form
           }
         }
         
-        private void ResetConnectionView(object sender, EventArgs e)
+        private void OnDisconnectClicked(object sender, EventArgs e)
         {
           SessionLog.Log(ResourceStringTable.LoadString(-800782754), 1);
-          this.logWriter.Disconnect(false, true);
+          this.session.Disconnect(false, true);
           this.statusLabel.Text = string.Empty;
         }
         
@@ -455,13 +455,13 @@ public sealed partial class MainForm2 : Form
         
         private void RefreshRecordList(object sender, EventArgs e)
         {
-          if (this.mainTabs.SelectedTab != this.tabPageFaults || this.logWriter == null || !this.logWriter.IsConnected())
+          if (this.mainTabs.SelectedTab != this.faultsTab || this.session == null || !this.session.IsConnected())
             return;
           // A null list means the read failed. A non-null empty list means no faults were found.
-          List<PageRecord> list = this.logWriter.ReadRecords();
+          List<PageRecord> list = this.session.ReadRecords();
           if (list == null)
           {
-            this.applyButton.Enabled = false;
+            this.clearFaultsButton.Enabled = false;
             SessionLog.Log(ResourceStringTable.LoadString(-800782752), 0);
           }
           else if (this.faultListGrid.Rows.Count != list.Count || this.faultListGrid.Rows.Count == 0 || !((TableDataRowE) this.faultListGrid.Rows[0].DataBoundItem).Name.StartsWith(list[0].Note))
@@ -484,7 +484,7 @@ public sealed partial class MainForm2 : Form
             if (list.Count == 0)
             {
               list.Add(new PageRecord(ResourceStringTable.LoadString(-800781195), ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800782440)), ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800782445))));
-              this.applyButton.Enabled = false;
+              this.clearFaultsButton.Enabled = false;
               // noFaultsLogged keeps the empty result from being logged on every refresh. It is
               // cleared once faults appear or a new scan starts.
               if (!this.noFaultsLogged)
@@ -497,7 +497,7 @@ public sealed partial class MainForm2 : Form
             }
             else
             {
-              this.applyButton.Enabled = true;
+              this.clearFaultsButton.Enabled = true;
               SessionLog.Log(ResourceStringTable.LoadString(-800782418), 2);
               for (int index = 0; index < list.Count; ++index)
               {
@@ -512,27 +512,27 @@ public sealed partial class MainForm2 : Form
             this.faultListGrid.Invalidate();
           }
           else
-            this.applyButton.Enabled = list.Count > 0;
+            this.clearFaultsButton.Enabled = list.Count > 0;
         }
         
-        private void OnStartScanClicked(object sender, EventArgs e)
+        private void OnClearFaultsClicked(object sender, EventArgs e)
         {
-          this.applyButton.Enabled = false;
+          this.clearFaultsButton.Enabled = false;
           this.progressDialog = new WarningDialog(ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800782391)), ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800783759)), string.Empty, false, 0);
           SessionLog.Log(ResourceStringTable.LoadString(-800782396), 2);
           SessionLog.Log(string.Empty, 2);
           this.noFaultsLogged = false;
-          new Thread(new ThreadStart(this.RunScanWorker)).Start();
+          new Thread(new ThreadStart(this.RunClearFaultsWorker)).Start();
           this.progressDialog.ShowDialog();
           this.progressDialog = (WarningDialog) null;
         }
         
-        private void RunScanWorker()
+        private void RunClearFaultsWorker()
         {
           // The pauses run on the worker thread so the modal dialog stays responsive. Invoke then
           // moves the text update onto the UI thread.
           Thread.Sleep(500);
-          this.logWriter.ClearFaults();
+          this.session.ClearFaults();
           Thread.Sleep(900);
           // Invoke waits until the UI thread runs the update. It can do so because ShowDialog
           // keeps pumping messages.
@@ -573,7 +573,7 @@ public sealed partial class MainForm2 : Form
             else
               MessageBox.Show(ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800782366)), ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800756708)), MessageBoxButtons.OK, MessageBoxIcon.Hand);
           }
-          if (this.autoRefreshCheckBox.Enabled && this.autoRefreshCheckBox.Checked)
+          if (this.selectedOnlyCheckBox.Enabled && this.selectedOnlyCheckBox.Checked)
           {
             // The scroll position is saved because the refresh rebinds the rows and would reset
             // it.
@@ -618,7 +618,7 @@ public sealed partial class MainForm2 : Form
             else
               MessageBox.Show(ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800782366)), ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800756708)), MessageBoxButtons.OK, MessageBoxIcon.Hand);
           }
-          if (this.autoRefreshCheckBox.Enabled && this.autoRefreshCheckBox.Checked)
+          if (this.selectedOnlyCheckBox.Enabled && this.selectedOnlyCheckBox.Checked)
           {
             int rowIndex1 = this.paramGrid.FirstDisplayedScrollingRowIndex;
             // The row index is read before the refresh, since the refresh replaces the selection.
@@ -640,31 +640,31 @@ public sealed partial class MainForm2 : Form
         private void OnUiTimerTick(object sender, EventArgs e)
         {
           // Once the session is gone, both timers stop and the tick logs once and returns.
-          if (this.logWriter == null || !this.logWriter.IsConnected())
+          if (this.session == null || !this.session.IsConnected())
           {
-            this.pollTimer.Enabled = false;
-            this.refreshTimer.Enabled = false;
+            this.uiTimer.Enabled = false;
+            this.faultRefreshTimer.Enabled = false;
             SessionLog.Log(ResourceStringTable.LoadString(-800782339), 1);
             return;
           }
-          if (this.logWriter.GetWarningCountdown() > 0)
+          if (this.session.GetWarningCountdown() > 0)
           {
-            if (!this.statusMessageLabel.Visible)
-              this.statusMessageLabel.Visible = true;
+            if (!this.adapterWarningLabel.Visible)
+              this.adapterWarningLabel.Visible = true;
             // The color swaps on each tick, so the label blinks while the countdown is above zero.
-            if (this.statusMessageLabel.ForeColor == Color.Red)
-              this.statusMessageLabel.ForeColor = Color.White;
+            if (this.adapterWarningLabel.ForeColor == Color.Red)
+              this.adapterWarningLabel.ForeColor = Color.White;
             else
-              this.statusMessageLabel.ForeColor = Color.Red;
-            SerialDevice4 obj = this.logWriter;
+              this.adapterWarningLabel.ForeColor = Color.Red;
+            SerialDevice4 obj = this.session;
             obj.SetWarningCountdown(obj.GetWarningCountdown() - 1);
           }
-          else if (this.statusMessageLabel.Visible)
-            this.statusMessageLabel.Visible = false;
+          else if (this.adapterWarningLabel.Visible)
+            this.adapterWarningLabel.Visible = false;
           // The updated flag is cleared first, so one data change produces one log entry.
-          if (this.mainTabs.SelectedTab == this.tabPageLogs && this.logWriter.IsUpdated())
+          if (this.mainTabs.SelectedTab == this.parametersTab && this.session.IsUpdated())
           {
-            this.logWriter.SetUpdated(false);
+            this.session.SetUpdated(false);
             bool flag = false;
             for (int rowIndex = 0; rowIndex < this.paramGrid.Rows.Count; ++rowIndex)
             {
@@ -687,9 +687,9 @@ public sealed partial class MainForm2 : Form
               SessionLog.Log(string.Empty, 2);
             }
           }
-          if (this.mainTabs.SelectedTab == this.tabPageClear && this.logWriter.IsUpdated())
+          if (this.mainTabs.SelectedTab == this.routinesTab && this.session.IsUpdated())
           {
-            this.logWriter.SetUpdated(false);
+            this.session.SetUpdated(false);
             this.selectedParamGrid.Invalidate();
           }
 
@@ -697,7 +697,7 @@ public sealed partial class MainForm2 : Form
           // after the message.
           if (!SessionLog.LogBufferingEnabled && SessionLog.ElapsedMilliseconds() > 1552051)
           {
-            this.pollTimer.Enabled = false;
+            this.uiTimer.Enabled = false;
             MessageBox.Show(ResourceCatalog.GetValue("1072"), ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800756708)), MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
             this.Close();
           }
@@ -708,7 +708,7 @@ public sealed partial class MainForm2 : Form
         private void UpdateStatusText()
         {
           // The text cycles through three values. Any other value restarts the cycle at the first.
-          this.statusInfoLabel.Text = this.statusInfoLabel.Text == ResourceStringTable.LoadString(-800759328) ? ResourceStringTable.LoadString(-800756670) : (this.statusInfoLabel.Text == ResourceStringTable.LoadString(-800756670) ? ResourceStringTable.LoadString(-800783911) : ResourceStringTable.LoadString(-800759328));
+          this.activityLabel.Text = this.activityLabel.Text == ResourceStringTable.LoadString(-800759328) ? ResourceStringTable.LoadString(-800756670) : (this.activityLabel.Text == ResourceStringTable.LoadString(-800756670) ? ResourceStringTable.LoadString(-800783911) : ResourceStringTable.LoadString(-800759328));
         }
         
         private void UpdateSelectedParamText(object sender, EventArgs e)

@@ -1,7 +1,7 @@
 using System;
 
 /// <summary>
-/// Carries whether the scan result was confirmed, which ApplyScanResult uses to decide the
+/// Carries whether the session's close was confirmed, which ApplySessionClosed uses to decide the
 /// simulation-mode handling.
 /// </summary>
 public sealed class ScanEventArgs2 : EventArgs

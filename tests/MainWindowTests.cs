@@ -157,9 +157,9 @@ public class MainWindowTests : IDisposable
 
     private void Connect()
     {
-        Click("readButton");
-        Assert.NotNull(Field<SerialDevice4>("logWriter"));
-        Assert.True(Field<SerialDevice4>("logWriter").IsConnected());
+        Click("connectButton");
+        Assert.NotNull(Field<SerialDevice4>("session"));
+        Assert.True(Field<SerialDevice4>("session").IsConnected());
     }
 
     private static void Invoke(Control control, string method, EventArgs e)
@@ -170,15 +170,15 @@ public class MainWindowTests : IDisposable
     [Fact]
     public void WindowOpensWithTheDataAndAVehicleNarrowsTheUnits()
     {
-        DataGridView vehicles = Field<DataGridView>("readingGrid");
-        DataGridView units = Field<DataGridView>("logGrid");
-        Assert.Equal(new[] { "Test vehicle A", "Test vehicle B" }, Cells(vehicles, "readingNameColumn"));
+        DataGridView vehicles = Field<DataGridView>("vehicleGrid");
+        DataGridView units = Field<DataGridView>("unitGrid");
+        Assert.Equal(new[] { "Test vehicle A", "Test vehicle B" }, Cells(vehicles, "vehicleNameColumn"));
         Assert.Equal(new[] { "Engine (K-line)", "Gearbox (K-line)", "Brakes (KWP)" }, Cells(units, "moduleNameColumn"));
         Assert.Equal("Engine (K-line)", units.SelectedRows[0].Cells["moduleNameColumn"].Value);
 
         vehicles.CurrentCell = vehicles.Rows[1].Cells[0];
         Settle(100);
-        Assert.Equal(new[] { "Model B1", "Model B2" }, Cells(Field<DataGridView>("faultGrid"), "faultNameColumn"));
+        Assert.Equal(new[] { "Model B1", "Model B2" }, Cells(Field<DataGridView>("modelGrid"), "modelNameColumn"));
         Assert.Equal(new[] { "Climate (UDS)", "Configuration sync" }, Cells(units, "moduleNameColumn"));
     }
 
@@ -186,8 +186,8 @@ public class MainWindowTests : IDisposable
     public void ConnectInSimulationShowsTheIdentificationAndTheSessionTabs()
     {
         Connect();
-        Assert.False(Tabs.TabPages.Contains(Field<TabPage>("scanTab")));
-        foreach (string tab in new[] { "tabPageDtcs", "tabPageLogs", "resultsTab", "tabPageClear", "tabPageAdjust", "logTab" })
+        Assert.False(Tabs.TabPages.Contains(Field<TabPage>("selectionTab")));
+        foreach (string tab in new[] { "identificationTab", "parametersTab", "resultsTab", "routinesTab", "adjustmentsTab", "logTab" })
         {
             Assert.True(Tabs.TabPages.Contains(Field<TabPage>(tab)), tab);
         }
@@ -201,18 +201,18 @@ public class MainWindowTests : IDisposable
     public void AnInterfaceSetAgainstThePortShowsTheWarningInstead()
     {
         AppSettings.PortNumber(2);
-        Click("readButton");
-        Assert.Null(Field<SerialDevice4>("logWriter"));
+        Click("connectButton");
+        Assert.Null(Field<SerialDevice4>("session"));
         Assert.True(user.WarningsSeen > 0);
-        Assert.Same(Field<TabPage>("scanTab"), Tabs.SelectedTab);
-        Assert.True(Field<Button>("readButton").Enabled);
+        Assert.Same(Field<TabPage>("selectionTab"), Tabs.SelectedTab);
+        Assert.True(Field<Button>("connectButton").Enabled);
     }
 
     [Fact]
     public void ParametersAreCappedAtFourUnactivatedAndTheirValuesRefresh()
     {
         Connect();
-        Select("tabPageLogs");
+        Select("parametersTab");
         DataGridView grid = Field<DataGridView>("paramGrid");
         List<DeviceCommand> commands = Field<List<DeviceCommand>>("paramCommands");
         for (int row = 0; row < 5; row++)
@@ -242,8 +242,8 @@ public class MainWindowTests : IDisposable
     }
 
     [Theory]
-    [InlineData("tabPageClear", "clearGrid")]
-    [InlineData("tabPageAdjust", "adjustGrid")]
+    [InlineData("routinesTab", "routineGrid")]
+    [InlineData("adjustmentsTab", "adjustGrid")]
     public void ACommandEndsInItsResult(string tab, string grid)
     {
         Connect();
@@ -258,10 +258,10 @@ public class MainWindowTests : IDisposable
     public void DisconnectBringsBackTheSelectionAndTheLogTabShowsTheSessionLog()
     {
         Connect();
-        Click("dtcReadButton");
-        Assert.Null(Field<SerialDevice4>("logWriter"));
-        Assert.Same(Field<TabPage>("scanTab"), Tabs.SelectedTab);
-        Assert.True(Field<Button>("readButton").Enabled);
+        Click("disconnectButton");
+        Assert.Null(Field<SerialDevice4>("session"));
+        Assert.Same(Field<TabPage>("selectionTab"), Tabs.SelectedTab);
+        Assert.True(Field<Button>("connectButton").Enabled);
         Select("logTab");
         Assert.Equal(SessionLog.GetLogText(), Field<TextBox>("logTextBox").Text);
         Assert.Contains("Test vehicle A", Field<TextBox>("logTextBox").Text);
