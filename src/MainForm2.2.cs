@@ -115,14 +115,14 @@ public sealed partial class MainForm2 : Form
 
         // In simulation mode, the diagnostic tabs and the timers change only when the result is
         // confirmed. Otherwise they are always applied.
-        if ((SessionLog.SimulationMode == false) || (confirmed))
+        if (!SessionLog.SimulationMode || confirmed)
         {
             HideDiagnosticTabs(true);
         }
 
         EnsureTabVisible(resultsTab);
         EnsureTabVisible(logTab);
-        if ((SessionLog.SimulationMode == false) || (confirmed))
+        if (!SessionLog.SimulationMode || confirmed)
         {
             faultRefreshTimer.Enabled = false;
             uiTimer.Enabled = false;

@@ -15,26 +15,26 @@ public sealed partial class MainForm2 : Form
         private void LoadSelectedRowData()
         {
           // The state object is filled before its Run method is started on its own thread.
-          MainForm2.SelectionState state = new MainForm2.SelectionState();
+          SelectionState state = new SelectionState();
           state.owner = this;
           state.label = this.unitGrid.SelectedRows[0].Cells[this.moduleColumn.Name].Value.ToString();
-          string text1 = this.unitGrid.SelectedRows[0].Cells[this.interfaceColumn.Name].Value.ToString();
-          string text2 = this.unitGrid.SelectedRows[0].Cells[this.addressColumn.Name].Value.ToString();
-          string text3 = this.unitGrid.SelectedRows[0].Cells[this.variantColumn.Name].Value.ToString();
-          string text4 = this.unitGrid.SelectedRows[0].Cells[this.supportColumn.Name].Value.ToString();
+          string interfaceName = this.unitGrid.SelectedRows[0].Cells[this.interfaceColumn.Name].Value.ToString();
+          string addressText = this.unitGrid.SelectedRows[0].Cells[this.addressColumn.Name].Value.ToString();
+          string variant = this.unitGrid.SelectedRows[0].Cells[this.variantColumn.Name].Value.ToString();
+          string support = this.unitGrid.SelectedRows[0].Cells[this.supportColumn.Name].Value.ToString();
           // Logging is enabled only when the support cell equals the resource string exactly.
-          SessionLog.LogEnabled = text4 == ResourceStringTable.LoadString(-800737999);
+          SessionLog.LogEnabled = support == ResourceStringTable.LoadString(-800737999);
           // The four lists are cleared so a reconnect does not append commands to those from the
           // previous unit.
           this.infoCommands.Clear();
           this.paramCommands.Clear();
           this.clearCommands.Clear();
           this.adjustCommands.Clear();
-          ReadingTables obj1 = new ReadingTables();
-          DataView view = new DataView(obj1.CommandTable);
+          ReadingTables commandTables = new ReadingTables();
+          DataView view = new DataView(commandTables.CommandTable);
           foreach (DataRowView dataRowView in view)
           {
-            int num1 = EcuHelpers.ToIntOrZero(dataRowView[ResourceStringTable.LoadString(-800794484)]);
+            int commandType = EcuHelpers.ToIntOrZero(dataRowView[ResourceStringTable.LoadString(-800794484)]);
             DeviceCommand command = new DeviceCommand();
             command.Frames = EcuHelpers.ParseHexGroups(EcuHelpers.FormatValue(dataRowView[ResourceStringTable.LoadString(-800794455)]));
             command.SkipBytes = EcuHelpers.ToIntOrZero(dataRowView[ResourceStringTable.LoadString(-800794440)]);
@@ -48,7 +48,7 @@ public sealed partial class MainForm2 : Form
             command.ResultCode = EcuHelpers.ToIntOrZero(dataRowView[ResourceStringTable.LoadString(-800794567)]);
             // Only type codes 1 to 4 are kept. A row with any other code, including 0 for an empty
             // cell, is read and then dropped.
-            switch (num1)
+            switch (commandType)
             {
               case 1:
                 this.infoCommands.Add(command);
@@ -67,11 +67,11 @@ public sealed partial class MainForm2 : Form
           // The address cell is parsed as hex into one byte. Text that is not hex throws
           // FormatException, and a value above FF throws OverflowException, before any grid is
           // bound.
-          byte num2 = byte.Parse(text2, NumberStyles.HexNumber);
-          this.paramGrid.DataSource = (object) EcuHelpers.ToTableRows(this.paramCommands);
-          this.infoGrid.DataSource = (object) EcuHelpers.ToTableRows(this.infoCommands);
-          this.routineGrid.DataSource = (object) EcuHelpers.ToTableRows(this.clearCommands);
-          this.adjustGrid.DataSource = (object) EcuHelpers.ToTableRows(this.adjustCommands);
+          byte address = byte.Parse(addressText, NumberStyles.HexNumber);
+          this.paramGrid.DataSource = EcuHelpers.ToTableRows(this.paramCommands);
+          this.infoGrid.DataSource = EcuHelpers.ToTableRows(this.infoCommands);
+          this.routineGrid.DataSource = EcuHelpers.ToTableRows(this.clearCommands);
+          this.adjustGrid.DataSource = EcuHelpers.ToTableRows(this.adjustCommands);
           // The worker thread starts before session is assigned below, so state.Run runs
           // alongside the rest of this method and must not rely on session being set yet.
           new Thread(new ThreadStart(state.Run)).Start();
@@ -82,11 +82,11 @@ public sealed partial class MainForm2 : Form
           // The first matching prefix picks the session type, so the order of these checks
           // matters. A label matching neither prefix falls through to SerialDevice4.Create.
           if (state.label.StartsWith(ResourceStringTable.LoadString(-800794503)))
-            this.session = new FtpSyncJob(num2, text3, this.infoCommands, this.paramCommands);
+            this.session = new FtpSyncJob(address, variant, this.infoCommands, this.paramCommands);
           else if (state.label.StartsWith(ResourceStringTable.LoadString(-800783347)))
-            this.session = new FtpSyncJob(num2, text3, this.infoCommands, this.paramCommands);
+            this.session = new FtpSyncJob(address, variant, this.infoCommands, this.paramCommands);
           else
-            this.session = SerialDevice4.Create(text1, text3, num2, this.infoCommands, this.paramCommands);
+            this.session = SerialDevice4.Create(interfaceName, variant, address, this.infoCommands, this.paramCommands);
         }
         
         private void LoadTableRows(string name)
@@ -104,14 +104,13 @@ public sealed partial class MainForm2 : Form
           // tab and the refresh timer stay off after connecting.
           if (name.StartsWith(ResourceStringTable.LoadString(-800783335)) || name.StartsWith(ResourceStringTable.LoadString(-800783338)) || name.StartsWith(ResourceStringTable.LoadString(-800783347)))
             return;
-          ScanTables obj1 = new ScanTables(name);
-          PageRecord record = new PageRecord();
-          DataView view = new DataView(obj1.FaultTable);
+          ScanTables faultTables = new ScanTables(name);
+          DataView view = new DataView(faultTables.FaultTable);
           foreach (DataRowView dataRowView in view)
           {
             // A new record is made for each row because the list holds references. Reusing one
             // instance would leave every entry equal to the last row.
-            record = new PageRecord();
+            PageRecord record = new PageRecord();
             record.Label = EcuHelpers.FormatValue(dataRowView[ResourceStringTable.LoadString(-800735380)]);
             record.Note = EcuHelpers.FormatValue(dataRowView[ResourceStringTable.LoadString(-800735364)]);
             record.Size = EcuHelpers.ToIntOrZero(dataRowView[ResourceStringTable.LoadString(-800794567)]);
@@ -208,7 +207,7 @@ public sealed partial class MainForm2 : Form
                   break;
               }
             }
-            this.selectedParamGrid.DataSource = (object) list;
+            this.selectedParamGrid.DataSource = list;
             // session is used without a null check. These tabs are shown only after a successful
             // connect.
             this.session.SetUpdated(true);
@@ -235,25 +234,25 @@ public sealed partial class MainForm2 : Form
           // This guards against re-entry while a session exists or a dialog is open.
           if (this.session != null || this.progressDialog != null)
             return;
-          string text1 = this.unitGrid.SelectedRows[0].Cells[this.interfaceColumn.Name].Value.ToString();
-          string text2 = this.unitGrid.SelectedRows[0].Cells[this.moduleColumn.Name].Value.ToString();
-          string empty = string.Empty;
+          string interfaceName = this.unitGrid.SelectedRows[0].Cells[this.interfaceColumn.Name].Value.ToString();
+          string module = this.unitGrid.SelectedRows[0].Cells[this.moduleColumn.Name].Value.ToString();
+          string warning = string.Empty;
 
           // Each interface type allows only certain port numbers. A non-empty warning blocks the
           // connect and shows the dialog instead.
-          if (text1 == ResourceStringTable.LoadString(-800759904) && (AppSettings.PortNumber() != 2 && AppSettings.PortNumber() != 3 && AppSettings.PortNumber() != 4))
-            empty = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800783311));
-          if ((text1 == ResourceStringTable.LoadString(-800760199) || text1 == ResourceStringTable.LoadString(-800760172)) && (AppSettings.PortNumber() != 1 && AppSettings.PortNumber() != 4))
-            empty = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800783284));
+          if (interfaceName == ResourceStringTable.LoadString(-800759904) && (AppSettings.PortNumber() != 2 && AppSettings.PortNumber() != 3 && AppSettings.PortNumber() != 4))
+            warning = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800783311));
+          if ((interfaceName == ResourceStringTable.LoadString(-800760199) || interfaceName == ResourceStringTable.LoadString(-800760172)) && (AppSettings.PortNumber() != 1 && AppSettings.PortNumber() != 4))
+            warning = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800783284));
 
           // Any warning text set above stops the connect here, and the dialog closes itself after
           // the 4000 given to it.
-          if (empty != string.Empty)
+          if (warning != string.Empty)
           {
             this.EnsureTabVisible(this.logTab);
-            this.progressDialog = new WarningDialog(ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800783289)), string.Empty, empty, false, 4000);
+            this.progressDialog = new WarningDialog(ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800783289)), string.Empty, warning, false, 4000);
             this.progressDialog.ShowDialog();
-            this.progressDialog = (WarningDialog) null;
+            this.progressDialog = null;
           }
           else
           {
@@ -292,7 +291,7 @@ public sealed partial class MainForm2 : Form
             // ShowDialog blocks until the session closes the dialog it was attached to. Connection
             // state is only checked after that.
             this.progressDialog.ShowDialog();
-            this.progressDialog = (WarningDialog) null;
+            this.progressDialog = null;
             // A failed or dropped connect shows the collected reportText in a warning and stops
             // here.
             if (this.session == null || !this.session.IsConnected())
@@ -300,13 +299,13 @@ public sealed partial class MainForm2 : Form
               this.EnsureTabVisible(this.logTab);
               this.progressDialog = new WarningDialog(ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800783289)), this.reportText, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800782781)), false, 4000);
               this.progressDialog.ShowDialog();
-              this.progressDialog = (WarningDialog) null;
+              this.progressDialog = null;
             }
             else
             {
-              if (text2.StartsWith(ResourceStringTable.LoadString(-800783347)))
+              if (module.StartsWith(ResourceStringTable.LoadString(-800783347)))
               {
-                this.infoGrid.DataSource = (object) EcuHelpers.ToTableRows(this.infoCommands);
+                this.infoGrid.DataSource = EcuHelpers.ToTableRows(this.infoCommands);
                 // Column 2 is hidden for this prefix. The grid is rebound first so the columns
                 // exist for the new rows.
                 this.infoGrid.Columns[2].Visible = false;
@@ -326,7 +325,7 @@ public sealed partial class MainForm2 : Form
                 if (this.faultDescriptions.Count > 0 && (SessionLog.LogEnabled || SessionLog.LogBufferingEnabled))
                 {
                   this.EnsureTabVisible(this.faultsTab);
-                  this.faultListGrid.DataSource = (object) EcuHelpers.ToTableRows(new List<PageRecord>());
+                  this.faultListGrid.DataSource = EcuHelpers.ToTableRows(new List<PageRecord>());
                   this.faultListGrid.Invalidate();
                 }
                 if (this.paramCommands.Count > 0 && (SessionLog.LogEnabled || SessionLog.LogBufferingEnabled))
@@ -347,29 +346,29 @@ public sealed partial class MainForm2 : Form
                 SessionLog.Log(ResourceStringTable.LoadString(-800783060), 2);
                 SessionLog.Log(string.Empty, 2);
               }
-              for (int index2 = 0; index2 < this.infoCommands.Count; ++index2)
-                SessionLog.Log(this.infoCommands[index2].Title + ResourceStringTable.LoadString(-800783007) + this.infoCommands[index2].GetResult(), 2);
-              // flag2 is set when the unit's identifier matches one loaded for this module.
-              bool flag2 = false;
-              for (int index3 = 0; index3 < this.knownIdentifiers.Count; ++index3)
+              for (int i = 0; i < this.infoCommands.Count; ++i)
+                SessionLog.Log(this.infoCommands[i].Title + ResourceStringTable.LoadString(-800783007) + this.infoCommands[i].GetResult(), 2);
+              // knownIdentifier is set when the unit's identifier matches one loaded for this module.
+              bool knownIdentifier = false;
+              for (int i = 0; i < this.knownIdentifiers.Count; ++i)
               {
-                if (this.knownIdentifiers[index3] == this.session.GetEcuCode())
+                if (this.knownIdentifiers[i] == this.session.GetEcuCode())
                 {
-                  flag2 = true;
+                  knownIdentifier = true;
                   break;
                 }
               }
               // These prefixes count as known whatever identifier the unit reports.
-              if (text2.StartsWith(ResourceStringTable.LoadString(-800783338)) || text2.StartsWith(ResourceStringTable.LoadString(-800783347)))
-                flag2 = true;
+              if (module.StartsWith(ResourceStringTable.LoadString(-800783338)) || module.StartsWith(ResourceStringTable.LoadString(-800783347)))
+                knownIdentifier = true;
               this.uiTimer.Enabled = true;
               if (this.faultDescriptions.Count > 0)
                 this.faultRefreshTimer.Enabled = true;
-              this.unknownIdLabel.Visible = !flag2;
-              if (!flag2)
+              this.unknownIdLabel.Visible = !knownIdentifier;
+              if (!knownIdentifier)
                 SessionLog.Log(this.unknownIdLabel.Text, 2);
               SessionLog.Log(string.Empty, 2);
-              if (!flag2)
+              if (!knownIdentifier)
               {
                 this.progressDialog = new WarningDialog(ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800782982)), string.Empty, ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800782987)), true, 0);
                 this.progressDialog.ShowDialog();
@@ -380,7 +379,7 @@ public sealed partial class MainForm2 : Form
                   SessionLog.Log(ResourceStringTable.LoadString(-800782720), 1);
                   this.session.CloseDevice(false);
                 }
-                this.progressDialog = (WarningDialog) null;
+                this.progressDialog = null;
                 // In simulation the warning label blinks for 25 timer ticks, one decrement per
                 // tick.
                 if (SessionLog.SimulationMode)
@@ -393,9 +392,9 @@ public sealed partial class MainForm2 : Form
                 this.progressDialog.ShowDialog();
                 SessionLog.Log(ResourceStringTable.LoadString(-800782832), 1);
                 this.session.CloseDevice(false);
-                this.progressDialog = (WarningDialog) null;
+                this.progressDialog = null;
               }
-              else if (text2.StartsWith(ResourceStringTable.LoadString(-800794503)))
+              else if (module.StartsWith(ResourceStringTable.LoadString(-800794503)))
               {
                 // A dialog is shown only when the count is above 2. A count of 2 or less passes
                 // silently.
@@ -404,7 +403,7 @@ public sealed partial class MainForm2 : Form
                   SessionLog.Log(ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800756708)) + ResourceStringTable.LoadString(-800783007) + ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800782814)), 2);
                   this.progressDialog = new WarningDialog(ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800756708)), ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800782814)), ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800782787)), true, 0);
                   this.progressDialog.ShowDialog();
-                  this.progressDialog = (WarningDialog) null;
+                  this.progressDialog = null;
                 }
                 // Returning here skips the second warning. Nothing follows in this branch.
                 if (((FtpSyncJob) this.session).InternalErrorCount <= 2)
@@ -412,23 +411,23 @@ public sealed partial class MainForm2 : Form
                 SessionLog.Log(ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800756708)) + ResourceStringTable.LoadString(-800783007) + ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800782776)), 2);
                 this.progressDialog = new WarningDialog(ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800756708)), ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800782776)), ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800782787)), true, 0);
                 this.progressDialog.ShowDialog();
-                this.progressDialog = (WarningDialog) null;
+                this.progressDialog = null;
               }
-              else if (text2.StartsWith(ResourceStringTable.LoadString(-800783347)))
+              else if (module.StartsWith(ResourceStringTable.LoadString(-800783347)))
               {
                 if (((FtpSyncJob) this.session).CanErrorCount > 2)
                 {
                   SessionLog.Log(ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800756708)) + ResourceStringTable.LoadString(-800783007) + ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800782814)), 2);
                   this.progressDialog = new WarningDialog(ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800756708)), ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800782814)), ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800782787)), true, 0);
                   this.progressDialog.ShowDialog();
-                  this.progressDialog = (WarningDialog) null;
+                  this.progressDialog = null;
                 }
                 if (((FtpSyncJob) this.session).InternalErrorCount <= 2)
                   return;
                 SessionLog.Log(ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800756708)) + ResourceStringTable.LoadString(-800783007) + ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800782776)), 2);
                 this.progressDialog = new WarningDialog(ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800756708)), ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800782776)), ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800782787)), true, 0);
                 this.progressDialog.ShowDialog();
-                this.progressDialog = (WarningDialog) null;
+                this.progressDialog = null;
               }
             }
           }
@@ -443,12 +442,12 @@ public sealed partial class MainForm2 : Form
         
         private void OnSettingsClicked(object sender, EventArgs e)
         {
-          string pm = AppSettings.CaptionText();
-          string text1 = EcuHelpers.FormatFontName(AppSettings.TitleFont()) + EcuHelpers.FormatFontName(AppSettings.SubtitleFont());
+          string language = AppSettings.CaptionText();
+          string fontsBefore = EcuHelpers.FormatFontName(AppSettings.TitleFont()) + EcuHelpers.FormatFontName(AppSettings.SubtitleFont());
           if (new SettingsForm().ShowDialog() != DialogResult.OK)
             return;
-          string text2 = EcuHelpers.FormatFontName(AppSettings.TitleFont()) + EcuHelpers.FormatFontName(AppSettings.SubtitleFont());
-          if (!(pm != AppSettings.CaptionText()) && text1 == text2)
+          string fontsAfter = EcuHelpers.FormatFontName(AppSettings.TitleFont()) + EcuHelpers.FormatFontName(AppSettings.SubtitleFont());
+          if (language == AppSettings.CaptionText() && fontsBefore == fontsAfter)
             return;
           this.ApplyLocalization();
         }
@@ -466,17 +465,16 @@ public sealed partial class MainForm2 : Form
           }
           else if (this.faultListGrid.Rows.Count != list.Count || this.faultListGrid.Rows.Count == 0 || !((TableDataRowE) this.faultListGrid.Rows[0].DataBoundItem).Name.StartsWith(list[0].Note))
           {
-            foreach (PageRecord ak1 in list)
+            foreach (PageRecord record in list)
             {
               // Each record is changed in place. The description is appended to Note and prefixed
               // to Tag from the first entry with the same label.
-              PageRecord tempC = ak1;
               foreach (PageRecord description in this.faultDescriptions)
               {
-                if (description.Label == tempC.Label)
+                if (description.Label == record.Label)
                 {
-                  tempC.Note = tempC.Note + ResourceStringTable.LoadString(-800782450) + ResourceCatalog.GetMessageOrDefault(description.Size, description.Note);
-                  tempC.Tag = description.Tag + ResourceStringTable.LoadString(-800777345) + tempC.Tag;
+                  record.Note = record.Note + ResourceStringTable.LoadString(-800782450) + ResourceCatalog.GetMessageOrDefault(description.Size, description.Note);
+                  record.Tag = description.Tag + ResourceStringTable.LoadString(-800777345) + record.Tag;
                   break;
                 }
               }
@@ -502,13 +500,13 @@ public sealed partial class MainForm2 : Form
               for (int index = 0; index < list.Count; ++index)
               {
                 // Faults are logged numbered from 1, each followed by its tag line.
-                SessionLog.Log(string.Concat((object) (index + 1), (object) ResourceStringTable.LoadString(-800783007), (object) list[index].GetNote()), 2);
+                SessionLog.Log(string.Concat(index + 1, ResourceStringTable.LoadString(-800783007), list[index].GetNote()), 2);
                 SessionLog.Log(list[index].Tag, 2);
               }
               SessionLog.Log(string.Empty, 2);
               this.noFaultsLogged = false;
             }
-            this.faultListGrid.DataSource = (object) EcuHelpers.ToTableRows(list);
+            this.faultListGrid.DataSource = EcuHelpers.ToTableRows(list);
             this.faultListGrid.Invalidate();
           }
           else
@@ -524,7 +522,7 @@ public sealed partial class MainForm2 : Form
           this.noFaultsLogged = false;
           new Thread(new ThreadStart(this.RunClearFaultsWorker)).Start();
           this.progressDialog.ShowDialog();
-          this.progressDialog = (WarningDialog) null;
+          this.progressDialog = null;
         }
         
         private void RunClearFaultsWorker()
@@ -536,7 +534,7 @@ public sealed partial class MainForm2 : Form
           Thread.Sleep(900);
           // Invoke waits until the UI thread runs the update. It can do so because ShowDialog
           // keeps pumping messages.
-          this.Invoke((Delegate) new MainForm2.RefreshHandler(this.UpdateSelectedRecordText), new object[0]);
+          this.Invoke(new RefreshHandler(this.UpdateSelectedRecordText));
         }
         
         private void UpdateSelectedRecordText(object sender, EventArgs e)
@@ -620,14 +618,14 @@ public sealed partial class MainForm2 : Form
           }
           if (this.selectedOnlyCheckBox.Enabled && this.selectedOnlyCheckBox.Checked)
           {
-            int rowIndex1 = this.paramGrid.FirstDisplayedScrollingRowIndex;
+            int rowIndex = this.paramGrid.FirstDisplayedScrollingRowIndex;
             // The row index is read before the refresh, since the refresh replaces the selection.
             int index = this.paramGrid.SelectedRows[0].Index;
             this.RefreshParamList(null, null);
             if (this.paramGrid.Rows.Count > index)
             {
               this.paramGrid.Rows[index].Selected = true;
-              this.paramGrid.FirstDisplayedScrollingRowIndex = rowIndex1;
+              this.paramGrid.FirstDisplayedScrollingRowIndex = rowIndex;
               this.paramGrid.CurrentCell = this.paramGrid.Rows[index].Cells[0];
             }
           }
@@ -656,8 +654,7 @@ public sealed partial class MainForm2 : Form
               this.adapterWarningLabel.ForeColor = Color.White;
             else
               this.adapterWarningLabel.ForeColor = Color.Red;
-            SerialDevice4 obj = this.session;
-            obj.SetWarningCountdown(obj.GetWarningCountdown() - 1);
+            this.session.SetWarningCountdown(this.session.GetWarningCountdown() - 1);
           }
           else if (this.adapterWarningLabel.Visible)
             this.adapterWarningLabel.Visible = false;
@@ -665,7 +662,7 @@ public sealed partial class MainForm2 : Form
           if (this.mainTabs.SelectedTab == this.parametersTab && this.session.IsUpdated())
           {
             this.session.SetUpdated(false);
-            bool flag = false;
+            bool anySelected = false;
             for (int rowIndex = 0; rowIndex < this.paramGrid.Rows.Count; ++rowIndex)
             {
               if (((TableDataRowP) this.paramGrid.Rows[rowIndex].DataBoundItem).Selected)
@@ -673,10 +670,10 @@ public sealed partial class MainForm2 : Form
                 // Only column 2 of selected rows is repainted. A log block is written only if at
                 // least one row is selected.
                 this.paramGrid.UpdateCellValue(2, rowIndex);
-                flag = true;
+                anySelected = true;
               }
             }
-            if (flag)
+            if (anySelected)
             {
               SessionLog.Log(ResourceStringTable.LoadString(-800782561), 2);
               for (int index = 0; index < this.paramCommands.Count; ++index)
