@@ -12,13 +12,13 @@ public static class AppSettings {
 	static private string nameTableFile = ResourceStringTable.LoadString(-800756389);
 	
 	// Serial
-	static private int portNumber = 1;
+	static private int interfaceNumber = 1;
 	static private string deviceName = ResourceStringTable.LoadString(-800756370);
 	static private int baudRate = 38400;
 	
-	static private bool soundEnabled = true;
-	static private int retryCount = 0;
-	static private bool logEnabled = true;
+	static private bool listSystemPorts = true;
+	static private int lastUnitId = 0;
+	static private bool showNotice = true;
 	
 	static private Color[] paletteColors = new Color[20] {Color.Blue, Color.Red, Color.Green, Color.Orange, Color.DarkCyan, Color.DarkBlue, Color.DarkGreen, Color.DarkRed
 		, Color.Navy, Color.DarkTurquoise, Color.Gold, Color.LavenderBlush, Color.Navy, Color.OrangeRed, Color.SeaGreen, Color.SandyBrown, Color.MediumSlateBlue, Color.Indigo, Color.HotPink, Color.Gray};
@@ -38,8 +38,8 @@ public static class AppSettings {
 	static private string dataFolder;
 	
 	// Font
-	static private string captionText = ResourceStringTable.LoadString(-800756363);
-	static private string footerText = ResourceStringTable.LoadString(-800756363);
+	static private string language = ResourceStringTable.LoadString(-800756363);
+	static private string profile = ResourceStringTable.LoadString(-800756363);
 	static private Font titleFont = new Font(ResourceStringTable.LoadString(-800756359), 16.2f, FontStyle.Bold);
 	static private Font subtitleFont = new Font(ResourceStringTable.LoadString(-800756359), 13.8f, FontStyle.Bold);
 	static private string languageCode = ResourceStringTable.LoadString(-800756093);
@@ -83,10 +83,10 @@ public static class AppSettings {
 	}
 	static public string LanguageCode(){return languageCode;}
 	static public void LanguageCode(string parValue){languageCode = parValue;}
-	static public string CaptionText() {return captionText;}
-	static public void CaptionText(string parValue) {captionText = parValue;}
-	static public string FooterText() {return footerText;}
-	static public void FooterText(string parValue) {footerText = parValue;}
+	static public string Language() {return language;}
+	static public void Language(string parValue) {language = parValue;}
+	static public string Profile() {return profile;}
+	static public void Profile(string parValue) {profile = parValue;}
 	static public Font TitleFont(){return titleFont;}
 	static public void TitleFont(Font parValue) {titleFont = parValue;}
 	static public Font SubtitleFont(){return subtitleFont;}
@@ -99,18 +99,18 @@ public static class AppSettings {
 	static public void SubHeader(string parValue) {subHeader = parValue;}
 	static public string Title() {return title;}
 	static public void Title(string parValue) {title = parValue;}
-	static public int PortNumber() {return portNumber;}
-	static public void PortNumber(int parValue) {portNumber = parValue;}
+	static public int InterfaceNumber() {return interfaceNumber;}
+	static public void InterfaceNumber(int parValue) {interfaceNumber = parValue;}
 	static public string DeviceName(){return deviceName;}
 	static public void DeviceName(string parValue) {deviceName = parValue;}
 	static public int BaudRate() {return baudRate;}
 	static public void BaudRate(int parValue) {baudRate = parValue;}
-	static public bool SoundEnabled() {return soundEnabled;}
-	static public void SoundEnabled(bool parValue) {soundEnabled = parValue;}
-	static public bool LogEnabled() {return logEnabled;}
-	static public void LogEnabled(bool parValue) {logEnabled = parValue;}
-	static public int RetryCount() {return retryCount;}
-	static public void RetryCount(int parValue) {retryCount = parValue;}
+	static public bool ListSystemPorts() {return listSystemPorts;}
+	static public void ListSystemPorts(bool parValue) {listSystemPorts = parValue;}
+	static public bool ShowNotice() {return showNotice;}
+	static public void ShowNotice(bool parValue) {showNotice = parValue;}
+	static public int LastUnitId() {return lastUnitId;}
+	static public void LastUnitId(int parValue) {lastUnitId = parValue;}
 	/// <summary>
 	/// An index past the end returns the last colour instead of throwing, but a negative index
 	/// still throws.
@@ -175,24 +175,24 @@ public static class AppSettings {
 	{
 		// Size is written in points and followed by the unit suffix that ReadFont strips again, so
 		// the two must use the same resource strings.
-		WriteValue(parKey, (object)EcuHelpers.FormatFontName(parValue), RegistryValueKind.String);
+		WriteValue(parKey, EcuHelpers.FormatFontName(parValue), RegistryValueKind.String);
 	}
 	
 	static private void WriteValue(string parKey, Color parValue)
 	{
 		// Stored as a signed ARGB DWORD, so the alpha channel survives and ReadColor restores it
 		// through Color.FromArgb.
-		WriteValue(parKey, (object)parValue.ToArgb(), RegistryValueKind.DWord);
+		WriteValue(parKey, parValue.ToArgb(), RegistryValueKind.DWord);
 	}
 	
 	static private void WriteValue(string parKey, int parValue)
 	{
-		WriteValue(parKey, (object)parValue, RegistryValueKind.DWord);
+		WriteValue(parKey, parValue, RegistryValueKind.DWord);
 	}
 	
 	static private void WriteValue(string parKey, string parValue)
 	{
-		WriteValue(parKey, (object)parValue, RegistryValueKind.String);
+		WriteValue(parKey, parValue, RegistryValueKind.String);
 	}
 	
 	/// <summary>
@@ -298,17 +298,17 @@ public static class AppSettings {
 	#region Save and Load	
 	static public void LoadFromRegistry()
 	{
-		portNumber = ReadInt(ResourceStringTable.LoadString(-800756165), portNumber);
+		interfaceNumber = ReadInt(ResourceStringTable.LoadString(-800756165), interfaceNumber);
 		deviceName = ReadString(ResourceStringTable.LoadString(-800756160), deviceName);
 		baudRate = ReadInt(ResourceStringTable.LoadString(-800756139), baudRate);
 		// Only a stored 1 reads as on.
-		soundEnabled = ReadInt(ResourceStringTable.LoadString(-800756122), soundEnabled ? 1 : 0) == 1;
-		// The log flag is stored as 2 for on and 1 for off, not as 1/0 like the sound flag. Any
+		listSystemPorts = ReadInt(ResourceStringTable.LoadString(-800756122), listSystemPorts ? 1 : 0) == 1;
+		// The notice flag is stored as 2 for on and 1 for off, not as 1/0 like the port-list flag. Any
 		// other stored number reads as off.
-		logEnabled = ReadInt(ResourceStringTable.LoadString(-800755834), logEnabled ? 2 : 1) == 2;
-		retryCount = ReadInt(ResourceStringTable.LoadString(-800755796), retryCount);
-		captionText = ReadString(ResourceStringTable.LoadString(-800755791), captionText);
-		footerText = ReadString(ResourceStringTable.LoadString(-800755773), footerText);
+		showNotice = ReadInt(ResourceStringTable.LoadString(-800755834), showNotice ? 2 : 1) == 2;
+		lastUnitId = ReadInt(ResourceStringTable.LoadString(-800755796), lastUnitId);
+		language = ReadString(ResourceStringTable.LoadString(-800755791), language);
+		profile = ReadString(ResourceStringTable.LoadString(-800755773), profile);
 		titleFont = ReadFont(ResourceStringTable.LoadString(-800755753), titleFont);
 		subtitleFont = ReadFont(ResourceStringTable.LoadString(-800755737), subtitleFont);
 		languageCode = ReadString(ResourceStringTable.LoadString(-800755721), languageCode);
@@ -432,14 +432,14 @@ public static class AppSettings {
 	static public void SaveToRegistry()
 	{
 		try{
-			WriteValue(ResourceStringTable.LoadString(-800756165), portNumber);
+			WriteValue(ResourceStringTable.LoadString(-800756165), interfaceNumber);
 			WriteValue(ResourceStringTable.LoadString(-800756160), deviceName);
 			WriteValue(ResourceStringTable.LoadString(-800756139), baudRate);
-			WriteValue(ResourceStringTable.LoadString(-800756122), soundEnabled ? 1 : 0);
-			WriteValue(ResourceStringTable.LoadString(-800755834), logEnabled ? 2 : 1);
-			WriteValue(ResourceStringTable.LoadString(-800755796), retryCount);
-			WriteValue(ResourceStringTable.LoadString(-800755791), captionText);
-			WriteValue(ResourceStringTable.LoadString(-800755773), footerText);
+			WriteValue(ResourceStringTable.LoadString(-800756122), listSystemPorts ? 1 : 0);
+			WriteValue(ResourceStringTable.LoadString(-800755834), showNotice ? 2 : 1);
+			WriteValue(ResourceStringTable.LoadString(-800755796), lastUnitId);
+			WriteValue(ResourceStringTable.LoadString(-800755791), language);
+			WriteValue(ResourceStringTable.LoadString(-800755773), profile);
 			WriteValue(ResourceStringTable.LoadString(-800755753), titleFont);
 			WriteValue(ResourceStringTable.LoadString(-800755737), subtitleFont);
 			WriteValue(ResourceStringTable.LoadString(-800755721), languageCode);

@@ -31,7 +31,7 @@ public static class EcuSerialSession
     /// </summary>
     public static void ReadEcuIdentifier()
     {
-        if (AppSettings.PortNumber() == 4)
+        if (AppSettings.InterfaceNumber() == 4)
         {
             SessionLog.Log(IdentifyCommand + Exchange(AppSettings.DeviceName(), AppSettings.BaudRate(), IdentifyCommand), 1);
         }

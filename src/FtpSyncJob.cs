@@ -34,7 +34,7 @@ public sealed class FtpSyncJob : SerialDevice4 {
         // The row-building loops and WriteConfiguration depend on these copies.
         foreach (DeviceCommand command in this.sendQueue) definitions.Add(command);
         foreach (DeviceCommand reading in this.receiveQueue) readings.Add(reading);
-        if (AppSettings.PortNumber() == 4 || AppSettings.PortNumber() == 5) {
+        if (AppSettings.InterfaceNumber() == 4 || AppSettings.InterfaceNumber() == 5) {
             EcuSerialSession.RunInit(false);
         }
         SessionLog.Log(ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800667352)), 2);
@@ -44,9 +44,9 @@ public sealed class FtpSyncJob : SerialDevice4 {
             // its message text.
             if (dialog != null && dialog.IsEscapePressed()) throw new Exception(ResourceStringTable.LoadString(-800759542));
 
-            // Port 5 waits 40 x 100 ms, about 4 s, before the first read, and checks for escape on
+            // Interface 5 waits 40 x 100 ms, about 4 s, before the first read, and checks for escape on
             // each tick.
-            if (AppSettings.PortNumber() == 5) {
+            if (AppSettings.InterfaceNumber() == 5) {
                 for (int i = 0; i < 40; i++) {
                     Thread.Sleep(100);
                     if (dialog != null && dialog.IsEscapePressed()) throw new Exception(ResourceStringTable.LoadString(-800759542));
@@ -71,8 +71,8 @@ public sealed class FtpSyncJob : SerialDevice4 {
             // repeat reads. Shorter or missing results skip straight to the checksum failure
             // below.
             bool valid = this.configData.Length > 25;
-            // Ports 3 and 5 pause about 4 s between reads. Other ports read back to back.
-            if (AppSettings.PortNumber() == 3 || AppSettings.PortNumber() == 5) {
+            // Interfaces 3 and 5 pause about 4 s between reads. Other interfaces read back to back.
+            if (AppSettings.InterfaceNumber() == 3 || AppSettings.InterfaceNumber() == 5) {
                 for (int i = 0; i < 40; i++) {
                     Thread.Sleep(100);
                     if (dialog != null && dialog.IsEscapePressed()) throw new Exception(ResourceStringTable.LoadString(-800759542));
@@ -106,7 +106,7 @@ public sealed class FtpSyncJob : SerialDevice4 {
             // A third read is compared against the same first-read baseline. Three matching reads
             // are required before any bits are decoded.
             if (valid) {
-                if (AppSettings.PortNumber() == 3 || AppSettings.PortNumber() == 5) {
+                if (AppSettings.InterfaceNumber() == 3 || AppSettings.InterfaceNumber() == 5) {
                     for (int i = 0; i < 40; i++) {
                         Thread.Sleep(100);
                         if (dialog != null && dialog.IsEscapePressed()) throw new Exception(ResourceStringTable.LoadString(-800759542));

@@ -61,8 +61,8 @@ public sealed class MainForm : Form
 		// One progress step per row; the extra step after the loop fills the bar exactly.
 		progressBar.Maximum = scanTable.Rows.Count;
 		progressBar.Value = 0;
-		// On port 4 a failed connection test only warns; the scan still starts.
-		if (AppSettings.PortNumber() == 4 && !EcuSerialSession.TestConnection())
+		// On interface 4 a failed connection test only warns; the scan still starts.
+		if (AppSettings.InterfaceNumber() == 4 && !EcuSerialSession.TestConnection())
 		{
 			WarningDialog dialog = new WarningDialog(ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800756708)), ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800756713)), ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800756702)), true, 0);
 			dialog.ShowDialog();
@@ -152,7 +152,7 @@ public sealed class MainForm : Form
 	/// </summary>
 	private void ScanEcus()
 	{
-		if (AppSettings.PortNumber() == 4)
+		if (AppSettings.InterfaceNumber() == 4)
 		{
 			EcuSerialSession.RunInit(false);
 		}
@@ -214,9 +214,9 @@ public sealed class MainForm : Form
 					}
 				}
 			}
-			if (AppSettings.PortNumber() == 3)
+			if (AppSettings.InterfaceNumber() == 3)
 			{
-				// Port 3 waits 6.5 seconds per answering unit and is not interruptible by cancel.
+				// Interface 3 waits 6.5 seconds per answering unit and is not interruptible by cancel.
 				Thread.Sleep(6500);
 			}
 			device.ReadIdentification();

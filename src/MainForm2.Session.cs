@@ -352,14 +352,14 @@ public sealed partial class MainForm2 : Form
     }
 
     /// <summary>
-    /// Selects the last unit chosen (AppSettings.RetryCount), its model and its vehicle; each
+    /// Selects the last unit chosen (AppSettings.LastUnitId), its model and its vehicle; each
     /// selection narrows the next grid.
     /// </summary>
     private void SelectRelatedRows()
     {
         foreach (DataRow unit in selectionTables.UnitTable.Rows)
         {
-            if ((int)unit["Id"] != AppSettings.RetryCount())
+            if ((int)unit["Id"] != AppSettings.LastUnitId())
             {
                 continue;
             }

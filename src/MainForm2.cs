@@ -238,11 +238,11 @@ public sealed partial class MainForm2 : Form
           string module = this.unitGrid.SelectedRows[0].Cells[this.moduleColumn.Name].Value.ToString();
           string warning = string.Empty;
 
-          // Each interface type allows only certain port numbers. A non-empty warning blocks the
+          // Each interface type allows only certain interface numbers. A non-empty warning blocks the
           // connect and shows the dialog instead.
-          if (interfaceName == ResourceStringTable.LoadString(-800759904) && (AppSettings.PortNumber() != 2 && AppSettings.PortNumber() != 3 && AppSettings.PortNumber() != 4))
+          if (interfaceName == ResourceStringTable.LoadString(-800759904) && (AppSettings.InterfaceNumber() != 2 && AppSettings.InterfaceNumber() != 3 && AppSettings.InterfaceNumber() != 4))
             warning = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800783311));
-          if ((interfaceName == ResourceStringTable.LoadString(-800760199) || interfaceName == ResourceStringTable.LoadString(-800760172)) && (AppSettings.PortNumber() != 1 && AppSettings.PortNumber() != 4))
+          if ((interfaceName == ResourceStringTable.LoadString(-800760199) || interfaceName == ResourceStringTable.LoadString(-800760172)) && (AppSettings.InterfaceNumber() != 1 && AppSettings.InterfaceNumber() != 4))
             warning = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800783284));
 
           // Any warning text set above stops the connect here, and the dialog closes itself after
@@ -269,11 +269,11 @@ public sealed partial class MainForm2 : Form
             EcuSerialSession.ReadEcuIdentifier();
             // The cell value is cast straight to int, so the column must hold a boxed int. Any
             // other type throws InvalidCastException.
-            AppSettings.RetryCount((int) this.unitGrid.SelectedRows[0].Cells[this.unitIdColumn.Name].Value);
+            AppSettings.LastUnitId((int) this.unitGrid.SelectedRows[0].Cells[this.unitIdColumn.Name].Value);
             SessionLog.VehicleName = this.vehicleGrid.SelectedRows[0].Cells[this.vehicleNameColumn.Name].Value.ToString() + ResourceStringTable.LoadString(-800756651) + this.modelGrid.SelectedRows[0].Cells[this.modelNameColumn.Name].Value.ToString();
             SessionLog.ModuleName = this.unitGrid.SelectedRows[0].Cells[this.moduleNameColumn.Name].Value.ToString();
             this.statusLabel.Text = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800783278));
-            SessionLog.Log(ResourceStringTable.LoadString(-800783251) + (AppSettings.PortNumber() == 1 ? ResourceStringTable.LoadString(-800782937) : (AppSettings.PortNumber() == 2 ? ResourceStringTable.LoadString(-800782935) : (AppSettings.PortNumber() == 3 ? ResourceStringTable.LoadString(-800782975) : ResourceStringTable.LoadString(-800783244)))), 0);
+            SessionLog.Log(ResourceStringTable.LoadString(-800783251) + (AppSettings.InterfaceNumber() == 1 ? ResourceStringTable.LoadString(-800782937) : (AppSettings.InterfaceNumber() == 2 ? ResourceStringTable.LoadString(-800782935) : (AppSettings.InterfaceNumber() == 3 ? ResourceStringTable.LoadString(-800782975) : ResourceStringTable.LoadString(-800783244)))), 0);
             SessionLog.Log(ResourceStringTable.LoadString(-800782924), 0);
             // This assigns session. It must run before the Attach calls below.
             this.LoadSelectedRowData();
@@ -442,12 +442,12 @@ public sealed partial class MainForm2 : Form
         
         private void OnSettingsClicked(object sender, EventArgs e)
         {
-          string language = AppSettings.CaptionText();
+          string language = AppSettings.Language();
           string fontsBefore = EcuHelpers.FormatFontName(AppSettings.TitleFont()) + EcuHelpers.FormatFontName(AppSettings.SubtitleFont());
           if (new SettingsForm().ShowDialog() != DialogResult.OK)
             return;
           string fontsAfter = EcuHelpers.FormatFontName(AppSettings.TitleFont()) + EcuHelpers.FormatFontName(AppSettings.SubtitleFont());
-          if (language == AppSettings.CaptionText() && fontsBefore == fontsAfter)
+          if (language == AppSettings.Language() && fontsBefore == fontsAfter)
             return;
           this.ApplyLocalization();
         }

@@ -8,7 +8,7 @@ public sealed class NoticeForm : Form
 {
 	private IContainer components;
 
-	private CheckBox logEnabledCheckBox;
+	private CheckBox showNoticeCheckBox;
 
 	private Button okButton;
 
@@ -34,23 +34,23 @@ public sealed class NoticeForm : Form
 
 	private void InitializeComponent()
 	{
-		logEnabledCheckBox = new CheckBox();
+		showNoticeCheckBox = new CheckBox();
 		okButton = new Button();
 		messagePanel = new Panel();
 		messageTextBox = new RichTextBox();
 		headerTextBox = new TextBox();
 		messagePanel.SuspendLayout();
 		base.SuspendLayout();
-		logEnabledCheckBox.Anchor = AnchorStyles.Left | AnchorStyles.Bottom;
-		logEnabledCheckBox.AutoSize = true;
-		logEnabledCheckBox.Checked = true;
-		logEnabledCheckBox.CheckState = CheckState.Checked;
-		logEnabledCheckBox.Location = new Point(12, 371);
-		logEnabledCheckBox.Name = ResourceStringTable.LoadString(-800776895);
-		logEnabledCheckBox.Size = new Size(258, 21);
-		logEnabledCheckBox.TabIndex = 0;
-		logEnabledCheckBox.Text = ResourceStringTable.LoadString(-800776865);
-		logEnabledCheckBox.UseVisualStyleBackColor = true;
+		showNoticeCheckBox.Anchor = AnchorStyles.Left | AnchorStyles.Bottom;
+		showNoticeCheckBox.AutoSize = true;
+		showNoticeCheckBox.Checked = true;
+		showNoticeCheckBox.CheckState = CheckState.Checked;
+		showNoticeCheckBox.Location = new Point(12, 371);
+		showNoticeCheckBox.Name = ResourceStringTable.LoadString(-800776895);
+		showNoticeCheckBox.Size = new Size(258, 21);
+		showNoticeCheckBox.TabIndex = 0;
+		showNoticeCheckBox.Text = ResourceStringTable.LoadString(-800776865);
+		showNoticeCheckBox.UseVisualStyleBackColor = true;
 		okButton.Anchor = AnchorStyles.Right | AnchorStyles.Bottom;
 		okButton.DialogResult = DialogResult.OK;
 		okButton.Location = new Point(465, 367);
@@ -96,7 +96,7 @@ public sealed class NoticeForm : Form
 		base.Controls.Add(headerTextBox);
 		base.Controls.Add(messagePanel);
 		base.Controls.Add(okButton);
-		base.Controls.Add(logEnabledCheckBox);
+		base.Controls.Add(showNoticeCheckBox);
 		base.FormBorderStyle = FormBorderStyle.FixedDialog;
 		base.MaximizeBox = false;
 		base.MinimizeBox = false;
@@ -112,9 +112,9 @@ public sealed class NoticeForm : Form
 
 	private void okButton_Click(object sender, EventArgs e)
 	{
-		// Runs only when OK is clicked, so closing the dialog another way leaves the logging
+		// Runs only when OK is clicked, so closing the dialog another way leaves the notice
 		// setting unchanged even if the box was unticked.
-		AppSettings.LogEnabled(logEnabledCheckBox.Checked);
+		AppSettings.ShowNotice(showNoticeCheckBox.Checked);
 	}
 
 	private void messageTextBox_LinkClicked(object sender, LinkClickedEventArgs e)

@@ -44,7 +44,7 @@ public static class Program
                 }
             }
         }
-        if (AppSettings.LogEnabled())
+        if (AppSettings.ShowNotice())
         {
             using (NoticeForm notice = new NoticeForm())
             {
@@ -63,7 +63,7 @@ public static class Program
         Registry.LocalMachine.CreateSubKey(ResourceStringTable.LoadString(-800755982)).Close();
         AppSettings.LoadFromRegistry();
         AppSettings.DataFolder(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data"));
-        ResourceCatalog.StartLoad(AppSettings.CaptionText(), AppSettings.FooterText());
+        ResourceCatalog.StartLoad(AppSettings.Language(), AppSettings.Profile());
         SessionLog.LogFooter = EcuHelpers.GetMachineId();
         SessionLog.WriteLogFile = UnlockForm.CheckCode(AppSettings.UserName());
     }

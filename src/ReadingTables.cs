@@ -6,10 +6,10 @@ public sealed class ReadingTables
     public System.Data.DataTable CommandTable;
 
     /// <summary>
-    /// The command definitions of the unit last chosen, whose id AppSettings.RetryCount holds.
+    /// The command definitions of the unit last chosen, whose id AppSettings.LastUnitId holds.
     /// </summary>
     public ReadingTables()
     {
-        CommandTable = ConfigTables.Load("commands.tsv", "Unit", AppSettings.RetryCount().ToString(System.Globalization.CultureInfo.InvariantCulture));
+        CommandTable = ConfigTables.Load("commands.tsv", "Unit", AppSettings.LastUnitId().ToString(System.Globalization.CultureInfo.InvariantCulture));
     }
 }

@@ -57,7 +57,7 @@ public static class ResourceCatalog
     /// </summary>
     public static void LoadConfig(string language)
     {
-        StartLoad(language, AppSettings.FooterText());
+        StartLoad(language, AppSettings.Profile());
     }
 
     /// <summary>
@@ -82,12 +82,12 @@ public static class ResourceCatalog
 
     public static string[] ListTitles()
     {
-        return ListCatalogs(AppSettings.CaptionText());
+        return ListCatalogs(AppSettings.Language());
     }
 
     public static string[] ListSecondaryTitles()
     {
-        return ListCatalogs(AppSettings.FooterText());
+        return ListCatalogs(AppSettings.Profile());
     }
 
     /// <summary>

@@ -78,9 +78,9 @@ public sealed class SerialDevice2 : SerialDevice4 {
                 OnConnected();
                 return;
             }
-            // Port setting 4 needs a separate handshake, and a pause to let it settle, before the
+            // Interface 4 needs a separate handshake, and a pause to let it settle, before the
             // serial port is opened.
-            if ( AppSettings.PortNumber() == 4 ) {
+            if ( AppSettings.InterfaceNumber() == 4 ) {
                 EcuSerialSession.RunHandshake();
                 Thread.Sleep( 500 );
             }

@@ -80,7 +80,7 @@ public sealed class SerialDevice3 : SerialDevice4
             else
             {
                 // Port number 4 gets an extra one-second wait before the port is opened.
-                if (AppSettings.PortNumber() == 4)
+                if (AppSettings.InterfaceNumber() == 4)
                 {
                     Thread.Sleep(1000);
                 }

@@ -117,15 +117,15 @@ public abstract class SerialDevice4
 
 	/// <summary>
 	/// Makes the session class for an interface: the interface text, and for some interfaces the
-	/// port number, pick the class (see README). Returns null for an unknown interface. It does no
+	/// interface number, pick the class (see README). Returns null for an unknown interface. It does no
 	/// I/O.
 	/// </summary>
 	public static SerialDevice4 Create(string interfaceText, string variant, byte address, List<DeviceCommand> infoCommands, List<DeviceCommand> paramCommands)
 	{
-		int portNumber = AppSettings.PortNumber();
+		int interfaceNumber = AppSettings.InterfaceNumber();
 		if (interfaceText == ResourceStringTable.LoadString(-800760199))
 		{
-			if (portNumber == 4)
+			if (interfaceNumber == 4)
 			{
 				return new PlcClient(address, infoCommands, paramCommands);
 			}
@@ -137,11 +137,11 @@ public abstract class SerialDevice4
 		}
 		if (interfaceText == ResourceStringTable.LoadString(-800760107))
 		{
-			if (portNumber == 1)
+			if (interfaceNumber == 1)
 			{
 				return new SerialDeviceClient(address, infoCommands, paramCommands);
 			}
-			if (portNumber == 4)
+			if (interfaceNumber == 4)
 			{
 				return new SerialDevice3(address, infoCommands, paramCommands);
 			}
@@ -149,7 +149,7 @@ public abstract class SerialDevice4
 		}
 		if (interfaceText == ResourceStringTable.LoadString(-800759904))
 		{
-			if (portNumber >= 4)
+			if (interfaceNumber >= 4)
 			{
 				return new SerialLink(address, infoCommands, paramCommands, variant);
 			}

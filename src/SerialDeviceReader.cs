@@ -166,9 +166,9 @@ public sealed class SerialDeviceReader : SerialDevice4
                 return;
             }
 
-            // Port setting 4 needs an extra handshake and a 500 ms settle time before the serial
+            // Interface 4 needs an extra handshake and a 500 ms settle time before the serial
             // port is opened.
-            if (AppSettings.PortNumber() == 4)
+            if (AppSettings.InterfaceNumber() == 4)
             {
                 EcuSerialSession.RunHandshake();
                 Thread.Sleep(500);

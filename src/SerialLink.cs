@@ -214,10 +214,10 @@ public sealed class SerialLink : SerialDevice4
                     SessionLog.Log(ResourceStringTable.LoadString(-800663969), 1);
                     throw new Exception(ResourceStringTable.LoadString(-800663969));
                 }
-                // Port setting 4 performs an extra exchange, then switches the line to 250000
+                // Interface 4 performs an extra exchange, then switches the line to 250000
                 // baud. Each read loop stops at a marker or after 20 characters, so a reply with
                 // no marker cannot grow the string without limit.
-                if (AppSettings.PortNumber() == 4)
+                if (AppSettings.InterfaceNumber() == 4)
                 {
                     port.ReadTimeout = 100;
                     WriteLine(ResourceStringTable.LoadString(-800663937));
@@ -248,9 +248,9 @@ public sealed class SerialLink : SerialDevice4
                 SendCommand(ResourceStringTable.LoadString(-800777878) + headerSuffix);
                 SendCommand(ResourceStringTable.LoadString(-800777881));
                 SendCommand(ResourceStringTable.LoadString(-800758743));
-                // Port setting 5 replaces both mode commands. Transmit later sends whatever these
+                // Interface 5 replaces both mode commands. Transmit later sends whatever these
                 // fields hold, so they have to be assigned before the first exchange.
-                if (AppSettings.PortNumber() == 5)
+                if (AppSettings.InterfaceNumber() == 5)
                 {
                     normalModeCommand = ResourceStringTable.LoadString(-800663673);
                     flowControlModeCommand = ResourceStringTable.LoadString(-800663660);
@@ -391,7 +391,7 @@ public sealed class SerialLink : SerialDevice4
                 try
                 {
                     port.ReadTimeout = 100;
-                    if (AppSettings.PortNumber() == 4)
+                    if (AppSettings.InterfaceNumber() == 4)
                     {
                         SendCommand(ResourceStringTable.LoadString(-800759040));
                     }
@@ -1073,7 +1073,7 @@ public sealed class SerialLink : SerialDevice4
             }
             else
             {
-                if (AppSettings.PortNumber() == 4)
+                if (AppSettings.InterfaceNumber() == 4)
                 {
                     this.SendCommand(ResourceStringTable.LoadString(-800773583));
                 }
@@ -1154,20 +1154,20 @@ public sealed class SerialLink : SerialDevice4
                 {
                     data.Add(lineBytes[i]);
                 }
-                if (AppSettings.PortNumber() == 4)
+                if (AppSettings.InterfaceNumber() == 4)
                 {
                     this.SendCommand(this.flowControlModeCommand);
                 }
                 this.WriteLine(EcuHelpers.ToHexString(this.address) + ResourceStringTable.LoadString(-800663605));
                 reply = this.ReadResponse();
-                if (AppSettings.PortNumber() == 4)
+                if (AppSettings.InterfaceNumber() == 4)
                 {
                     this.SendCommand(this.normalModeCommand);
                 }
-                // On port 5, this marker in the flow-control reply causes the first frame to be
+                // On interface 5, this marker in the flow-control reply causes the first frame to be
                 // resent after a busy-wait of 180 ms. The data gathered so far is discarded and
                 // replaced by the new first frame's data.
-                if (AppSettings.PortNumber() == 5)
+                if (AppSettings.InterfaceNumber() == 5)
                 {
                     if (reply.Contains(ResourceStringTable.LoadString(-800757919)))
                     {
@@ -1307,12 +1307,12 @@ public sealed class SerialLink : SerialDevice4
     }
 
     /// <summary>
-    /// On port 5, every occurrence of the separator string is removed before sending. The log shows
+    /// On interface 5, every occurrence of the separator string is removed before sending. The log shows
     /// the text as it was sent.
     /// </summary>
     private void WriteLine(string line)
     {
-        if (AppSettings.PortNumber() == 5)
+        if (AppSettings.InterfaceNumber() == 5)
         {
             SessionLog.Log(ResourceStringTable.LoadString(-800777992) + line.Replace(ResourceStringTable.LoadString(-800756651), string.Empty), 0);
             this.port.WriteLine(line.Replace(ResourceStringTable.LoadString(-800756651), string.Empty));

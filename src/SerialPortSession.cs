@@ -117,9 +117,9 @@ public sealed class SerialPortSession : SerialDevice4
                 port.Open();
                 SessionLog.Log(ResourceStringTable.LoadString(-800758841), 1);
                 SessionLog.Log(ResourceStringTable.LoadString(-800758815), 1);
-                // Setting 3 gets longer timeouts throughout: 5 s for the first reply here, and 2 s
+                // Interface 3 gets longer timeouts throughout: 5 s for the first reply here, and 2 s
                 // rather than 1 s afterwards.
-                if (AppSettings.PortNumber() == 3)
+                if (AppSettings.InterfaceNumber() == 3)
                 {
                     port.ReadTimeout = 5000;
                 }
@@ -137,7 +137,7 @@ public sealed class SerialPortSession : SerialDevice4
                     SessionLog.Log(ResourceStringTable.LoadString(-800758990), 1);
                     throw new Exception(ResourceStringTable.LoadString(-800758990));
                 }
-                if (AppSettings.PortNumber() == 3)
+                if (AppSettings.InterfaceNumber() == 3)
                 {
                     port.ReadTimeout = 2000;
                 }
@@ -831,8 +831,8 @@ public sealed class SerialPortSession : SerialDevice4
             TakePort();
             lastActivityTime = SessionLog.ElapsedMilliseconds();
             response = Transmit(request);
-            // Setting 3 retries up to two more times on an empty reply.
-            if (AppSettings.PortNumber() == 3)
+            // Interface 3 retries up to two more times on an empty reply.
+            if (AppSettings.InterfaceNumber() == 3)
             {
                 if (response.Length == 0)
                 {
@@ -893,8 +893,8 @@ public sealed class SerialPortSession : SerialDevice4
     private void SendText(string text)
     {
         SessionLog.Log(ResourceStringTable.LoadString(-800777992) + text, 0);
-        // Setting 3 writes one character at a time and then the line ending.
-        if (AppSettings.PortNumber() == 3)
+        // Interface 3 writes one character at a time and then the line ending.
+        if (AppSettings.InterfaceNumber() == 3)
         {
             for (int i = 0; i < text.Length; i++)
             {
@@ -908,7 +908,7 @@ public sealed class SerialPortSession : SerialDevice4
         }
     }
     /// <summary>
-    /// When the reply lacks the OK marker, setting 3 reads one extra reply, since the first may be
+    /// When the reply lacks the OK marker, interface 3 reads one extra reply, since the first may be
     /// an echo.
     /// </summary>
     private string SendAtCommand(string command)
@@ -919,7 +919,7 @@ public sealed class SerialPortSession : SerialDevice4
         if (!reply.Contains(ResourceStringTable.LoadString(-800777995)))
         {
             SessionLog.Log(ResourceStringTable.LoadString(-800778226) + command + ResourceStringTable.LoadString(-800778234), 0);
-            if (AppSettings.PortNumber() == 3)
+            if (AppSettings.InterfaceNumber() == 3)
             {
                 reply = ReadResponse();
                 SessionLog.Log(ResourceStringTable.LoadString(-800778194) + reply, 0);

@@ -97,8 +97,8 @@ public sealed class SerialReader : SerialDevice4 {
                 port.Open();
                 SessionLog.Log(ResourceStringTable.LoadString(-800758841), 1);
                 SessionLog.Log(ResourceStringTable.LoadString(-800758815), 1);
-                // Port setting 3 gets longer timeouts and one retry in SendAtCommand.
-                if (AppSettings.PortNumber() == 3) {
+                // Interface 3 gets longer timeouts and one retry in SendAtCommand.
+                if (AppSettings.InterfaceNumber() == 3) {
                     port.ReadTimeout = 5000;
                 } else {
                     port.ReadTimeout = 3000;
@@ -117,7 +117,7 @@ public sealed class SerialReader : SerialDevice4 {
                     WriteCommand(ResourceStringTable.LoadString(-800759040));
                     banner = ReadResponse();
                 }
-                if (AppSettings.PortNumber() == 3) {
+                if (AppSettings.InterfaceNumber() == 3) {
                     port.ReadTimeout = 2000;
                 } else {
                     port.ReadTimeout = 1500;
@@ -744,7 +744,7 @@ public sealed class SerialReader : SerialDevice4 {
         string response = ReadResponse();
         if (!response.Contains(ResourceStringTable.LoadString(-800777995))) {
             SessionLog.Log(ResourceStringTable.LoadString(-800778226) + command + ResourceStringTable.LoadString(-800778234), 0);
-            if (AppSettings.PortNumber() == 3) {
+            if (AppSettings.InterfaceNumber() == 3) {
                 WriteCommand(command);
                 response = ReadResponse();
             }

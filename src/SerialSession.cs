@@ -123,9 +123,9 @@ public sealed class SerialSession : SerialDevice4
                 port.Open();
                 SessionLog.Log(ResourceStringTable.LoadString(-800758841), 1);
                 SessionLog.Log(ResourceStringTable.LoadString(-800758815), 1);
-                // PortNumber 3 gets longer timeouts during the reset, and later during normal
+                // Interface 3 gets longer timeouts during the reset, and later during normal
                 // traffic.
-                if (AppSettings.PortNumber() == 3)
+                if (AppSettings.InterfaceNumber() == 3)
                 {
                     port.ReadTimeout = 5000;
                 }
@@ -149,7 +149,7 @@ public sealed class SerialSession : SerialDevice4
                     WriteLine(ResourceStringTable.LoadString(-800759040));
                     reply = ReadUntilPrompt();
                 }
-                if (AppSettings.PortNumber() == 3)
+                if (AppSettings.InterfaceNumber() == 3)
                 {
                     port.ReadTimeout = 2000;
                 }
@@ -963,7 +963,7 @@ public sealed class SerialSession : SerialDevice4
         port.Write(port.NewLine);
     }
     /// <summary>
-    /// If the confirmation text is missing, the command is resent once, and only when PortNumber is
+    /// If the confirmation text is missing, the command is resent once, and only when InterfaceNumber is
     /// 3. The second reply is not checked.
     /// </summary>
     private void SendAtCommand(string command)
@@ -973,7 +973,7 @@ public sealed class SerialSession : SerialDevice4
         if (!reply.Contains(ResourceStringTable.LoadString(-800777995)))
         {
             SessionLog.Log(ResourceStringTable.LoadString(-800778226) + command + ResourceStringTable.LoadString(-800778234), 0);
-            if (AppSettings.PortNumber() == 3)
+            if (AppSettings.InterfaceNumber() == 3)
             {
                 WriteLine(command);
                 reply = ReadUntilPrompt();

@@ -86,17 +86,17 @@ public sealed class SettingsForm : System.Windows.Forms.Form
 		{
 			profileComboBox.Items.Add(profiles[i]);
 		}
-		serialPortsCheckBox.Checked = AppSettings.SoundEnabled();
+		serialPortsCheckBox.Checked = AppSettings.ListSystemPorts();
 		// Passing null for both arguments is harmless because the handler never reads sender or e.
 		// It must run before the SelectedItem assignments below so the port list already holds the
 		// saved device name when it is selected.
 		serialPortsCheckBox_CheckedChanged(null, null);
-		profileComboBox.SelectedItem = AppSettings.FooterText();
-		languageComboBox.SelectedItem = AppSettings.CaptionText();
+		profileComboBox.SelectedItem = AppSettings.Profile();
+		languageComboBox.SelectedItem = AppSettings.Language();
 		// The interface list is stored one-based, so stored value 1 selects index 0. A stored
 		// value outside 1 to 4 would make this assignment throw, since the list holds exactly four
 		// entries.
-		interfaceComboBox.SelectedIndex = AppSettings.PortNumber() - 1;
+		interfaceComboBox.SelectedIndex = AppSettings.InterfaceNumber() - 1;
 		portComboBox.SelectedItem = AppSettings.DeviceName();
 		// The baud list holds strings, so the saved integer is turned into text before matching.
 		// If no entry equals it, the selection is left unchanged.
@@ -637,13 +637,13 @@ public sealed class SettingsForm : System.Windows.Forms.Form
 	private void okButton_Click(object sender, System.EventArgs e)
 	{
 		// This reverses the one-based mapping used on load: index 0 is stored as 1.
-		AppSettings.PortNumber(interfaceComboBox.SelectedIndex + 1);
+		AppSettings.InterfaceNumber(interfaceComboBox.SelectedIndex + 1);
 		// If no port is selected, FormatValue receives null and falls back to the device name
 		// already stored.
 		AppSettings.DeviceName(EcuHelpers.FormatValue(portComboBox.SelectedItem, AppSettings.DeviceName()));
 		// If no baud rate is selected, the rate already stored is kept the same way.
 		AppSettings.BaudRate(EcuHelpers.ToIntOrZero(EcuHelpers.FormatValue(baudRateComboBox.SelectedItem, string.Concat(AppSettings.BaudRate()))));
-		AppSettings.SoundEnabled(serialPortsCheckBox.Checked);
+		AppSettings.ListSystemPorts(serialPortsCheckBox.Checked);
 		AppSettings.LanguageCode((string)regionComboBox.SelectedItem);
 		AppSettings.MainHeader(mainHeaderTextBox.Text);
 		AppSettings.SubHeader(subHeaderTextBox.Text);
@@ -664,13 +664,13 @@ public sealed class SettingsForm : System.Windows.Forms.Form
 		AppSettings.MediumFont(mediumFontValueLabel.Font);
 		AppSettings.HeaderFont(headerFontValueLabel.Font);
 		AppSettings.TextColor(mediumFontValueLabel.ForeColor);
-		AppSettings.CaptionText(languageComboBox.SelectedItem.ToString());
-		AppSettings.FooterText(profileComboBox.SelectedItem.ToString());
+		AppSettings.Language(languageComboBox.SelectedItem.ToString());
+		AppSettings.Profile(profileComboBox.SelectedItem.ToString());
 		AppSettings.TitleFont(titleFontValueLabel.Font);
 		AppSettings.SubtitleFont(subtitleFontValueLabel.Font);
 		// The language and profile are reloaded from the values just stored, before saving, so the
 		// rest of the program uses the confirmed choice.
-		ResourceCatalog.StartLoad(AppSettings.CaptionText(), AppSettings.FooterText());
+		ResourceCatalog.StartLoad(AppSettings.Language(), AppSettings.Profile());
 		AppSettings.SaveToRegistry();
 	}
 	private void smallFontButton_Click(object sender, System.EventArgs e)
@@ -727,11 +727,9 @@ public sealed class SettingsForm : System.Windows.Forms.Form
 	/// </summary>
 	private void ApplyTranslations()
 	{
-		System.Windows.Forms.Control control;
 		System.Collections.Generic.List<System.Windows.Forms.Control> controls = CollectControls(this, 1);
-		foreach (System.Windows.Forms.Control item in controls)
+		foreach (System.Windows.Forms.Control control in controls)
 		{
-			control = item;
 			if (control.Tag == null)
 			{
 				continue;
@@ -756,20 +754,20 @@ public sealed class SettingsForm : System.Windows.Forms.Form
 				((System.Windows.Forms.CheckBox)control).Text = text;
 			}
 		}
-		string text2 = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800774022));
-		if (text2 != null)
+		string title = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800774022));
+		if (title != null)
 		{
-			generalTabPage.Text = text2;
+			generalTabPage.Text = title;
 		}
-		text2 = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800774027));
-		if (text2 != null)
+		title = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800774027));
+		if (title != null)
 		{
-			appearanceTabPage.Text = text2;
+			appearanceTabPage.Text = title;
 		}
-		text2 = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800773760));
-		if (text2 != null)
+		title = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800773760));
+		if (title != null)
 		{
-			Text = text2;
+			Text = title;
 		}
 	}
 	/// <summary>
@@ -779,15 +777,13 @@ public sealed class SettingsForm : System.Windows.Forms.Form
 	/// </summary>
 	public static System.Collections.Generic.List<System.Windows.Forms.Control> CollectControls(System.Windows.Forms.Control control, int depth)
 	{
-		System.Windows.Forms.Control control2;
 		System.Collections.Generic.List<System.Windows.Forms.Control> result = new System.Collections.Generic.List<System.Windows.Forms.Control>();
 		if (depth < 10)
 		{
 			foreach (System.Windows.Forms.Control child in control.Controls)
 			{
-				control2 = child;
-				result.AddRange(CollectControls(control2, depth + 1));
-				result.Add(control2);
+				result.AddRange(CollectControls(child, depth + 1));
+				result.Add(child);
 			}
 		}
 		return result;
@@ -804,17 +800,17 @@ public sealed class SettingsForm : System.Windows.Forms.Form
 	/// </summary>
 	private void SettingsForm_FormClosing(object sender, System.Windows.Forms.FormClosingEventArgs e)
 	{
-		ResourceCatalog.LoadConfig(AppSettings.CaptionText());
+		ResourceCatalog.LoadConfig(AppSettings.Language());
 	}
 	private void testButton_Click(object sender, System.EventArgs e)
 	{
 		// Like OK, an empty selection falls back to the stored device name and baud rate.
 		string portPath = EcuHelpers.FormatValue(portComboBox.SelectedItem, AppSettings.DeviceName());
-		int val = EcuHelpers.ToIntOrZero(EcuHelpers.FormatValue(baudRateComboBox.SelectedItem, string.Concat(AppSettings.BaudRate())));
+		int baudRate = EcuHelpers.ToIntOrZero(EcuHelpers.FormatValue(baudRateComboBox.SelectedItem, string.Concat(AppSettings.BaudRate())));
 		// The same one-based interface number that is saved to settings is passed here to
 		// TerminalForm.
-		int timerDivider = interfaceComboBox.SelectedIndex + 1;
-		new TerminalForm(portPath, val, timerDivider).ShowDialog();
+		int interfaceNumber = interfaceComboBox.SelectedIndex + 1;
+		new TerminalForm(portPath, baudRate, interfaceNumber).ShowDialog();
 	}
 	private void interfaceComboBox_SelectedIndexChanged(object sender, System.EventArgs e)
 	{

@@ -16,7 +16,7 @@ public class DeviceTests : IDisposable
     {
         // Simulated poll loops end once simulation is off.
         SessionLog.SimulationMode = false;
-        AppSettings.PortNumber(1);
+        AppSettings.InterfaceNumber(1);
         AppSettings.DeviceName(ResourceStringTable.LoadString(-800756370));
     }
 
@@ -58,7 +58,7 @@ public class DeviceTests : IDisposable
     [InlineData(-800756721, 1, typeof(SerialReader))]
     public void SimulatedSessionRunsEveryJob(int interfaceId, int port, Type expected)
     {
-        AppSettings.PortNumber(port);
+        AppSettings.InterfaceNumber(port);
         List<DeviceCommand> info = new List<DeviceCommand> { Command("021A90", 0, string.Empty), Command("021A91", 1, ResourceStringTable.LoadString(-800794219)) };
         List<DeviceCommand> param = new List<DeviceCommand> { Command("022101", 0, string.Empty) };
         param[0].Enabled = true;

@@ -19,10 +19,10 @@ public class FormTests
     public void SettingsFormShowsTheStoredSettingsAndOkSavesThem()
     {
         Program.Start();
-        int port = AppSettings.PortNumber();
+        int port = AppSettings.InterfaceNumber();
         int rate = AppSettings.BaudRate();
         int lineWidth = AppSettings.LineWidth();
-        AppSettings.PortNumber(3);
+        AppSettings.InterfaceNumber(3);
         try
         {
             using (SettingsForm form = new SettingsForm())
@@ -37,10 +37,10 @@ public class FormTests
                 Field<ComboBox>(form, "lineWidthComboBox").Text = "3";
                 Field<Button>(form, "okButton").PerformClick();
             }
-            AppSettings.PortNumber(4);
+            AppSettings.InterfaceNumber(4);
             AppSettings.BaudRate(0);
             AppSettings.LoadFromRegistry();
-            Assert.Equal(2, AppSettings.PortNumber());
+            Assert.Equal(2, AppSettings.InterfaceNumber());
             Assert.Equal(rate, AppSettings.BaudRate());
             Assert.Equal(3, AppSettings.LineWidth());
             // Opening the dialog again and pressing OK keeps it.
@@ -53,7 +53,7 @@ public class FormTests
         }
         finally
         {
-            AppSettings.PortNumber(port);
+            AppSettings.InterfaceNumber(port);
             AppSettings.LineWidth(lineWidth);
             AppSettings.SaveToRegistry();
         }

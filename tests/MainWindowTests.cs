@@ -85,8 +85,8 @@ public class MainWindowTests : IDisposable
     {
         Program.Start();
         Program.SimulateConnects = true;
-        AppSettings.PortNumber(1);
-        AppSettings.RetryCount(1);
+        AppSettings.InterfaceNumber(1);
+        AppSettings.LastUnitId(1);
         user = new DialogUser();
         window = new MainForm2();
         window.Show();
@@ -200,7 +200,7 @@ public class MainWindowTests : IDisposable
     [Fact]
     public void AnInterfaceSetAgainstThePortShowsTheWarningInstead()
     {
-        AppSettings.PortNumber(2);
+        AppSettings.InterfaceNumber(2);
         Click("connectButton");
         Assert.Null(Field<SerialDevice4>("session"));
         Assert.True(user.WarningsSeen > 0);
@@ -270,23 +270,23 @@ public class MainWindowTests : IDisposable
     [Fact]
     public void ClosingTheWindowKeepsTheNoticesChoiceForTheNextStart()
     {
-        bool logEnabled = AppSettings.LogEnabled();
+        bool showNotice = AppSettings.ShowNotice();
         AppSettings.SaveToRegistry();
         try
         {
             using (NoticeForm notice = new NoticeForm())
             {
                 notice.Show();
-                FormTests.Field<CheckBox>(notice, "logEnabledCheckBox").Checked = !logEnabled;
+                FormTests.Field<CheckBox>(notice, "showNoticeCheckBox").Checked = !showNotice;
                 FormTests.Field<Button>(notice, "okButton").PerformClick();
             }
             window.Close();
             Program.Start();
-            Assert.Equal(!logEnabled, AppSettings.LogEnabled());
+            Assert.Equal(!showNotice, AppSettings.ShowNotice());
         }
         finally
         {
-            AppSettings.LogEnabled(logEnabled);
+            AppSettings.ShowNotice(showNotice);
             AppSettings.SaveToRegistry();
         }
     }

@@ -167,13 +167,13 @@ public class SupportTests
             Assert.Equal("abc123", ResourceCatalog.FindEntryByPrefix(string.Empty, "abc"));
             Assert.Equal(string.Empty, ResourceCatalog.FindEntryByPrefix(string.Empty, string.Empty));
             Assert.Equal(string.Empty, ResourceCatalog.FindEntryByPrefix(string.Empty, "abd"));
-            Assert.Contains(AppSettings.CaptionText(), ResourceCatalog.ListTitles());
+            Assert.Contains(AppSettings.Language(), ResourceCatalog.ListTitles());
             Assert.Contains("base", ResourceCatalog.ListSecondaryTitles());
         }
         finally
         {
             AppSettings.DataFolder(previous);
-            ResourceCatalog.StartLoad(AppSettings.CaptionText(), AppSettings.FooterText());
+            ResourceCatalog.StartLoad(AppSettings.Language(), AppSettings.Profile());
             Directory.Delete(folder, true);
         }
     }
@@ -182,17 +182,17 @@ public class SupportTests
     public void SettingsRoundTripThroughTheRegistry()
     {
         Program.Start();
-        int port = AppSettings.PortNumber();
+        int port = AppSettings.InterfaceNumber();
         Font title = AppSettings.TitleFont();
         try
         {
-            AppSettings.PortNumber(3);
+            AppSettings.InterfaceNumber(3);
             AppSettings.TitleFont(new Font(title.FontFamily, 13.5f));
             AppSettings.SaveToRegistry();
-            AppSettings.PortNumber(1);
+            AppSettings.InterfaceNumber(1);
             AppSettings.TitleFont(title);
             AppSettings.LoadFromRegistry();
-            Assert.Equal(3, AppSettings.PortNumber());
+            Assert.Equal(3, AppSettings.InterfaceNumber());
             Assert.Equal(13.5f, AppSettings.TitleFont().SizeInPoints);
 
             // A stored style that names both words comes back bold and italic.
@@ -206,7 +206,7 @@ public class SupportTests
         }
         finally
         {
-            AppSettings.PortNumber(port);
+            AppSettings.InterfaceNumber(port);
             AppSettings.TitleFont(title);
             AppSettings.SaveToRegistry();
         }
