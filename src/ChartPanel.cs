@@ -18,10 +18,10 @@ public sealed class ChartPanel : Panel
         this.InitializeComponents();
 
     }
-    public ChartPanel(int intChannel)
+    public ChartPanel(int seriesIndex)
         : base()
     {
-        this.seriesIndex = intChannel;
+        this.seriesIndex = seriesIndex;
         this.InitializeComponents();
     }
 
@@ -77,9 +77,9 @@ public sealed class ChartPanel : Panel
     /**
      * 系列番号を設定
      */
-    public void SetSeriesIndex(int channel)
+    public void SetSeriesIndex(int index)
     {
-        seriesIndex = channel;
+        seriesIndex = index;
     }
 
     /**
@@ -104,18 +104,18 @@ public sealed class ChartPanel : Panel
         }
         int step = 40;
 
-        MeasurementSet r = SessionLog.CurrentSample();
-        if (r == null)
+        MeasurementSet set = SessionLog.CurrentSample();
+        if (set == null)
         {
             return;
         }
-        if (r.ColumnNames.Count == 0)
+        if (set.ColumnNames.Count == 0)
         {
             return;
         }
-        if (r.Records.Count > 0)
+        if (set.Records.Count > 0)
         {
-            int imageWidth = (int)(r.Records.Count*scale);
+            int imageWidth = (int)(set.Records.Count*scale);
             // Auto-follow applies only while the thumb sits within 30 positions of the end and
             // adaptive polling is on, so a user who scrolled back is not pulled forward.
             bool enableToMove = scrollBar.Value>scrollBar.Maximum-30 && SessionLog.AdaptivePolling;
@@ -123,7 +123,7 @@ public sealed class ChartPanel : Panel
             {
                 // Maximum is the first record index that still fills the plot, e.g. 1000 records
                 // at 2 px over 500 px gives 1000 - 250 = 750.
-                scrollBar.Maximum = r.Records.Count - (int)(w / scale);
+                scrollBar.Maximum = set.Records.Count - (int)(w / scale);
                 scrollBar.Enabled = true;
 
                 if(enableToMove || firstDraw)
@@ -145,7 +145,7 @@ public sealed class ChartPanel : Panel
             scrollBar.Enabled = false;
         }
         firstDraw = false;
-        int x0;
+        int gridY;
         int i;
 
         List<String> units = new List<String>();
@@ -155,61 +155,61 @@ public sealed class ChartPanel : Panel
         List<decimal> maximums = new List<decimal>();
 		// Columns that share a protocol string share one axis: the first such column opens the
 		// entry, later ones widen its min/max range.
-		for (int c = 0; c < r.ColumnNames.Count; c++)
+		for (int c = 0; c < set.ColumnNames.Count; c++)
 		{
 			// ColumnFlags[c] is indexed by the series number, so seriesIndex must be below its
 			// length for every column.
-			if (r.ColumnFlags[c][seriesIndex]){
+			if (set.ColumnFlags[c][seriesIndex]){
 				int j = -1;
 				for(int k = 0; k < units.Count; k++)
 				{
-					if(units[k] == r.ColumnProtocols[c])
+					if(units[k] == set.ColumnProtocols[c])
 					{
 						j = k;
 						break;
 					}
 				}
-                float Zoom = 1f;
+                float zoom = 1f;
                 if (j == -1)
                 {
-                    units.Add(r.ColumnProtocols[c]);
-                    minimums.Add(r.Minimums[c]);
-                    maximums.Add(r.Maximums[c]);
+                    units.Add(set.ColumnProtocols[c]);
+                    minimums.Add(set.Minimums[c]);
+                    maximums.Add(set.Maximums[c]);
                     // Zoom maps the value range onto the plot height, e.g. range 0..250 over h =
                     // 500 gives 2 px per unit; an equal min and max leaves it at 1.
-                    if (r.Maximums[c] - r.Minimums[c] != 0){ Zoom = (float)h / (float)(r.Maximums[c] - r.Minimums[c]);
+                    if (set.Maximums[c] - set.Minimums[c] != 0){ zoom = h / (float)(set.Maximums[c] - set.Minimums[c]);
                     }
                     // The cap keeps a near-flat range from scaling lines far outside the plot.
-                    if (Zoom > 100000){Zoom = 100000;
+                    if (zoom > 100000){zoom = 100000;
                     }
-                    if (Zoom == 0){Zoom = 1;
+                    if (zoom == 0){zoom = 1;
                     }
-                    zooms.Add(Zoom);
+                    zooms.Add(zoom);
                     colors.Add(AppSettings.PaletteColor(c));
                 }
                 else
                 {
-                    if (minimums[j] > r.Minimums[c])
+                    if (minimums[j] > set.Minimums[c])
                     {
-                        minimums[j] = r.Minimums[c];
+                        minimums[j] = set.Minimums[c];
                     }
-                    if (maximums[j] < r.Maximums[c])
+                    if (maximums[j] < set.Maximums[c])
                     {
-                        maximums[j] = r.Maximums[c];
+                        maximums[j] = set.Maximums[c];
                     }
                     if (maximums[j] - minimums[j] != 0)
                     {
-                        Zoom = (float)h / (float)(maximums[j] - minimums[j]);
+                        zoom = h / (float)(maximums[j] - minimums[j]);
                     }
-                    if (Zoom > 100000)
+                    if (zoom > 100000)
                     {
-                        Zoom = 100000;
+                        zoom = 100000;
                     }
-                    if (Zoom == 0)
+                    if (zoom == 0)
                     {
-                        Zoom = 1;
+                        zoom = 1;
                     }
-                    zooms[j] = Zoom;
+                    zooms[j] = zoom;
                 }
             }
         }
@@ -217,155 +217,155 @@ public sealed class ChartPanel : Panel
         System.Threading.Thread.Sleep(1);
 
         this.plotView.BackColor = AppSettings.BackColor();
-        Pen myPen = new Pen(AppSettings.GridColor(), 1);
-        myPen.DashStyle = DashStyle.Dot;
-        g.DrawLine(myPen, 60, 4, 60, h + 4);
-        g.DrawLine(myPen, w + 60, 4, w + 60, h + 4);
+        Pen verticalGridPen = new Pen(AppSettings.GridColor(), 1);
+        verticalGridPen.DashStyle = DashStyle.Dot;
+        g.DrawLine(verticalGridPen, 60, 4, 60, h + 4);
+        g.DrawLine(verticalGridPen, w + 60, 4, w + 60, h + 4);
         // Vertical grid lines every 40 px starting at x = 100; the time labels below use the same
         // 40 px spacing.
         for (i = 100; i < w + 60; i += 40)
         {
-            g.DrawLine(myPen, i, 4, i, h + 4);
+            g.DrawLine(verticalGridPen, i, 4, i, h + 4);
         }
-        Pen myPen2 = new Pen(AppSettings.GridColor(), 1);
-        myPen2.DashStyle = DashStyle.Dot;
-        g.DrawLine(myPen2, 60, 4, w + 60, 4);
-        g.DrawLine(myPen2, 60, h + 4, w + 60, h + 4);
-        x0 = (int)(h + 4 - step);
-        while (x0 > 4)
+        Pen horizontalGridPen = new Pen(AppSettings.GridColor(), 1);
+        horizontalGridPen.DashStyle = DashStyle.Dot;
+        g.DrawLine(horizontalGridPen, 60, 4, w + 60, 4);
+        g.DrawLine(horizontalGridPen, 60, h + 4, w + 60, h + 4);
+        gridY = (int)(h + 4 - step);
+        while (gridY > 4)
         {
-            g.DrawLine(myPen2, 60, x0, w + 60, x0);
-            x0 -= step;
+            g.DrawLine(horizontalGridPen, 60, gridY, w + 60, gridY);
+            gridY -= step;
         }
-        myPen.Dispose();
-        myPen2.Dispose();
+        verticalGridPen.Dispose();
+        horizontalGridPen.Dispose();
 
-        Font myFont1 = AppSettings.SmallFont();
-        int y0 = (int)(g.MeasureString(ResourceStringTable.LoadString(-800773231), myFont1).Height * 1.0);
+        Font labelFont = AppSettings.SmallFont();
+        int lineHeight = (int)g.MeasureString(ResourceStringTable.LoadString(-800773231), labelFont).Height;
 
-        StringFormat myStringFormat = new StringFormat();
-        myStringFormat.Alignment = StringAlignment.Far;
+        StringFormat alignment = new StringFormat();
+        alignment.Alignment = StringAlignment.Far;
 
         for (int f = 0; f < zooms.Count; f++)
         {
-            SolidBrush brTemp = new SolidBrush(colors[f]);
+            SolidBrush brush = new SolidBrush(colors[f]);
             // One label per horizontal grid line, from the bottom up; each later axis is shifted
             // 10 px up so labels of different units do not overlap.
-            for (int h1 = (int)(h + 4); h1 > 4; h1 -= step)
+            for (int labelY = (int)(h + 4); labelY > 4; labelY -= step)
             {
                 String format = ResourceStringTable.LoadString(-800773204);
                 // Label value is the axis minimum plus the pixel distance from the bottom divided
                 // by that axis's zoom.
-                double foo = (float)(float)minimums[f] + ((h + 4) - h1) / zooms[f];
+                double labelValue = (float)minimums[f] + ((h + 4) - labelY) / zooms[f];
                 // Larger magnitudes switch to a different format, checked in rising order so the
                 // last threshold passed wins.
-                if (Math.Abs(foo) > 10)
+                if (Math.Abs(labelValue) > 10)
                 {
                     format = ResourceStringTable.LoadString(-800773188);
                 }
-                if (Math.Abs(foo) > 100)
+                if (Math.Abs(labelValue) > 100)
                 {
                     format = ResourceStringTable.LoadString(-800773173);
                 }
-                if (Math.Abs(foo) > 1000)
+                if (Math.Abs(labelValue) > 1000)
                 {
                     format = ResourceStringTable.LoadString(-800773159);
                 }
 
-                g.DrawString(string.Format(format, foo) + ResourceStringTable.LoadString(-800756651) + units[f], myFont1, brTemp, 58, h1 - f * 10, myStringFormat);
+                g.DrawString(string.Format(format, labelValue) + ResourceStringTable.LoadString(-800756651) + units[f], labelFont, brush, 58, labelY - f * 10, alignment);
             }
-            brTemp.Dispose();
+            brush.Dispose();
         }
-        myStringFormat.Dispose();
+        alignment.Dispose();
 
-        Font myFont = AppSettings.HeaderFont();
-        myStringFormat = new StringFormat();
-        myStringFormat.Alignment = StringAlignment.Far;
-        int wc = 9;
-        y0 = (int)(g.MeasureString(ResourceStringTable.LoadString(-800770419), myFont).Height * 1.0);
+        Font font = AppSettings.HeaderFont();
+        alignment = new StringFormat();
+        alignment.Alignment = StringAlignment.Far;
+        int legendY = 9;
+        lineHeight = (int)g.MeasureString(ResourceStringTable.LoadString(-800770419), font).Height;
         // Legend of visible column names, right-aligned at the plot's right edge, one header-font
         // line each.
-        for (int c = 0; c < r.ColumnNames.Count; c++)
+        for (int c = 0; c < set.ColumnNames.Count; c++)
         {
-            if (r.ColumnFlags[c][seriesIndex])
+            if (set.ColumnFlags[c][seriesIndex])
             {
-                SolidBrush brTemp = new SolidBrush(AppSettings.PaletteColor(c));
-                g.DrawString(r.ColumnNames[c], myFont, brTemp, (60 + w) - 3, wc, myStringFormat);
-                wc += y0;
-                brTemp.Dispose();
+                SolidBrush brush = new SolidBrush(AppSettings.PaletteColor(c));
+                g.DrawString(set.ColumnNames[c], font, brush, (60 + w) - 3, legendY, alignment);
+                legendY += lineHeight;
+                brush.Dispose();
             }
         }
-        myStringFormat.Dispose();
-        myFont = AppSettings.MediumFont();
-        myStringFormat = new StringFormat();
-        myStringFormat.Alignment = StringAlignment.Center;
-        SolidBrush myBrushRed = new SolidBrush(AppSettings.TextColor());
-        for (int c = 0; c < r.ColumnNames.Count; c++)
+        alignment.Dispose();
+        font = AppSettings.MediumFont();
+        alignment = new StringFormat();
+        alignment.Alignment = StringAlignment.Center;
+        SolidBrush textBrush = new SolidBrush(AppSettings.TextColor());
+        for (int c = 0; c < set.ColumnNames.Count; c++)
         {
             System.Threading.Thread.Sleep(1);
-            if (r.ColumnFlags[c][seriesIndex])
+            if (set.ColumnFlags[c][seriesIndex])
             {
-                Pen myPen_0 = new Pen(AppSettings.PaletteColor(c), AppSettings.LineWidth());
+                Pen linePen = new Pen(AppSettings.PaletteColor(c), AppSettings.LineWidth());
                 int start = scrollBar.Value;
                 // Clamps the start when records shrink below the scroll position, so the loop
                 // simply draws nothing.
-                if (r.Records.Count < start)
+                if (set.Records.Count < start)
                 {
-                    start = r.Records.Count;
+                    start = set.Records.Count;
                 }
-                float _a = 60;
-                float _b = h + 4;
+                float previousX = 60;
+                float previousY = h + 4;
                 // Starts one step left of the margin so the first record lands at x = 60.
-                float _ax = 60 - scale;
-                float _bo = h + 4;
-                int j2 = 0;
-                float ul1 = 1;
-                decimal axisMinimum = r.Minimums[c];
+                float x = 60 - scale;
+                float y = h + 4;
+                int pointCount = 0;
+                float axisZoom = 1;
+                decimal axisMinimum = set.Minimums[c];
 
                 // Picks the zoom and minimum of this column's unit axis; 1 and the column's own
                 // minimum are kept if no entry matches.
                 for (int ui = 0; ui < units.Count; ui++)
                 {
-                    if (units[ui] == r.ColumnProtocols[c])
+                    if (units[ui] == set.ColumnProtocols[c])
                     {
-                        ul1 = zooms[ui];
+                        axisZoom = zooms[ui];
                         axisMinimum = minimums[ui];
                         break;
                     }
                 }
-                int m1 = 100;
+                int nextLabelX = 100;
                 // Draws at most w / scale records, which fits the visible width.
-                for (int m0 = start; m0 < r.Records.Count && m0 < (start + (int)(w / scale)); m0++)
+                for (int index = start; index < set.Records.Count && index < (start + (int)(w / scale)); index++)
                 {
-                    _a = _ax;
-                    _b = _bo;
-                    _ax = _ax + scale;
+                    previousX = x;
+                    previousY = y;
+                    x = x + scale;
                     // Offsets by the shared axis minimum that the labels use.
-                    _bo = h + 4 - (float)(r.Records[m0].NumericValues[c] - axisMinimum) * ul1;
+                    y = h + 4 - (float)(set.Records[index].NumericValues[c] - axisMinimum) * axisZoom;
                     // The first point has no predecessor, so no segment is drawn for it.
-                    if (j2 > 0)
+                    if (pointCount > 0)
                     {
-                        g.DrawLine(myPen_0, _a, _b, _ax, _bo);
+                        g.DrawLine(linePen, previousX, previousY, x, y);
                     }
                     // A time label is drawn each time the x position crosses the next 40 px mark,
-                    // with aoc shown divided by 1000.
-                    if (_ax >= m1 && _a < m1)
+                    // with the record's offset shown in seconds.
+                    if (x >= nextLabelX && previousX < nextLabelX)
                     {
-                        g.DrawString(string.Format(ResourceStringTable.LoadString(-800773173), (float)r.Records[m0].Offset / 1000d), myFont, myBrushRed, _ax, h + 4 + 3, myStringFormat);
-                        m1 = m1 + 40;
+                        g.DrawString(string.Format(ResourceStringTable.LoadString(-800773173), (float)set.Records[index].Offset / 1000d), font, textBrush, x, h + 4 + 3, alignment);
+                        nextLabelX = nextLabelX + 40;
                     }
-                    if (r.Records[m0].Note != null && r.Records[m0].Note.Length > 0)
+                    if (set.Records[index].Note != null && set.Records[index].Note.Length > 0)
                     {
-                        g.DrawString(r.Records[m0].Note, myFont, myBrushRed, _ax, _bo, myStringFormat);
+                        g.DrawString(set.Records[index].Note, font, textBrush, x, y, alignment);
                     }
 
-                    j2 += 1;
+                    pointCount += 1;
                 }
-                myPen_0.Dispose();
+                linePen.Dispose();
             }
         }
-        myBrushRed.Dispose();
-        myStringFormat.Dispose();
+        textBrush.Dispose();
+        alignment.Dispose();
     }
 
     private void OnPlotPaint(object sender, PaintEventArgs e)

@@ -66,7 +66,6 @@ public sealed class MainForm : Form
 		{
 			WarningDialog dialog = new WarningDialog(ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800756708)), ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800756713)), ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800756702)), true, 0);
 			dialog.ShowDialog();
-			dialog = null;
 		}
 		// Scanning runs off the UI thread so the form stays responsive; results reach the UI only
 		// through logText and progressValue.
@@ -169,9 +168,9 @@ public sealed class MainForm : Form
 				return;
 			}
 			SessionLog.SimulationMode = false;
-			List<DeviceCommand> list = new List<DeviceCommand>();
-			List<DeviceCommand> receiveList = new List<DeviceCommand>();
-			list.Add(new DeviceCommand
+			List<DeviceCommand> infoCommands = new List<DeviceCommand>();
+			List<DeviceCommand> pollCommands = new List<DeviceCommand>();
+			infoCommands.Add(new DeviceCommand
 			{
 				Frames = new byte[1][] { new byte[3] { 2, 26, 151 } },
 				SkipBytes = 1,
@@ -188,7 +187,7 @@ public sealed class MainForm : Form
 			string protocol = (string)scanTable.Rows[i][ResourceStringTable.LoadString(-800776624)];
 			string initString = (string)scanTable.Rows[i][ResourceStringTable.LoadString(-800756555)];
 			string ecuName = (string)scanTable.Rows[i][ResourceStringTable.LoadString(-800756979)];
-			SerialDevice4 device = SerialDevice4.Create(protocol, initString, address, list, receiveList);
+			SerialDevice4 device = SerialDevice4.Create(protocol, initString, address, infoCommands, pollCommands);
 			// Progress advances even when no device answers, so unanswered units still count.
 			progressValue = i;
 			if (device == null)
@@ -226,7 +225,7 @@ public sealed class MainForm : Form
 				return;
 			}
 			// An empty code means the unit gave no identification, so nothing is logged for it.
-			if (!(device.GetEcuCode() != string.Empty))
+			if (device.GetEcuCode() == string.Empty)
 			{
 				continue;
 			}

@@ -3,7 +3,7 @@ using System.Windows.Forms;
 using System.Drawing;
 
 /// <summary>
-/// One row of a log page, bound to column rowIndex of the sample returned by
+/// One row of a log page, bound to column columnIndex of the sample returned by
 /// SessionLog.CurrentSample(); every handler re-reads that sample rather than caching it.
 /// </summary>
 public sealed class PageRowPanel : Panel
@@ -16,22 +16,22 @@ public sealed class PageRowPanel : Panel
     private CheckBox thirdFlagCheckBox;
     private CheckBox fourthFlagCheckBox;
     private Label nameLabel;
-    private int rowIndex;
+    private int columnIndex;
 
-    public PageRowPanel(int d)
+    public PageRowPanel(int column)
     {
-        rowIndex = d;
+        columnIndex = column;
         InitializeComponent();
         try
         {
             // Any failure here, such as no current sample, fewer than four flags for this column
             // or an index past the list, is logged and the boxes keep their designer state.
             MeasurementSet set = SessionLog.CurrentSample();
-            nameLabel.Text = set.ColumnNames[rowIndex];
-            firstFlagCheckBox.Checked = set.ColumnFlags[rowIndex][0];
-            secondFlagCheckBox.Checked = set.ColumnFlags[rowIndex][1];
-            thirdFlagCheckBox.Checked = set.ColumnFlags[rowIndex][2];
-            fourthFlagCheckBox.Checked = set.ColumnFlags[rowIndex][3];
+            nameLabel.Text = set.ColumnNames[columnIndex];
+            firstFlagCheckBox.Checked = set.ColumnFlags[columnIndex][0];
+            secondFlagCheckBox.Checked = set.ColumnFlags[columnIndex][1];
+            thirdFlagCheckBox.Checked = set.ColumnFlags[columnIndex][2];
+            fourthFlagCheckBox.Checked = set.ColumnFlags[columnIndex][3];
         }
         catch (Exception)
         {
@@ -42,7 +42,7 @@ public sealed class PageRowPanel : Panel
         commandLabel.Text = string.Empty;
     }
 
-    private void OnPanelPaint(object d, PaintEventArgs e)
+    private void OnPanelPaint(object sender, PaintEventArgs e)
     {
         MeasurementSet set = SessionLog.CurrentSample();
         if (set == null)
@@ -51,11 +51,11 @@ public sealed class PageRowPanel : Panel
         }
         // A row may outlive the column it was built for when the sample changes, so a short list
         // is skipped rather than indexed.
-        if (set.ColumnNames.Count <= rowIndex)
+        if (set.ColumnNames.Count <= columnIndex)
         {
             return;
         }
-        if (set.ColumnNames[rowIndex] == null)
+        if (set.ColumnNames[columnIndex] == null)
         {
             return;
         }
@@ -71,13 +71,13 @@ public sealed class PageRowPanel : Panel
             // keeps whatever it last showed.
             if (SessionLog.SampleIndex == SessionLog.Samples.Count - 1)
             {
-                commandLabel.Text = set.Commands[rowIndex].GetResult() + ResourceStringTable.LoadString(-800756651) + set.ColumnProtocols[rowIndex];
+                commandLabel.Text = set.Commands[columnIndex].GetResult() + ResourceStringTable.LoadString(-800756651) + set.ColumnProtocols[columnIndex];
             }
             // Without records there is no range to show, so both labels are blanked.
             if (set != null && set.Records.Count > 0)
             {
-                minimumLabel.Text = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800773367)) + ResourceStringTable.LoadString(-800783007) + set.MinimumLabels[rowIndex];
-                maximumLabel.Text = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800773372)) + ResourceStringTable.LoadString(-800783007) + set.MaximumLabels[rowIndex];
+                minimumLabel.Text = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800773367)) + ResourceStringTable.LoadString(-800783007) + set.MinimumLabels[columnIndex];
+                maximumLabel.Text = ResourceCatalog.GetValue(ResourceStringTable.LoadString(-800773372)) + ResourceStringTable.LoadString(-800783007) + set.MaximumLabels[columnIndex];
             }
             else
             {
@@ -192,14 +192,14 @@ public sealed class PageRowPanel : Panel
     /// Checking a box writes straight into the shared sample's flag table and turns on console
     /// logging; setting Checked in the constructor also raises this.
     /// </summary>
-    private void OnFirstFlagChanged(object d, EventArgs e)
+    private void OnFirstFlagChanged(object sender, EventArgs e)
     {
         try
         {
             MeasurementSet set = SessionLog.CurrentSample();
             if (set == null) { return; }
-            if (set.ColumnNames.Count <= rowIndex) { return; }
-            set.ColumnFlags[rowIndex][0] = firstFlagCheckBox.Checked;
+            if (set.ColumnNames.Count <= columnIndex) { return; }
+            set.ColumnFlags[columnIndex][0] = firstFlagCheckBox.Checked;
             SessionLog.LogToConsole = true;
         }
         catch (Exception)
@@ -208,14 +208,14 @@ public sealed class PageRowPanel : Panel
         }
     }
 
-    private void OnSecondFlagChanged(object d, EventArgs e)
+    private void OnSecondFlagChanged(object sender, EventArgs e)
     {
         try
         {
             MeasurementSet set = SessionLog.CurrentSample();
             if (set == null) { return; }
-            if (set.ColumnNames.Count <= rowIndex) { return; }
-            set.ColumnFlags[rowIndex][1] = secondFlagCheckBox.Checked;
+            if (set.ColumnNames.Count <= columnIndex) { return; }
+            set.ColumnFlags[columnIndex][1] = secondFlagCheckBox.Checked;
             SessionLog.LogToConsole = true;
         }
         catch (Exception)
@@ -224,14 +224,14 @@ public sealed class PageRowPanel : Panel
         }
     }
 
-    private void OnThirdFlagChanged(object d, EventArgs e)
+    private void OnThirdFlagChanged(object sender, EventArgs e)
     {
         try
         {
             MeasurementSet set = SessionLog.CurrentSample();
             if (set == null) { return; }
-            if (set.ColumnNames.Count <= rowIndex) { return; }
-            set.ColumnFlags[rowIndex][2] = thirdFlagCheckBox.Checked;
+            if (set.ColumnNames.Count <= columnIndex) { return; }
+            set.ColumnFlags[columnIndex][2] = thirdFlagCheckBox.Checked;
             SessionLog.LogToConsole = true;
         }
         catch (Exception)
@@ -240,14 +240,14 @@ public sealed class PageRowPanel : Panel
         }
     }
 
-    private void OnFourthFlagChanged(object d, EventArgs e)
+    private void OnFourthFlagChanged(object sender, EventArgs e)
     {
         try
         {
             MeasurementSet set = SessionLog.CurrentSample();
             if (set == null) { return; }
-            if (set.ColumnNames.Count <= rowIndex) { return; }
-            set.ColumnFlags[rowIndex][3] = fourthFlagCheckBox.Checked;
+            if (set.ColumnNames.Count <= columnIndex) { return; }
+            set.ColumnFlags[columnIndex][3] = fourthFlagCheckBox.Checked;
             SessionLog.LogToConsole = true;
         }
         catch (Exception)

@@ -23,15 +23,15 @@ public sealed class TerminalForm : Form
 
     private int baudRate = 9600;
 
-    private int mode = 2;
+    private int interfaceNumber = 2;
 
-    public TerminalForm(string port, int baud, int connectionMode)
+    public TerminalForm(string port, int baud, int interfaceNumber)
     {
         InitializeComponent();
         portName = port;
         baudRate = baud;
-        mode = connectionMode;
-        if (connectionMode == 4)
+        this.interfaceNumber = interfaceNumber;
+        if (interfaceNumber == 4)
         {
             // The warning is modal and blocks until dismissed. The test thread starts afterwards
             // whether or not the port was found.
@@ -103,7 +103,7 @@ public sealed class TerminalForm : Form
     /// </summary>
     private void RunTest()
     {
-        if (mode == 4)
+        if (interfaceNumber == 4)
         {
             EcuSerialSession.OpenPort(false, portName, baudRate);
         }
@@ -114,9 +114,9 @@ public sealed class TerminalForm : Form
             serialPort.WriteBufferSize = 2;
             serialPort.ReceivedBytesThreshold = 1000;
             serialPort.Handshake = Handshake.None;
-            // Mode 4 ends each command with a bare carriage return and every other mode with CR
+            // Interface 4 ends each command with a bare carriage return and every other one with CR
             // LF. WriteLine and SendCommand both use this value.
-            if (mode != 4)
+            if (interfaceNumber != 4)
             {
                 serialPort.NewLine = "\r\n";
             }
@@ -168,9 +168,9 @@ public sealed class TerminalForm : Form
 
     private void SendCommand(string command)
     {
-        // Mode 3 writes the command one character per Write call and then sends the line ending
+        // Interface 3 writes the command one character per Write call and then sends the line ending
         // separately.
-        if (mode == 3)
+        if (interfaceNumber == 3)
         {
             for (int i = 0; i < command.Length; i++)
             {
