@@ -71,7 +71,7 @@ public sealed partial class MainForm2 : Form
     private WarningDialog progressDialog;
     private List<DeviceCommand> infoCommands = new List<DeviceCommand>();
     private List<DeviceCommand> paramCommands = new List<DeviceCommand>();
-    private List<DeviceCommand> clearCommands = new List<DeviceCommand>();
+    private List<DeviceCommand> routineCommands = new List<DeviceCommand>();
     private List<DeviceCommand> adjustCommands = new List<DeviceCommand>();
     private List<string> knownIdentifiers = new List<string>();
     private List<PageRecord> faultDescriptions = new List<PageRecord>();

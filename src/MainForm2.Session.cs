@@ -146,9 +146,9 @@ public sealed partial class MainForm2 : Form
     
     private void OpenScanWindow(object sender, EventArgs e)
     {
-        using (MainForm about = new MainForm())
+        using (MainForm scanWindow = new MainForm())
         {
-            about.ShowDialog();
+            scanWindow.ShowDialog();
         }
     }
 

@@ -28,7 +28,7 @@ public sealed partial class MainForm2 : Form
           // previous unit.
           this.infoCommands.Clear();
           this.paramCommands.Clear();
-          this.clearCommands.Clear();
+          this.routineCommands.Clear();
           this.adjustCommands.Clear();
           ReadingTables commandTables = new ReadingTables();
           DataView view = new DataView(commandTables.CommandTable);
@@ -57,7 +57,7 @@ public sealed partial class MainForm2 : Form
                 this.paramCommands.Add(command);
                 break;
               case 3:
-                this.clearCommands.Add(command);
+                this.routineCommands.Add(command);
                 break;
               case 4:
                 this.adjustCommands.Add(command);
@@ -70,7 +70,7 @@ public sealed partial class MainForm2 : Form
           byte address = byte.Parse(addressText, NumberStyles.HexNumber);
           this.paramGrid.DataSource = EcuHelpers.ToTableRows(this.paramCommands);
           this.infoGrid.DataSource = EcuHelpers.ToTableRows(this.infoCommands);
-          this.routineGrid.DataSource = EcuHelpers.ToTableRows(this.clearCommands);
+          this.routineGrid.DataSource = EcuHelpers.ToTableRows(this.routineCommands);
           this.adjustGrid.DataSource = EcuHelpers.ToTableRows(this.adjustCommands);
           // The worker thread starts before session is assigned below, so state.Run runs
           // alongside the rest of this method and must not rely on session being set yet.
@@ -331,7 +331,7 @@ public sealed partial class MainForm2 : Form
                 if (this.paramCommands.Count > 0 && (SessionLog.LogEnabled || SessionLog.LogBufferingEnabled))
                   this.EnsureTabVisible(this.parametersTab);
                 this.EnsureTabVisible(this.resultsTab);
-                if (this.clearCommands.Count > 0 && (SessionLog.LogEnabled || SessionLog.LogBufferingEnabled))
+                if (this.routineCommands.Count > 0 && (SessionLog.LogEnabled || SessionLog.LogBufferingEnabled))
                   this.EnsureTabVisible(this.routinesTab);
                 if (this.adjustCommands.Count > 0 && (SessionLog.LogEnabled || SessionLog.LogBufferingEnabled))
                   this.EnsureTabVisible(this.adjustmentsTab);
