@@ -54,7 +54,7 @@ public sealed class DeviceCommand
     public int MaxLength;
     
     /// <summary>
-    /// -1 means no special handling; 1770 makes the connect step store the result in portName.
+    /// -1 means no special handling; 1770 makes the connect step keep the result as the unit code.
     /// </summary>
     public int ResultCode = -1;
     

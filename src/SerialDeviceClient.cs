@@ -72,9 +72,9 @@ public sealed class SerialDeviceClient : SerialDevice4
                     string value;
                     value = ExtractValue(simulated[index], command.Options, command.SkipBytes, command.MaxLength, command.Keys);
                     command.SetResult(value);
-                    // A command whose ResultCode is 0x06EA stores its value in ecuCode, which is
+                    // A command whose ResultCode is 1770 stores its value in ecuCode, which is
                     // later compared to select the header format.
-                    if (command.ResultCode == 0x06EA) ecuCode = value;
+                    if (command.ResultCode == 1770) ecuCode = value;
                 }
                 isClosed = false;
                 isConnected = true;
@@ -241,7 +241,7 @@ public sealed class SerialDeviceClient : SerialDevice4
                 string value;
                 value = ReadValue(command.Frames[0], command.Options, command.SkipBytes, command.MaxLength, command.Keys);
                 command.SetResult(value);
-                if (command.ResultCode == 0x06EA) { ecuCode = value; SessionLog.Log(ResourceStringTable.LoadString(-800758380) + value, 2); }
+                if (command.ResultCode == 1770) { ecuCode = value; SessionLog.Log(ResourceStringTable.LoadString(-800758380) + value, 2); }
             }
             if (probeOnly)
             {
