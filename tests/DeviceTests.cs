@@ -56,9 +56,9 @@ public class DeviceTests : IDisposable
     [InlineData(-800759904, 4, typeof(SerialLink))]
     [InlineData(-800759904, 3, typeof(SerialSession))]
     [InlineData(-800756721, 1, typeof(SerialReader))]
-    public void SimulatedSessionRunsEveryJob(int interfaceId, int port, Type expected)
+    public void SimulatedSessionRunsEveryJob(int interfaceId, int interfaceNumber, Type expected)
     {
-        AppSettings.InterfaceNumber(port);
+        AppSettings.InterfaceNumber(interfaceNumber);
         List<DeviceCommand> info = new List<DeviceCommand> { Command("021A90", 0, string.Empty), Command("021A91", 1, ResourceStringTable.LoadString(-800794219)) };
         List<DeviceCommand> param = new List<DeviceCommand> { Command("022101", 0, string.Empty) };
         param[0].Enabled = true;

@@ -19,7 +19,7 @@ public class FormTests
     public void SettingsFormShowsTheStoredSettingsAndOkSavesThem()
     {
         Program.Start();
-        int port = AppSettings.InterfaceNumber();
+        int interfaceNumber = AppSettings.InterfaceNumber();
         int rate = AppSettings.BaudRate();
         int lineWidth = AppSettings.LineWidth();
         AppSettings.InterfaceNumber(3);
@@ -53,7 +53,7 @@ public class FormTests
         }
         finally
         {
-            AppSettings.InterfaceNumber(port);
+            AppSettings.InterfaceNumber(interfaceNumber);
             AppSettings.LineWidth(lineWidth);
             AppSettings.SaveToRegistry();
         }

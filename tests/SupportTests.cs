@@ -182,7 +182,7 @@ public class SupportTests
     public void SettingsRoundTripThroughTheRegistry()
     {
         Program.Start();
-        int port = AppSettings.InterfaceNumber();
+        int interfaceNumber = AppSettings.InterfaceNumber();
         Font title = AppSettings.TitleFont();
         try
         {
@@ -206,7 +206,7 @@ public class SupportTests
         }
         finally
         {
-            AppSettings.InterfaceNumber(port);
+            AppSettings.InterfaceNumber(interfaceNumber);
             AppSettings.TitleFont(title);
             AppSettings.SaveToRegistry();
         }
